@@ -1,0 +1,12 @@
+namespace Migrator3.Models
+{
+    #region [ -- MIGRATION TYPE ENUM -- ]
+
+    public enum MigrationType
+    {
+        IMAP,
+        EWS,
+    }
+
+    #endregion
+}

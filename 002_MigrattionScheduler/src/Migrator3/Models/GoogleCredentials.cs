@@ -1,0 +1,25 @@
+namespace Migrator3.Models
+{
+    /// <summary>
+    /// Each credential carries its value, a *Name key and a *DN display text, kept apart so forms
+    /// can bind and label each field.
+    /// </summary>
+    public class GoogleCredentials
+    {
+        public string GoogleClientIdName { get; set; }
+        public string GoogleClientId { get; set; }
+        public string GoogleClientSecretName { get; set; }
+        public string GoogleClientSecret { get; set; }
+        public string BaseUriName { get; set; }
+        public string BaseUri { get; set; }
+        public string RedirectUriName { get; set; }
+        public string RedirectUri { get; set; }
+        public string AppName { get; set; }
+        public string ApplicationName { get; set; }
+        public string GoogleClientIdDN { get; set; }
+        public string GoogleClientSecretDN { get; set; }
+        public string BaseUriDN { get; set; }
+        public string RedirectUriDN { get; set; }
+        public string ApplicationNameDN { get; set; }
+    }
+}

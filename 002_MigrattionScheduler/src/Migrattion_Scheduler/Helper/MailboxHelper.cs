@@ -1,0 +1,124 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Net.Mail;
+using System.Security;
+using System.Security.Cryptography;
+using Migrator_Scheduler.DataAccessLayer;
+using Migrator_Scheduler.Models;
+using System.Timers;
+using System.Net.Http;
+using System.Security.AccessControl;
+using Newtonsoft.Json;
+using Migrator_Scheduler.Security;
+using System.Net.Http.Headers;
+using System.Management.Automation.Runspaces;
+using System.Management.Automation;
+using Migrator_Scheduler;
+using System.Management.Automation.Remoting;
+
+namespace Migrattion_Scheduler.Helper
+{
+    internal class MailboxHelper
+    {
+        public bool CreateTargetMailbox(int domainId, Mailbox mailbox)
+        {
+            try
+            {
+                //Exchange Pass Gen
+                Exchange exchange = new Exchange();
+                string password = exchange.GenRanNum();
+
+                //Powershell Start
+                DALDomain dALDomain = new DALDomain();
+                Domain domain = new Domain();
+                domain = dALDomain.GetDomain(domainId);
+
+                string TargetServer = domain.TargetExchangeUserName;
+                string TargetPassword = domain.TargetExchangePassword;
+
+                //Getting Necessary Serire Variables
+                MailAddress Address = new MailAddress(mailbox.MailboxAddress);
+                string mailAddress = mailbox.MailboxAddress;
+
+                // Create variables for the arguments to the command
+                string PrimarySmtpAddressValue = Address.User;
+                string AliasValue = Address.Host;
+                
+                string MailboxPasswordValue = mailbox.MailboxPassword;
+                
+                string FirsNameValue = Address.User;
+                string LastNameValue = Address.User;
+                string OrganizationalUnit = domain.TargetExchangeOuPath;
+
+                // Create Variable for the new credentials
+                SecureString securepassword = SecurePassword(TargetPassword);
+                string uri = "https://" + domain.TargetServer + "/PowerShell";
+
+                PSCredential psCreds = new PSCredential(TargetServer, securepassword);
+
+                // Create WS-Man Connection Object
+                WSManConnectionInfo wsmConnection = new WSManConnectionInfo
+                               (new Uri(uri),
+                               "http://schemas.microsoft.com/powershell/Microsoft.Exchange"
+                               , psCreds);
+                wsmConnection.AuthenticationMechanism = AuthenticationMechanism.Basic;
+
+                // Create Runspace
+                Runspace runspace = RunspaceFactory.CreateRunspace(wsmConnection);
+
+                //Secure PASS
+                SecureString SP = new SecureString();
+                foreach (char c in MailboxPasswordValue)
+                {
+                    SP.AppendChar(c);
+                }
+
+                // Create Command Object with AddParameter methods
+                Command command = new Command("New-Mailbox");
+                command.Parameters.Add("PrimarySmtpAddress", PrimarySmtpAddressValue + "@" + AliasValue);
+                command.Parameters.Add("Alias", PrimarySmtpAddressValue + "_" + AliasValue);
+                command.Parameters.Add("Name", PrimarySmtpAddressValue + "@" + AliasValue);
+                command.Parameters.Add("UserPrincipalName", PrimarySmtpAddressValue + "@" + AliasValue);
+                command.Parameters.Add("OrganizationalUnit", OrganizationalUnit);
+                command.Parameters.Add("SamAccountName", PrimarySmtpAddressValue + password);
+                command.Parameters.Add("FirstName", FirsNameValue);
+                command.Parameters.Add("LastName", LastNameValue);
+                command.Parameters.Add("Password", SP);
+                command.Parameters.Add("ResetPasswordOnNextLogon", false);
+
+                // Open Runspace
+                runspace.Open();
+
+                // Create a Pipeline, add the Command to it and invoke
+                Pipeline pipeline = runspace.CreatePipeline();
+                pipeline.Commands.Add(command);
+                Collection<PSObject> results = pipeline.Invoke();
+                var errors = pipeline.Error;
+                runspace.Dispose();
+
+                if (results.Count > 0)
+                {
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+            catch (Exception ex)
+            {
+                return false;
+            }
+        }
+
+        private SecureString SecurePassword(string pass)
+        {
+            SecureString SP = new SecureString();
+            foreach (char c in pass)
+            {
+                SP.AppendChar(c);
+            }
+            return SP;
+        }
+    }
+}
