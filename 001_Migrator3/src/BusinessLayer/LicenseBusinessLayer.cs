@@ -56,9 +56,7 @@ namespace Migrator3.BusinessLayer
 
             try
             {
-                // The component is created by CLSID at runtime, so it must be registered on the
-                // server or this throws and an empty model is returned.
-                Licensing l = (Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416")));
+                Licensing l = new Licensing();
 
                 var information = new LicenseActivationModel();
                 var db = new MailboxBusinessLayer();
@@ -95,7 +93,7 @@ namespace Migrator3.BusinessLayer
         {
             try
             {
-                Licensing l = (Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416")));
+                Licensing l = new Licensing();
 
                 l.Company = licensingDetails.Company;
                 l.Email = licensingDetails.EmailAddress;
@@ -123,7 +121,7 @@ namespace Migrator3.BusinessLayer
             try
             {
                 LicenseDetails information = new LicenseDetails();
-                Licensing l = (Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416")));
+                Licensing l = new Licensing();
                 var _db = new MailboxBusinessLayer();
 
                 // Only a check result of 1 counts as licensed; any other value fills just

@@ -16,7 +16,7 @@ namespace Migrator3.BusinessLayer
         public string GetErrorMessage(string key)
         {
             var message = "";
-            var path = HttpContext.Current.Server.MapPath(@"~\Content\Msgs\Msgs.xml");
+            var path = HttpContext.Current.Server.MapPath("~/Content/Msgs/Msgs.xml");
             var doc = new XmlDocument();
             doc.Load(path);
             var nodes = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
@@ -36,7 +36,7 @@ namespace Migrator3.BusinessLayer
         public string GetSuccessMessage(string key)
         {
             var message = "";
-            var path = HttpContext.Current.Server.MapPath(@"~\Content\Msgs\Msgs.xml");
+            var path = HttpContext.Current.Server.MapPath("~/Content/Msgs/Msgs.xml");
             var doc = new XmlDocument();
             doc.Load(path);
             var nodes = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
@@ -56,7 +56,7 @@ namespace Migrator3.BusinessLayer
         public string GetWarningMessage(string key)
         {
             var message = "";
-            var path = HttpContext.Current.Server.MapPath(@"~\Content\Msgs\Msgs.xml");
+            var path = HttpContext.Current.Server.MapPath("~/Content/Msgs/Msgs.xml");
             var doc = new XmlDocument();
             doc.Load(path);
             var nodes = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);

@@ -2,8 +2,6 @@ using System;
 using System.Web.Mvc;
 using Migrator3.Common;
 using Migrator3.Models;
-using Migrator3.BLL.Interfaces;
-using Migrator3.BLL;
 
 namespace Migrator3.Controllers
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using Migrator3.Business_Layer;
 using Migrator3.Common;
 using Migrator3.Models;
 using Newtonsoft.Json;

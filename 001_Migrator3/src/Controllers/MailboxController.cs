@@ -7,12 +7,11 @@ using System.Web.Mvc;
 using Migrator3.Common;
 using Migrator3.BusinessLayer;
 using Migrator3.Models;
-using Migrator3.CustomMaps;
 using Migrator3.Helpers;
 using Microsoft.Exchange.WebServices.Data;
-using Microsoft.Owin.Security.ActiveDirectory;
 using Migrator3.Security;
 using System.Net.Security;
+using Mailbox = Migrator3.Models.Mailbox;
 
 namespace Migrator3.Controllers
 {

@@ -15,6 +15,7 @@ using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Win32.TaskScheduler;
 using S22.Imap;
 using System.Data.SQLite;
+using Mailbox = Migrator3.Models.Mailbox;
 
 namespace Migrator3.DataAccessLayer
 {

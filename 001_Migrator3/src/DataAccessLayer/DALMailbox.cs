@@ -1491,8 +1491,7 @@ namespace Migrator3.DataAccessLayer
             var ObjDomainBusinessLayer = new DomainBusinessLayer();
             var objdomain = ObjDomainBusinessLayer.GetDomain(domainId);
             List<ExchangeFile> model = new List<ExchangeFile>();
-            Type factoryType = Type.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416"));
-            object factoryInst = Activator.CreateInstance(factoryType);
+            object factoryInst = new ElvoTra.Licensing();
             ElvoTra.Licensing objLcLicensing = (ElvoTra.Licensing)factoryInst;
             short res = objLcLicensing.CheckLicenseKey(new LicenseBusinessLayer().GetServerGuid());
             int migrationLimit = objLcLicensing.MigrationUsers - Count();
@@ -1561,8 +1560,7 @@ namespace Migrator3.DataAccessLayer
             {
                 var objbl = new DomainBusinessLayer();
                 var objdom = objbl.GetDomain(domainId);
-                Type factoryType = Type.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416"));
-                object factoryInst = Activator.CreateInstance(factoryType);
+                object factoryInst = new ElvoTra.Licensing();
                 ElvoTra.Licensing objLcLicensing = (ElvoTra.Licensing)factoryInst;
                 short res = objLcLicensing.CheckLicenseKey(new LicenseBusinessLayer().GetServerGuid());
                 int migrationLimit = objLcLicensing.MigrationUsers - Count();
@@ -1637,8 +1635,7 @@ namespace Migrator3.DataAccessLayer
             var ObjDomainBusinessLayer = new DomainBusinessLayer();
             var objdomain = ObjDomainBusinessLayer.GetDomain(domainId);
             List<Office365File> model = new List<Office365File>();
-            Type factoryType = Type.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416"));
-            object factoryInst = Activator.CreateInstance(factoryType);
+            object factoryInst = new ElvoTra.Licensing();
             ElvoTra.Licensing objLcLicensing = (ElvoTra.Licensing)factoryInst;
             short res = objLcLicensing.CheckLicenseKey(new LicenseBusinessLayer().GetServerGuid());
             int migrationLimit = objLcLicensing.MigrationUsers - Count();
@@ -1763,8 +1760,7 @@ namespace Migrator3.DataAccessLayer
             {
                 var ObjDomainBusinessLayer = new DomainBusinessLayer();
                 var objdomain = ObjDomainBusinessLayer.GetDomain(domainId);
-                Type factoryType = Type.GetTypeFromCLSID(new Guid("A5EF13B3-FE8D-4D37-A495-DFF3915C4416"));
-                object factoryInst = Activator.CreateInstance(factoryType);
+                object factoryInst = new ElvoTra.Licensing();
                 ElvoTra.Licensing objLcLicensing = (ElvoTra.Licensing)factoryInst;
                 short res = objLcLicensing.CheckLicenseKey(new LicenseBusinessLayer().GetServerGuid());
                 int migrationLimit = objLcLicensing.MigrationUsers - Count();
@@ -2080,13 +2076,13 @@ namespace Migrator3.DataAccessLayer
 
                 uint mailUid = Convert.ToUInt32(mailboxesUid);
                 var imapHeaders = string.Empty;
-                MailMessage message = sourceClient.GetMessageEx(mailUid, ref imapHeaders, false, sourceFolder);
+                MailMessage message = sourceClient.GetMessageEx(mailUid, out imapHeaders, false, sourceFolder);
                 var searchCondition = S22.Imap.SearchCondition.Seen();
                 IEnumerable<uint> seenMails = sourceClient.Search(searchCondition, sourceFolder);
                 bool isEmailRead = seenMails.Contains(mailUid);
                 string targetPrefix = sourceFolder.ToUpper() == "INBOX" ? sourceFolder : objdom.TargetFolderPrefix + sourceFolder;
                 var MessageLen = 0;
-                client.StoreMessage(message, ref MessageLen, imapHeaders, isEmailRead, targetPrefix);
+                client.StoreMessage(message, out MessageLen, imapHeaders, isEmailRead, targetPrefix);
 
                 // update record, failed email uids
                 var uids = emailRecord.FailedEmailUIDs.Split(',').ToList();

@@ -20,9 +20,7 @@ namespace Migrator3.DataAccessLayer
             {
                 try
                 {
-                    // SQLite parameter names are case-insensitive, so @ActionID here binds to the
-                    // @ActionId value added below.
-                    SQLiteCommand comm = new SQLiteCommand("SELECT * FROM tblPermissions WHERE RoleId=@RoleId AND ActionId=@ActionID", conn);
+                    SQLiteCommand comm = new SQLiteCommand("SELECT * FROM tblPermissions WHERE RoleId=@RoleId AND ActionId=@ActionId", conn);
                     comm.Parameters.AddWithValue("@RoleId", permissions.RoleId);
                     comm.Parameters.AddWithValue("@ActionId", permissions.ActionId);
                     conn.Open();

@@ -2,7 +2,7 @@ using Migrattion_Scheduler.Models;
 
 namespace Migrator_Scheduler
 {
-    internal class Domain
+    public class Domain
     {
         public int DomainId { get; set; }
         public int StateId { get; set; }

@@ -21,5 +21,23 @@ namespace Migrator3.Models
         public string BaseUriDN { get; set; }
         public string RedirectUriDN { get; set; }
         public string ApplicationNameDN { get; set; }
+        public string GoogleCalendarClientId { get; set; }
+        public string GoogleCalendarClientIdName { get; set; }
+        public string GoogleCalendarClientIdDN { get; set; }
+        public string GoogleCalendarClientSecret { get; set; }
+        public string GoogleCalendarClientSecretName { get; set; }
+        public string GoogleCalendarClientSecretDN { get; set; }
+        public string GoogleCalendarRedirectUri { get; set; }
+        public string GoogleCalendarRedirectUriName { get; set; }
+        public string GoogleCalendarRedirectUriDN { get; set; }
+        public string GoogleTaskClientId { get; set; }
+        public string GoogleTaskClientIdName { get; set; }
+        public string GoogleTaskClientIdDN { get; set; }
+        public string GoogleTaskClientSecret { get; set; }
+        public string GoogleTaskClientSecretName { get; set; }
+        public string GoogleTaskClientSecretDN { get; set; }
+        public string GoogleTaskRedirectUri { get; set; }
+        public string GoogleTaskRedirectUriName { get; set; }
+        public string GoogleTaskRedirectUriDN { get; set; }
     }
 }

@@ -11,6 +11,7 @@ using Migrator_Scheduler.Security;
 using S22.Imap;
 using Migrator3.Models;
 using Migrator_Scheduler.Models;
+using ErrorLogs = Migrator_Scheduler.Models.ErrorLogs;
 
 namespace Migrator_Scheduler.BusinessLayer
 {

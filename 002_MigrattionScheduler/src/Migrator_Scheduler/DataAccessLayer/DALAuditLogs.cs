@@ -5,7 +5,7 @@ using Migrator_Scheduler.Models;
 
 namespace Migrator_Scheduler.DataAccessLayer
 {
-    class DALAuditLogs
+    public class DALAuditLogs
     {
         private static readonly Migrator_Scheduler.Helper.GetConnection NewConnection = new Migrator_Scheduler.Helper.GetConnection();
         private readonly string _connectionString = NewConnection.GetConnectionString();

@@ -2,7 +2,7 @@ using System;
 
 namespace Migrator_Scheduler.Models
 {
-    internal class AuditLogs
+    public class AuditLogs
     {
         public string ActionBy { get; set; }
         public string Action { get; set; }

@@ -2,7 +2,7 @@ using System;
 
 namespace Migrator_Scheduler.Models
 {
-    internal class ErrorLogs
+    public class ErrorLogs
     {
         public int id { get; set; }
         public string ErrorName { get; set; }

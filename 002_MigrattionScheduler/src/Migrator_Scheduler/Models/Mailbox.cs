@@ -2,7 +2,7 @@ using System;
 
 namespace Migrator_Scheduler.Models
 {
-    internal class Mailbox
+    public class Mailbox
     {
         public int MailboxId { get; set; }
         public int DomainId { get; set; }

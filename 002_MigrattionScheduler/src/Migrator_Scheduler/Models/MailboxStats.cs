@@ -2,7 +2,7 @@ using System;
 
 namespace Migrator_Scheduler.Models
 {
-    internal class MailboxStats
+    public class MailboxStats
     {
         public int MailboxId { get; set; }
         public DateTime StatsDate { get; set; }

@@ -4,7 +4,7 @@
      /// One row of per-folder migration progress for a mailbox; the counters and failed UID list
      /// record how far that folder has been copied.
      /// </summary>
-     class Record
+     public class Record
      {
          public int RecordId { get; set; }
          public int MailboxId { get; set; }

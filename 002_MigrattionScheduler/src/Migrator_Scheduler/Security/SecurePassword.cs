@@ -4,7 +4,7 @@ using System.Text;
 // ReSharper disable once CheckNamespace
 namespace Migrator_Scheduler.Security
 {
-    internal class SecurePassword
+    public class SecurePassword
     {
         public string Encrypt(string plainText)
         {

@@ -8,7 +8,6 @@ using Migrattion_Scheduler.Helper;
 using Migrattion_Scheduler.Models;
 using Migrator_Scheduler.BusinessLayer;
 using Migrator_Scheduler.DataAccessLayer;
-using Migrator_Scheduler.Helpers;
 using Migrator_Scheduler.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -23,7 +22,6 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Globalization;
 using System.Data;
-using Migrattion_Scheduler.DataAccessLayer;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 
@@ -93,7 +91,7 @@ namespace Migrattion_Scheduler.Helper
                     {
                         // When creation fails, only an error is logged. TargetMailbox stays
                         // "False", so the next pass tries again.
-                        var error = mailboxBL.AddError("Target Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Unable to create mailbox on target server.");
+                        mailboxBL.AddError("Target Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Unable to create mailbox on target server.");
                     }
                 }
             }
@@ -294,9 +292,9 @@ namespace Migrattion_Scheduler.Helper
                                     ATCMigrator ATCMigrator = new ATCMigrator();
                                     // The three results are not checked. Any outcome that does not
                                     // throw marks the step as done.
-                                    var resultCal = ATCMigrator.ExchangeCalendar(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
-                                    var resultTask = ATCMigrator.ExchangeTasks(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
-                                    var resultContacts = ATCMigrator.ExchangeContacts(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
+                                    ATCMigrator.ExchangeCalendar(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
+                                    ATCMigrator.ExchangeTasks(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
+                                    ATCMigrator.ExchangeContacts(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
                                     mailbox.IsATCMigrated = true;
                                     _objDAL.Update(mailbox);
                                 }
@@ -500,7 +498,7 @@ namespace Migrattion_Scheduler.Helper
                             }
                             // IMAP copy. Each pass copies at most 300 messages per folder, and
                             // stops across the pass once the domain size limit in MB is reached.
-                            if (domain.MigrationType == MigrationType.IMAPToIMAP)
+                            if (domain.MigrationType == MigrationType.IMAP)
                             {
                                 ImapClient sourceClient = null;
                                 ImapClient targetClient = null;
@@ -628,7 +626,7 @@ namespace Migrattion_Scheduler.Helper
                                             }
                                             catch (Exception ex)
                                             {
-                                                var error = mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, sourceFolder + " Folder : " + ex.Message);
+                                                mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, sourceFolder + " Folder : " + ex.Message);
                                                 // If the target folder cannot be created, the whole
                                                 // source folder is skipped for this pass.
                                                 continue;
@@ -741,7 +739,7 @@ namespace Migrattion_Scheduler.Helper
                                                         if (ex.Message != "The From property must not be null.")
                                                         {
                                                             failedUidsList.Add(uid.ToString());
-                                                            var error = mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing emails. Error Details: " + ex.Message);
+                                                            mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing emails. Error Details: " + ex.Message);
                                                         }
                                                     }
                                                     // Progress moves past this UID whether the copy
@@ -1069,7 +1067,7 @@ namespace Migrattion_Scheduler.Helper
                 }
                 catch (Exception ex)
                 {
-                    var error = mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing emails. Error Details: " + ex.Message);
+                    mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing emails. Error Details: " + ex.Message);
                 }
             }
             else if (string.IsNullOrEmpty(mailbox.MailboxPassword) && !domain.EnableSourceGlobalAdmin && string.IsNullOrEmpty(mailbox.access_token))

@@ -12,6 +12,7 @@ namespace Migrattion_Scheduler.Models
         public FolderId FolderId { get; set; }
         public double SizeLimit { get; set; }
         public double SizeTransferred { get; set; }
+        public int TotalFailedEmails { get; set; }
         #endregion
     }
 }

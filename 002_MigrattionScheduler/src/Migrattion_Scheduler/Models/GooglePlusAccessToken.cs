@@ -6,7 +6,7 @@ namespace Migrattion_Scheduler.Models
     /// Token reply fields keep their wire names for deserialization; Created_Time with expires_in
     /// gives expiry.
     /// </summary>
-    class GooglePlusAccessToken
+    public class GooglePlusAccessToken
     {
         public string access_token { get; set; }
         public int expires_in { get; set; }

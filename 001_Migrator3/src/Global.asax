@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Migrator3.MvcApplication" Language="C#" %>

@@ -1,0 +1,7 @@
+namespace Migrator3.Models
+{
+    public class ErrorLogs : Migrator_Scheduler.Models.ErrorLogs
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace Migrator3.Models
+{
+    public class ExchangeServiceModel : Migrattion_Scheduler.Models.ExchangeServiceModel
+    {
+
+    }
+}
