@@ -52,6 +52,14 @@ namespace Migrator.Tests
             return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Url) };
         }
 
+        /// <summary>A browser logged in as the seeded super admin.</summary>
+        public HttpClient Admin()
+        {
+            var browser = Browser();
+            Post(browser, "/Home/Login", "UserName", "admin", "UserPassword", "Admin2026");
+            return browser;
+        }
+
         public static string Post(HttpClient browser, string path, params string[] form)
         {
             var fields = new List<KeyValuePair<string, string>>();
