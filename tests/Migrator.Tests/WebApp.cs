@@ -14,11 +14,13 @@ namespace Migrator.Tests
     /// (database, registry, install folder, stand-in stores), and stops it at the end.
     /// The test process uses the same database, registry and stores.
     /// </summary>
-    public class WebApp : IDisposable
+    public partial class WebApp : IDisposable
     {
         public static readonly string Root = FindRoot();
         public readonly string RunDir = Path.Combine(Path.GetTempPath(), "migrator-test-" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
+        public readonly int ImapPort = FreePort();
+        public readonly int SmtpPort = FreePort();
         private readonly Process _process;
 
         public WebApp()
@@ -40,6 +42,7 @@ namespace Migrator.Tests
             while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("Serving")) { }
             if (line == null) throw new InvalidOperationException("start.sh ended without serving");
 
+            Servers("start");
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(RunDir, "registry"));
             Environment.SetEnvironmentVariable("MIGRATOR_TASKS_DIR", Path.Combine(RunDir, "tasks"));
             Environment.SetEnvironmentVariable("EXCHANGE_STORE_ROOT", Path.Combine(RunDir, "exchange"));
@@ -72,9 +75,22 @@ namespace Migrator.Tests
             return browser.GetStringAsync(path).Result;
         }
 
+        /// <summary>Runs servers.sh (dovecot and the SMTP sink) on this run folder and ports.</summary>
+        public void Servers(params string[] args)
+        {
+            var run = new ProcessStartInfo("bash", "\"" + Path.Combine(Root, "servers.sh") + "\" " + string.Join(" ", args)) { UseShellExecute = false };
+            run.EnvironmentVariables["RUN_DIR"] = RunDir;
+            run.EnvironmentVariables["IMAP_PORT"] = ImapPort.ToString();
+            run.EnvironmentVariables["SMTP_PORT"] = SmtpPort.ToString();
+            Process.Start(run).WaitForExit();
+        }
+
         public void Dispose()
         {
+            Servers("stop");
             Process.Start("kill", "-- -" + _process.Id).WaitForExit();
+            _process.WaitForExit(10000);
+            Directory.Delete(RunDir, true);
         }
 
         private static int FreePort()
