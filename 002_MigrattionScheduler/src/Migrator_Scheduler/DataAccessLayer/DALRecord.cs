@@ -220,6 +220,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                                     // throw.
                                     record.TotalFailedEmails = Convert.ToInt32(reader["TotalFailedEmails"]);
                                     record.Priority = Convert.ToInt32(reader["Priority"]);
+                                    record.IgnoreSync = Convert.ToBoolean(reader["IgnoreSync"]);
                                     // These three columns may be NULL on older rows; NULL reads as
                                     // an empty string and the property keeps its default.
                                     if (!string.IsNullOrEmpty(reader["TotalEmails"].ToString()))

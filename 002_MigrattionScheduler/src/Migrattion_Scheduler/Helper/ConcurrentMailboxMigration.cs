@@ -746,7 +746,7 @@ namespace Migrattion_Scheduler.Helper
                                                     // succeeded or failed. A failed message is only
                                                     // picked up again through the failed-UID list.
                                                     mailboxBL.AddUpdateRecord(mailbox.MailboxId, sourceFolder, Convert.ToInt32(uid));
-                                                    mailboxBL.UpdateEmailsStats(mailbox.MailboxId, sourceFolder, transferedEmails, transferedSize);
+                                                    mailboxBL.UpdateEmailsStats(mailbox.MailboxId, sourceFolder, transferedEmails, transferedSize, false);
                                                 }
                                             }
                                             // Retries the failed UIDs from earlier passes. They
@@ -835,7 +835,7 @@ namespace Migrattion_Scheduler.Helper
                                                     // forward, never back.
                                                     if (Convert.ToInt32(failedUid) > lastMessageUID)
                                                         mailboxBL.AddUpdateRecord(mailbox.MailboxId, sourceFolder, Convert.ToInt32(failedUid));
-                                                    mailboxBL.UpdateEmailsStats(mailbox.MailboxId, sourceFolder, transferedEmails, transferedSize);
+                                                    mailboxBL.UpdateEmailsStats(mailbox.MailboxId, sourceFolder, transferedEmails, transferedSize, false);
                                                 }
                                             }
                                             // The stored list is rebuilt: successful retries are
