@@ -19,6 +19,8 @@ start)
     cat > "$DIR/dovecot.conf" <<CONF
 protocols = imap
 listen = 127.0.0.1
+# a refused login answers at once, without the growing penalty per client address (tests log in wrong on purpose)
+auth_failure_delay = 0
 base_dir = $DIR/run
 state_dir = $DIR/state
 log_path = $DIR/dovecot.log
@@ -50,6 +52,11 @@ service imap-login {
 namespace inbox {
   inbox = yes
   separator = /
+}
+service anvil {
+  unix_listener anvil-auth-penalty {
+    mode = 0
+  }
 }
 CONF
     dovecot -F -c "$DIR/dovecot.conf" > /dev/null 2>&1 &
