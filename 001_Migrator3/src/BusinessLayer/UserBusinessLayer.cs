@@ -61,7 +61,7 @@ namespace Migrator3.BusinessLayer
                 var model = new SystemUser();
                 if (userName != null)
                 {
-                    model.UserName = userName;
+                    model.UserName = userName.ToLower();
                     model = _dal.GetUser(model);
                 }
                 else
