@@ -213,7 +213,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                     // The insert statement has no @MailboxId, so the NULL bound here for a new row
                     // is unused. The new id comes from the table.
                     sqlInsert.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? DBNull.Value : (object)mailbox.MailboxId);
-                    sqlInsert.Parameters.AddWithValue("@domainId", mailbox.DomainId);
+                    sqlInsert.Parameters.AddWithValue("@DomainId", mailbox.DomainId);
                     sqlInsert.Parameters.AddWithValue("@StateId", stateId);
                     // Addresses are stored lower-cased, so the same address in a different case
                     // matches the same stored form. MailboxAddress must not be null, or this call
@@ -284,7 +284,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                     {
                         SQLiteCommand sqlInsert = new SQLiteCommand(query, connection);
                         sqlInsert.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? DBNull.Value : (object)mailbox.MailboxId);
-                        sqlInsert.Parameters.AddWithValue("@domainId", (object)mailbox.DomainId);
+                        sqlInsert.Parameters.AddWithValue("@DomainId", (object)mailbox.DomainId);
                         // StateId 0 means unset and is stored as state 1, so a row never holds
                         // state 0 through this path.
                         sqlInsert.Parameters.AddWithValue("@StateId", mailbox.StateId == 0 ? 1 : mailbox.StateId);
