@@ -908,10 +908,7 @@ namespace Migrattion_Scheduler.Helper
                                             // A nested path is split into its first part as
                                             // DisplayName and the rest as SubFolderList. For
                                             // example, "A/B/C" with delimiter "/" gives
-                                            // DisplayName "A" and SubFolderList ["B","C"]. The
-                                            // model object is reused for each folder, so a flat
-                                            // folder keeps the SubFolderList left over from the
-                                            // previous nested one.
+                                            // DisplayName "A" and SubFolderList ["B","C"].
                                             if (folder.ActualPath.Contains(delimiter))
                                             {
                                                 folderParamsModel.SubFolderList = folder.ActualPath.Split(new string[] { delimiter }, StringSplitOptions.RemoveEmptyEntries).ToList();
@@ -924,6 +921,7 @@ namespace Migrattion_Scheduler.Helper
                                             else
                                             {
                                                 folderParamsModel.DisplayName = folder.ActualPath;
+                                                folderParamsModel.SubFolderList.Clear();
                                             }
                                             helper.CreateFolders(folderParamsModel);
                                         }

@@ -132,8 +132,8 @@ namespace Migrattion_Scheduler.Helper
         }
 
         /// <summary>
-        /// The folder's messages that carry no migration status yet, oldest first, as long as
-        /// they fit in what is left of SizeLimit (MB) after SizeTransferred.
+        /// The folder's messages that carry no migration status yet, oldest first, taken while the
+        /// size so far (MB, from SizeTransferred on) is below SizeLimit, as the scheduler checks its limit.
         /// </summary>
         public FolderEmails GetFolderEmails(FolderEmailParams folderParams, ExchangeService service)
         {
@@ -145,8 +145,8 @@ namespace Migrattion_Scheduler.Helper
                 var size = folderParams.SizeTransferred;
                 foreach (var email in all.OfType<EmailMessage>().Where(e => !e.TryGetProperty(EmailStatusProperty, out int status)).OrderBy(e => e.DateTimeReceived))
                 {
+                    if (size >= folderParams.SizeLimit) break;
                     size += email.Size / 1024.0 / 1024.0;
-                    if (size > folderParams.SizeLimit) break;
                     result.Emails.Add(email);
                 }
                 result.IsSuccess = true;
