@@ -121,14 +121,14 @@ namespace Migrator3.BusinessLayer
         }
 
         /// <summary>
-        /// domainId is ignored; the data layer always receives 0 for it. Any exception is reported
-        /// as false.
+        /// Deletes the domain's mailboxes when domainId is set, else the one mailbox. Any exception is
+        /// reported as false.
         /// </summary>
         public bool DeleteMailbox(int domainId = 0, int mailboxId = 0)
         {
             try
             {
-                var result = _dal.DeleteMailbox(0, mailboxId);
+                var result = _dal.DeleteMailbox(domainId, mailboxId);
                 return result;
             }
             catch (Exception)

@@ -36,7 +36,7 @@ namespace Migrator3.Controllers
                 if (result == true)
                 {
                     ViewData["Success"] = true;
-                    return RedirectToAction("Index", "Home", new { AddSuccess = true });
+                    return RedirectToAction("Index", "Home", new { success = "True" });
                 }
                 else
                 {
@@ -76,7 +76,7 @@ namespace Migrator3.Controllers
                 if (result == true)
                 {
                     ViewData["Success"] = true;
-                    return RedirectToAction("Index", "Home", new { AddSuccess = true });
+                    return RedirectToAction("Index", "Home", new { success = "True" });
                 }
                 else
                 {
@@ -104,7 +104,7 @@ namespace Migrator3.Controllers
                 if (result == true)
                 {
                     ViewData["Success"] = true;
-                    return RedirectToAction("Index", "Home", new { AddSuccess = true });
+                    return RedirectToAction("Index", "Home", new { success = "True" });
                 }
                 else
                 {

@@ -585,7 +585,7 @@ namespace Migrator3.Controllers
                         var auditlog = this.CreateLogs("Update Domain", this.Session["UserName"].ToString(), currentdomain.DomainName, "The Domain: " + currentdomain.DomainName + " is Updated by "
 + this.Session["UserName"]);
                         _auditLogsBusinessLayer.Value.AddAuditLogs(auditlog);
-                        return this.RedirectToAction("Index", "Home", new { message = "UpdateDomain" });
+                        return this.RedirectToAction("Index", "Home", new { success = "True" });
                     }
 
                     this.ViewBag.error = result1;

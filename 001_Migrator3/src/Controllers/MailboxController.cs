@@ -313,13 +313,13 @@ namespace Migrator3.Controllers
                     case MigrationType.IMAP:
                         if (string.IsNullOrEmpty(domain.SourceServer) || string.IsNullOrEmpty(domain.TargetServer))
                         {
-                            return RedirectToAction("EditDomainConfig", "Domain", new { op = "AddMailbox", Id = id });
+                            return RedirectToAction("EditDomainConfig", "Domain", new { error = "AddMailbox", Id = id });
                         }
                         break;
                     case MigrationType.EWS:
                         if (string.IsNullOrEmpty(domain.SourceEWSurl) || string.IsNullOrEmpty(domain.TargetEWSurl))
                         {
-                            return RedirectToAction("EditDomainConfig", "Domain", new { op = "AddMailbox", Id = id });
+                            return RedirectToAction("EditDomainConfig", "Domain", new { error = "AddMailbox", Id = id });
                         }
                         break;
                     default:
