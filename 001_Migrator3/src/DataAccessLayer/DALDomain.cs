@@ -1134,7 +1134,7 @@ namespace Migrator3.DataAccessLayer
                     // The task name is built from the domain name. Registering under a name that
                     // already exists replaces that task, and DeleteScheduler must build exactly
                     // the same path to find it.
-                    service.RootFolder.RegisterTaskDefinition($@"MailboxMigration\{domain.DomainName}Scheduler", task);
+                    service.RootFolder.RegisterTaskDefinition($@"MailboxMigration\{domain.DomainName.ToLower()}Scheduler", task);
                 }
                 return true;
             }
