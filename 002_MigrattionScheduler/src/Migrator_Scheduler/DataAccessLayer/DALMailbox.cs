@@ -373,7 +373,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                     {
                         SQLiteCommand sqlInsert = new SQLiteCommand(query, connection);
                         sqlInsert.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? DBNull.Value : (object)mailbox.MailboxId);
-                        sqlInsert.Parameters.AddWithValue("@domainId", (object)mailbox.DomainId);
+                        sqlInsert.Parameters.AddWithValue("@DomainId", (object)mailbox.DomainId);
                         sqlInsert.Parameters.AddWithValue("@StateId", mailbox.StateId == 0 ? 1 : mailbox.StateId);
                         sqlInsert.Parameters.AddWithValue("@MailboxAddress", (object)mailbox.MailboxAddress.ToLower());
                         sqlInsert.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? (object)_password.Encrypt(mailbox.MailboxPassword) : DBNull.Value);
