@@ -82,7 +82,7 @@ namespace Migrator.Tests
             _app.UseSmtp(_app.SmtpPort);
             _app.SchedulerPass(id);
             var mail = _app.MailsTo("bob@create.test").Single();
-            Assert.Contains("Your mailbox bob@create.test is being migrated. Please log in at " + _app.Url + " to confirm it.", mail);
+            Assert.Contains(WebApp.NoticeText(false, "bob@create.test", _app.Url), mail);
             Assert.Contains("From: migration@example.test", mail);
             Assert.Equal("True", _app.MailboxOf("bob@create.test").SendNotification);
             Assert.Equal(2, _app.MailboxOf("bob@create.test").StateId);
@@ -153,8 +153,8 @@ namespace Migrator.Tests
             Assert.Contains("refresh_token=refresh-source", posts[0]);
             Assert.Contains("refresh_token=refresh-target", posts[1]);
             var login = _app.Url + "/Home/Login/" + new DomainBusinessLayer().GetDomain(id).DomainGuid;
-            Assert.Contains("The sign-in of your mailbox eve@token.test has expired. Please sign in again at " + login + ".", _app.MailsTo("eve@token.test").Single());
-            Assert.Contains("The sign-in of your mailbox eve@token-target.test has expired.", _app.MailsTo("eve@token-target.test").Single());
+            Assert.Contains(WebApp.NoticeText(true, "eve@token.test", login), _app.MailsTo("eve@token.test").Single());
+            Assert.Contains(WebApp.NoticeText(true, "eve@token-target.test", login), _app.MailsTo("eve@token-target.test").Single());
             var eve = _app.MailboxOf("eve@token.test");
             Assert.Equal(new[] { "", "", "1" }, new[] { eve.access_token, eve.TargetAccessToken, eve.StateId.ToString() });
         }

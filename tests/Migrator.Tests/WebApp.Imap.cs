@@ -81,6 +81,13 @@ namespace Migrator.Tests
             return Directory.Exists(dir) ? Directory.GetFiles(dir).Select(File.ReadAllText).Where(m => m.Contains("To: " + to)).ToArray() : new string[0];
         }
 
+        /// <summary>The notice (or token-expiry) text the web app holds, made out for the address and link.</summary>
+        public static string NoticeText(bool expiry, string address, string url)
+        {
+            var texts = new ConfigurationBusinessLayer().GetEmailConfig(2);
+            return (expiry ? texts.ExpireEmailValue : texts.Value).Replace("@mailbox", address).Replace("@url", url);
+        }
+
         public string[] ErrorsOf(string domain)
         {
             return new ErrorLogsBusinessLayer().ListErrorLogs(null, 100, 1, domain).Select(e => e.ErrorName + ": " + e.MailboxAddress).ToArray();
