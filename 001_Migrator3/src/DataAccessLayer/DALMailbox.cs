@@ -280,7 +280,7 @@ namespace Migrator3.DataAccessLayer
                     SQLiteCommand cmd = new SQLiteCommand(query, con);
 
                     cmd.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? (object)DBNull.Value : mailbox.MailboxId);
-                    cmd.Parameters.AddWithValue("@domainId", mailbox.DomainId);
+                    cmd.Parameters.AddWithValue("@DomainId", mailbox.DomainId);
                     cmd.Parameters.AddWithValue("@StateId", mailbox.StateId == 0 ? 1 : mailbox.StateId);
                     cmd.Parameters.AddWithValue("@MailboxAddress", mailbox.MailboxAddress.ToLower());
                     cmd.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? _securePassword.Encrypt(mailbox.MailboxPassword) : (object)DBNull.Value);
@@ -374,7 +374,7 @@ namespace Migrator3.DataAccessLayer
                     SQLiteCommand cmd = new SQLiteCommand(query, con);
 
                     cmd.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? (object)DBNull.Value : mailbox.MailboxId);
-                    cmd.Parameters.AddWithValue("@domainId", mailbox.DomainId);
+                    cmd.Parameters.AddWithValue("@DomainId", mailbox.DomainId);
                     cmd.Parameters.AddWithValue("@StateId", mailbox.StateId == 0 ? 1 : mailbox.StateId);
                     cmd.Parameters.AddWithValue("@MailboxAddress", mailbox.MailboxAddress.ToLower());
                     cmd.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? _securePassword.Encrypt(mailbox.MailboxPassword) : (object)DBNull.Value);

@@ -21,14 +21,15 @@ namespace Migrattion_Scheduler.Helper
 
         /// <summary>
         /// Connects to the model's mailbox: with its own credentials, or with the domain's EWS admin
-        /// impersonating it when the domain enables the admin on that side. Null when the login fails.
+        /// impersonating it when the domain enables the admin on that side (a model without a domain, as the
+        /// mailbox owner's login passes, uses its own credentials). Null when the login fails.
         /// </summary>
         public ExchangeService GetExchangeService(ExchangeServiceModel model)
         {
             try
             {
                 var domain = model.DomainDetails;
-                var useAdmin = model.IsSource ? domain.EnableSourceGlobalAdmin : domain.EnableTargetGlobalAdmin;
+                var useAdmin = domain != null && (model.IsSource ? domain.EnableSourceGlobalAdmin : domain.EnableTargetGlobalAdmin);
                 var service = new ExchangeService(ExchangeVersion.Exchange2013_SP1) { Url = new Uri(model.EWSUrl) };
                 if (useAdmin)
                 {
