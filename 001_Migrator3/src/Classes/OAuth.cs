@@ -12,5 +12,6 @@ namespace Migrator3.Classes
         public string AdditionalScopes { get; set; }
         public string Server { get; set; }
         public int? ServerPort { get; set; }
+        public string ServerPortType { get; set; }
     }
 }

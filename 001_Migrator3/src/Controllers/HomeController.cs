@@ -731,7 +731,7 @@ namespace Migrator3.Controllers
                     var count = _mailboxBusinessLayer.Value.GetServiceCount();
                     if (count > 0)
                     {
-                        if (_mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, objJas) && _mailboxBusinessLayer.Value.AddMailbox(mailboxObj))
+                        if (_mailboxBusinessLayer.Value.AddMailbox(mailboxObj) && _mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, objJas))
                         {
                             TempData["ContactsSuccess"] = true;
                             return RedirectToAction("CCTGoogle");
@@ -739,7 +739,7 @@ namespace Migrator3.Controllers
                     }
                     else
                     {
-                        if (_mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, objJas) && _mailboxBusinessLayer.Value.AddMailbox(mailboxObj))
+                        if (_mailboxBusinessLayer.Value.AddMailbox(mailboxObj) && _mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, objJas))
                         {
                             gs.ServiceOAuth = "False";
                             _mailboxBusinessLayer.Value.UpdateGoogleServiceOAuth(gs);
@@ -943,7 +943,7 @@ namespace Migrator3.Controllers
                 Migrator3.Models.Domain domain = _domainBusinessLayer.Value.GetDomain(mailboxObj2.DomainId);
                 if (mailboxObj2.Office365MailboxAddress != "")
                 {
-                    mailbox2.Office365MailboxAddress = "";
+                    mailbox2.Office365MailboxAddress = mailboxObj2.Office365MailboxAddress;
                 }
                 try
                 {

@@ -158,7 +158,7 @@ namespace Migrator3.Controllers
                         }
                         else
                         {
-                            using (var imap = new ImapClient(detail.Server, (int)detail.ServerPort, MailboxAddress, AccessToken, AuthMethod.XOAuth2, useSsl: true))
+                            using (var imap = new ImapClient(detail.Server, (int)detail.ServerPort, MailboxAddress, AccessToken, AuthMethod.XOAuth2, useSsl: detail.ServerPortType == "True"))
                             {
                                 var all = imap.Search(SearchCondition.All());
                                 var uids = imap.GetMessages(all, FetchOptions.NoAttachments);
@@ -235,6 +235,7 @@ namespace Migrator3.Controllers
                     oAuth.AdditionalScopes = configrations.FirstOrDefault(a => a.Key == "Additional Scopes").Value.ToString();
                     oAuth.Server = domain.SourceServer;
                     oAuth.ServerPort = domain.SourceServerPort;
+                    oAuth.ServerPortType = domain.SourceServerPortType;
                 }
             }
             else
@@ -248,6 +249,7 @@ namespace Migrator3.Controllers
                     oAuth.AdditionalScopes = configrations.FirstOrDefault(a => a.Key == "Additional Scopes").Value.ToString();
                     oAuth.Server = domain.TargetServer;
                     oAuth.ServerPort = domain.TargetServerPort;
+                    oAuth.ServerPortType = domain.TargetServerPortType;
                 }
             }
 
