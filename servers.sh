@@ -38,6 +38,7 @@ state_dir = $DIR/state
 log_path = $DIR/dovecot.log
 ssl = no
 disable_plaintext_auth = no
+auth_failure_delay = 0
 auth_mechanisms = $MECHS
 mail_location = maildir:$DIR/mail/%u/Maildir
 mail_uid = mail
@@ -61,6 +62,11 @@ service imap-login {
   }
   inet_listener imaps {
     port = 0
+  }
+}
+service anvil {
+  unix_listener anvil-auth-penalty {
+    mode = 0
   }
 }
 namespace inbox {
