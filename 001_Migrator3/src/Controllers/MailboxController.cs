@@ -81,7 +81,7 @@ namespace Migrator3.Controllers
             }
             catch (Exception)
             {
-                return RedirectToAction("InvalidRequest", "Home", new { Domain = id });
+                return RedirectToAction("InvalidRequest", "Home", new { type = "Domain", id });
             }
         }
 
@@ -302,7 +302,7 @@ namespace Migrator3.Controllers
                 viewMailbox.DomainDetail = domain;
                 if (domain == null)
                 {
-                    return RedirectToAction("InvalidRequest", "Home", new { Domain = id });
+                    return RedirectToAction("InvalidRequest", "Home", new { type = "Domain", id });
                 }
                 if (domain.StateId == 9)
                 {
@@ -368,7 +368,7 @@ namespace Migrator3.Controllers
                 var domain = _domainBusinessLayer.Value.GetDomain(Convert.ToInt32(id));
                 if (domain == null)
                 {
-                    return RedirectToAction("InvalidRequest", "Home", new { Domain = id });
+                    return RedirectToAction("InvalidRequest", "Home", new { type = "Domain", id });
                 }
                 viewMailbox.DomainDetail = domain;
                 viewMailbox.Help = GetSuccessMsg(domain.Is360

@@ -79,6 +79,7 @@ namespace Migrator3.DataAccessLayer
                                 objMailbox.MailboxPassword = string.IsNullOrEmpty(encMailboxPass) ? null : _securePassword.Decrypt(encMailboxPass);
                                 objMailbox.TargetMailbox = reader["TargetMailbox"].ToString();
                                 objMailbox.SendNotification = reader["SendNotification"].ToString();
+                                objMailbox.IsStop = reader["IsStop"].ToString();
                                 var encOffice365MailboxPass = reader["Office365MailboxPassword"].ToString();
                                 objMailbox.Office365MailboxPassword = string.IsNullOrEmpty(encOffice365MailboxPass) ? null : _securePassword.Decrypt(encOffice365MailboxPass);
                                 objMailbox.Office365MailboxAddress = reader["Office365MailboxAddress"].ToString();
@@ -374,7 +375,7 @@ namespace Migrator3.DataAccessLayer
                     SQLiteCommand cmd = new SQLiteCommand(query, con);
 
                     cmd.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? (object)DBNull.Value : mailbox.MailboxId);
-                    cmd.Parameters.AddWithValue("@domainId", mailbox.DomainId);
+                    cmd.Parameters.AddWithValue("@DomainId", mailbox.DomainId);
                     cmd.Parameters.AddWithValue("@StateId", mailbox.StateId == 0 ? 1 : mailbox.StateId);
                     cmd.Parameters.AddWithValue("@MailboxAddress", mailbox.MailboxAddress.ToLower());
                     cmd.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? _securePassword.Encrypt(mailbox.MailboxPassword) : (object)DBNull.Value);
