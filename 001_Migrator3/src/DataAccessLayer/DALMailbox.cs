@@ -79,6 +79,7 @@ namespace Migrator3.DataAccessLayer
                                 objMailbox.MailboxPassword = string.IsNullOrEmpty(encMailboxPass) ? null : _securePassword.Decrypt(encMailboxPass);
                                 objMailbox.TargetMailbox = reader["TargetMailbox"].ToString();
                                 objMailbox.SendNotification = reader["SendNotification"].ToString();
+                                objMailbox.IsStop = reader["IsStop"].ToString();
                                 var encOffice365MailboxPass = reader["Office365MailboxPassword"].ToString();
                                 objMailbox.Office365MailboxPassword = string.IsNullOrEmpty(encOffice365MailboxPass) ? null : _securePassword.Decrypt(encOffice365MailboxPass);
                                 objMailbox.Office365MailboxAddress = reader["Office365MailboxAddress"].ToString();
