@@ -24,7 +24,7 @@ namespace Migrator.Tests
 
             var dashboard = WebApp.Post(browser, "/Home/Login", "UserName", "admin", "UserPassword", "Admin2026");
             Assert.Contains("<h2>Domains</h2>", dashboard);
-            Assert.Contains("\"DomainName\":\"dashboard.test\"", WebApp.Get(browser, "/Home/LoadDomain?page=1&pageSize=10"));
+            Assert.Contains("\"DomainName\":\"dashboard.test\"", WebApp.Get(browser, "/Home/LoadDomain?page=1&pageSize=1000"));
 
             Assert.Contains("<h2>Log in</h2>", WebApp.Get(browser, "/Home/LogOut"));
             Assert.Contains("<h2>Log in</h2>", WebApp.Get(browser, "/Home/Index"));

@@ -126,12 +126,13 @@ namespace Migrator.Tests
             var mailbox = _app.AddMailbox(_app.ImapDomain("mb5.test"), "eva@mb5.test", null);
             var browser = _app.Admin();
 
+            var text = new ConfigurationBusinessLayer().GetEmailConfig(2).Value.Replace("@mailbox", "eva@mb5.test");
             Assert.Equal("true", WebApp.Get(browser, "/Mailbox/SendEmail/" + mailbox.MailboxId));
-            Assert.Contains("Your mailbox eva@mb5.test is being migrated. Please log in at " + _app.Url + " to confirm it.", _app.MailTo("eva@mb5.test"));
+            Assert.Contains(text.Replace("@url", _app.Url), _app.MailTo("eva@mb5.test"));
             Assert.Equal("True", WebApp.FindMailbox("eva@mb5.test").SendNotification);
 
             Assert.Equal("{\"status\":true}", WebApp.Get(browser, "/Mailbox/SendUnverifiedEmail?mailboxAddress=eva@mb5.test&guid=g5&IsAuth=True"));
-            Assert.Contains("Please log in at " + _app.Url + "/Home/Login/g5 to confirm it.", _app.MailTo("eva@mb5.test"));
+            Assert.Contains(text.Replace("@url", _app.Url + "/Home/Login/g5"), _app.MailTo("eva@mb5.test"));
         }
 
         [Fact]

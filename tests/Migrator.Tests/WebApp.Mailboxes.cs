@@ -99,14 +99,6 @@ namespace Migrator.Tests
             return subjects;
         }
 
-        /// <summary>A mailbox in the Exchange stand-in's store.</summary>
-        public void ExchangeMailbox(string host, string address, string password)
-        {
-            var dir = Path.Combine(RunDir, "exchange", host, address);
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, ".password"), password);
-        }
-
         /// <summary>A message in the Exchange mailbox's Inbox that the scheduler marked failed; returns its id.</summary>
         public static string FailedExchangeMessage(string host, string address, string password, string subject)
         {
