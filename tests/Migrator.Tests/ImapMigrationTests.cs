@@ -30,16 +30,16 @@ namespace Migrator.Tests
             WebApp.Put(source, "INBOX", "second", size: 30000);
             WebApp.Put(source, "Work", "report");
             WebApp.Put(source, "Skip", "old");
-            var id = _app.ImapDomain("copy.test", true, d => d.TargetFolderPrefix = "Old/");
+            var id = _app.PassDomain("copy.test", true, d => d.TargetFolderPrefix = "Old/");
             var mailboxId = _app.ImapMailbox(id, "ann@copy.test", "pw1", m => { m.Office365MailboxAddress = "ann@target.test"; m.Office365MailboxPassword = "pw2"; });
-            _app.SchedulerPass(id);
+            WebApp.EwsPass(id);
 
             var browser = _app.Admin();
             var skip = new EmailRecordBusinessLayer().EmailsRecords_List(mailboxId).Single(r => r.FolderName == "Skip");
             Assert.Contains("true", WebApp.Post(browser, "/Mailbox/SetIgnoreSync", "ignoreSync", "1", "recordId", skip.RecordId.ToString()));
             WebApp.Put(source, "INBOX", "third");
             WebApp.Put(source, "Skip", "new");
-            _app.SchedulerPass(id);
+            WebApp.EwsPass(id);
 
             var target = _app.Imap("ann@target.test", "pw2");
             Assert.Equal(new[] { "first*", "second", "third" }, WebApp.Subjects(target, "INBOX"));
@@ -49,7 +49,7 @@ namespace Migrator.Tests
             Assert.Equal(new[] { 3, 3, 3 }, new[] { records["INBOX"].LastEmailUID, records["INBOX"].TotalEmails, records["INBOX"].TransferredEmails });
             Assert.Equal(new[] { 1, 2, 1 }, new[] { records["Skip"].LastEmailUID, records["Skip"].TotalEmails, records["Skip"].TransferredEmails });
             Assert.True(records["INBOX"].TransferredSize > 0);
-            Assert.Equal(3, _app.MailboxOf("ann@copy.test").StateId);
+            Assert.Equal(3, WebApp.FindMailbox("ann@copy.test").StateId);
             Assert.Equal(8, new DomainBusinessLayer().GetDomain(id).StateId);
             Assert.Equal(5, new DomainBusinessLayer().GetDomainStats(id, DateTime.Now).TransferredEmails);
             var list = WebApp.Get(browser, "/Mailbox/LoadMailbox?id=" + id + "&page=1&pageSize=10");
@@ -62,45 +62,43 @@ namespace Migrator.Tests
         {
             _app.Servers("adduser", "bob@create.test", "pw3");
             _app.Servers("adduser", "cy@create.test", "pw4");
-            var store = Path.Combine(_app.RunDir, "exchange", "127.0.0.1");
-            Directory.CreateDirectory(Path.Combine(store, "admin@create.test"));
-            File.WriteAllText(Path.Combine(store, "admin@create.test", ".password"), "admin-pw");
-            Directory.CreateDirectory(Path.Combine(store, "cy@create.test"));
-            File.WriteAllText(Path.Combine(store, "cy@create.test", ".password"), "taken");
-            var id = _app.ImapDomain("create.test", false, d => { d.TargetExchangeUserName = "admin@create.test"; d.TargetExchangePassword = "admin-pw"; d.TargetExchangeOuPath = "OU=Moved"; });
+            _app.ExchangeMailbox("127.0.0.1", "admin@create.test", "admin-pw");
+            _app.ExchangeMailbox("127.0.0.1", "cy@create.test", "taken");
+            var id = _app.PassDomain("create.test", false, d => { d.TargetExchangeUserName = "admin@create.test"; d.TargetExchangePassword = "admin-pw"; d.TargetExchangeOuPath = "OU=Moved"; });
             var bob = _app.ImapMailbox(id, "bob@create.test", "pw3", m => { m.TargetMailbox = "False"; m.SendNotification = "False"; });
             _app.ImapMailbox(id, "cy@create.test", "pw4", m => { m.TargetMailbox = "False"; m.SendNotification = "False"; });
 
-            _app.UseSmtp(1);
-            _app.SchedulerPass(id);
-            Assert.Equal("pw3", File.ReadAllText(Path.Combine(store, "bob@create.test", ".password")));
-            Assert.Equal(new[] { "True", "False" }, new[] { _app.MailboxOf("bob@create.test").TargetMailbox, _app.MailboxOf("bob@create.test").SendNotification });
-            Assert.Equal("False", _app.MailboxOf("cy@create.test").TargetMailbox);
+            _app.SmtpSettings();
+            WebApp.Sql("UPDATE tblConfig SET Value = '1' WHERE Name = 'SMTPport'");
+            WebApp.EwsPass(id);
+            Assert.Equal("pw3", File.ReadAllText(Path.Combine(_app.RunDir, "exchange", "127.0.0.1", "bob@create.test", ".password")));
+            Assert.Equal(new[] { "True", "False" }, new[] { WebApp.FindMailbox("bob@create.test").TargetMailbox, WebApp.FindMailbox("bob@create.test").SendNotification });
+            Assert.Equal("False", WebApp.FindMailbox("cy@create.test").TargetMailbox);
             Assert.Contains("Target Mailbox Error: cy@create.test", _app.ErrorsOf("create.test"));
             Assert.Contains("Notification Email Error: -", _app.ErrorsOf("-"));
 
-            _app.UseSmtp(_app.SmtpPort);
-            _app.SchedulerPass(id);
-            var mail = _app.MailsTo("bob@create.test").Single();
+            _app.SmtpSettings();
+            WebApp.EwsPass(id);
+            var mail = _app.MailTo("bob@create.test");
             Assert.Contains(WebApp.NoticeText(false, "bob@create.test", _app.Url), mail);
-            Assert.Contains("From: migration@example.test", mail);
-            Assert.Equal("True", _app.MailboxOf("bob@create.test").SendNotification);
-            Assert.Equal(2, _app.MailboxOf("bob@create.test").StateId);
+            Assert.Contains("From: migrator@example.test", mail);
+            Assert.Equal("True", WebApp.FindMailbox("bob@create.test").SendNotification);
+            Assert.Equal(2, WebApp.FindMailbox("bob@create.test").StateId);
             Assert.Empty(new EmailRecordBusinessLayer().EmailsRecords_List(bob));
         }
 
         [Fact]
         public void PassesSetTheMailboxAndDomainStatesByLoginAndSkipStoppedAndCompletedMailboxes()
         {
-            var id = _app.ImapDomain("states.test", true, d => d.ConcurrentMailboxes = 2);
-            _app.SchedulerPass(id);
+            var id = _app.PassDomain("states.test", true, d => d.ConcurrentMailboxes = 2);
+            WebApp.EwsPass(id);
             Assert.Equal(5, new DomainBusinessLayer().GetDomain(id).StateId);
 
             _app.Servers("adduser", "wrong@states.test", "right");
             _app.ImapMailbox(id, "wrong@states.test", "typo");
-            _app.SchedulerPass(id);
+            WebApp.EwsPass(id);
             Assert.Equal(6, new DomainBusinessLayer().GetDomain(id).StateId);
-            Assert.Null(_app.MailboxOf("wrong@states.test").MailboxPassword);
+            Assert.Null(WebApp.FindMailbox("wrong@states.test").MailboxPassword);
             Assert.Contains("Source Mailbox Error: wrong@states.test", _app.ErrorsOf("states.test"));
 
             foreach (var user in new[] { "ok", "stop", "done", "badtarget" })
@@ -114,48 +112,59 @@ namespace Migrator.Tests
                     m.StateId = user == "done" ? 4 : 1;
                 });
             }
-            Assert.Contains("true", WebApp.Get(_app.Admin(), "/Mailbox/StopSyncing/" + _app.MailboxOf("stop@states.test").MailboxId));
-            _app.SchedulerPass(id);
-            Assert.Equal(new[] { 3, 2, 4, 1, 1 }, new[] { "ok", "stop", "done", "badtarget", "wrong" }.Select(u => _app.MailboxOf(u + "@states.test").StateId));
-            Assert.Null(_app.MailboxOf("badtarget@states.test").Office365MailboxPassword);
+            Assert.Contains("true", WebApp.Get(_app.Admin(), "/Mailbox/StopSyncing/" + WebApp.FindMailbox("stop@states.test").MailboxId));
+            WebApp.EwsPass(id);
+            Assert.Equal(new[] { 3, 2, 4, 1, 1 }, new[] { "ok", "stop", "done", "badtarget", "wrong" }.Select(u => WebApp.FindMailbox(u + "@states.test").StateId));
+            Assert.Null(WebApp.FindMailbox("badtarget@states.test").Office365MailboxPassword);
             Assert.Contains("Target Mailbox Error: badtarget@states-target.test", _app.ErrorsOf("states.test"));
             Assert.Equal(7, new DomainBusinessLayer().GetDomain(id).StateId);
-            Assert.Empty(new EmailRecordBusinessLayer().EmailsRecords_List(_app.MailboxOf("stop@states.test").MailboxId));
-            Assert.Single(new EmailRecordBusinessLayer().EmailsRecords_List(_app.MailboxOf("ok@states.test").MailboxId));
+            Assert.Empty(new EmailRecordBusinessLayer().EmailsRecords_List(WebApp.FindMailbox("stop@states.test").MailboxId));
+            Assert.Single(new EmailRecordBusinessLayer().EmailsRecords_List(WebApp.FindMailbox("ok@states.test").MailboxId));
         }
 
         [Fact]
-        public void TokensThatCannotBeRenewedAreClearedAndTheirOwnersMailed()
+        public void ExpiredTokensAreRenewedAtTheProviderAndThoseItRefusesAreClearedAndTheirOwnersMailed()
         {
-            var posts = new List<string>();
-            var settings = "[{\"Key\":\"ClientID\",\"Value\":\"migrator\"},{\"Key\":\"Client Secret\",\"Value\":\"s3cret\"},{\"Key\":\"Discovery Document URI\",\"Value\":\""
-                + _app.RefusingProvider(posts) + "\"},{\"Key\":\"Additional Scopes\",\"Value\":\"openid Mail.All\"}]";
-            var id = _app.ImapDomain("token.test", true, d => { d.SourceServerOAuthSettings = settings; d.TargetServerOAuthSettings = settings; });
+            var settings = "[{\"Key\":\"ClientID\",\"Value\":\"migrator\"},{\"Key\":\"Client Secret\",\"Value\":\"secret\"},{\"Key\":\"Discovery Document URI\",\"Value\":\"http://127.0.0.1:"
+                + _app.OAuthPort + "/.well-known/openid-configuration\"},{\"Key\":\"Additional Scopes\",\"Value\":\"openid offline_access IMAP.AccessAsUser.All\"}]";
+            var id = _app.PassDomain("token.test", true, d => { d.SourceServerOAuthSettings = settings; d.TargetServerOAuthSettings = settings; });
+            _app.Servers("adduser", "fay@token.test", "pw9");
+            _app.Servers("adduser", "fay@token-target.test", "pw10");
+            WebApp.Put(_app.Imap("fay@token.test", "pw9"), "INBOX", "by token");
+            _app.ProviderSignIn("fay@token.test");
+            _app.ImapMailbox(id, "fay@token.test", null, m =>
+            {
+                m.Office365MailboxAddress = "fay@token-target.test";
+                m.Office365MailboxPassword = "pw10";
+                m.access_token = "at-fay@token.test";
+                m.refresh_token = "rt-fay@token.test";
+                m.expires_in = 60;
+                m.Created_Time = DateTime.Now.AddHours(-1);
+            });
             _app.ImapMailbox(id, "eve@token.test", null, m =>
             {
                 m.Office365MailboxAddress = "eve@token-target.test";
-                m.access_token = "old-source";
-                m.refresh_token = "refresh-source";
+                m.access_token = "at-eve";
+                m.refresh_token = "rt-eve";
                 m.expires_in = 3600;
                 m.Created_Time = DateTime.Now.AddHours(-2);
-                m.TargetAccessToken = "live-target";
-                m.TargetRefreshToken = "refresh-target";
+                m.TargetAccessToken = "at-eve-target";
+                m.TargetRefreshToken = "rt-eve-target";
                 m.TargetTokenExpireIn = 3600;
                 m.TargetTokenCreatedTime = DateTime.Now;
             });
-            _app.UseSmtp(_app.SmtpPort);
-            _app.SchedulerPass(id);
+            _app.SmtpSettings();
+            var start = DateTime.Now.AddSeconds(-1);
+            WebApp.EwsPass(id);
 
-            Assert.Equal(2, posts.Count);
-            Assert.Contains("grant_type=refresh_token", posts[0]);
-            Assert.Contains("client_id=migrator", posts[0]);
-            Assert.Contains("scope=Mail.All", posts[0]);
-            Assert.Contains("refresh_token=refresh-source", posts[0]);
-            Assert.Contains("refresh_token=refresh-target", posts[1]);
+            var fay = WebApp.FindMailbox("fay@token.test");
+            Assert.Equal(new[] { 3600, 3 }, new[] { fay.expires_in, fay.StateId });
+            Assert.True(fay.Created_Time >= start);
+            Assert.Equal(new[] { "by token" }, WebApp.Subjects(_app.Imap("fay@token-target.test", "pw10"), "INBOX"));
             var login = _app.Url + "/Home/Login/" + new DomainBusinessLayer().GetDomain(id).DomainGuid;
-            Assert.Contains(WebApp.NoticeText(true, "eve@token.test", login), _app.MailsTo("eve@token.test").Single());
-            Assert.Contains(WebApp.NoticeText(true, "eve@token-target.test", login), _app.MailsTo("eve@token-target.test").Single());
-            var eve = _app.MailboxOf("eve@token.test");
+            Assert.Contains(WebApp.NoticeText(true, "eve@token.test", login), _app.MailTo("eve@token.test"));
+            Assert.Contains(WebApp.NoticeText(true, "eve@token-target.test", login), _app.MailTo("eve@token-target.test"));
+            var eve = WebApp.FindMailbox("eve@token.test");
             Assert.Equal(new[] { "", "", "1" }, new[] { eve.access_token, eve.TargetAccessToken, eve.StateId.ToString() });
         }
 
@@ -168,9 +177,9 @@ namespace Migrator.Tests
             for (var i = 1; i <= 301; i++) WebApp.Put(source, "INBOX", "m" + i);
             WebApp.Put(source, "Work", "w1");
             WebApp.Put(source, "Work", "w2");
-            var id = _app.ImapDomain("caps.test", true);
+            var id = _app.PassDomain("caps.test", true);
             var mailboxId = _app.ImapMailbox(id, "cap@caps.test", "pw5", m => { m.Office365MailboxAddress = "cap@caps-target.test"; m.Office365MailboxPassword = "pw6"; });
-            _app.SchedulerPass(id);
+            WebApp.EwsPass(id);
             var target = _app.Imap("cap@caps-target.test", "pw6");
             Assert.Equal(300, target.GetMailboxesCount("INBOX"));
             Assert.Equal(2, target.GetMailboxesCount("Work"));
@@ -184,7 +193,7 @@ namespace Migrator.Tests
                 gone.Inbox.Expunge();
             }
             new Sched.MailboxBusinessLayer().AddFailedUid(mailboxId, "INBOX", new List<string> { "5", "7" });
-            _app.SchedulerPass(id);
+            WebApp.EwsPass(id);
             Assert.Equal(new[] { "m301", "m5" }, WebApp.Subjects(target, "INBOX").Skip(300));
             var inbox = new EmailRecordBusinessLayer().EmailsRecords_List(mailboxId).Single(r => r.FolderName == "INBOX");
             Assert.Equal(new[] { 301, 300, 302 }, new[] { inbox.LastEmailUID, inbox.TotalEmails, inbox.TransferredEmails });
@@ -201,9 +210,9 @@ namespace Migrator.Tests
             var source = _app.Imap("big@size.test", "pw7");
             foreach (var folder in new[] { "A", "B" })
                 for (var i = 1; i <= 3; i++) WebApp.Put(source, folder, folder + i, size: 600000);
-            var id = _app.ImapDomain("size.test", true, d => d.ConcurrentMailboxSize = 1);
+            var id = _app.PassDomain("size.test", true, d => d.ConcurrentMailboxSize = 1);
             var mailboxId = _app.ImapMailbox(id, "big@size.test", "pw7", m => { m.Office365MailboxAddress = "big@size-target.test"; m.Office365MailboxPassword = "pw8"; });
-            _app.SchedulerPass(id);
+            WebApp.EwsPass(id);
             var records = new EmailRecordBusinessLayer().EmailsRecords_List(mailboxId);
             var first = records.Single(r => r.LastEmailUID == 2).FolderName;
             var second = first == "A" ? "B" : "A";
@@ -211,7 +220,7 @@ namespace Migrator.Tests
 
             var order = string.Join(",", records.OrderBy(r => r.FolderName == second ? 0 : 1).Select(r => r.RecordId));
             Assert.Contains("true", WebApp.Post(_app.Admin(), "/Mailbox/SetEmailRecordPriority", "PriorityString", order));
-            _app.SchedulerPass(id);
+            WebApp.EwsPass(id);
             var target = _app.Imap("big@size-target.test", "pw8");
             Assert.Equal(new[] { first + "1", first + "2" }, WebApp.Subjects(target, first));
             Assert.Equal(new[] { second + "1", second + "2" }, WebApp.Subjects(target, second));

@@ -1,24 +1,20 @@
-extern alias scheduler;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Text;
-using System.Threading;
+using System.Text.RegularExpressions;
 using System.Linq;
 using System.Net.Mail;
 using Migrator3.BusinessLayer;
 using Migrator3.Models;
 using S22.Imap;
-using Sched = scheduler::Migrator_Scheduler.BusinessLayer;
 
 namespace Migrator.Tests
 {
-    /// <summary>IMAP domains and mailboxes on the test dovecot, made with the web app's own code, and the scheduler's pass.</summary>
+    /// <summary>IMAP domains and mailboxes on the test dovecot, made with the web app's own code, for the scheduler's pass.</summary>
     public partial class WebApp
     {
         /// <summary>An IMAP domain whose source and target are the test dovecot; returns its id.</summary>
-        public int ImapDomain(string name, bool is365, Action<Domain> more = null)
+        public int PassDomain(string name, bool is365, Action<Domain> more = null)
         {
             var domains = new DomainBusinessLayer();
             var d = new Domain
@@ -40,45 +36,9 @@ namespace Migrator.Tests
             var m = new Mailbox { DomainId = domainId, MailboxAddress = address, MailboxPassword = password, TargetMailbox = "True", SendNotification = "True" };
             more?.Invoke(m);
             new MailboxBusinessLayer().AddMailbox(m);
-            m.MailboxId = MailboxOf(address).MailboxId;
+            m.MailboxId = FindMailbox(address).MailboxId;
             new MailboxBusinessLayer().AddUpdate(m);
             return m.MailboxId;
-        }
-
-        public Mailbox MailboxOf(string address)
-        {
-            return new MailboxBusinessLayer().GetMailbox(new Mailbox { MailboxAddress = address });
-        }
-
-        /// <summary>One scheduler pass for the domain, as Program.Main runs it behind the licence check.</summary>
-        public void SchedulerPass(int domainId)
-        {
-            var mailboxes = new Sched.MailboxBusinessLayer();
-            var domains = new Sched.DomainBusinessLayer();
-            mailboxes.DalvotiaBhaiSatisfaction(domainId);
-            domains.SchedulerUpdate(domainId);
-            mailboxes.MigrateMailboxes(domainId);
-            domains.SchedulerUpdate(domainId);
-        }
-
-        /// <summary>The web app's SMTP settings (tblConfig section 1): the test's sink when given its port.</summary>
-        public void UseSmtp(int port)
-        {
-            var config = new ConfigurationBusinessLayer();
-            var s = config.GetSMTPConfig(1);
-            s.SMTPserver = "127.0.0.1";
-            s.SMTPport = port.ToString();
-            s.UseSSL = "False";
-            s.EmailAddress = "migration@example.test";
-            s.EmailPassword = "smtp-secret";
-            config.AddSmtpConfig(s);
-        }
-
-        /// <summary>The mails the SMTP sink received for the address.</summary>
-        public string[] MailsTo(string to)
-        {
-            var dir = Path.Combine(RunDir, "servers", "smtp", "new");
-            return Directory.Exists(dir) ? Directory.GetFiles(dir).Select(File.ReadAllText).Where(m => m.Contains("To: " + to)).ToArray() : new string[0];
         }
 
         /// <summary>The notice (or token-expiry) text the web app holds, made out for the address and link.</summary>
@@ -93,28 +53,12 @@ namespace Migrator.Tests
             return new ErrorLogsBusinessLayer().ListErrorLogs(null, 100, 1, domain).Select(e => e.ErrorName + ": " + e.MailboxAddress).ToArray();
         }
 
-        /// <summary>A sign-in provider that refuses every token request; returns its discovery document's URL.
-        /// The forms posted to its token endpoint land in <paramref name="posts"/>.</summary>
-        public string RefusingProvider(List<string> posts)
+        /// <summary>Signs the user in once at the OAuthProvider stand-in, which from then on renews the user's tokens.</summary>
+        public void ProviderSignIn(string user)
         {
-            var url = "http://127.0.0.1:" + FreePort() + "/";
-            var listener = new HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    var c = listener.GetContext();
-                    var token = c.Request.Url.AbsolutePath == "/token";
-                    if (token) posts.Add(new StreamReader(c.Request.InputStream).ReadToEnd());
-                    c.Response.StatusCode = token ? 400 : 200;
-                    var body = Encoding.UTF8.GetBytes(token ? "{\"error\":\"invalid_grant\"}" : "{\"token_endpoint\":\"" + url + "token\"}");
-                    c.Response.OutputStream.Write(body, 0, body.Length);
-                    c.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
-            return url + ".well-known/openid-configuration";
+            var provider = "http://127.0.0.1:" + OAuthPort;
+            var page = Post(Browser(), provider + "/authorize", "username", user, "redirect_uri", Url, "state", "s");
+            Post(Browser(), provider + "/token", "grant_type", "authorization_code", "code", Regex.Match(page, "name=\"code\" value=\"([^\"]*)\"").Groups[1].Value);
         }
 
         public ImapClient Imap(string address, string password)
