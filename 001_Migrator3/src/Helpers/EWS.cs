@@ -30,11 +30,7 @@ namespace Migrator3.Helpers
         public MoveEmailResult MoveEmail(ExchangeService sourceService, MoveEmailParams moveParams)
         {
             var source = EmailMessage.Bind(sourceService, new ItemId(moveParams.EmailId), new PropertySet(BasePropertySet.FirstClassProperties, ItemSchema.MimeContent));
-            var targetService = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
-            {
-                Url = new Uri(moveParams.TargetEWSUrl),
-                Credentials = new WebCredentials(moveParams.TargetUsername, moveParams.TargetPassword)
-            };
+            var targetService = Connect(moveParams.TargetEWSUrl, moveParams.TargetUsername, moveParams.TargetPassword);
             new EmailMessage(targetService) { MimeContent = source.MimeContent }.Save(moveParams.TargetFolderId);
             SetEmailStatus(sourceService, new[] { source.Id }, (int)EmailStatus.Success);
             return new MoveEmailResult { IsSuccess = true, TransferredEmailSize = source.MimeContent.Content.Length / 1024.0 / 1024.0 };

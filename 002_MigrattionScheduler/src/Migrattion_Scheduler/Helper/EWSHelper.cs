@@ -189,11 +189,7 @@ namespace Migrattion_Scheduler.Helper
         public ImportOperationResult UploadItemsOperation(ImportItemOperationParams importParams)
         {
             var result = new ImportOperationResult();
-            var target = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
-            {
-                Url = new Uri(importParams.TargetEWSUrl),
-                Credentials = new WebCredentials(importParams.TargetUsername, importParams.TargetPassword)
-            };
+            var target = Connect(importParams.TargetEWSUrl, importParams.TargetUsername, importParams.TargetPassword);
             foreach (var email in importParams.ExportedEmails)
             {
                 var status = EmailStatus.Success;
@@ -213,6 +209,14 @@ namespace Migrattion_Scheduler.Helper
             }
             result.IsSuccess = true;
             return result;
+        }
+
+        /// <summary>
+        /// A service for the given EWS URL and login, as the copy steps use for the target.
+        /// </summary>
+        protected static ExchangeService Connect(string ewsUrl, string username, string password)
+        {
+            return new ExchangeService(ExchangeVersion.Exchange2013_SP1) { Url = new Uri(ewsUrl), Credentials = new WebCredentials(username, password) };
         }
     }
 }
