@@ -250,27 +250,9 @@ namespace Migrator.Tests
             return WebApp.Get(_admin, "/Domain/EditDomainConfig/" + id);
         }
 
-        /// <summary>Posts the configuration page's whole form, as its buttons and scripts do, with some fields changed.</summary>
         private string Send(string path, int id, params string[] changes)
         {
-            var form = Regex.Match(Page(id), "<form[^>]*id=\"config\".*?</form>", RegexOptions.Singleline).Value;
-            var fields = new List<string>();
-            foreach (Match m in Regex.Matches(form, "<input([^>]*)>|<select name=\"([^\"]*)\">(.*?)</select>|<textarea name=\"([^\"]*)\">(.*?)</textarea>", RegexOptions.Singleline))
-            {
-                var input = m.Groups[1].Value;
-                if (m.Groups[1].Success && input.Contains("type=\"checkbox\"") && !input.Contains("checked")) continue;
-                var options = Regex.Matches(m.Groups[3].Value, "<option value=\"([^\"]*)\" ?(selected)?").Cast<Match>().ToList();
-                fields.Add(m.Groups[1].Success ? Regex.Match(input, "name=\"([^\"]*)\"").Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[4].Value);
-                fields.Add(WebUtility.HtmlDecode(m.Groups[1].Success ? Regex.Match(input, "value=\"([^\"]*)\"").Groups[1].Value
-                    : m.Groups[2].Success ? (options.FirstOrDefault(o => o.Groups[2].Success) ?? options[0]).Groups[1].Value : m.Groups[5].Value));
-            }
-            for (var i = 0; i < changes.Length; i += 2)
-            {
-                var at = Enumerable.Range(0, fields.Count / 2).Where(f => fields[2 * f] == changes[i]).Select(f => 2 * f + 1).DefaultIfEmpty(-1).First();
-                if (at < 0) fields.AddRange(new[] { changes[i], changes[i + 1] });
-                else fields[at] = changes[i + 1];
-            }
-            return WebApp.Post(_admin, path, fields.ToArray());
+            return WebApp.PostConfiguration(_admin, path, id, changes);
         }
 
         /// <summary>The rows of a query on the app's database, columns joined by "|".</summary>

@@ -48,6 +48,21 @@ namespace Migrator.Tests
         }
 
         [Fact]
+        public void AnExchangeTargetIsVerifiedAndStoredAndThePassCreatesItsMailboxAndCopiesTheMail()
+        {
+            var source = _app.EwsDomain("ews-exchange.test", 30, out var id, false);
+            _app.ExchangeMailbox("dst.test", "admin@ews-exchange.test", "admin-pw");
+            Assert.Contains("\"data\":true", WebApp.PostConfiguration(_app.Admin(), "/Domain/VerifyTargetServer", id, "TargetServer", "dst.test",
+                "EWSTargetServerEmail", "admin@ews-exchange.test", "EWSTargetServerPassword", "admin-pw", "TargetExchangeUserName", "admin@ews-exchange.test", "TargetExchangePassword", "admin-pw"));
+            WebApp.Mail(source, WellKnownFolderName.Inbox, "one", 1);
+
+            WebApp.EwsPass(id);
+
+            Assert.Equal("src-pw", File.ReadAllText(Path.Combine(_app.RunDir, "exchange", "dst.test", "ann@ews-exchange.test", ".password")));
+            Assert.Single(TargetMail("ann@ews-exchange.test", "Inbox"));
+        }
+
+        [Fact]
         public void ThePassBuildsEachTargetPathAndStopsAtTheSizeLimitOnceItIsReached()
         {
             var source = _app.EwsDomain("ews-rules.test", 1, out var id);

@@ -291,9 +291,9 @@ namespace Migrator.Tests
         public void FailedEwsEmailsAreListedRetriedAndIgnored()
         {
             _app.ExchangeMailbox("src11.test", "ola@mb11e.test", "pw");
-            _app.ExchangeMailbox("ex11.test", "ola@mb11e.test", "tpw");
+            _app.ExchangeMailbox("ex11.test", "ola@mb11e.test", "pw");
             var domain = _app.EwsDomain("mb11e.test", "src11.test", "ex11.test");
-            var mailbox = _app.AddMailbox(domain, "ola@mb11e.test", "pw", "ola@mb11e.test", "tpw");
+            var mailbox = _app.AddMailbox(domain, "ola@mb11e.test", "pw");
             var retry = WebApp.FailedExchangeMessage("src11.test", "ola@mb11e.test", "pw", "Retry me");
             var ignore = WebApp.FailedExchangeMessage("src11.test", "ola@mb11e.test", "pw", "Ignore me");
             var record = WebApp.Progress(mailbox, "Inbox", 2, 0, 2);

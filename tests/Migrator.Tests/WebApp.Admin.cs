@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Migrator3.Helpers;
 
 namespace Migrator.Tests
@@ -20,6 +23,29 @@ namespace Migrator.Tests
         public static string RedirectOf(HttpClient browser, string path)
         {
             return browser.GetAsync(path).Result.Headers.Location?.OriginalString;
+        }
+
+        /// <summary>Posts the domain configuration page's whole form, as its buttons and scripts do, with some fields changed.</summary>
+        public static string PostConfiguration(HttpClient browser, string path, int id, params string[] changes)
+        {
+            var form = Regex.Match(Get(browser, "/Domain/EditDomainConfig/" + id), "<form[^>]*id=\"config\".*?</form>", RegexOptions.Singleline).Value;
+            var fields = new List<string>();
+            foreach (Match m in Regex.Matches(form, "<input([^>]*)>|<select name=\"([^\"]*)\">(.*?)</select>|<textarea name=\"([^\"]*)\">(.*?)</textarea>", RegexOptions.Singleline))
+            {
+                var input = m.Groups[1].Value;
+                if (m.Groups[1].Success && input.Contains("type=\"checkbox\"") && !input.Contains("checked")) continue;
+                var options = Regex.Matches(m.Groups[3].Value, "<option value=\"([^\"]*)\" ?(selected)?").Cast<Match>().ToList();
+                fields.Add(m.Groups[1].Success ? Regex.Match(input, "name=\"([^\"]*)\"").Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[4].Value);
+                fields.Add(WebUtility.HtmlDecode(m.Groups[1].Success ? Regex.Match(input, "value=\"([^\"]*)\"").Groups[1].Value
+                    : m.Groups[2].Success ? (options.FirstOrDefault(o => o.Groups[2].Success) ?? options[0]).Groups[1].Value : m.Groups[5].Value));
+            }
+            for (var i = 0; i < changes.Length; i += 2)
+            {
+                var at = Enumerable.Range(0, fields.Count / 2).Where(f => fields[2 * f] == changes[i]).Select(f => 2 * f + 1).DefaultIfEmpty(-1).First();
+                if (at < 0) fields.AddRange(new[] { changes[i], changes[i + 1] });
+                else fields[at] = changes[i + 1];
+            }
+            return Post(browser, path, fields.ToArray());
         }
 
         /// <summary>Runs one SQL statement with parameters (name, value, ...) on the app's database, for a state the pages cannot make.</summary>

@@ -23,13 +23,14 @@ namespace Migrator.Tests
         /// <summary>
         /// An EWS domain from src.test to dst.test as the web app saves it, with the mailbox ann@name
         /// (source password "src-pw"), its target ann@name on dst.test given by password ("dst-pw") and its notice sent.
+        /// Without is360 the target is an Exchange server on which the mailbox is still to be created.
         /// Returns a service logged in to the source mailbox.
         /// </summary>
-        public ExchangeService EwsDomain(string name, int sizeLimit, out int id)
+        public ExchangeService EwsDomain(string name, int sizeLimit, out int id, bool is360 = true)
         {
             var domain = new Domain
             {
-                DomainName = name, MigrationType = MigrationType.EWS, Is360 = true, ConcurrentMailboxSize = sizeLimit,
+                DomainName = name, MigrationType = MigrationType.EWS, Is360 = is360, ConcurrentMailboxSize = sizeLimit,
                 SourceEWSurl = "https://src.test/EWS/Exchange.asmx", TargetEWSurl = "https://dst.test/EWS/Exchange.asmx"
             };
             var domains = new DomainBusinessLayer();
@@ -39,10 +40,10 @@ namespace Migrator.Tests
             new MailboxBusinessLayer().AddMailbox(new Mailbox
             {
                 DomainId = domain.DomainId, MailboxAddress = "ann@" + name, MailboxPassword = "src-pw",
-                Office365MailboxAddress = "ann@" + name, Office365MailboxPassword = "dst-pw", TargetMailbox = "True", SendNotification = "True"
+                Office365MailboxAddress = "ann@" + name, Office365MailboxPassword = "dst-pw", TargetMailbox = is360.ToString(), SendNotification = "True"
             });
             id = domain.DomainId;
-            ExchangeMailbox("dst.test", "ann@" + name, "dst-pw");
+            if (is360) ExchangeMailbox("dst.test", "ann@" + name, "dst-pw");
             return ExchangeMailbox("src.test", "ann@" + name, "src-pw");
         }
 

@@ -295,6 +295,7 @@ namespace Migrator3.Controllers
                 currentDomain.TargetFolderPrefix = domain.TargetFolderPrefix;
                 if (!domain.Is360)
                 {
+                    currentDomain.TargetServer = domain.TargetServer;
                     currentDomain.TargetExchangeOuPath = domain.TargetExchangeOuPath;
                     currentDomain.TargetExchangeUserName = domain.TargetExchangeUserName;
                     currentDomain.TargetExchangePassword = domain.TargetExchangePassword;

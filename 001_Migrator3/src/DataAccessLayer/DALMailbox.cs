@@ -2171,6 +2171,8 @@ namespace Migrator3.DataAccessLayer
         {
             var ObjDomainBusinessLayer = new DomainBusinessLayer();
             var objdomain = ObjDomainBusinessLayer.GetDomain(mailbox.DomainId);
+            var targetMailbox = objdomain.Is360 ? mailbox.Office365MailboxAddress : mailbox.MailboxAddress;
+            var targetPassword = objdomain.Is360 ? mailbox.Office365MailboxPassword : mailbox.MailboxPassword;
             var sourceService = _ewsHelper.GetExchangeService(new ExchangeServiceModel
             {
                 MailboxAddress = mailbox.MailboxAddress,
@@ -2181,12 +2183,12 @@ namespace Migrator3.DataAccessLayer
             });
             var targetService = _ewsHelper.GetExchangeService(new ExchangeServiceModel
             {
-                MailboxAddress = mailbox.Office365MailboxAddress,
-                MailboxPassword = mailbox.Office365MailboxPassword,
+                MailboxAddress = targetMailbox,
+                MailboxPassword = targetPassword,
                 DomainDetails = objdomain,
                 EWSUrl = objdomain.TargetEWSurl
             });
-            var foldersPath = _ewsHelper.GetMailboxFolders(targetService, mailbox.Office365MailboxAddress, "/");
+            var foldersPath = _ewsHelper.GetMailboxFolders(targetService, targetMailbox, "/");
             var data = foldersPath.FoldersPathInfo.Any(c => c.ActualPath == emailRecord.FolderName);
             if (!data) return new MoveEmailResult();
             var folderObj = foldersPath.FoldersPathInfo.SingleOrDefault(c => c.ActualPath == emailRecord.FolderName)?.JsonPath;
@@ -2203,8 +2205,8 @@ namespace Migrator3.DataAccessLayer
                 SourcePassword = objdomain.EnableSourceGlobalAdmin ? objdomain.EWSSourceServerPassword : mailbox.MailboxPassword,
                 SourceUsername = objdomain.EnableSourceGlobalAdmin ? objdomain.EWSSourceServerEmail : mailbox.MailboxAddress,
                 TargetEWSUrl = objdomain.TargetEWSurl,
-                TargetUsername = objdomain.EnableTargetGlobalAdmin ? objdomain.EWSTargetServerEmail : mailbox.Office365MailboxAddress,
-                TargetPassword = objdomain.EnableTargetGlobalAdmin ? objdomain.EWSTargetServerPassword : mailbox.Office365MailboxPassword
+                TargetUsername = objdomain.EnableTargetGlobalAdmin ? objdomain.EWSTargetServerEmail : targetMailbox,
+                TargetPassword = objdomain.EnableTargetGlobalAdmin ? objdomain.EWSTargetServerPassword : targetPassword
             };
             return _ewsHelper.MoveEmail(sourceService, moveParams);
         }

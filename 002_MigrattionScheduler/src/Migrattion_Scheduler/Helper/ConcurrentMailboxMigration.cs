@@ -871,13 +871,10 @@ namespace Migrattion_Scheduler.Helper
                             }
                             else
                             {
-                                // EWS copy. Unlike the IMAP path and the ATC step, the target here
-                                // always uses the Office365 address and password, even for domains
-                                // that are not Is360.
                                 try
                                 {
                                     var sourceExchangeService = helper.GetExchangeService(new ExchangeServiceModel { MailboxPassword = mailbox.MailboxPassword, MailboxAddress = mailbox.MailboxAddress, EWSUrl = domain.SourceEWSurl, IsSource = true, DomainDetails = domain });
-                                    var targetExchangeService = helper.GetExchangeService(new ExchangeServiceModel { MailboxAddress = mailbox.Office365MailboxAddress, MailboxPassword = mailbox.Office365MailboxPassword, IsSource = false, EWSUrl = domain.TargetEWSurl, DomainDetails = domain });
+                                    var targetExchangeService = helper.GetExchangeService(new ExchangeServiceModel { MailboxAddress = TargetEmailAddress, MailboxPassword = TargetPassword, IsSource = false, EWSUrl = domain.TargetEWSurl, DomainDetails = domain });
                                     if (sourceExchangeService == null || targetExchangeService == null)
                                     {
                                         var reason = targetExchangeService == null ? "Error occurred while connecting target server Exchange service. Emails cannot be synced." : "Error occurred while connecting source server Exchange service. Emails cannot be synced.";
@@ -886,7 +883,7 @@ namespace Migrattion_Scheduler.Helper
                                     }
 
                                     var getSourceFolders = helper.GetMailboxFolders(sourceExchangeService, mailbox.MailboxAddress, true);
-                                    var getTargetFolders = helper.GetMailboxFolders(targetExchangeService, mailbox.Office365MailboxAddress, true);
+                                    var getTargetFolders = helper.GetMailboxFolders(targetExchangeService, TargetEmailAddress, true);
                                     if (!getSourceFolders.IsSuccess || !getTargetFolders.IsSuccess)
                                     {
                                         var reason = !getSourceFolders.IsSuccess ? "Error occurred while getting source mailbox folders. Error Details: " + getSourceFolders.ErrorReason : ("Error occurred while getting target mailbox folders. Error Details: " + getTargetFolders.ErrorReason);
@@ -902,7 +899,7 @@ namespace Migrattion_Scheduler.Helper
 
                                     if (getFolderList.Any())
                                     {
-                                        var folderParamsModel = new FolderParams { ExchangeService = targetExchangeService, IsSubFolder = false, FolderId = null, MailboxAddress = mailbox.Office365MailboxAddress };
+                                        var folderParamsModel = new FolderParams { ExchangeService = targetExchangeService, IsSubFolder = false, FolderId = null, MailboxAddress = TargetEmailAddress };
                                         foreach (var folder in getFolderList)
                                         {
                                             // A nested path is split into its first part as
@@ -927,7 +924,7 @@ namespace Migrattion_Scheduler.Helper
                                         }
                                         // The target folders are listed again so the new folders
                                         // have IDs for the upload step.
-                                        getTargetFolders = helper.GetMailboxFolders(targetExchangeService, mailbox.Office365MailboxAddress, true);
+                                        getTargetFolders = helper.GetMailboxFolders(targetExchangeService, TargetEmailAddress, true);
                                     }
 
                                     var getSelectedMailboxes = getSourceFolders.FoldersPathInfo.Where(c => getTargetFolders.FoldersPathInfo.Any(z => z.ActualPath == c.ActualPath)).ToList();
@@ -1003,8 +1000,8 @@ namespace Migrattion_Scheduler.Helper
                                                         {
                                                             ExportedXML = exportEmailOperation.ExportedResult,
                                                             TargetFolderId = targetFolderId,
-                                                            TargetUsername = domain.EnableTargetGlobalAdmin ? domain.EWSTargetServerEmail : mailbox.Office365MailboxAddress,
-                                                            TargetPassword = domain.EnableTargetGlobalAdmin ? domain.EWSTargetServerPassword : mailbox.Office365MailboxPassword,
+                                                            TargetUsername = domain.EnableTargetGlobalAdmin ? domain.EWSTargetServerEmail : TargetEmailAddress,
+                                                            TargetPassword = domain.EnableTargetGlobalAdmin ? domain.EWSTargetServerPassword : TargetPassword,
                                                             SourceUsername = domain.EnableSourceGlobalAdmin ? domain.EWSSourceServerEmail : mailbox.MailboxAddress,
                                                             SourcePassword = domain.EnableSourceGlobalAdmin ? domain.EWSSourceServerPassword : mailbox.MailboxPassword,
                                                             TargetEWSUrl = domain.TargetEWSurl,
