@@ -20,9 +20,9 @@ namespace Migrator3.DataAccessLayer
             {
                 try
                 {
-                    SQLiteCommand comm = new SQLiteCommand("SELECT * FROM tblPermissions WHERE RoleId=@RoleId AND ActionId=@ActionId", conn);
+                    SQLiteCommand comm = new SQLiteCommand("SELECT * FROM tblPermissions WHERE RoleId=@RoleId AND ActionId=@ActionID", conn);
                     comm.Parameters.AddWithValue("@RoleId", permissions.RoleId);
-                    comm.Parameters.AddWithValue("@ActionId", permissions.ActionId);
+                    comm.Parameters.AddWithValue("@ActionID", permissions.ActionId);
                     conn.Open();
                     using (comm)
                     {
