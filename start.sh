@@ -79,8 +79,10 @@ nginx -c "$RUN_DIR/nginx/nginx.conf" &
 NGINX=$!
 trap 'kill $NGINX $FCGI 2>/dev/null' EXIT INT TERM
 for _ in $(seq 120); do
-    curl -s -o /dev/null "http://127.0.0.1:$PORT/Home/Login" && break
+    if curl -sf -o /dev/null "http://127.0.0.1:$PORT/Home/Login"; then
+        echo "Serving http://127.0.0.1:$PORT/Home/Login (admin / Admin2026)"
+        break
+    fi
     sleep 1
 done
-echo "Serving http://127.0.0.1:$PORT/Home/Login (admin / Admin2026)"
 wait $FCGI
