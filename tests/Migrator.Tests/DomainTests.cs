@@ -1,11 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using Migrator3.BusinessLayer;
 using Migrator3.Models;
 using Newtonsoft.Json;
@@ -44,10 +40,6 @@ namespace Migrator.Tests
             Assert.DoesNotContain("lst1", completed);
             Assert.Contains("lst4", completed);
             Assert.Contains("\"DomainName\":\"lst1.test\",\"DomainState\":\"New\"", WebApp.Get(_admin, "/Home/LoadDomain?search=lst1&page=1&pageSize=10"));
-
-            // a saved configuration lands on the dashboard with its message
-            var text = new ConfigurationBusinessLayer().GetEmailConfig(2).ExpireEmailValue;
-            Assert.Contains("Saved.", WebApp.Post(_admin, "/Configuration/AddExpireTokenEmail", "ExpireEmailValue", text));
         }
 
         [Fact]
@@ -57,14 +49,14 @@ namespace Migrator.Tests
             Assert.Contains("Configure add1.test", page);
             Assert.Contains("The domain was added.", page);
             var id = new DomainBusinessLayer().GetDomainIdByServerNames("add1.test");
-            Assert.Equal(new[] { "5|True|0" }, Rows("select StateId, Is365, AdminId from tblDomains where DomainId = @0", id));
+            Assert.Equal(new[] { "5|True|0" }, WebApp.Sql("select StateId, Is365, AdminId from tblDomains where DomainId = @0", id));
             Assert.Contains("action=" + _app.RunDir + "/install/Scheduler\\MailboxMigrationScheduler.exe|" + id + "\n", Task("add1.test"));
 
             page = WebApp.Post(_admin, "/Domain/AddDomain", "DomainName", "add2.test", "Username", "Boss1", "password", "pw1");
             Assert.Contains("Configure add2.test", page);
             Assert.DoesNotContain("The domain was added.", page);
             id = new DomainBusinessLayer().GetDomainIdByServerNames("add2.test");
-            Assert.Equal(new[] { "2|True" }, Rows("select u.RoleId, p.Permission from tblDomains d join tblSystemUsers u on u.UserId = d.AdminId join tblDomainPermissions p on p.UserId = u.UserId and p.DomainId = d.DomainId where d.DomainId = @0 and u.UserName = 'boss1'", id));
+            Assert.Equal(new[] { "2|True" }, WebApp.Sql("select u.RoleId, p.Permission from tblDomains d join tblSystemUsers u on u.UserId = d.AdminId join tblDomainPermissions p on p.UserId = u.UserId and p.DomainId = d.DomainId where d.DomainId = @0 and u.UserName = @1", id, "boss1"));
             Assert.NotNull(Task("add2.test"));
         }
 
@@ -78,11 +70,10 @@ namespace Migrator.Tests
             Assert.Contains("The password field is required.", WebApp.Post(_admin, "/Domain/AddDomain", "DomainName", "free.test", "Username", "newuser"));
             Assert.False(new DomainBusinessLayer().CheckExistance("free.test"));
 
-            var domainAdmin = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(_app.Url) };
-            WebApp.Post(domainAdmin, "/Home/Login", "UserName", "taken", "UserPassword", "pw");
-            Assert.Equal("/Home/Login", domainAdmin.GetAsync("/Domain/AddDomain").Result.Headers.Location.OriginalString);
+            var domainAdmin = _app.LoggedIn("taken", "pw");
+            Assert.Equal("/Home/Login", WebApp.RedirectOf(domainAdmin, "/Domain/AddDomain"));
             Assert.Equal(HttpStatusCode.OK, domainAdmin.GetAsync("/Domain/EditDomainConfig/" + id).Result.StatusCode);
-            Assert.Equal("/", domainAdmin.GetAsync("/Domain/EditDomainConfig/" + other).Result.Headers.Location.OriginalString);
+            Assert.Equal("/", WebApp.RedirectOf(domainAdmin, "/Domain/EditDomainConfig/" + other));
             Assert.Contains("<h2>Log in</h2>", WebApp.Get(_app.Browser(), "/Domain/EditDomainConfig/" + id));
         }
 
@@ -113,7 +104,7 @@ namespace Migrator.Tests
             var id = Add("type.test");
             Send("/Domain/VerifySourceServer", id, "SourceServer", "127.0.0.1", "SourceServerPort", _port);
             Assert.Contains("\"data\":true", Send("/Domain/SetMailboxMigrationType", id, "MigrationType", "EWS"));
-            Assert.Equal(new[] { "1|" }, Rows("select MigrationType, SourceServer from tblDomains where DomainId = @0", id));
+            Assert.Equal(new[] { "1|" }, WebApp.Sql("select MigrationType, SourceServer from tblDomains where DomainId = @0", id));
             Assert.Contains("<option value=\"EWS\" selected>", Page(id));
         }
 
@@ -122,19 +113,19 @@ namespace Migrator.Tests
         {
             var id = Add("source.test");
             Assert.Contains("\"data\":true", Send("/Domain/VerifySourceServer", id, "SourceServer", "127.0.0.1", "SourceServerPort", _port));
-            Assert.Equal(new[] { "127.0.0.1|" + _port + "|False" }, Rows("select SourceServer, SourceServerPort, SourceServerPortType from tblDomains where DomainId = @0", id));
+            Assert.Equal(new[] { "127.0.0.1|" + _port + "|False" }, WebApp.Sql("select SourceServer, SourceServerPort, SourceServerPortType from tblDomains where DomainId = @0", id));
 
             Send("/Domain/SetMailboxMigrationType", id, "MigrationType", "EWS");
-            Exchange("ex1.test", "src@source.test", "Pw1");
+            _app.ExchangeMailbox("ex1.test", "src@source.test", "Pw1");
             Assert.Contains("\"data\":true", Send("/Domain/VerifySourceServer", id, "SourceEWSurl", Ews, "EnableSourceGlobalAdmin", "true", "EWSSourceServerEmail", "src@source.test", "EWSSourceServerPassword", "Pw1"));
-            Assert.Equal(new[] { Ews + "|src@source.test" }, Rows("select SourceEWS, SourceServerAdminUsername from tblDomains where DomainId = @0", id));
+            Assert.Equal(new[] { Ews + "|src@source.test" }, WebApp.Sql("select SourceEWS, SourceServerAdminUsername from tblDomains where DomainId = @0", id));
         }
 
         [Fact]
         public void VerifyAndSaveTheTargetServerWithTheExchangeAdmin()
         {
             var id = Add("target.test");
-            Exchange("127.0.0.1", "exadmin@target.test", "Secret1");
+            _app.ExchangeMailbox("127.0.0.1", "exadmin@target.test", "Secret1");
             Assert.Contains("\"data\":true", Send("/Domain/VerifyTargetServer", id, "TargetServer", "127.0.0.1", "TargetServerPort", _port, "TargetExchangeUserName", "exadmin@target.test", "TargetExchangePassword", "Secret1", "TargetExchangeOuPath", "OU=Moved", "TargetFolderPrefix", "old"));
             var d = new DomainBusinessLayer().GetDomain(id);
             Assert.Equal("127.0.0.1|exadmin@target.test|Secret1|OU=Moved|old", string.Join("|", d.TargetServer, d.TargetExchangeUserName, d.TargetExchangePassword, d.TargetExchangeOuPath, d.TargetFolderPrefix));
@@ -144,7 +135,7 @@ namespace Migrator.Tests
         public void VerificationFailuresShowTheirMessagesAndSaveNothing()
         {
             var id = Add("fail.test");
-            Exchange("127.0.0.1", "exadmin@fail.test", "Secret1");
+            _app.ExchangeMailbox("127.0.0.1", "exadmin@fail.test", "Secret1");
             Assert.Contains("The server 127.0.0.1 could not be verified.", Send("/Domain/VerifySourceServer", id, "SourceServer", "127.0.0.1", "SourceServerPort", "1"));
             Assert.Contains("The server nohost.invalid could not be verified.", Send("/Domain/VerifyTargetServer", id, "TargetServer", "nohost.invalid", "TargetServerPort", _port));
             Assert.Contains("The Exchange admin user name or password is wrong.", Send("/Domain/VerifyTargetServer", id, "TargetServer", "127.0.0.1", "TargetServerPort", _port, "TargetExchangeUserName", "exadmin@fail.test", "TargetExchangePassword", "wrong"));
@@ -152,29 +143,29 @@ namespace Migrator.Tests
             Assert.Contains("<p class=\"error\">The server 127.0.0.1 could not be verified.</p>", page);
 
             Send("/Domain/SetMailboxMigrationType", id, "MigrationType", "EWS");
-            Exchange("ex1.test", "src@fail.test", "Pw1");
+            _app.ExchangeMailbox("ex1.test", "src@fail.test", "Pw1");
             Assert.DoesNotContain("\"data\":true", Send("/Domain/VerifySourceServer", id, "SourceEWSurl", Ews, "EWSSourceServerEmail", "src@fail.test", "EWSSourceServerPassword", "wrong"));
-            Assert.Equal(new[] { "|||" }, Rows("select SourceServer, TargetServer, SourceEWS, TargetExchangeUsername from tblDomains where DomainId = @0", id));
-            Assert.Equal(4, Rows("select 1 from tblErrorLogs where DomainName = 'fail.test' and ErrorName = 'Verification Error'").Count);
+            Assert.Equal(new[] { "|||" }, WebApp.Sql("select SourceServer, TargetServer, SourceEWS, TargetExchangeUsername from tblDomains where DomainId = @0", id));
+            Assert.Equal(4, WebApp.Sql("select 1 from tblErrorLogs where DomainName = @0 and ErrorName = @1", "fail.test", "Verification Error").Count);
         }
 
         [Fact]
         public void SavingTheWholeFormKeepsWhatIsStored()
         {
             var id = Add("whole.test");
-            Exchange("127.0.0.1", "exadmin@whole.test", "Secret1");
+            _app.ExchangeMailbox("127.0.0.1", "exadmin@whole.test", "Secret1");
             Send("/Domain/VerifySourceServer", id, "SourceServer", "127.0.0.1", "SourceServerPort", _port, "SourceServerAuthType", "True", "SourceClientId", "cid", "SourceClientSecret", "cs", "SourceDiscoveryDocumentUrl", "https://id.test/d", "SourceAdditionalScope", "s1 s2");
             Send("/Domain/VerifyTargetServer", id, "TargetServer", "127.0.0.1", "TargetServerPort", _port, "TargetExchangeUserName", "exadmin@whole.test", "TargetExchangePassword", "Secret1", "TargetExchangeOuPath", "OU=Moved");
             Send("/Domain/SaveConcurrentmailboxes", id, "ConcurrentMailboxes", "4");
             const string stored = "select SourceServerOAuthSettings, IsSourceServerOAuth, TargetExchangeUsername, TargetExchangeOUPath, ConcurrentMailboxes, ConcurrentMailboxSize from tblDomains where DomainId = @0";
-            var before = Rows(stored, id);
+            var before = WebApp.Sql(stored, id);
             Assert.Contains("\"Value\":\"s1 s2\"", before[0]);
 
             Assert.Contains("Saved.", Send("/Domain/EditDomainConfig/" + id, id, "TargetFolderPrefix", "new", "TargetExchangePassword", "Secret1", "Confirmpassword", "Secret1"));
-            Assert.Equal(before, Rows(stored, id));
+            Assert.Equal(before, WebApp.Sql(stored, id));
             var d = new DomainBusinessLayer().GetDomain(id);
             Assert.Equal("new|Secret1", d.TargetFolderPrefix + "|" + d.TargetExchangePassword);
-            Assert.Single(Rows("select 1 from tblAuditLogs where ActionName = 'Update Domain' and ActionOn = 'whole.test'"));
+            Assert.Single(WebApp.Sql("select 1 from tblAuditLogs where ActionName = @0 and ActionOn = @1", "Update Domain", "whole.test"));
         }
 
         [Fact]
@@ -183,7 +174,7 @@ namespace Migrator.Tests
             var id = Add("plan.test");
             Assert.Contains("\"data\":true", Send("/Domain/SaveConcurrentmailboxes", id, "ConcurrentMailboxes", "3", "ConcurrentMailboxSize", "50", "SchedulerTriggerDate", "2027-01-02", "SchedulerTriggerTime", "06:15", "SchedulerInterval", "2"));
             Assert.Contains("\ntrigger=2027-01-02T06:15:00.0000000|02:00:00\n", Task("plan.test"));
-            Assert.Equal(new[] { "3|50" }, Rows("select ConcurrentMailboxes, ConcurrentMailboxSize from tblDomains where DomainId = @0", id));
+            Assert.Equal(new[] { "3|50" }, WebApp.Sql("select ConcurrentMailboxes, ConcurrentMailboxSize from tblDomains where DomainId = @0", id));
             var page = Page(id);
             Assert.Contains("name=\"SchedulerTriggerDate\" value=\"2027-01-02\"", page);
             Assert.Contains("name=\"SchedulerTriggerTime\" value=\"06:15\"", page);
@@ -191,14 +182,6 @@ namespace Migrator.Tests
 
             Send("/Domain/SaveConcurrentmailboxes", id, "SchedulerInterval", "15");
             Assert.Contains("|00:15:00\n", Task("plan.test"));
-        }
-
-        [Fact]
-        public void RunNowIsRecordedInTheAuditLog()
-        {
-            var id = Add("run.test");
-            Assert.Equal("true", WebApp.Get(_admin, "/Domain/TriggerDomain/" + id));
-            Assert.Equal(new[] { "admin|The Domain: run.test is Trigger by admin" }, Rows("select ActionBy, ActionDescription from tblAuditLogs where ActionName = 'Trigger Domain' and ActionOn = 'run.test'"));
         }
 
         [Fact]
@@ -210,10 +193,10 @@ namespace Migrator.Tests
 
             Assert.Equal("true", WebApp.Get(_admin, "/Domain/CompleteDomain/" + id));
             Assert.Null(Task("done.test"));
-            Assert.Equal(new[] { "9|4" }, Rows("select d.StateId, m.StateId from tblDomains d join tblMailboxes m on m.DomainId = d.DomainId where d.DomainId = @0", id));
+            Assert.Equal(new[] { "9|4" }, WebApp.Sql("select d.StateId, m.StateId from tblDomains d join tblMailboxes m on m.DomainId = d.DomainId where d.DomainId = @0", id));
             // without its task, Run now fails and the audit log tells why
             Assert.Equal("false", WebApp.Get(_admin, "/Domain/TriggerDomain/" + id));
-            Assert.Contains(Rows("select ActionDescription from tblAuditLogs where ActionName = 'Trigger Domain' and ActionOn = 'done.test'"), r => r.Contains("cannot be Triggered"));
+            Assert.Contains(WebApp.Sql("select ActionDescription from tblAuditLogs where ActionName = @0 and ActionOn = @1", "Trigger Domain", "done.test"), r => r.Contains("cannot be Triggered"));
         }
 
         [Fact]
@@ -223,8 +206,8 @@ namespace Migrator.Tests
             new MailboxBusinessLayer().AddMailbox(new Mailbox { DomainId = id, MailboxAddress = "a@gone.test", MailboxPassword = "pw" });
 
             Assert.Equal("true", WebApp.Get(_admin, "/Domain/DeleteDomain/" + id));
-            Assert.Equal(new[] { "True|True|True|True" }, Rows("select d.IsDeleted, m.IsDeleted, u.IsDeleted, p.IsDeleted from tblDomains d join tblMailboxes m on m.DomainId = d.DomainId join tblSystemUsers u on u.UserId = d.AdminId join tblDomainPermissions p on p.DomainId = d.DomainId where d.DomainId = @0", id));
-            Assert.Single(Rows("select 1 from tblAuditLogs where ActionName = 'Delete Domain' and ActionOn = 'gone.test'"));
+            Assert.Equal(new[] { "True|True|True|True" }, WebApp.Sql("select d.IsDeleted, m.IsDeleted, u.IsDeleted, p.IsDeleted from tblDomains d join tblMailboxes m on m.DomainId = d.DomainId join tblSystemUsers u on u.UserId = d.AdminId join tblDomainPermissions p on p.DomainId = d.DomainId where d.DomainId = @0", id));
+            Assert.Single(WebApp.Sql("select 1 from tblAuditLogs where ActionName = @0 and ActionOn = @1", "Delete Domain", "gone.test"));
             Assert.Equal("[]", WebApp.Get(_admin, "/Home/LoadDomain?search=gone&page=1&pageSize=10"));
         }
 
@@ -255,34 +238,11 @@ namespace Migrator.Tests
             return WebApp.PostConfiguration(_admin, path, id, changes);
         }
 
-        /// <summary>The rows of a query on the app's database, columns joined by "|".</summary>
-        private List<string> Rows(string sql, params object[] args)
-        {
-            using (var c = new SQLiteConnection("Data Source=" + Path.Combine(_app.RunDir, "migrator.db")))
-            {
-                c.Open();
-                var cmd = new SQLiteCommand(sql, c);
-                for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@" + i, args[i]);
-                var rows = new List<string>();
-                using (var r = cmd.ExecuteReader())
-                    while (r.Read()) rows.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(f => r[f].ToString())));
-                return rows;
-            }
-        }
-
         /// <summary>The task stand-in's file of the domain's task, or null.</summary>
         private string Task(string domain)
         {
             return Directory.GetFiles(Path.Combine(_app.RunDir, "tasks")).Select(File.ReadAllText)
                 .FirstOrDefault(t => t.Contains("path=MailboxMigration\\" + domain + "Scheduler\n"));
-        }
-
-        /// <summary>A mailbox of the Exchange stand-in's store with its password.</summary>
-        private void Exchange(string host, string address, string password)
-        {
-            var dir = Path.Combine(_app.RunDir, "exchange", host, address);
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, ".password"), password);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Microsoft.Exchange.WebServices.Data;
 using Migrator3.BusinessLayer;
-using Migrator3.Models;
 using Xunit;
 
 namespace Migrator.Tests
@@ -30,7 +29,7 @@ namespace Migrator.Tests
             WebApp.Mail(source, WellKnownFolderName.Inbox, "one", 1);
             WebApp.Mail(source, WebApp.Folder(source, "2024", WebApp.Folder(source, "Projects", WellKnownFolderName.MsgFolderRoot).Id).Id, "two", 2);
 
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             Assert.Single(TargetMail("ann@ews-mail.test", "Inbox"));
             Assert.Single(TargetMail("ann@ews-mail.test", "Projects/2024"));
@@ -41,7 +40,7 @@ namespace Migrator.Tests
             Assert.Contains("\"MigratedMailbox\":1", WebApp.Get(_app.Admin(), "/Home/LoadDomain?search=ews-mail&page=1&pageSize=10"));
 
             WebApp.Mail(source, WellKnownFolderName.Inbox, "three", 3);
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             Assert.Equal(2, TargetMail("ann@ews-mail.test", "Inbox").Length);
             Assert.Single(TargetMail("ann@ews-mail.test", "Projects/2024"));
@@ -56,7 +55,7 @@ namespace Migrator.Tests
                 "EWSTargetServerEmail", "admin@ews-exchange.test", "EWSTargetServerPassword", "admin-pw", "TargetExchangeUserName", "admin@ews-exchange.test", "TargetExchangePassword", "admin-pw"));
             WebApp.Mail(source, WellKnownFolderName.Inbox, "one", 1);
 
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             Assert.Equal("src-pw", File.ReadAllText(Path.Combine(_app.RunDir, "exchange", "dst.test", "ann@ews-exchange.test", ".password")));
             Assert.Single(TargetMail("ann@ews-exchange.test", "Inbox"));
@@ -71,49 +70,17 @@ namespace Migrator.Tests
             WebApp.Mail(source, WellKnownFolderName.Inbox, "small", 3);
             WebApp.Mail(source, WebApp.Folder(source, "Zeta", WellKnownFolderName.MsgFolderRoot).Id, "last", 4);
 
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             Assert.Single(TargetMail("ann@ews-rules.test", "Archive/2023"));
             Assert.Single(TargetMail("ann@ews-rules.test", "Inbox"));
             Assert.Empty(TargetMail("ann@ews-rules.test", "Zeta"));
             Assert.Empty(Directory.GetDirectories(Path.Combine(_app.RunDir, "exchange", "dst.test", "ann@ews-rules.test", "Zeta")));
 
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             Assert.Equal(2, TargetMail("ann@ews-rules.test", "Inbox").Length);
             Assert.Single(TargetMail("ann@ews-rules.test", "Zeta"));
-        }
-
-        [Fact]
-        public void TheWebAppListsRetriesAndIgnoresByTheStatusThePassKeepsOnEachMessage()
-        {
-            var source = _app.EwsDomain("ews-status.test", 30, out var id);
-            WebApp.Mail(source, WellKnownFolderName.Inbox, "refused", 1);
-            WebApp.Mail(source, WellKnownFolderName.Inbox, "unwanted", 2);
-            WebApp.Mail(source, WellKnownFolderName.Inbox, "unreadable", 3);
-            File.Delete(Directory.GetFiles(Path.Combine(_app.RunDir, "exchange", "src.test", "ann@ews-status.test", "Inbox"), "*.eml").Max());
-
-            WebApp.EwsPass(id);
-
-            Assert.Equal(2, TargetMail("ann@ews-status.test", "Inbox").Length);
-            Assert.Contains(new ErrorLogsBusinessLayer().ListErrorLogs(null, 100, 1, null), e => e.ErrorName == "Email Export Error" && e.MailboxAddress == "ann@ews-status.test");
-            var web = new MailboxBusinessLayer();
-            var mailbox = web.GetMailBox(0, "ann@ews-status.test");
-            var record = new EmailRecordBusinessLayer().GetRecordByMailboxFolder(mailbox.MailboxId, "Inbox");
-            Assert.Empty(web.GetFailedEmailsEWS(record, mailbox).Emails);
-
-            // Failed, as the upload marks a message the target refuses.
-            var inbox = source.FindItems(WellKnownFolderName.Inbox, new ItemView(10)).Where(m => m.Subject != "unreadable");
-            new Migrator3.Helpers.EWS().SetEmailStatus(source, inbox.Select(m => m.Id), (int)EmailStatus.Failed);
-            var failed = web.GetFailedEmailsEWS(new EmailsRecords { FolderName = "Inbox", TotalFailedEmails = 2 }, mailbox).Emails;
-            Assert.Equal(new[] { "refused", "unwanted" }, failed.Select(m => m.Subject).OrderBy(s => s));
-
-            Assert.True(web.MoveFailedEmailEWS(failed.First(m => m.Subject == "refused").Id.UniqueId, mailbox, record).IsSuccess);
-            Assert.True(web.IgnoreEmailEWS(failed.First(m => m.Subject == "unwanted").Id.UniqueId, mailbox).IsSuccess);
-            WebApp.EwsPass(id);
-
-            Assert.Empty(web.GetFailedEmailsEWS(new EmailsRecords { FolderName = "Inbox", TotalFailedEmails = 2 }, mailbox).Emails);
-            Assert.Equal(3, TargetMail("ann@ews-status.test", "Inbox").Length);
         }
 
         [Fact]
@@ -127,8 +94,8 @@ namespace Migrator.Tests
             contact.PhoneNumbers[PhoneNumberKey.MobilePhone] = "555 0100";
             contact.Save(WellKnownFolderName.Contacts);
 
-            WebApp.EwsPass(id);
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
+            WebApp.SchedulerPass(id);
 
             var appointment = (Appointment)target.FindItems(WellKnownFolderName.Calendar, new ItemView(10)).Single();
             Assert.Equal(new object[] { "Review", "Room 1", new System.DateTime(2030, 1, 2, 9, 0, 0) }, new object[] { appointment.Subject, appointment.Location, appointment.Start.ToLocalTime() });

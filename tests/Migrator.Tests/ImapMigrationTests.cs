@@ -32,14 +32,14 @@ namespace Migrator.Tests
             WebApp.Put(source, "Skip", "old");
             var id = _app.PassDomain("copy.test", true, d => d.TargetFolderPrefix = "Old/");
             var mailboxId = _app.ImapMailbox(id, "ann@copy.test", "pw1", m => { m.Office365MailboxAddress = "ann@target.test"; m.Office365MailboxPassword = "pw2"; });
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             var browser = _app.Admin();
             var skip = new EmailRecordBusinessLayer().EmailsRecords_List(mailboxId).Single(r => r.FolderName == "Skip");
             Assert.Contains("true", WebApp.Post(browser, "/Mailbox/SetIgnoreSync", "ignoreSync", "1", "recordId", skip.RecordId.ToString()));
             WebApp.Put(source, "INBOX", "third");
             WebApp.Put(source, "Skip", "new");
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             var target = _app.Imap("ann@target.test", "pw2");
             Assert.Equal(new[] { "first*", "second", "third" }, WebApp.Subjects(target, "INBOX"));
@@ -69,8 +69,8 @@ namespace Migrator.Tests
             _app.ImapMailbox(id, "cy@create.test", "pw4", m => { m.TargetMailbox = "False"; m.SendNotification = "False"; });
 
             _app.SmtpSettings();
-            WebApp.Sql("UPDATE tblConfig SET Value = '1' WHERE Name = 'SMTPport'");
-            WebApp.EwsPass(id);
+            WebApp.Sql("UPDATE tblConfig SET Value = @0 WHERE Name = @1", "1", "SMTPport");
+            WebApp.SchedulerPass(id);
             Assert.Equal("pw3", File.ReadAllText(Path.Combine(_app.RunDir, "exchange", "127.0.0.1", "bob@create.test", ".password")));
             Assert.Equal(new[] { "True", "False" }, new[] { WebApp.FindMailbox("bob@create.test").TargetMailbox, WebApp.FindMailbox("bob@create.test").SendNotification });
             Assert.Equal("False", WebApp.FindMailbox("cy@create.test").TargetMailbox);
@@ -78,7 +78,7 @@ namespace Migrator.Tests
             Assert.Contains("Notification Email Error: -", _app.ErrorsOf("-"));
 
             _app.SmtpSettings();
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             var mail = _app.MailTo("bob@create.test");
             Assert.Contains(WebApp.NoticeText(false, "bob@create.test", _app.Url), mail);
             Assert.Contains("From: migrator@example.test", mail);
@@ -91,12 +91,12 @@ namespace Migrator.Tests
         public void PassesSetTheMailboxAndDomainStatesByLoginAndSkipStoppedAndCompletedMailboxes()
         {
             var id = _app.PassDomain("states.test", true, d => d.ConcurrentMailboxes = 2);
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             Assert.Equal(5, new DomainBusinessLayer().GetDomain(id).StateId);
 
             _app.Servers("adduser", "wrong@states.test", "right");
             _app.ImapMailbox(id, "wrong@states.test", "typo");
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             Assert.Equal(6, new DomainBusinessLayer().GetDomain(id).StateId);
             Assert.Null(WebApp.FindMailbox("wrong@states.test").MailboxPassword);
             Assert.Contains("Source Mailbox Error: wrong@states.test", _app.ErrorsOf("states.test"));
@@ -113,7 +113,7 @@ namespace Migrator.Tests
                 });
             }
             Assert.Contains("true", WebApp.Get(_app.Admin(), "/Mailbox/StopSyncing/" + WebApp.FindMailbox("stop@states.test").MailboxId));
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             Assert.Equal(new[] { 3, 2, 4, 1, 1 }, new[] { "ok", "stop", "done", "badtarget", "wrong" }.Select(u => WebApp.FindMailbox(u + "@states.test").StateId));
             Assert.Null(WebApp.FindMailbox("badtarget@states.test").Office365MailboxPassword);
             Assert.Contains("Target Mailbox Error: badtarget@states-target.test", _app.ErrorsOf("states.test"));
@@ -155,7 +155,7 @@ namespace Migrator.Tests
             });
             _app.SmtpSettings();
             var start = DateTime.Now.AddSeconds(-1);
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
 
             var fay = WebApp.FindMailbox("fay@token.test");
             Assert.Equal(new[] { 3600, 3 }, new[] { fay.expires_in, fay.StateId });
@@ -179,7 +179,7 @@ namespace Migrator.Tests
             WebApp.Put(source, "Work", "w2");
             var id = _app.PassDomain("caps.test", true);
             var mailboxId = _app.ImapMailbox(id, "cap@caps.test", "pw5", m => { m.Office365MailboxAddress = "cap@caps-target.test"; m.Office365MailboxPassword = "pw6"; });
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             var target = _app.Imap("cap@caps-target.test", "pw6");
             Assert.Equal(300, target.GetMailboxesCount("INBOX"));
             Assert.Equal(2, target.GetMailboxesCount("Work"));
@@ -193,7 +193,7 @@ namespace Migrator.Tests
                 gone.Inbox.Expunge();
             }
             new Sched.MailboxBusinessLayer().AddFailedUid(mailboxId, "INBOX", new List<string> { "5", "7" });
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             Assert.Equal(new[] { "m301", "m5" }, WebApp.Subjects(target, "INBOX").Skip(300));
             var inbox = new EmailRecordBusinessLayer().EmailsRecords_List(mailboxId).Single(r => r.FolderName == "INBOX");
             Assert.Equal(new[] { 301, 300, 302 }, new[] { inbox.LastEmailUID, inbox.TotalEmails, inbox.TransferredEmails });
@@ -212,7 +212,7 @@ namespace Migrator.Tests
                 for (var i = 1; i <= 3; i++) WebApp.Put(source, folder, folder + i, size: 600000);
             var id = _app.PassDomain("size.test", true, d => d.ConcurrentMailboxSize = 1);
             var mailboxId = _app.ImapMailbox(id, "big@size.test", "pw7", m => { m.Office365MailboxAddress = "big@size-target.test"; m.Office365MailboxPassword = "pw8"; });
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             var records = new EmailRecordBusinessLayer().EmailsRecords_List(mailboxId);
             var first = records.Single(r => r.LastEmailUID == 2).FolderName;
             var second = first == "A" ? "B" : "A";
@@ -220,7 +220,7 @@ namespace Migrator.Tests
 
             var order = string.Join(",", records.OrderBy(r => r.FolderName == second ? 0 : 1).Select(r => r.RecordId));
             Assert.Contains("true", WebApp.Post(_app.Admin(), "/Mailbox/SetEmailRecordPriority", "PriorityString", order));
-            WebApp.EwsPass(id);
+            WebApp.SchedulerPass(id);
             var target = _app.Imap("big@size-target.test", "pw8");
             Assert.Equal(new[] { first + "1", first + "2" }, WebApp.Subjects(target, first));
             Assert.Equal(new[] { second + "1", second + "2" }, WebApp.Subjects(target, second));

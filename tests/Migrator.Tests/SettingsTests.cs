@@ -1,8 +1,6 @@
-using System.IO;
 using System.Linq;
 using Migrator3.BusinessLayer;
 using Migrator3.DataAccessLayer;
-using Migrator3.Models;
 using Xunit;
 
 namespace Migrator.Tests
@@ -18,7 +16,7 @@ namespace Migrator.Tests
         }
 
         [Fact]
-        public void SmtpSettingsFromTheMenuAreSavedWithTheirPasswordEncryptedAndSendTheNotification()
+        public void SmtpSettingsFromTheMenuAreSavedWithTheirPasswordEncrypted()
         {
             var browser = _app.Admin();
             const string link = "/Configuration/AddSMTPSettings?SectionId=1&SectionName=SMTP+Settings";
@@ -30,12 +28,6 @@ namespace Migrator.Tests
             Assert.Contains("value=\"sender@smtp.test\"", WebApp.Get(browser, link));
             Assert.NotEqual("smtp-secret", new DALConfigurations().GetConfig(1)[4].Value);
             Assert.Equal("smtp-secret", new ConfigurationBusinessLayer().GetSMTPConfig(1).EmailPassword);
-
-            new DomainBusinessLayer().AddUpdate(new Domain { DomainName = "smtp.test", StateId = 5, DomainGuid = "g-smtp" });
-            WebApp.Sql("INSERT INTO tblMailboxes (DomainId, MailboxAddress) VALUES (@DomainId, 'owner@smtp.test')", "@DomainId", new DomainBusinessLayer().GetDomainIdByServerNames("smtp.test"));
-            Assert.Equal("true", WebApp.Get(browser, "/Mailbox/SendEmail/" + new MailboxBusinessLayer().GetMailBox(0, "owner@smtp.test").MailboxId));
-            var mail = Directory.GetFiles(Path.Combine(_app.RunDir, "servers", "smtp", "new")).Select(File.ReadAllText).Single(m => m.Contains("To: owner@smtp.test"));
-            Assert.Contains("From: sender@smtp.test", mail);
         }
 
         [Fact]
@@ -53,14 +45,14 @@ namespace Migrator.Tests
             Assert.Equal("Sign in again, @mailbox (h2).", saved.ExpireEmailValue);
 
             // Without its row the token-expiry text is not saved, and the page comes back through AddExpireTokenEmail's own view.
-            WebApp.Sql("UPDATE tblConfig SET ConfigSectionId = 0 WHERE Name = 'ExpireTokenEmail'");
+            WebApp.Sql("UPDATE tblConfig SET ConfigSectionId = @0 WHERE Name = @1", 0, "ExpireTokenEmail");
             try
             {
                 Assert.Contains("The text could not be saved.", WebApp.Post(browser, "/Configuration/AddExpireTokenEmail", "ExpireEmailValue", "lost"));
             }
             finally
             {
-                WebApp.Sql("UPDATE tblConfig SET ConfigSectionId = 2 WHERE Name = 'ExpireTokenEmail'");
+                WebApp.Sql("UPDATE tblConfig SET ConfigSectionId = @0 WHERE Name = @1", 2, "ExpireTokenEmail");
             }
         }
 

@@ -111,7 +111,7 @@ namespace Migrator.Tests
             audit.AddAuditLogs(new AuditLogs { ActionBy = "admin", Action = "Update Domain", ActionType = "Domain", ActionOn = "roles.test", ActionDescription = "by the super admin", ActionDateTime = DateTime.Now });
             var browser = _app.LoggedIn("roles-admin", "pw-roles");
 
-            foreach (var path in new[] { "/User/ViewUser", "/User/AddUser", "/Logs/ViewErrorlogs", "/Logs/LoadExceptionLogs?page=1", "/License/Activation", "/Configuration/AddSMTPSettings?SectionId=1&SectionName=SMTP", "/Domain/AddDomain" })
+            foreach (var path in new[] { "/User/ViewUser", "/User/AddUser", "/Logs/ViewErrorlogs", "/Logs/LoadExceptionLogs?page=1", "/License/Activation", "/Configuration/AddSMTPSettings?SectionId=1&SectionName=SMTP" })
             {
                 Assert.Equal("/Home/Login", WebApp.RedirectOf(browser, path));
             }

@@ -48,15 +48,19 @@ namespace Migrator.Tests
             return Post(browser, path, fields.ToArray());
         }
 
-        /// <summary>Runs one SQL statement with parameters (name, value, ...) on the app's database, for a state the pages cannot make.</summary>
-        public static void Sql(string sql, params object[] parameters)
+        /// <summary>Runs SQL with the values @0, @1, ... on the app's database, to read what is stored or for a state
+        /// the pages cannot make; returns the rows, columns joined by "|".</summary>
+        public static List<string> Sql(string sql, params object[] values)
         {
             using (var conn = new SQLiteConnection(new AppSetting().GetConnectionString()))
             using (var cmd = new SQLiteCommand(sql, conn))
             {
-                for (var i = 0; i < parameters.Length; i += 2) cmd.Parameters.AddWithValue((string)parameters[i], parameters[i + 1]);
+                for (var i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@" + i, values[i]);
                 conn.Open();
-                cmd.ExecuteNonQuery();
+                var rows = new List<string>();
+                using (var r = cmd.ExecuteReader())
+                    while (r.Read()) rows.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(f => r[f].ToString())));
+                return rows;
             }
         }
     }

@@ -48,7 +48,7 @@ namespace Migrator.Tests
         }
 
         /// <summary>One scheduler pass for the domain, in Program.Main's order behind the licence check.</summary>
-        public static void EwsPass(int domainId)
+        public static void SchedulerPass(int domainId)
         {
             var mailboxes = new scheduler::Migrator_Scheduler.BusinessLayer.MailboxBusinessLayer();
             var domains = new scheduler::Migrator_Scheduler.BusinessLayer.DomainBusinessLayer();
