@@ -106,16 +106,10 @@ namespace Microsoft.Exchange.WebServices.Data
         public FolderId Id { get; internal set; }
         public FolderId ParentFolderId { get; internal set; }
         public string DisplayName { get; set; }
-        public string FolderClass { get; set; }
-        public int ChildFolderCount { get; internal set; }
         public int TotalCount { get; internal set; }
         public static Folder Bind(ExchangeService service, FolderId id) { return service.BindFolder(id); }
         public static Folder Bind(ExchangeService service, FolderId id, PropertySet propertySet) { return service.BindFolder(id); }
         public void Save(FolderId parentFolderId) { Service.SaveFolder(this, parentFolderId); }
-        public FindItemsResults<Item> FindItems(ItemView view) { return Service.FindItems(Id, view); }
-        public FindItemsResults<Item> FindItems(SearchFilter searchFilter, ItemView view) { return Service.FindItems(Id, searchFilter, view); }
-        public FindFoldersResults FindFolders(FolderView view) { return Service.FindFolders(Id, view); }
-        public FindFoldersResults FindFolders(SearchFilter searchFilter, FolderView view) { return Service.FindFolders(Id, searchFilter, view); }
     }
 
     /// <summary>Any item. Load/Bind return MimeContent only when the property set asks for ItemSchema.MimeContent,
@@ -153,7 +147,6 @@ namespace Microsoft.Exchange.WebServices.Data
         public void Save() { Service.SaveItem(this, null); }
         public void Save(FolderId parentFolderId) { Service.SaveItem(this, parentFolderId); }
         public void Update(ConflictResolutionMode conflictResolutionMode) { Service.UpdateItem(this); }
-        public Item Move(FolderId destinationFolderId) { return Service.MoveItem(this, destinationFolderId); }
 
         public void SetExtendedProperty(ExtendedPropertyDefinition extendedPropertyDefinition, object value)
         {
@@ -162,14 +155,6 @@ namespace Microsoft.Exchange.WebServices.Data
             var v = e.Parse(Ext[e.Key]);
             var x = ExtendedProperties.FirstOrDefault(p => p.PropertyDefinition.Key == e.Key);
             if (x == null) ExtendedProperties.Add(new ExtendedProperty(e, v)); else x.Value = v;
-            if (e.Tag == 0x0E07 && this is EmailMessage m) m.IsRead = (Convert.ToInt32(v) & 1) != 0; // PR_MESSAGE_FLAGS, MSGFLAG_READ
-        }
-
-        public bool RemoveExtendedProperty(ExtendedPropertyDefinition extendedPropertyDefinition)
-        {
-            var x = ExtendedProperties.FirstOrDefault(p => p.PropertyDefinition.Key == extendedPropertyDefinition.Key);
-            if (x != null) ExtendedProperties.Remove(x);
-            return Ext.Remove(extendedPropertyDefinition.Key);
         }
 
         public bool TryGetProperty<T>(PropertyDefinitionBase propertyDefinition, out T value)
@@ -213,7 +198,6 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public EmailMessage(ExchangeService service) : base(service) { }
         public EmailAddress From { get; set; }
-        public bool IsRead { get; set; }
         public static new EmailMessage Bind(ExchangeService service, ItemId id) { return (EmailMessage)service.BindItem(id, PropertySet.FirstClassProperties); }
         public static new EmailMessage Bind(ExchangeService service, ItemId id, PropertySet propertySet) { return (EmailMessage)service.BindItem(id, propertySet); }
 

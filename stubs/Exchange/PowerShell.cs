@@ -89,7 +89,7 @@ namespace System.Management.Automation.Remoting
 
 namespace System.Management.Automation.Runspaces
 {
-    public enum AuthenticationMechanism { Default, Basic, Negotiate, NegotiateWithImplicitCredential, Credssp, Digest, Kerberos }
+    public enum AuthenticationMechanism { Basic }
 
     public abstract class RunspaceConnectionInfo { internal RunspaceConnectionInfo() { } }
 

@@ -15,15 +15,13 @@ using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Exchange.WebServices.Data
 {
-    public enum ExchangeVersion { Exchange2007_SP1, Exchange2010, Exchange2010_SP1, Exchange2010_SP2, Exchange2013, Exchange2013_SP1 }
+    public enum ExchangeVersion { Exchange2013_SP1 }
     public enum ConnectingIdType { PrincipalName, SID, SmtpAddress }
     public enum ConflictResolutionMode { NeverOverwrite, AutoResolve, AlwaysOverwrite }
-    public enum FolderTraversal { Shallow, Deep, SoftDeleted }
     public enum BasePropertySet { IdOnly, FirstClassProperties }
-    public enum LogicalOperator { And, Or }
     public enum WellKnownFolderName { Calendar, Contacts, DeletedItems, Drafts, Inbox, Journal, Notes, Outbox, SentItems, Tasks, MsgFolderRoot, Root, JunkEmail }
-    public enum MapiPropertyType { Binary, Boolean, Double, Integer, Long, Short, String, SystemTime }
-    public enum DefaultExtendedPropertySet { Meeting, Appointment, Common, PublicStrings, Address, InternetHeaders, CalendarAssistant, UnifiedMessaging, Task }
+    public enum MapiPropertyType { Integer }
+    public enum DefaultExtendedPropertySet { PublicStrings }
     public enum ServiceError { ErrorFolderExists, ErrorFolderNotFound, ErrorInvalidIdMalformed, ErrorItemNotFound, ErrorNonExistentMailbox }
 
     public class ServiceLocalException : Exception { public ServiceLocalException(string message) : base(message) { } }
@@ -41,7 +39,6 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         internal readonly string User, Password;
         public WebCredentials(string username, string password) { User = username; Password = password; }
-        public WebCredentials(string username, string password, string domain) : this(domain + "\\" + username, password) { }
     }
 
     public sealed class ImpersonatedUserId
@@ -98,40 +95,22 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public sealed class ExtendedPropertyDefinition : PropertyDefinitionBase
     {
-        public ExtendedPropertyDefinition(DefaultExtendedPropertySet propertySet, string name, MapiPropertyType mapiType) { PropertySet = propertySet; Name = name; MapiType = mapiType; }
-        public ExtendedPropertyDefinition(Guid propertySetId, string name, MapiPropertyType mapiType) { PropertySetId = propertySetId; Name = name; MapiType = mapiType; }
-        public ExtendedPropertyDefinition(int tag, MapiPropertyType mapiType) { Tag = tag; MapiType = mapiType; }
+        public ExtendedPropertyDefinition(DefaultExtendedPropertySet propertySet, string name, MapiPropertyType mapiType) { PropertySet = propertySet; Name = name; }
         public DefaultExtendedPropertySet? PropertySet { get; private set; }
-        public Guid? PropertySetId { get; private set; }
         public string Name { get; private set; }
-        public int? Tag { get; private set; }
-        public MapiPropertyType MapiType { get; private set; }
         internal override string Key
         {
-            get { return Tag.HasValue ? "tag:" + Tag.Value.ToString("x4") : (PropertySetId.HasValue ? PropertySetId.Value.ToString("B") : PropertySet.ToString()) + ":" + Name; }
+            get { return PropertySet.ToString() + ":" + Name; }
         }
 
         internal string Format(object value)
         {
-            if (value is byte[] b) return Convert.ToBase64String(b);
-            if (value is DateTime d) return d.ToUniversalTime().ToString("o");
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         internal object Parse(string s)
         {
-            var c = CultureInfo.InvariantCulture;
-            switch (MapiType)
-            {
-                case MapiPropertyType.Binary: return Convert.FromBase64String(s);
-                case MapiPropertyType.Boolean: return bool.Parse(s);
-                case MapiPropertyType.Double: return double.Parse(s, c);
-                case MapiPropertyType.Integer: return int.Parse(s, c);
-                case MapiPropertyType.Long: return long.Parse(s, c);
-                case MapiPropertyType.Short: return short.Parse(s, c);
-                case MapiPropertyType.SystemTime: return DateTime.Parse(s, c, DateTimeStyles.RoundtripKind).ToLocalTime();
-                default: return s;
-            }
+            return int.Parse(s, CultureInfo.InvariantCulture);
         }
     }
 
@@ -146,33 +125,14 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class ItemSchema
     {
-        public static readonly PropertyDefinition Id = new PropertyDefinition("Id");
-        public static readonly PropertyDefinition ParentFolderId = new PropertyDefinition("ParentFolderId");
-        public static readonly PropertyDefinition Subject = new PropertyDefinition("Subject");
-        public static readonly PropertyDefinition Body = new PropertyDefinition("Body");
         public static readonly PropertyDefinition MimeContent = new PropertyDefinition("MimeContent");
-        public static readonly PropertyDefinition Size = new PropertyDefinition("Size");
-        public static readonly PropertyDefinition ItemClass = new PropertyDefinition("ItemClass");
-        public static readonly PropertyDefinition DateTimeReceived = new PropertyDefinition("DateTimeReceived");
-        public static readonly PropertyDefinition DateTimeCreated = new PropertyDefinition("DateTimeCreated");
-    }
-
-    public class EmailMessageSchema : ItemSchema
-    {
-        public static readonly PropertyDefinition From = new PropertyDefinition("From");
-        public static readonly PropertyDefinition IsRead = new PropertyDefinition("IsRead");
     }
 
     public class ContactSchema : ItemSchema { }
 
     public class FolderSchema
     {
-        public static readonly PropertyDefinition Id = new PropertyDefinition("Id");
-        public static readonly PropertyDefinition ParentFolderId = new PropertyDefinition("ParentFolderId");
         public static readonly PropertyDefinition DisplayName = new PropertyDefinition("DisplayName");
-        public static readonly PropertyDefinition FolderClass = new PropertyDefinition("FolderClass");
-        public static readonly PropertyDefinition ChildFolderCount = new PropertyDefinition("ChildFolderCount");
-        public static readonly PropertyDefinition TotalCount = new PropertyDefinition("TotalCount");
     }
 
     public sealed class PropertySet : IEnumerable<PropertyDefinitionBase>
@@ -213,7 +173,6 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public FolderView(int pageSize) : base(pageSize, 0) { }
         public FolderView(int pageSize, int offset) : base(pageSize, offset) { }
-        public FolderTraversal Traversal { get; set; }
     }
 
     public sealed class FindItemsResults<TItem> : IEnumerable<TItem> where TItem : Item
@@ -222,7 +181,6 @@ namespace Microsoft.Exchange.WebServices.Data
         public Collection<TItem> Items { get; private set; }
         public bool MoreAvailable { get; internal set; }
         public int TotalCount { get; internal set; }
-        public int? NextPageOffset { get; internal set; }
         public IEnumerator<TItem> GetEnumerator() { return Items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
@@ -233,13 +191,12 @@ namespace Microsoft.Exchange.WebServices.Data
         public Collection<Folder> Folders { get; private set; }
         public bool MoreAvailable { get; internal set; }
         public int TotalCount { get; internal set; }
-        public int? NextPageOffset { get; internal set; }
         public IEnumerator<Folder> GetEnumerator() { return Folders.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     /// <summary>Restrictions on FindItems/FindFolders. As in the store's restrictions, a relational test on a
-    /// property the object does not have is false (IsNotEqualTo included); use Exists or Not for those.</summary>
+    /// property the object does not have is false.</summary>
     public abstract class SearchFilter
     {
         internal abstract bool Matches(ServiceObject o);
@@ -252,45 +209,13 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 object a = o.Raw(property), b = value;
                 if (a == null || b == null) return false;
-                if (a is EmailAddress e) a = e.Address;
-                if (a is ServiceId ia) a = ia.UniqueId;
-                if (b is ServiceId ib) b = ib.UniqueId;
                 if (a is string || b is string)
                     return test(string.Compare(Convert.ToString(a, CultureInfo.InvariantCulture), Convert.ToString(b, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase));
-                if (a is DateTime da) return test(da.ToUniversalTime().CompareTo(Convert.ToDateTime(b).ToUniversalTime()));
                 return test(((IComparable)a).CompareTo(Convert.ChangeType(b, a.GetType(), CultureInfo.InvariantCulture)));
             }
         }
 
         public sealed class IsEqualTo : RelationalFilter { public IsEqualTo(PropertyDefinitionBase propertyDefinition, object value) : base(propertyDefinition, value, c => c == 0) { } }
-        public sealed class IsNotEqualTo : RelationalFilter { public IsNotEqualTo(PropertyDefinitionBase propertyDefinition, object value) : base(propertyDefinition, value, c => c != 0) { } }
-        public sealed class IsGreaterThan : RelationalFilter { public IsGreaterThan(PropertyDefinitionBase propertyDefinition, object value) : base(propertyDefinition, value, c => c > 0) { } }
-        public sealed class IsLessThan : RelationalFilter { public IsLessThan(PropertyDefinitionBase propertyDefinition, object value) : base(propertyDefinition, value, c => c < 0) { } }
-
-        public sealed class Exists : SearchFilter
-        {
-            readonly PropertyDefinitionBase property;
-            public Exists(PropertyDefinitionBase propertyDefinition) { property = propertyDefinition; }
-            internal override bool Matches(ServiceObject o) { return o.Raw(property) != null; }
-        }
-
-        public sealed class Not : SearchFilter
-        {
-            readonly SearchFilter filter;
-            public Not(SearchFilter searchFilter) { filter = searchFilter; }
-            internal override bool Matches(ServiceObject o) { return !filter.Matches(o); }
-        }
-
-        public sealed class SearchFilterCollection : SearchFilter, IEnumerable<SearchFilter>
-        {
-            readonly List<SearchFilter> filters = new List<SearchFilter>();
-            public SearchFilterCollection(LogicalOperator logicalOperator, params SearchFilter[] searchFilters) { LogicalOperator = logicalOperator; filters.AddRange(searchFilters ?? new SearchFilter[0]); }
-            public LogicalOperator LogicalOperator { get; set; }
-            public void Add(SearchFilter searchFilter) { filters.Add(searchFilter); }
-            public IEnumerator<SearchFilter> GetEnumerator() { return filters.GetEnumerator(); }
-            IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
-            internal override bool Matches(ServiceObject o) { return LogicalOperator == LogicalOperator.And ? filters.All(f => f.Matches(o)) : filters.Any(f => f.Matches(o)); }
-        }
     }
 
     /// <summary>One EWS endpoint and login. Every call checks the credentials against the mailbox's stored
@@ -321,7 +246,6 @@ namespace Microsoft.Exchange.WebServices.Data
             r.TotalCount = all.Count;
             foreach (var i in all.Skip(view.Offset).Take(view.PageSize)) r.Items.Add(i);
             r.MoreAvailable = view.Offset + r.Items.Count < all.Count;
-            r.NextPageOffset = r.MoreAvailable ? view.Offset + r.Items.Count : (int?)null;
             return r;
         }
 
@@ -330,13 +254,12 @@ namespace Microsoft.Exchange.WebServices.Data
         public FindFoldersResults FindFolders(FolderId parentFolderId, SearchFilter searchFilter, FolderView view)
         {
             var all = new List<Folder>();
-            Walk(Where(parentFolderId, Connect()), view.Traversal == FolderTraversal.Deep, all);
+            Walk(Where(parentFolderId, Connect()), all);
             all = all.Where(x => searchFilter == null || searchFilter.Matches(x)).ToList();
             var r = new FindFoldersResults();
             r.TotalCount = all.Count;
             foreach (var x in all.Skip(view.Offset).Take(view.PageSize)) r.Folders.Add(x);
             r.MoreAvailable = view.Offset + r.Folders.Count < all.Count;
-            r.NextPageOffset = r.MoreAvailable ? view.Offset + r.Folders.Count : (int?)null;
             return r;
         }
 
@@ -420,11 +343,7 @@ namespace Microsoft.Exchange.WebServices.Data
             var f = new Folder(this) { DisplayName = l.Rel == "" ? "Top of Information Store" : Uri.UnescapeDataString(segs.Last()) };
             f.Id = new FolderId(Enc("F", l.Mailbox, l.Rel));
             f.ParentFolderId = l.Rel == "" ? null : new FolderId(Enc("F", l.Mailbox, string.Join("/", segs.Take(segs.Length - 1))));
-            f.ChildFolderCount = SubDirs(l.Dir).Length;
             f.TotalCount = Directory.GetFiles(l.Dir, "*.json").Length;
-            var top = segs.FirstOrDefault();
-            f.FolderClass = top == null ? null : top == "Calendar" ? "IPF.Appointment" : top == "Contacts" ? "IPF.Contact" : top == "Tasks" ? "IPF.Task"
-                : top == "Notes" ? "IPF.StickyNote" : top == "Journal" ? "IPF.Journal" : "IPF.Note";
             return f;
         }
 
@@ -434,13 +353,12 @@ namespace Microsoft.Exchange.WebServices.Data
                 .OrderBy(n => Uri.UnescapeDataString(n), StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
-        void Walk(Loc l, bool deep, List<Folder> into)
+        void Walk(Loc l, List<Folder> into)
         {
             foreach (var n in SubDirs(l.Dir))
             {
                 var c = new Loc { Mailbox = l.Mailbox, Rel = l.Rel == "" ? n : l.Rel + "/" + n, Dir = Path.Combine(l.Dir, n) };
                 into.Add(ReadFolder(c));
-                if (deep) Walk(c, true, into);
             }
         }
 
@@ -455,7 +373,7 @@ namespace Microsoft.Exchange.WebServices.Data
             if (Directory.Exists(dir)) throw new ServiceResponseException(ServiceError.ErrorFolderExists, "A folder with the specified name already exists.");
             Directory.CreateDirectory(dir);
             var f = ReadFolder(new Loc { Mailbox = p.Mailbox, Rel = p.Rel == "" ? name : p.Rel + "/" + name, Dir = dir });
-            folder.Id = f.Id; folder.ParentFolderId = f.ParentFolderId; folder.FolderClass = f.FolderClass;
+            folder.Id = f.Id; folder.ParentFolderId = f.ParentFolderId;
         }
 
         Loc ItemLoc(ItemId id, out string stem)
@@ -515,14 +433,5 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         internal void UpdateItem(Item item) { string stem; var l = ItemLoc(item.Id, out stem); Write(item, l, stem); }
-
-        internal Item MoveItem(Item item, FolderId destination)
-        {
-            string stem; var from = ItemLoc(item.Id, out stem);
-            var to = Where(destination, Connect());
-            foreach (var ext in new[] { ".eml", ".json" })
-                if (File.Exists(Path.Combine(from.Dir, stem + ext))) File.Move(Path.Combine(from.Dir, stem + ext), Path.Combine(to.Dir, stem + ext));
-            return Fill(null, to, stem, PropertySet.FirstClassProperties, true);
-        }
     }
 }
