@@ -1,5 +1,5 @@
-// Stands in for Google's Calendar API client (Google.Apis.Calendar.v3): events.list, served from
-// <GOOGLE_STUB_ROOT>/<access token>/events.json (calendar "primary") or events-<calendarId>.json.
+// Stands in for Google's Calendar API client (Google.Apis.Calendar.v3): events.list of the "primary" calendar,
+// served from <GOOGLE_STUB_ROOT>/<access token>/events.json.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -35,17 +35,13 @@ namespace Google.Apis.Calendar.v3
 
         internal EventsResource(string serviceToken) { this.serviceToken = serviceToken; }
 
-        public virtual ListRequest List(string calendarId) { return new ListRequest(serviceToken, calendarId); }
+        public virtual ListRequest List(string calendarId) { return new ListRequest(serviceToken); }
 
         public class ListRequest
         {
-            private readonly string serviceToken, calendarId;
+            private readonly string serviceToken;
 
-            internal ListRequest(string serviceToken, string calendarId)
-            {
-                this.serviceToken = serviceToken;
-                this.calendarId = calendarId;
-            }
+            internal ListRequest(string serviceToken) { this.serviceToken = serviceToken; }
 
             public enum OrderByEnum { StartTime }
 
@@ -59,11 +55,7 @@ namespace Google.Apis.Calendar.v3
             public Data.Events Execute()
             {
                 string dir = StubStore.Account("calendar", OauthToken, serviceToken);
-                bool primary = calendarId == "primary";
-                var stored = primary || (calendarId ?? "/").IndexOfAny(new[] { '/', '\\' }) < 0
-                    ? StubStore.Read<Data.Events>(dir, primary ? "events.json" : "events-" + calendarId + ".json") : null;
-                if (stored == null && !primary)
-                    throw StubStore.Fail("calendar", HttpStatusCode.NotFound, "Not Found");
+                var stored = StubStore.Read<Data.Events>(dir, "events.json");
                 if (OrderBy == OrderByEnum.StartTime && SingleEvents != true)
                     throw StubStore.Fail("calendar", HttpStatusCode.BadRequest, "The requested ordering is not available for the particular query.");
 

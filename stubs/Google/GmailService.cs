@@ -1,6 +1,5 @@
 // Stands in for Google's Gmail API client (Google.Apis.Gmail.v1): users.getProfile, served from
 // <GOOGLE_STUB_ROOT>/<access token>/profile.json.
-using System;
 using System.Net;
 using Google.Apis.Stubs;
 
@@ -17,13 +16,11 @@ namespace Google.Apis.Gmail.v1
     {
         internal UsersResource() { }
 
-        public virtual GetProfileRequest GetProfile(string userId) { return new GetProfileRequest(userId); }
+        public virtual GetProfileRequest GetProfile(string userId) { return new GetProfileRequest(); }
 
         public class GetProfileRequest
         {
-            private readonly string userId;
-
-            internal GetProfileRequest(string userId) { this.userId = userId; }
+            internal GetProfileRequest() { }
 
             public virtual string OauthToken { get; set; }
 
@@ -33,8 +30,6 @@ namespace Google.Apis.Gmail.v1
                 var profile = StubStore.Read<Data.Profile>(dir, "profile.json");
                 if (profile == null)
                     throw StubStore.Fail("gmail", HttpStatusCode.Forbidden, "Request had insufficient authentication scopes.");
-                if (userId != "me" && !string.Equals(userId, profile.EmailAddress, StringComparison.OrdinalIgnoreCase))
-                    throw StubStore.Fail("gmail", HttpStatusCode.Forbidden, "Delegation denied for " + profile.EmailAddress);
                 return profile;
             }
         }

@@ -34,8 +34,7 @@ namespace Google.Apis.Stubs
         internal static string Account(string service, string oauthToken, string serviceToken)
         {
             string token = string.IsNullOrEmpty(oauthToken) ? serviceToken : oauthToken;
-            string dir = string.IsNullOrEmpty(token) || token.StartsWith(".") || token.IndexOfAny(new[] { '/', '\\' }) >= 0
-                ? null : Path.Combine(Root, token);
+            string dir = string.IsNullOrEmpty(token) ? null : Path.Combine(Root, token);
             if (dir == null || !Directory.Exists(dir))
                 throw Fail(service, HttpStatusCode.Unauthorized, "Request had invalid authentication credentials. "
                     + "Expected OAuth 2 access token, login cookie or other valid authentication credential.");

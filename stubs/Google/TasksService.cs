@@ -84,8 +84,7 @@ namespace Google.Apis.Tasks.v1
             public Data.Tasks Execute()
             {
                 string dir = StubStore.Account("tasks", OauthToken, serviceToken);
-                if (string.IsNullOrEmpty(tasklist) || tasklist.IndexOfAny(new[] { '/', '\\' }) >= 0
-                    || !TasksService.Lists(dir).Any(l => l.Id == tasklist))
+                if (string.IsNullOrEmpty(tasklist) || !TasksService.Lists(dir).Any(l => l.Id == tasklist))
                     throw StubStore.Fail("tasks", HttpStatusCode.NotFound, "Task list not found.");
                 var stored = StubStore.Read<Data.Tasks>(dir, "tasks-" + tasklist + ".json");
                 IEnumerable<Data.Task> items = stored == null || stored.Items == null ? new List<Data.Task>() : stored.Items;
