@@ -11,12 +11,11 @@ using Newtonsoft.Json;
 
 namespace Microsoft.Exchange.WebServices.Data
 {
-    public enum BodyType { HTML, Text }
-    public enum Importance { Low, Normal, High }
-    public enum Sensitivity { Normal, Personal, Private, Confidential }
-    public enum LegacyFreeBusyStatus { Free, Tentative, Busy, OOF, WorkingElsewhere, NoData }
-    public enum FileAsMapping { None, Surname, SurnameCommaGivenName, GivenNameSpaceSurname, Company, DisplayName }
-    public enum PhysicalAddressIndex { None, Business, Home, Other }
+    public enum Importance { }
+    public enum Sensitivity { }
+    public enum LegacyFreeBusyStatus { }
+    public enum FileAsMapping { }
+    public enum PhysicalAddressIndex { }
     public enum EmailAddressKey { EmailAddress1, EmailAddress2, EmailAddress3 }
     public enum PhoneNumberKey
     {
@@ -32,25 +31,18 @@ namespace Microsoft.Exchange.WebServices.Data
     public sealed class StringList : List<string>
     {
         public StringList() { }
-        public StringList(IEnumerable<string> strings) : base(strings) { }
     }
 
     public sealed class MessageBody
     {
-        public MessageBody() { }
-        public MessageBody(string text) : this(BodyType.HTML, text) { }
-        public MessageBody(BodyType bodyType, string text) { BodyType = bodyType; Text = text; }
-        public BodyType BodyType { get; set; }
+        public MessageBody(string text) { Text = text; }
         public string Text { get; set; }
         public static implicit operator MessageBody(string textBody) { return new MessageBody(textBody); }
-        public override string ToString() { return Text; }
     }
 
     public sealed class MimeContent
     {
-        public MimeContent() { }
-        public MimeContent(string characterSet, byte[] content) { CharacterSet = characterSet; Content = content; }
-        public string CharacterSet { get; set; }
+        public MimeContent(string characterSet, byte[] content) { Content = content; }
         public byte[] Content { get; set; }
     }
 
@@ -74,7 +66,6 @@ namespace Microsoft.Exchange.WebServices.Data
             get { return entries[key]; }
             set { if (value == null) entries.Remove(key); else entries[key] = value; }
         }
-        public bool TryGetValue(PhoneNumberKey key, out string phoneNumber) { return entries.TryGetValue(key, out phoneNumber); }
     }
 
     public sealed class EmailAddressDictionary
@@ -86,7 +77,6 @@ namespace Microsoft.Exchange.WebServices.Data
             get { return entries[key]; }
             set { if (value == null) entries.Remove(key); else entries[key] = value; }
         }
-        public bool TryGetValue(EmailAddressKey key, out EmailAddress emailAddress) { return entries.TryGetValue(key, out emailAddress); }
     }
 
     public abstract class ServiceObject
@@ -104,11 +94,8 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public Folder(ExchangeService service) : base(service) { }
         public FolderId Id { get; internal set; }
-        public FolderId ParentFolderId { get; internal set; }
         public string DisplayName { get; set; }
-        public int TotalCount { get; internal set; }
         public static Folder Bind(ExchangeService service, FolderId id) { return service.BindFolder(id); }
-        public static Folder Bind(ExchangeService service, FolderId id, PropertySet propertySet) { return service.BindFolder(id); }
         public void Save(FolderId parentFolderId) { Service.SaveFolder(this, parentFolderId); }
     }
 
@@ -118,7 +105,6 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         internal Item(ExchangeService service) : base(service) { ExtendedProperties = new ExtendedPropertyCollection(); }
         [JsonIgnore] public ItemId Id { get; internal set; }
-        [JsonIgnore] public FolderId ParentFolderId { get; internal set; }
         [JsonIgnore] public MimeContent MimeContent { get; set; }
         [JsonIgnore] public ExtendedPropertyCollection ExtendedProperties { get; private set; }
         [JsonProperty("MimeContent")] MimeContent StoredMime { get { return this is EmailMessage ? null : MimeContent; } set { MimeContent = value; } }
@@ -140,7 +126,6 @@ namespace Microsoft.Exchange.WebServices.Data
         [JsonProperty] public DateTime DateTimeReceived { get; internal set; }
         [JsonProperty] public int Size { get; internal set; }
 
-        public static Item Bind(ExchangeService service, ItemId id) { return service.BindItem(id, PropertySet.FirstClassProperties); }
         public static Item Bind(ExchangeService service, ItemId id, PropertySet propertySet) { return service.BindItem(id, propertySet); }
         public void Load() { Load(PropertySet.FirstClassProperties); }
         public void Load(PropertySet propertySet) { Service.LoadItem(this, propertySet); }
@@ -198,7 +183,6 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public EmailMessage(ExchangeService service) : base(service) { }
         public EmailAddress From { get; set; }
-        public static new EmailMessage Bind(ExchangeService service, ItemId id) { return (EmailMessage)service.BindItem(id, PropertySet.FirstClassProperties); }
         public static new EmailMessage Bind(ExchangeService service, ItemId id, PropertySet propertySet) { return (EmailMessage)service.BindItem(id, propertySet); }
 
         internal override void BeforeSave()

@@ -25,7 +25,6 @@ namespace System.Management.Automation
         public PSObject() { }
         public PSObject(object obj) { BaseObject = obj; }
         public object BaseObject { get; private set; }
-        public override string ToString() { return BaseObject == null ? "" : BaseObject.ToString(); }
     }
 
     public class AuthorizationManager { public AuthorizationManager(string shellId) { } }
@@ -60,7 +59,7 @@ namespace System.Management.Automation
     }
 
     /// <summary>Errors of an invocation are added to Streams.Error and stay there across invocations.</summary>
-    public sealed class PowerShell : IDisposable
+    public sealed class PowerShell
     {
         PowerShell() { Commands = new PSCommand(); Streams = new PSDataStreams(); }
         public static PowerShell Create() { return new PowerShell(); }
@@ -75,8 +74,6 @@ namespace System.Management.Automation
             Runspace.Run(Commands.Commands, output, Streams.Error);
             return output;
         }
-
-        public void Dispose() { }
     }
 }
 
@@ -95,9 +92,8 @@ namespace System.Management.Automation.Runspaces
 
     public sealed class WSManConnectionInfo : RunspaceConnectionInfo
     {
-        public WSManConnectionInfo(Uri uri, string shellUri, PSCredential credential) { ConnectionUri = uri; ShellUri = shellUri; Credential = credential; }
+        public WSManConnectionInfo(Uri uri, string shellUri, PSCredential credential) { ConnectionUri = uri; Credential = credential; }
         public Uri ConnectionUri { get; set; }
-        public string ShellUri { get; set; }
         public PSCredential Credential { get; set; }
         public AuthenticationMechanism AuthenticationMechanism { get; set; }
         public bool SkipRevocationCheck { get; set; }

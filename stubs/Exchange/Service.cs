@@ -16,21 +16,19 @@ using Newtonsoft.Json.Linq;
 namespace Microsoft.Exchange.WebServices.Data
 {
     public enum ExchangeVersion { Exchange2013_SP1 }
-    public enum ConnectingIdType { PrincipalName, SID, SmtpAddress }
-    public enum ConflictResolutionMode { NeverOverwrite, AutoResolve, AlwaysOverwrite }
+    public enum ConnectingIdType { SmtpAddress }
+    public enum ConflictResolutionMode { AlwaysOverwrite }
     public enum BasePropertySet { IdOnly, FirstClassProperties }
-    public enum WellKnownFolderName { Calendar, Contacts, DeletedItems, Drafts, Inbox, Journal, Notes, Outbox, SentItems, Tasks, MsgFolderRoot, Root, JunkEmail }
+    public enum WellKnownFolderName { Calendar, Contacts, Drafts, Inbox, Tasks, MsgFolderRoot }
     public enum MapiPropertyType { Integer }
     public enum DefaultExtendedPropertySet { PublicStrings }
-    public enum ServiceError { ErrorFolderExists, ErrorFolderNotFound, ErrorInvalidIdMalformed, ErrorItemNotFound, ErrorNonExistentMailbox }
 
     public class ServiceLocalException : Exception { public ServiceLocalException(string message) : base(message) { } }
     public class ServiceRemoteException : Exception { public ServiceRemoteException(string message, Exception innerException) : base(message, innerException) { } }
     public class ServiceRequestException : ServiceRemoteException { public ServiceRequestException(string message, Exception innerException) : base(message, innerException) { } }
     public class ServiceResponseException : ServiceRemoteException
     {
-        internal ServiceResponseException(ServiceError code, string message) : base(message, null) { ErrorCode = code; }
-        public ServiceError ErrorCode { get; private set; }
+        internal ServiceResponseException(string message) : base(message, null) { }
     }
 
     public abstract class ExchangeCredentials { }
@@ -43,27 +41,21 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public sealed class ImpersonatedUserId
     {
-        public ImpersonatedUserId(ConnectingIdType idType, string id) { IdType = idType; Id = id; }
-        public ConnectingIdType IdType { get; set; }
+        public ImpersonatedUserId(ConnectingIdType idType, string id) { Id = id; }
         public string Id { get; set; }
     }
 
     public sealed class Mailbox
     {
-        public Mailbox() { }
         public Mailbox(string smtpAddress) { Address = smtpAddress; }
         public string Address { get; set; }
         public static implicit operator Mailbox(string smtpAddress) { return new Mailbox(smtpAddress); }
-        public override string ToString() { return Address; }
     }
 
     public abstract class ServiceId
     {
         internal ServiceId(string uniqueId) { UniqueId = uniqueId; }
         public string UniqueId { get; internal set; }
-        public override string ToString() { return UniqueId; }
-        public override bool Equals(object obj) { return obj is ServiceId o && o.GetType() == GetType() && o.ToString() == ToString(); }
-        public override int GetHashCode() { return (ToString() ?? "").GetHashCode(); }
     }
 
     public sealed class ItemId : ServiceId
@@ -81,7 +73,6 @@ namespace Microsoft.Exchange.WebServices.Data
         public Mailbox Mailbox { get; private set; }
         public static implicit operator FolderId(string uniqueId) { return new FolderId(uniqueId); }
         public static implicit operator FolderId(WellKnownFolderName folderName) { return new FolderId(folderName); }
-        public override string ToString() { return UniqueId ?? FolderName + (Mailbox == null ? "" : " (" + Mailbox.Address + ")"); }
     }
 
     public abstract class PropertyDefinitionBase { internal abstract string Key { get; } }
@@ -140,16 +131,10 @@ namespace Microsoft.Exchange.WebServices.Data
         public static readonly PropertySet IdOnly = new PropertySet(BasePropertySet.IdOnly);
         public static readonly PropertySet FirstClassProperties = new PropertySet(BasePropertySet.FirstClassProperties);
         readonly List<PropertyDefinitionBase> list = new List<PropertyDefinitionBase>();
-        public PropertySet() : this(BasePropertySet.IdOnly) { }
-        public PropertySet(params PropertyDefinitionBase[] additionalProperties) : this(BasePropertySet.IdOnly, additionalProperties) { }
         public PropertySet(BasePropertySet basePropertySet, params PropertyDefinitionBase[] additionalProperties)
         {
-            BasePropertySet = basePropertySet;
             list.AddRange(additionalProperties ?? new PropertyDefinitionBase[0]);
         }
-        public BasePropertySet BasePropertySet { get; set; }
-        public int Count { get { return list.Count; } }
-        public void Add(PropertyDefinitionBase property) { list.Add(property); }
         public IEnumerator<PropertyDefinitionBase> GetEnumerator() { return list.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         internal bool Has(PropertyDefinitionBase p) { return list.Any(x => x.Key == p.Key); }
@@ -157,7 +142,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public abstract class PagedView
     {
-        internal PagedView(int pageSize, int offset) { PageSize = pageSize; Offset = offset; }
+        internal PagedView(int pageSize) { PageSize = pageSize; }
         public int PageSize { get; set; }
         public int Offset { get; set; }
         public PropertySet PropertySet { get; set; }
@@ -165,14 +150,12 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public sealed class ItemView : PagedView
     {
-        public ItemView(int pageSize) : base(pageSize, 0) { }
-        public ItemView(int pageSize, int offset) : base(pageSize, offset) { }
+        public ItemView(int pageSize) : base(pageSize) { }
     }
 
     public sealed class FolderView : PagedView
     {
-        public FolderView(int pageSize) : base(pageSize, 0) { }
-        public FolderView(int pageSize, int offset) : base(pageSize, offset) { }
+        public FolderView(int pageSize) : base(pageSize) { }
     }
 
     public sealed class FindItemsResults<TItem> : IEnumerable<TItem> where TItem : Item
@@ -189,8 +172,6 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         internal FindFoldersResults() { Folders = new Collection<Folder>(); }
         public Collection<Folder> Folders { get; private set; }
-        public bool MoreAvailable { get; internal set; }
-        public int TotalCount { get; internal set; }
         public IEnumerator<Folder> GetEnumerator() { return Folders.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
@@ -257,9 +238,7 @@ namespace Microsoft.Exchange.WebServices.Data
             Walk(Where(parentFolderId, Connect()), all);
             all = all.Where(x => searchFilter == null || searchFilter.Matches(x)).ToList();
             var r = new FindFoldersResults();
-            r.TotalCount = all.Count;
             foreach (var x in all.Skip(view.Offset).Take(view.PageSize)) r.Folders.Add(x);
-            r.MoreAvailable = view.Offset + r.Folders.Count < all.Count;
             return r;
         }
 
@@ -289,7 +268,7 @@ namespace Microsoft.Exchange.WebServices.Data
                 throw new ServiceRequestException("The request failed. The remote server returned an error: (401) Unauthorized.",
                     new WebException("The remote server returned an error: (401) Unauthorized.", WebExceptionStatus.ProtocolError));
             if (ImpersonatedUserId == null) return me;
-            return Store.Find(host, ImpersonatedUserId.Id) ?? throw new ServiceResponseException(ServiceError.ErrorNonExistentMailbox, "The SMTP address has no mailbox associated with it.");
+            return Store.Find(host, ImpersonatedUserId.Id) ?? throw new ServiceResponseException("The SMTP address has no mailbox associated with it.");
         }
 
         static string Enc(params string[] parts) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", parts))); }
@@ -298,7 +277,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             string[] p = null;
             try { p = Encoding.UTF8.GetString(Convert.FromBase64String(id)).Split('\n'); } catch (FormatException) { }
-            if (p == null || p.Length != count || p[0] != tag) throw new ServiceResponseException(ServiceError.ErrorInvalidIdMalformed, "Id is malformed.");
+            if (p == null || p.Length != count || p[0] != tag) throw new ServiceResponseException("Id is malformed.");
             return p;
         }
 
@@ -306,21 +285,18 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             switch (n)
             {
-                case WellKnownFolderName.SentItems: return "Sent Items";
-                case WellKnownFolderName.DeletedItems: return "Deleted Items";
-                case WellKnownFolderName.JunkEmail: return "Junk Email";
-                case WellKnownFolderName.MsgFolderRoot: case WellKnownFolderName.Root: return "";
+                case WellKnownFolderName.MsgFolderRoot: return "";
                 default: return n.ToString();
             }
         }
 
         Loc Open(string mailbox, string rel)
         {
-            if (!Store.Exists(Host, mailbox)) throw new ServiceResponseException(ServiceError.ErrorNonExistentMailbox, "The SMTP address has no mailbox associated with it.");
+            if (!Store.Exists(Host, mailbox)) throw new ServiceResponseException("The SMTP address has no mailbox associated with it.");
             var mdir = Store.MailboxDir(Host, mailbox);
             Store.EnsureFolders(mdir);
             var dir = rel == "" ? mdir : Path.Combine(mdir, rel);
-            if (!Directory.Exists(dir)) throw new ServiceResponseException(ServiceError.ErrorFolderNotFound, "The specified folder could not be found in the store.");
+            if (!Directory.Exists(dir)) throw new ServiceResponseException("The specified folder could not be found in the store.");
             return new Loc { Mailbox = mailbox, Rel = rel, Dir = dir };
         }
 
@@ -342,8 +318,6 @@ namespace Microsoft.Exchange.WebServices.Data
             var segs = l.Rel.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             var f = new Folder(this) { DisplayName = l.Rel == "" ? "Top of Information Store" : Uri.UnescapeDataString(segs.Last()) };
             f.Id = new FolderId(Enc("F", l.Mailbox, l.Rel));
-            f.ParentFolderId = l.Rel == "" ? null : new FolderId(Enc("F", l.Mailbox, string.Join("/", segs.Take(segs.Length - 1))));
-            f.TotalCount = Directory.GetFiles(l.Dir, "*.json").Length;
             return f;
         }
 
@@ -370,10 +344,10 @@ namespace Microsoft.Exchange.WebServices.Data
             var p = Where(parent, Connect());
             var name = Escape(folder.DisplayName);
             var dir = Path.Combine(p.Dir, name);
-            if (Directory.Exists(dir)) throw new ServiceResponseException(ServiceError.ErrorFolderExists, "A folder with the specified name already exists.");
+            if (Directory.Exists(dir)) throw new ServiceResponseException("A folder with the specified name already exists.");
             Directory.CreateDirectory(dir);
             var f = ReadFolder(new Loc { Mailbox = p.Mailbox, Rel = p.Rel == "" ? name : p.Rel + "/" + name, Dir = dir });
-            folder.Id = f.Id; folder.ParentFolderId = f.ParentFolderId;
+            folder.Id = f.Id;
         }
 
         Loc ItemLoc(ItemId id, out string stem)
@@ -383,7 +357,7 @@ namespace Microsoft.Exchange.WebServices.Data
             var l = Open(p[1], p[2]);
             stem = p[3];
             if (!File.Exists(Path.Combine(l.Dir, stem + ".json")))
-                throw new ServiceResponseException(ServiceError.ErrorItemNotFound, "The specified object was not found in the store.");
+                throw new ServiceResponseException("The specified object was not found in the store.");
             return l;
         }
 
@@ -404,7 +378,6 @@ namespace Microsoft.Exchange.WebServices.Data
             using (var r = o.CreateReader()) JsonSerializer.Create(Json).Populate(r, item);
             item.Service = this;
             item.Id = new ItemId(Enc("I", l.Mailbox, l.Rel, stem));
-            item.ParentFolderId = new FolderId(Enc("F", l.Mailbox, l.Rel));
             bool mime = load && set != null && set.Has(ItemSchema.MimeContent);
             if (item is EmailMessage) item.MimeContent = mime ? new MimeContent("UTF-8", File.ReadAllBytes(path + ".eml")) : null;
             else if (!mime) item.MimeContent = null;
@@ -429,7 +402,6 @@ namespace Microsoft.Exchange.WebServices.Data
             Write(item, l, stem);
             item.Service = this;
             item.Id = new ItemId(Enc("I", l.Mailbox, l.Rel, stem));
-            item.ParentFolderId = new FolderId(Enc("F", l.Mailbox, l.Rel));
         }
 
         internal void UpdateItem(Item item) { string stem; var l = ItemLoc(item.Id, out stem); Write(item, l, stem); }
