@@ -30,17 +30,12 @@ namespace Migrattion_Scheduler.Helper
             {
                 var domain = model.DomainDetails;
                 var useAdmin = domain != null && (model.IsSource ? domain.EnableSourceGlobalAdmin : domain.EnableTargetGlobalAdmin);
-                var service = new ExchangeService(ExchangeVersion.Exchange2013_SP1) { Url = new Uri(model.EWSUrl) };
+                var service = !useAdmin ? Connect(model.EWSUrl, model.MailboxAddress, model.MailboxPassword)
+                    : model.IsSource ? Connect(model.EWSUrl, domain.EWSSourceServerEmail, domain.EWSSourceServerPassword)
+                    : Connect(model.EWSUrl, domain.EWSTargetServerEmail, domain.EWSTargetServerPassword);
                 if (useAdmin)
                 {
-                    service.Credentials = model.IsSource
-                        ? new WebCredentials(domain.EWSSourceServerEmail, domain.EWSSourceServerPassword)
-                        : new WebCredentials(domain.EWSTargetServerEmail, domain.EWSTargetServerPassword);
                     service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, model.MailboxAddress);
-                }
-                else
-                {
-                    service.Credentials = new WebCredentials(model.MailboxAddress, model.MailboxPassword);
                 }
                 Folder.Bind(service, WellKnownFolderName.MsgFolderRoot);
                 return service;
