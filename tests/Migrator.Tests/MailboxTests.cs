@@ -126,13 +126,12 @@ namespace Migrator.Tests
             var mailbox = _app.AddMailbox(_app.ImapDomain("mb5.test"), "eva@mb5.test", null);
             var browser = _app.Admin();
 
-            var text = new ConfigurationBusinessLayer().GetEmailConfig(2).Value.Replace("@mailbox", "eva@mb5.test");
             Assert.Equal("true", WebApp.Get(browser, "/Mailbox/SendEmail/" + mailbox.MailboxId));
-            Assert.Contains(text.Replace("@url", _app.Url), _app.MailTo("eva@mb5.test"));
+            Assert.Contains(WebApp.NoticeText(false, "eva@mb5.test", _app.Url), _app.MailTo("eva@mb5.test"));
             Assert.Equal("True", WebApp.FindMailbox("eva@mb5.test").SendNotification);
 
             Assert.Equal("{\"status\":true}", WebApp.Get(browser, "/Mailbox/SendUnverifiedEmail?mailboxAddress=eva@mb5.test&guid=g5&IsAuth=True"));
-            Assert.Contains(text.Replace("@url", _app.Url + "/Home/Login/g5"), _app.MailTo("eva@mb5.test"));
+            Assert.Contains(WebApp.NoticeText(false, "eva@mb5.test", _app.Url + "/Home/Login/g5"), _app.MailTo("eva@mb5.test"));
         }
 
         [Fact]
@@ -290,12 +289,12 @@ namespace Migrator.Tests
         [Fact]
         public void FailedEwsEmailsAreListedRetriedAndIgnored()
         {
-            _app.ExchangeMailbox("src11.test", "ola@mb11e.test", "pw");
+            var source = _app.ExchangeMailbox("src11.test", "ola@mb11e.test", "pw");
             _app.ExchangeMailbox("ex11.test", "ola@mb11e.test", "pw");
             var domain = _app.EwsDomain("mb11e.test", "src11.test", "ex11.test");
             var mailbox = _app.AddMailbox(domain, "ola@mb11e.test", "pw");
-            var retry = WebApp.FailedExchangeMessage("src11.test", "ola@mb11e.test", "pw", "Retry me");
-            var ignore = WebApp.FailedExchangeMessage("src11.test", "ola@mb11e.test", "pw", "Ignore me");
+            var retry = WebApp.FailedExchangeMessage(source, "Retry me");
+            var ignore = WebApp.FailedExchangeMessage(source, "Ignore me");
             var record = WebApp.Progress(mailbox, "Inbox", 2, 0, 2);
             var browser = _app.Admin();
             var failed = "/Mailbox/GetFailedEmailsStats?recordId=" + record + "&mailboxId=" + mailbox.MailboxId;

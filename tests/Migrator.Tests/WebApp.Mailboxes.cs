@@ -83,7 +83,7 @@ namespace Migrator.Tests
         /// <summary>Appends a message to the dovecot user's INBOX; returns its UID.</summary>
         public string ImapMessage(string user, string password, string subject)
         {
-            var client = new S22.Imap.ImapClient("127.0.0.1", ImapPort, user, password, S22.Imap.AuthMethod.Login, false);
+            var client = Imap(user, password);
             int size;
             client.StoreMessage(new MailMessage("sender@example.test", user, subject, "Body"), out size, "", false, "INBOX");
             var uid = client.Search(S22.Imap.SearchCondition.All(), "INBOX").Max();
@@ -93,17 +93,16 @@ namespace Migrator.Tests
 
         public string[] ImapSubjects(string user, string password)
         {
-            var client = new S22.Imap.ImapClient("127.0.0.1", ImapPort, user, password, S22.Imap.AuthMethod.Login, false);
+            var client = Imap(user, password);
             var subjects = client.GetMessages(client.Search(S22.Imap.SearchCondition.All(), "INBOX"), S22.Imap.FetchOptions.HeadersOnly).Select(m => m.Subject).ToArray();
             client.Logout();
             return subjects;
         }
 
         /// <summary>A message in the Exchange mailbox's Inbox that the scheduler marked failed; returns its id.</summary>
-        public static string FailedExchangeMessage(string host, string address, string password, string subject)
+        public static string FailedExchangeMessage(ExchangeService service, string subject)
         {
-            var service = new ExchangeService { Url = new Uri("https://" + host + "/EWS/Exchange.asmx"), Credentials = new WebCredentials(address, password) };
-            var mime = "From: sender@example.test\r\nTo: " + address + "\r\nSubject: " + subject + "\r\nDate: Mon, 2 Mar 2026 10:00:00 +0000\r\n\r\nBody";
+            var mime = "From: sender@example.test\r\nSubject: " + subject + "\r\nDate: Mon, 2 Mar 2026 10:00:00 +0000\r\n\r\nBody";
             var message = new EmailMessage(service) { MimeContent = new MimeContent("UTF-8", Encoding.UTF8.GetBytes(mime)) };
             message.Save(new FolderId(WellKnownFolderName.Inbox));
             new Migrator3.Helpers.EWS().SetEmailStatus(service, new[] { message.Id }, (int)EmailStatus.Failed);
