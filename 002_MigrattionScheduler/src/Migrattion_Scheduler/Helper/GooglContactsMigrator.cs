@@ -18,7 +18,7 @@ namespace Migrattion_Scheduler.Helper
             try
             {
                 var service = Targetservice;
-                string apiUrl = "https://people.googleapis.com/v1/people/me/connections?personFields=names,emailAddresses&pageSize=2000";
+                string apiUrl = "https://people.googleapis.com/v1/people/me/connections?personFields=names,emailAddresses,organizations,occupations,nicknames,birthdays&pageSize=2000";
 
                 string json = FetchDataFromApi(apiUrl, accessToken);
 
@@ -70,7 +70,7 @@ namespace Migrattion_Scheduler.Helper
                         {
                             foreach (var jobt in jobTitle)
                             {
-                                Des = jobt["title"]?.ToString();
+                                Des = jobt["value"]?.ToString();
                             }
                         }
 
@@ -90,7 +90,7 @@ namespace Migrattion_Scheduler.Helper
                         {
                             foreach (var birthda in birthday)
                             {
-                                Dob = birthda["date"]?.ToString();
+                                Dob = birthda["date"]?["year"] + "-" + birthda["date"]?["month"] + "-" + birthda["date"]?["day"];
                             }
                         }
 
