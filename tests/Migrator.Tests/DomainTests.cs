@@ -58,6 +58,9 @@ namespace Migrator.Tests
             id = new DomainBusinessLayer().GetDomainIdByServerNames("add2.test");
             Assert.Equal(new[] { "2|True" }, WebApp.Sql("select u.RoleId, p.Permission from tblDomains d join tblSystemUsers u on u.UserId = d.AdminId join tblDomainPermissions p on p.UserId = u.UserId and p.DomainId = d.DomainId where d.DomainId = @0 and u.UserName = @1", id, "boss1"));
             Assert.NotNull(Task("add2.test"));
+
+            new DomainBusinessLayer().AddUpdate(new Domain { DomainName = "add3.test", MigrationType = MigrationType.EWS, TargetFolderPrefix = "old", ConcurrentMailboxSize = 50 });
+            Assert.Equal(new[] { "1|old|50" }, WebApp.Sql("select MigrationType, TargetFolderPrefix, ConcurrentMailboxSize from tblDomains where DomainName = @0", "add3.test"));
         }
 
         [Fact]
@@ -74,6 +77,11 @@ namespace Migrator.Tests
             Assert.Equal("/Home/Login", WebApp.RedirectOf(domainAdmin, "/Domain/AddDomain"));
             Assert.Equal(HttpStatusCode.OK, domainAdmin.GetAsync("/Domain/EditDomainConfig/" + id).Result.StatusCode);
             Assert.Equal("/", WebApp.RedirectOf(domainAdmin, "/Domain/EditDomainConfig/" + other));
+            // nor may it change that domain's settings by posting them
+            WebApp.PostConfiguration(domainAdmin, "/Domain/EditDomainConfig/" + other, id, "DomainId", other.ToString(), "SourceServer", "127.0.0.1", "SourceServerPort", _port,
+                "TargetServer", "127.0.0.1", "TargetServerPort", _port, "Is360", "true", "TargetFolderPrefix", "mine");
+            Assert.Equal(new[] { "notyours.test||" }, WebApp.Sql("select DomainName, SourceServer, TargetFolderPrefix from tblDomains where DomainId = @0", other));
+            Assert.Contains("\"data\":false", WebApp.PostConfiguration(domainAdmin, "/Domain/VerifySourceServer", id, "DomainId", other.ToString(), "SourceServer", "127.0.0.1", "SourceServerPort", _port));
             Assert.Contains("<h2>Log in</h2>", WebApp.Get(_app.Browser(), "/Domain/EditDomainConfig/" + id));
         }
 
@@ -166,6 +174,9 @@ namespace Migrator.Tests
             var d = new DomainBusinessLayer().GetDomain(id);
             Assert.Equal("new|Secret1", d.TargetFolderPrefix + "|" + d.TargetExchangePassword);
             Assert.Single(WebApp.Sql("select 1 from tblAuditLogs where ActionName = @0 and ActionOn = @1", "Update Domain", "whole.test"));
+
+            Assert.Contains("The Exchange admin user name or password is wrong.", Send("/Domain/EditDomainConfig/" + id, id, "TargetExchangePassword", "Wrong1", "Confirmpassword", "Wrong1"));
+            Assert.Equal("Secret1", new DomainBusinessLayer().GetDomain(id).TargetExchangePassword);
         }
 
         [Fact]
@@ -205,7 +216,10 @@ namespace Migrator.Tests
             var id = Add("gone.test", "Username", "goneadmin", "password", "pw");
             new MailboxBusinessLayer().AddMailbox(new Mailbox { DomainId = id, MailboxAddress = "a@gone.test", MailboxPassword = "pw" });
 
-            Assert.Equal("true", WebApp.Get(_admin, "/Domain/DeleteDomain/" + id));
+            // a link (a GET) deletes nothing; the dashboard's button posts with its token
+            Assert.Equal(HttpStatusCode.NotFound, _admin.GetAsync("/Domain/DeleteDomain/" + id).Result.StatusCode);
+            Assert.Equal(new[] { "False" }, WebApp.Sql("select IsDeleted from tblDomains where DomainId = @0", id));
+            Assert.Equal("true", WebApp.Post(_admin, "/Domain/DeleteDomain/" + id, "__RequestVerificationToken", WebApp.Token(_admin, "/Home/Index")));
             Assert.Equal(new[] { "True|True|True|True" }, WebApp.Sql("select d.IsDeleted, m.IsDeleted, u.IsDeleted, p.IsDeleted from tblDomains d join tblMailboxes m on m.DomainId = d.DomainId join tblSystemUsers u on u.UserId = d.AdminId join tblDomainPermissions p on p.DomainId = d.DomainId where d.DomainId = @0", id));
             Assert.Single(WebApp.Sql("select 1 from tblAuditLogs where ActionName = @0 and ActionOn = @1", "Delete Domain", "gone.test"));
             Assert.Equal("[]", WebApp.Get(_admin, "/Home/LoadDomain?search=gone&page=1&pageSize=10"));
@@ -216,8 +230,11 @@ namespace Migrator.Tests
         {
             var open = Add("menu1.test");
             WebApp.Get(_admin, "/Domain/CompleteDomain/" + Add("menu2.test"));
+            var domains = new DomainBusinessLayer();
+            domains.AddUpdate(new Domain { DomainName = "<i>menu3</i>.test" });
             var menu = JsonConvert.DeserializeObject<string[]>(WebApp.Get(_admin, "/Domain/ListDomains"));
             Assert.Contains("<li><a href=\"/Mailbox/AddMailbox/" + open + "\">menu1.test</a></li>", menu);
+            Assert.Contains("<li><a href=\"/Mailbox/AddMailbox/" + domains.GetDomainIdByServerNames("<i>menu3</i>.test") + "\">&lt;i&gt;menu3&lt;/i&gt;.test</a></li>", menu);
             Assert.DoesNotContain(menu, m => m.Contains("menu2.test"));
         }
 

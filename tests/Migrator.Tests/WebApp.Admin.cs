@@ -25,6 +25,12 @@ namespace Migrator.Tests
             return browser.GetAsync(path).Result.Headers.Location?.OriginalString;
         }
 
+        /// <summary>The anti-forgery token of the page at path, which its scripts post.</summary>
+        public static string Token(HttpClient browser, string path)
+        {
+            return Regex.Match(Get(browser, path), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        }
+
         /// <summary>Posts the domain configuration page's whole form, as its buttons and scripts do, with some fields changed.</summary>
         public static string PostConfiguration(HttpClient browser, string path, int id, params string[] changes)
         {

@@ -129,6 +129,16 @@ namespace Migrator3.Controllers
         }
 
         /// <summary>
+        /// Whether the logged-in admin may change the domain: a super admin every domain, a domain admin only
+        /// those it has the permission on.
+        /// </summary>
+        private bool MayChange(int domainId)
+        {
+            return Convert.ToInt32(this.Session["RoleId"]) == (int)UserRoleType.SuperAdmin
+                || _domainPermissionBusinessLayer.Value.CheckPermission(domainId, Convert.ToInt32(this.Session["UserId"]));
+        }
+
+        /// <summary>
         /// The verify source server.
         /// </summary>
         /// <param name="domain">
@@ -141,6 +151,10 @@ namespace Migrator3.Controllers
         [ValidateAntiForgeryToken]
         public JsonResult VerifySourceServer(Domain domain)
         {
+            if (!this.MayChange(domain.DomainId))
+            {
+                return this.Json(new { data = false }, JsonRequestBehavior.AllowGet);
+            }
             var currentDomain = _domainBusinessLayer.Value.GetDomain(domain.DomainId);
             string message;
             switch (currentDomain.MigrationType)
@@ -213,6 +227,10 @@ namespace Migrator3.Controllers
         [ValidateAntiForgeryToken]
         public JsonResult SetMailboxMigrationType(Domain domain)
         {
+            if (!this.MayChange(domain.DomainId))
+            {
+                return this.Json(new { data = false }, JsonRequestBehavior.AllowGet);
+            }
             var currentDomain = _domainBusinessLayer.Value.GetDomain(domain.DomainId);
             currentDomain.MigrationType = domain.MigrationType;
 
@@ -241,6 +259,10 @@ namespace Migrator3.Controllers
         [ValidateAntiForgeryToken]
         public JsonResult VerifyTargetServer(Domain domain)
         {
+            if (!this.MayChange(domain.DomainId))
+            {
+                return this.Json(new { data = false }, JsonRequestBehavior.AllowGet);
+            }
             var currentDomain = _domainBusinessLayer.Value.GetDomain(domain.DomainId);
 
             string message;
@@ -511,7 +533,7 @@ namespace Migrator3.Controllers
             }
             catch
             {
-                return new List<DetailKeyValuePairModel>();
+                return null;
             }
         }
 
@@ -530,7 +552,7 @@ namespace Migrator3.Controllers
         [HttpPost]
         public ActionResult EditDomainConfig(string id, Domain d)
         {
-            if (id == null)
+            if (id == null || !this.MayChange(Convert.ToInt32(id)) || !this.MayChange(d.DomainId))
             {
                 return this.RedirectToAction("Index", "Home");
             }
@@ -575,9 +597,9 @@ namespace Migrator3.Controllers
                     {
 
                         result1 = _domainBusinessLayer.Value.VerifyExchangeCredentials(
-                        currentdomain.TargetServer,
-                        currentdomain.TargetExchangeUserName,
-                        currentdomain.TargetExchangePassword,
+                        d.TargetServer,
+                        d.TargetExchangeUserName,
+                        d.TargetExchangePassword,
                         currentdomain.DomainId);
                     }
                     if (result1 == "Verified")
@@ -610,7 +632,8 @@ namespace Migrator3.Controllers
         /// <returns>
         /// The <see cref="JsonResult"/>.
         /// </returns>
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteDomain(string id)
         {
             if (id == null)
@@ -751,7 +774,7 @@ namespace Migrator3.Controllers
         public JsonResult ListDomains()
         {
             var domainView = _domainBusinessLayer.Value.ListDomains(0, null, 0, 1, int.MaxValue - 1).Where(a => a.DomainState != "Completed").ToList();
-            var data = domainView.Select(domainView1 => "<li><a href=\"/Mailbox/AddMailbox/" + domainView1.DomainId + "\">" + domainView1.DomainName + "</a></li>").ToList();
+            var data = domainView.Select(domainView1 => "<li><a href=\"/Mailbox/AddMailbox/" + domainView1.DomainId + "\">" + System.Web.HttpUtility.HtmlEncode(domainView1.DomainName) + "</a></li>").ToList();
             var res = this.Json(data, JsonRequestBehavior.AllowGet);
             return res;
         }
@@ -759,6 +782,10 @@ namespace Migrator3.Controllers
         [HttpPost]
         public JsonResult SaveConcurrentmailboxes(string id, Domain d)
         {
+            if (!this.MayChange(d.DomainId))
+            {
+                return this.Json(new { data = false }, JsonRequestBehavior.AllowGet);
+            }
             var domain = d;
             var userData = _domainBusinessLayer.Value.GetDomain(domain.DomainId);
             userData.ConcurrentMailboxes = domain.ConcurrentMailboxes;
@@ -794,6 +821,7 @@ namespace Migrator3.Controllers
             }
             catch (Exception)
             {
+                return this.Json(new { data = false }, JsonRequestBehavior.AllowGet);
             }
             }
 

@@ -44,12 +44,9 @@ namespace Migrator3.DataAccessLayer
                     int id = domain.DomainId == 0 ? 0 : domain.DomainId;
 
                     string sql;
-                    // The INSERT leaves out ConcurrentMailboxSize, TargetFolderPrefix,
-                    // MigrationType and the OAuth columns, so those parameters are bound but have
-                    // no effect on insert. The new row takes the table defaults for those columns,
-                    // and IsDeleted is written as the text 'False'.
+                    // IsDeleted is written as the text 'False'.
                     if (id == 0)
-                        sql = "INSERT INTO tblDomains (StateId, DomainName, SourceServer, SourceServerPort, SourceServerPortType, TargetServer, TargetServerPort, TargetServerPortType,TargetExchangeUsername,TargetExchangePassword,IsDeleted,TargetExchangeOUPath,AdminId,Is365,ConcurrentMailboxes,SourceEWS,TargetEWS, SourceServerAdminUsername, SourceServerAdminPassword, TargetServerAdminUsername, TargetServerAdminPassword, DomainGuid) VALUES(@StateId, @DomainName, @SourceServer, @SourceServerPort, @SourceServerPortType, @TargetServer, @TargetServerPort, @TargetServerPortType, @TargetExchangeUsername, @TargetExchangePassword, 'False', @TargetExchangeOUPath, @AdminId, @Is365, @ConcurrentMailboxes, @SourceEWS, @TargetEWS, @SourceAdminUsername, @SourceAdminPassword, @TargetAdminUsername, @TargetAdminPassword, @DomainGuid)";
+                        sql = "INSERT INTO tblDomains (StateId, DomainName, SourceServer, SourceServerPort, SourceServerPortType, TargetServer, TargetServerPort, TargetServerPortType,TargetExchangeUsername,TargetExchangePassword,IsDeleted,TargetExchangeOUPath,AdminId,Is365,ConcurrentMailboxes,SourceEWS,TargetEWS, SourceServerAdminUsername, SourceServerAdminPassword, TargetServerAdminUsername, TargetServerAdminPassword, DomainGuid, ConcurrentMailboxSize, TargetFolderPrefix, MigrationType, IsSourceServerOAuth, SourceServerOAuthSettings, IsTargetServerOAuth, TargetServerOAuthSettings) VALUES(@StateId, @DomainName, @SourceServer, @SourceServerPort, @SourceServerPortType, @TargetServer, @TargetServerPort, @TargetServerPortType, @TargetExchangeUsername, @TargetExchangePassword, 'False', @TargetExchangeOUPath, @AdminId, @Is365, @ConcurrentMailboxes, @SourceEWS, @TargetEWS, @SourceAdminUsername, @SourceAdminPassword, @TargetAdminUsername, @TargetAdminPassword, @DomainGuid, @ConcurrentMailboxSize, @TargetFolderPrefix, @MigrationType, @SourceServerAuthType, @SourceServerOAuthSettings, @TargetServerAuthType, @TargetServerOAuthSettings)";
                     else{ // do update
                         sql =
                    "UPDATE tblDomains SET StateId = @StateId, DomainName = @DomainName, SourceServer = @SourceServer, SourceServerPort = @SourceServerPort, SourceServerPortType = @SourceServerPortType, TargetServer = @TargetServer, AdminId = @AdminId, TargetServerPort = @TargetServerPort, TargetServerPortType = @TargetServerPortType, TargetExchangeUsername = @TargetExchangeUsername, TargetExchangePassword = @TargetExchangePassword, TargetExchangeOUPath = @TargetExchangeOUPath, Is365 = @Is365, ConcurrentMailboxes = @ConcurrentMailboxes, ConcurrentMailboxSize = @ConcurrentMailboxSize, TargetFolderPrefix = @TargetFolderPrefix, SourceEWS = @SourceEWS, TargetEWS = @TargetEWS, MigrationType = @MigrationType,  SourceServerAdminUsername = @SourceAdminUsername, SourceServerAdminPassword = @SourceAdminPassword, TargetServerAdminUsername = @TargetAdminUsername, TargetServerAdminPassword = @TargetAdminPassword, IsSourceServerOAuth = @SourceServerAuthType, SourceServerOAuthSettings = @SourceServerOAuthSettings, IsTargetServerOAuth = @TargetServerAuthType, TargetServerOAuthSettings = @TargetServerOAuthSettings WHERE DomainId = @DomainId";
@@ -57,9 +54,9 @@ namespace Migrator3.DataAccessLayer
 
                     var cmd = new SQLiteCommand(sql, con);
 
-                    // Parameters that the chosen statement does not reference are ignored by
-                    // SQLite. That is why one parameter set can serve both the INSERT and the
-                    // UPDATE.
+                    // Parameters that the chosen statement does not reference (@DomainId on insert)
+                    // are ignored by SQLite. That is why one parameter set can serve both the
+                    // INSERT and the UPDATE.
                     cmd.Parameters.AddWithValue("@DomainId", id);
                     // A StateId of 0 is stored as state 5. This is the same state SchedulerUpdate
                     // uses when no mailbox has started.
@@ -201,7 +198,7 @@ namespace Migrator3.DataAccessLayer
                                 TargetFolderPrefix = string.IsNullOrEmpty(dr["TargetFolderPrefix"].ToString()) ? null : dr["TargetFolderPrefix"].ToString(),
                                 SourceEWSurl = string.IsNullOrEmpty(dr["SourceEWS"].ToString()) ? null : dr["SourceEWS"].ToString(),
                                 TargetEWSurl = string.IsNullOrEmpty(dr["TargetEWS"].ToString()) ? null : dr["TargetEWS"].ToString(),
-                                ConcurrentMailboxSize = string.IsNullOrEmpty(concMailboxSize) ? 0 : Convert.ToInt32(concMailboxSize),
+                                ConcurrentMailboxSize = string.IsNullOrEmpty(concMailboxSize) ? 30 : Convert.ToInt32(concMailboxSize),
                                 MigrationType = (MigrationType) Convert.ToInt32(dr["MigrationType"]),
                                 TotalMailboxCreated = Convert.ToInt32(dr["TotalMailboxCreated"]),
                                 EWSSourceServerPassword = String.IsNullOrWhiteSpace(dr["SourceServerAdminPassword"].ToString()) ? null : _securePassword.Decrypt(dr["SourceServerAdminPassword"].ToString()),
@@ -239,8 +236,7 @@ namespace Migrator3.DataAccessLayer
                 }
                 _exceptionBusinessLayer.AddExceptionLog("DALDomain", "GetDomain", "Domain Name= " + d.DomainName, ex.ToString());
                 // Returns null for a missing domain as well as for any read error. Callers that
-                // dereference the result, such as the verification logging and DeleteDomain, will
-                // then throw.
+                // dereference the result, such as DeleteDomain, will then throw.
                 return null;
             }
         }
@@ -769,15 +765,15 @@ namespace Migrator3.DataAccessLayer
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     // Constructing ImapClient connects to the server, so reaching the return means
-                    // the connection succeeded. The client is never disposed.
-                    var sslClient = new ImapClient(server, port, isSsl);
+                    // the connection succeeded.
+                    using (var sslClient = new ImapClient(server, port, isSsl))
                     {
                         return "Verified";
                     }
                 }
                 else
                 {
-                    var imapClient = new ImapClient(server, port, isSsl);
+                    using (var imapClient = new ImapClient(server, port, isSsl))
                     {
                         return "Verified";
                     }
@@ -785,11 +781,11 @@ namespace Migrator3.DataAccessLayer
             }
             catch (ArgumentNullException)
             {
-                // Every failure is looked up again by domainId for the log entry. If that domain
-                // cannot be loaded, GetDomain returns null and this handler throws.
+                // Every failure is looked up again by domainId for the log entry; a domain that
+                // cannot be loaded is logged without its name.
                 var errorMessage = _messagesBusinessLayer.GetErrorMessage("Domain-ArgumentNullException");
                 //Insert a log record
-                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId }).DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
+                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId })?.DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
                 // The message template is expected to hold a {0} placeholder for the server name.
                 return string.Format(errorMessage, server);
             }
@@ -797,21 +793,21 @@ namespace Migrator3.DataAccessLayer
             {
                 var errorMessage = _messagesBusinessLayer.GetErrorMessage("Domain-BadServerResponseException");
                 //Insert a log record
-                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId }).DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
+                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId })?.DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
                 return string.Format(errorMessage, server);
             }
             catch (IOException)
             {
                 var errorMessage = _messagesBusinessLayer.GetErrorMessage("Domain-IOException");
                 //Insert a log record
-                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId }).DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
+                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId })?.DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
                 return string.Format(errorMessage, server);
             }
             catch (Exception)
             {
                 var errorMessage = _messagesBusinessLayer.GetErrorMessage("Domain-Exception");
                 //Insert a log record
-                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId }).DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
+                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId })?.DomainName, $"Source/Target server configurations of \"{server}\" cannot be verified.");
                 return string.Format(errorMessage, server);
             }
         }
@@ -846,7 +842,7 @@ namespace Migrator3.DataAccessLayer
             {
                 status.ErrorReason = e.Message;
                 //Insert a log record
-                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId }).DomainName, $"Source/Target server configurations of cannot be verified.");
+                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", GetDomain(new Domain { DomainId = domainId })?.DomainName, $"Source/Target server configurations of cannot be verified.");
                 return status;
             }
         }
@@ -861,6 +857,7 @@ namespace Migrator3.DataAccessLayer
 
         public string VerifyExchangeCredentials(string exchangeServer, string userName, string password, int domainId)
         {
+            Runspace myRunSpace = null;
             try
             {
                 var exchServer = exchangeServer;
@@ -889,9 +886,8 @@ namespace Migrator3.DataAccessLayer
                 };
 
                 //Create and open the runspace
-                var myRunSpace = RunspaceFactory.CreateRunspace(connectionInfo);
-                // The runspace is disposed only on the success path. An exception from Open or
-                // Invoke skips Dispose.
+                myRunSpace = RunspaceFactory.CreateRunspace(connectionInfo);
+                // An exception from Open or Invoke disposes the runspace in the catch.
                 myRunSpace.Open();
 
                 var tempCommand = new Command("Get-GlobalAddressList");
@@ -913,16 +909,17 @@ namespace Migrator3.DataAccessLayer
                 }
                 var errorMessage = _messagesBusinessLayer.GetErrorMessage("Exchange-VerifyExchangeCredentials");
                 //Insert a log record
-                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", new DomainBusinessLayer().GetDomain(domainId).DomainName, $"Source/Target server configurations of \"{exchangeServer}\" cannot be verified.");
+                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", new DomainBusinessLayer().GetDomain(domainId)?.DomainName, $"Source/Target server configurations of \"{exchangeServer}\" cannot be verified.");
                 return errorMessage;
             }
             catch (Exception ex)
             {
+                myRunSpace?.Dispose();
                 Migrator3.BusinessLayer.ExceptionBusinessLayer _exceptionBusinessLayer = new Migrator3.BusinessLayer.ExceptionBusinessLayer();
                 _exceptionBusinessLayer.AddExceptionLog("DomainBusinessLayer", "VerifyExchangeCredentials", exchangeServer, ex.ToString());
                 var errorMessage = _messagesBusinessLayer.GetErrorMessage("Exchange-VerifyExchangeCredentials");
                 //Insert a log record
-                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", new DomainBusinessLayer().GetDomain(domainId).DomainName, $"Source/Target server configurations of \"{exchangeServer}\" cannot be verified.");
+                _errorLogBusinessLayer.AddErrorLog("Verification Error", "No mailbox", new DomainBusinessLayer().GetDomain(domainId)?.DomainName, $"Source/Target server configurations of \"{exchangeServer}\" cannot be verified.");
                 return errorMessage;
             }
         }
