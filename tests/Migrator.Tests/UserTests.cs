@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using Migrator3.BusinessLayer;
 using Migrator3.Models;
 using Xunit;
@@ -74,11 +75,16 @@ namespace Migrator.Tests
             var domainAdminId = users.GetUser(0, "f3domain").UserId;
             users.AddAdminToDomain(domainId, domainAdminId);
             var browser = _app.Admin();
+            var token = WebApp.Token(browser, "/User/ViewUser");
+            var superId = users.GetUser(0, "f3super").UserId.ToString();
 
-            Assert.Equal("True", WebApp.Get(browser, "/User/DeleteUser?id=" + users.GetUser(0, "f3super").UserId + "&sroleid=1"));
-            Assert.Equal("True", WebApp.Get(browser, "/User/DeleteUser?id=" + domainAdminId + "&sroleid=2"));
+            // A link (a GET) deletes nobody; the page's button posts with its token.
+            Assert.Equal(HttpStatusCode.NotFound, browser.GetAsync("/User/DeleteUser?id=" + superId + "&sroleid=1").Result.StatusCode);
+            Assert.NotNull(users.GetUser(0, "f3super"));
+            Assert.Equal("True", WebApp.Post(browser, "/User/DeleteUser", "id", superId, "sroleid", "1", "__RequestVerificationToken", token));
+            Assert.Equal("True", WebApp.Post(browser, "/User/DeleteUser", "id", domainAdminId.ToString(), "sroleid", "2", "__RequestVerificationToken", token));
             // Without a domain (and once deleted) a domain admin cannot be deleted again.
-            Assert.Equal("False", WebApp.Get(browser, "/User/DeleteUser?id=" + domainAdminId + "&sroleid=2"));
+            Assert.Equal("False", WebApp.Post(browser, "/User/DeleteUser", "id", domainAdminId.ToString(), "sroleid", "2", "__RequestVerificationToken", token));
 
             Assert.Null(users.GetUser(0, "f3super"));
             Assert.Equal(0, new DomainBusinessLayer().GetDomain(domainId).AdminId);

@@ -48,7 +48,10 @@ namespace Migrator3.Controllers
                         else
                         {
                             int domainId = Convert.ToInt32(Request.Form["DomainId"]);
-                            _userBusinessLayer.Value.AddUser(user.UserName, user.UserPassword, user.RoleId);
+                            if (!_userBusinessLayer.Value.AddUser(user.UserName, user.UserPassword, user.RoleId))
+                            {
+                                return View();
+                            }
                             user = _userBusinessLayer.Value.GetUser(0, user.UserName);
                             _userBusinessLayer.Value.AddAdminToDomain(domainId, user.UserId);
                            _domainPermissionBusinessLayer.Value.DomainPermission_Add(domainId, user.UserId,"True");
@@ -124,11 +127,13 @@ namespace Migrator3.Controllers
             return result;
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public bool DeleteUser(string id,string sroleid)
         {
             if (id == null)
             {
-                RedirectToAction("ViewUser", "User");
+                return false;
             }
             int UserId = Convert.ToInt32(id);
             int roleId = Convert.ToInt32(sroleid);

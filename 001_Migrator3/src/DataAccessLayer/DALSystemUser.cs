@@ -26,7 +26,7 @@ namespace Migrator3.DataAccessLayer
                     string sqlCommand = "Select * From tblSystemUsers WHERE (1==1) AND (IsDeleted=@IsDeleted)";
 
                     int userid = (user.UserId == 0) ? 0 : user.UserId;
-                    string username = user.UserName ?? "";
+                    string username = (user.UserName ?? "").ToLower();
                     // Stored passwords are compared in encrypted form, so the plain password is
                     // encrypted first; this only works if Encrypt returns the same output for the
                     // same input.
@@ -209,7 +209,7 @@ namespace Migrator3.DataAccessLayer
 
         /// <summary>
         /// Same filters and row window as SystemUsers_List, so it counts the rows on the requested
-        /// page, at most pageSize, not the total matches. Returns 0 on any error, without logging.
+        /// page, at most pageSize, not the total matches. Returns 0 on any error, which is logged.
         /// </summary>
         public int SystemUsers_Count(
             string userName,
@@ -267,8 +267,10 @@ namespace Migrator3.DataAccessLayer
                     return recordCount;
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                ExceptionBusinessLayer excBusinessLayer = new ExceptionBusinessLayer();
+                excBusinessLayer.AddExceptionLog("DALSystemUser", "SystemUsers_Count", "NIL", exc.ToString());
                 return 0;
             }
         }
@@ -303,8 +305,8 @@ namespace Migrator3.DataAccessLayer
                 SystemUser user = new SystemUser();
                 user.UserId = userId;
                 // The name is looked up to label the log entry; GetUser returns null for a missing
-                // or already deleted user, and then reading UserName throws inside this handler.
-                excBusinessLayer.AddExceptionLog("DalSystemUser", "DeleteUser", GetUser(user).UserName, exc.ToString());
+                // or already deleted user, or when the database cannot be read, and then no name is logged.
+                excBusinessLayer.AddExceptionLog("DalSystemUser", "DeleteUser", GetUser(user)?.UserName, exc.ToString());
             }
         }
 
@@ -343,9 +345,11 @@ namespace Migrator3.DataAccessLayer
                     return googleServicesList;
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
                 try { conn.Close(); } catch (Exception) { }
+                ExceptionBusinessLayer excBusinessLayer = new ExceptionBusinessLayer();
+                excBusinessLayer.AddExceptionLog("DALSystemUser", "ListServices", "NIL", exc.ToString());
                 return null;
             }
         }
