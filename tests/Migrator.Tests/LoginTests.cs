@@ -28,6 +28,7 @@ namespace Migrator.Tests
 
             Assert.Contains("<h2>Log in</h2>", WebApp.Get(browser, "/Home/LogOut"));
             Assert.Contains("<h2>Log in</h2>", WebApp.Get(browser, "/Home/Index"));
+            Assert.DoesNotContain("dashboard.test", WebApp.Get(browser, "/Home/LoadDomain?page=1&pageSize=1000"));
         }
     }
 }

@@ -76,6 +76,13 @@ namespace Migrator.Tests
 
             Assert.Contains("could not be updated.", LogIn("lou@lost.owners.test", "New1"));
             Assert.Equal("Old1", Stored("lou@lost.owners.test").MailboxPassword);
+
+            // Exchange refuses the change when the target's password is no longer the stored one.
+            NewMailbox(domain, "ugo@update.owners.test", "Old1", "True");
+            Exchange("exch-update.owners.test", "ugo@update.owners.test", "Other1");
+            _app.Servers("adduser", "ugo@update.owners.test", "New1");
+            Assert.Contains("could not be updated.", LogIn("ugo@update.owners.test", "New1"));
+            Assert.Equal("Old1", Stored("ugo@update.owners.test").MailboxPassword);
         }
 
         [Fact]
@@ -132,6 +139,10 @@ namespace Migrator.Tests
             pat = Stored("pat@oauth.owners.test");
             Assert.Equal(new object[] { "tina@oauth.owners.test", "at-tina@oauth.owners.test", "rt-tina@oauth.owners.test", 2 },
                 new object[] { pat.Office365MailboxAddress, pat.TargetAccessToken, pat.TargetRefreshToken, pat.StateId });
+            // A browser that did not sign in as pat cannot give pat's target.
+            WebApp.Post(_app.Browser(), "/Home/OfficeMailboxIndex", "MailboxAddress", "pat@oauth.owners.test", "Office365MailboxAddress", "eve@oauth.owners.test",
+                "TargetAccessToken", "at-eve@oauth.owners.test");
+            Assert.Equal("at-tina@oauth.owners.test", Stored("pat@oauth.owners.test").TargetAccessToken);
 
             // Once the target is stored, the project link's password form checks that target.
             page = WebApp.Post(browser, "/Home/OfficeMailboxIndex", "MailboxAddress", "pat@oauth.owners.test", "SourceServerOAuthType", "True",
@@ -152,7 +163,7 @@ namespace Migrator.Tests
             var browser = _app.Browser();
 
             var page = WebApp.Post(browser, "/OAuth/Token", "code", "forged", "state", domain.DomainId + ",False,");
-            Assert.Contains("The sign-in failed: The remote server returned an error: (400) Bad Request.", page);
+            Assert.Contains("The sign-in failed: The answer does not belong to a sign-in started here.", page);
             Assert.Contains("not part of the migration project", SignIn(browser, "/OAuth/Authorize?domainGuid=" + domain.DomainGuid, "stranger@refuse.owners.test"));
             // The id_token names a mailbox of the project; the Gmail profile of the access token does not.
             Assert.Contains("not part of the migration project", SignIn(browser, "/OAuth/Authorize?domainGuid=" + gmail.DomainGuid, "gina@gmail.owners.test"));

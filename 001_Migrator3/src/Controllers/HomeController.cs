@@ -60,6 +60,7 @@ namespace Migrator3.Controllers
             }
         }
 
+        [ValidateSession]
         public JsonResult LoadDomain(string selectedState, string search, string success, int page, int pageSize)
         {
             if (success == "True")
@@ -313,7 +314,7 @@ namespace Migrator3.Controllers
         public ActionResult CCTGoogle()
         {
             ViewBag.MailboxId = Session["Mailboxid"];
-            ViewBag.MailboxAddress = Session["MailboxAddress"].ToString();
+            ViewBag.MailboxAddress = Session["MailboxAddress"]?.ToString();
             return View();
         }
 
@@ -411,7 +412,7 @@ namespace Migrator3.Controllers
                     HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create("https://accounts.google.com/o/oauth2/token");
                     objRequest.Method = "POST";
 
-                    string sParameters = "code=" + code + "&client_id=" + clientId + "&client_secret=" + clientSecret + "&redirect_uri=" + redirectURI + "&grant_type=authorization_code";
+                    string sParameters = "code=" + HttpUtility.UrlEncode(code) + "&client_id=" + HttpUtility.UrlEncode(clientId) + "&client_secret=" + HttpUtility.UrlEncode(clientSecret) + "&redirect_uri=" + HttpUtility.UrlEncode(redirectURI) + "&grant_type=authorization_code";
                     byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(sParameters);
                     objRequest.ContentType = "application/x-www-form-urlencoded";
                     objRequest.ContentLength = postBytes.Length;
@@ -420,36 +421,36 @@ namespace Migrator3.Controllers
                     requestStream.Write(postBytes, 0, postBytes.Length);
                     requestStream.Close();
 
-                    WebResponse objResponse = objRequest.GetResponse();
-                    requestStream = objResponse.GetResponseStream();
-                    StreamReader objReader = new StreamReader(requestStream);
-
-                    string sResponseString = objReader.ReadToEnd();
+                    string sResponseString;
+                    using (WebResponse objResponse = objRequest.GetResponse())
+                    using (StreamReader objReader = new StreamReader(objResponse.GetResponseStream()))
+                    {
+                        sResponseString = objReader.ReadToEnd();
+                    }
 
                     GooglePlusAccessToken objJas = JsonConvert.DeserializeObject<GooglePlusAccessToken>(sResponseString);
                     objJas.Created_Time = DateTime.Now;
 
                     var tokenString = _appSetting.GetInstalfolderpath() + "Tokens\\Calendar\\" + Convert.ToInt32(Session["MailboxId"]).ToString();
-                    if (!System.IO.Directory.Exists(tokenString))
+                    try
                     {
-                        try
+                        System.IO.Directory.CreateDirectory(tokenString);
+                        var creFile = _appSetting.GetInstalfolderpath() + "Tokens\\Calendar\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
+                        using (FileStream fs = System.IO.File.Create(creFile))
                         {
-                            System.IO.Directory.CreateDirectory(tokenString);
-                            var creFile = _appSetting.GetInstalfolderpath() + "Tokens\\Calendar\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
-                            using (FileStream fs = System.IO.File.Create(creFile))
+                            using (StreamWriter sw = new StreamWriter(fs))
                             {
-                                using (StreamWriter sw = new StreamWriter(fs))
-                                {
-                                    sw.WriteLine(sResponseString);
-                                }
-
+                                sw.WriteLine(sResponseString);
                             }
+
                         }
-                        catch (Exception ex)
-                        {
-                            Migrator3.Models.Domain domain = _domainBusinessLayer.Value.GetDomain(mailboxObj.DomainId);
-                            _errorLogBusinessLayer.Value.AddErrorLog("Token Error", mailboxObj.MailboxAddress, domain.DomainName, "Error occurred while saving Calendar token. Error Details: " + ex.Message);
-                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Migrator3.Models.Domain domain = _domainBusinessLayer.Value.GetDomain(mailboxObj.DomainId);
+                        _errorLogBusinessLayer.Value.AddErrorLog("Token Error", mailboxObj.MailboxAddress, domain.DomainName, "Error occurred while saving Calendar token. Error Details: " + ex.Message);
+                        TempData["CalendarSuccess"] = false;
+                        return RedirectToAction("CCTGoogle");
                     }
 
                     mailboxObj = _mailboxBusinessLayer.Value.GetMailbox(mailboxObj);
@@ -550,7 +551,7 @@ namespace Migrator3.Controllers
                     HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create("https://accounts.google.com/o/oauth2/token");
                     objRequest.Method = "POST";
 
-                    string sParameters = "code=" + code + "&client_id=" + clientId + "&client_secret=" + clientSecret + "&redirect_uri=" + redirectURI + "&grant_type=authorization_code";
+                    string sParameters = "code=" + HttpUtility.UrlEncode(code) + "&client_id=" + HttpUtility.UrlEncode(clientId) + "&client_secret=" + HttpUtility.UrlEncode(clientSecret) + "&redirect_uri=" + HttpUtility.UrlEncode(redirectURI) + "&grant_type=authorization_code";
                     byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(sParameters);
                     objRequest.ContentType = "application/x-www-form-urlencoded";
                     objRequest.ContentLength = postBytes.Length;
@@ -559,33 +560,33 @@ namespace Migrator3.Controllers
                     requestStream.Write(postBytes, 0, postBytes.Length);
                     requestStream.Close();
 
-                    WebResponse objResponse = objRequest.GetResponse();
-                    requestStream = objResponse.GetResponseStream();
-                    StreamReader objReader = new StreamReader(requestStream);
-
-                    string sResponseString = objReader.ReadToEnd();
+                    string sResponseString;
+                    using (WebResponse objResponse = objRequest.GetResponse())
+                    using (StreamReader objReader = new StreamReader(objResponse.GetResponseStream()))
+                    {
+                        sResponseString = objReader.ReadToEnd();
+                    }
 
                     var tokenString = _appSetting.GetInstalfolderpath() + "Tokens\\Tasks\\" + Convert.ToInt32(Session["MailboxId"]).ToString();
-                    if (!System.IO.Directory.Exists(tokenString))
+                    try
                     {
-                        try
+                        System.IO.Directory.CreateDirectory(tokenString);
+                        var creFile = _appSetting.GetInstalfolderpath() + "Tokens\\Tasks\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
+                        using (FileStream fs = System.IO.File.Create(creFile))
                         {
-                            System.IO.Directory.CreateDirectory(tokenString);
-                            var creFile = _appSetting.GetInstalfolderpath() + "Tokens\\Tasks\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
-                            using (FileStream fs = System.IO.File.Create(creFile))
+                            using (StreamWriter sw = new StreamWriter(fs))
                             {
-                                using (StreamWriter sw = new StreamWriter(fs))
-                                {
-                                    sw.WriteLine(sResponseString);
-                                }
-
+                                sw.WriteLine(sResponseString);
                             }
+
                         }
-                        catch (Exception ex)
-                        {
-                            Migrator3.Models.Domain domain = _domainBusinessLayer.Value.GetDomain(mailboxObj.DomainId);
-                            _errorLogBusinessLayer.Value.AddErrorLog("Token Error", mailboxObj.MailboxAddress, domain.DomainName, "Error occurred while saving Tasks token. Error Details: " + ex.Message);
-                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Migrator3.Models.Domain domain = _domainBusinessLayer.Value.GetDomain(mailboxObj.DomainId);
+                        _errorLogBusinessLayer.Value.AddErrorLog("Token Error", mailboxObj.MailboxAddress, domain.DomainName, "Error occurred while saving Tasks token. Error Details: " + ex.Message);
+                        TempData["TaskSuccess"] = false;
+                        return RedirectToAction("CCTGoogle");
                     }
 
                     mailboxObj = _mailboxBusinessLayer.Value.GetMailbox(mailboxObj);
@@ -686,7 +687,7 @@ namespace Migrator3.Controllers
                     HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create("https://accounts.google.com/o/oauth2/token");
                     objRequest.Method = "POST";
 
-                    string sParameters = "code=" + code + "&client_id=" + clientId + "&client_secret=" + clientSecret + "&redirect_uri=" + redirectURI + "&grant_type=authorization_code";
+                    string sParameters = "code=" + HttpUtility.UrlEncode(code) + "&client_id=" + HttpUtility.UrlEncode(clientId) + "&client_secret=" + HttpUtility.UrlEncode(clientSecret) + "&redirect_uri=" + HttpUtility.UrlEncode(redirectURI) + "&grant_type=authorization_code";
                     byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(sParameters);
                     objRequest.ContentType = "application/x-www-form-urlencoded";
                     objRequest.ContentLength = postBytes.Length;
@@ -695,11 +696,12 @@ namespace Migrator3.Controllers
                     requestStream.Write(postBytes, 0, postBytes.Length);
                     requestStream.Close();
 
-                    WebResponse objResponse = objRequest.GetResponse();
-                    requestStream = objResponse.GetResponseStream();
-                    StreamReader objReader = new StreamReader(requestStream);
-
-                    string sResponseString = objReader.ReadToEnd();
+                    string sResponseString;
+                    using (WebResponse objResponse = objRequest.GetResponse())
+                    using (StreamReader objReader = new StreamReader(objResponse.GetResponseStream()))
+                    {
+                        sResponseString = objReader.ReadToEnd();
+                    }
 
                     GooglePlusAccessToken objJas = JsonConvert.DeserializeObject<GooglePlusAccessToken>(sResponseString);
                     objJas.Created_Time = DateTime.Now;
@@ -910,6 +912,14 @@ namespace Migrator3.Controllers
         [HttpPost]
         public ActionResult OfficeMailboxIndex(Migrator3.Models.Mailbox mailbox2)
         {
+            // The mailbox that the post names is given its target only by its owner, signed in here by password
+            // or through the provider.
+            var owner = (Session["MailboxAddress"] ?? Session["SignedInMailbox"])?.ToString();
+            if ((!string.IsNullOrWhiteSpace(mailbox2.TargetAccessToken) || mailbox2.SourceServerOAuthType == "True")
+                && !string.Equals(mailbox2.MailboxAddress, owner, StringComparison.OrdinalIgnoreCase))
+            {
+                return RedirectToAction("LogOut");
+            }
             if (!string.IsNullOrWhiteSpace(mailbox2.TargetAccessToken))
             {
                 ViewBag.SourceMailboxx = mailbox2.MailboxAddress;

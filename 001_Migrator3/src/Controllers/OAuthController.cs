@@ -29,10 +29,14 @@ namespace Migrator3.Controllers
             try
             {
                 OAuth oAuth = GetConfigrations(domainId, isTarget, domainGuid);
-                var baseUrl = System.Web.HttpContext.Current.Request.Url.Scheme + "://" + System.Web.HttpContext.Current.Request.Url.Host + (System.Web.HttpContext.Current.Request.Url.Port == 80 ? string.Empty : ":" + System.Web.HttpContext.Current.Request.Url.Port) + System.Web.HttpContext.Current.Request.ApplicationPath;
+                var baseUrl = System.Web.HttpContext.Current.Request.Url.Scheme + "://" + System.Web.HttpContext.Current.Request.Url.Host + (System.Web.HttpContext.Current.Request.Url.IsDefaultPort ? string.Empty : ":" + System.Web.HttpContext.Current.Request.Url.Port) + System.Web.HttpContext.Current.Request.ApplicationPath;
                 var callBackUrl = baseUrl + "OAuth/Token";
                 var url = GetAuthorizationEndpoint(oAuth.DiscoveryDocumentUri) + "?";
-                url += "access_type=offline&prompt=consent&client_id=" + oAuth.ClientId + "&scope=" + HttpUtility.UrlEncode(oAuth.AdditionalScopes) + "&redirect_uri=" + HttpUtility.UrlEncode(callBackUrl) + "&response_mode=form_post&response_type=code&state=" + oAuth.DomainId + "," + isTarget + "," + domainGuid;
+                // The state ends with a value kept in this browser's cookie, so that Token takes only the answer to
+                // a sign-in this browser started.
+                var browserState = Guid.NewGuid().ToString("N");
+                Response.Cookies.Add(new HttpCookie("OAuthState", browserState) { HttpOnly = true });
+                url += "access_type=offline&prompt=consent&client_id=" + HttpUtility.UrlEncode(oAuth.ClientId) + "&scope=" + HttpUtility.UrlEncode(oAuth.AdditionalScopes) + "&redirect_uri=" + HttpUtility.UrlEncode(callBackUrl) + "&response_mode=form_post&response_type=code&state=" + oAuth.DomainId + "," + isTarget + "," + domainGuid + "," + browserState;
                 return Redirect(url);
             }
             catch (Exception ex)
@@ -60,16 +64,20 @@ namespace Migrator3.Controllers
             try
             {
                 MailboxViewModel mailbox = new MailboxViewModel();
-                var baseUrl = System.Web.HttpContext.Current.Request.Url.Scheme + "://" + System.Web.HttpContext.Current.Request.Url.Host + (System.Web.HttpContext.Current.Request.Url.Port == 80 ? string.Empty : ":" + System.Web.HttpContext.Current.Request.Url.Port) + System.Web.HttpContext.Current.Request.ApplicationPath;
+                var baseUrl = System.Web.HttpContext.Current.Request.Url.Scheme + "://" + System.Web.HttpContext.Current.Request.Url.Host + (System.Web.HttpContext.Current.Request.Url.IsDefaultPort ? string.Empty : ":" + System.Web.HttpContext.Current.Request.Url.Port) + System.Web.HttpContext.Current.Request.ApplicationPath;
                 var callBackUrl = baseUrl + "OAuth/Token";
                 var request = this.Request;
                 var url = "";
                 bool isTarget = false;
 
                 // Get the code & state sent by the provider
-                string code = request.Form["code"].ToString();
+                string code = request.Form["code"];
                 string state = request.Form["state"].ToString();
                 List<string> results = state.Split(new char[] { ',' }).ToList();
+                if (results.Count != 4 || request.Cookies["OAuthState"] == null || results[3] != request.Cookies["OAuthState"].Value)
+                {
+                    throw new Exception("The answer does not belong to a sign-in started here.");
+                }
                 DomainId = Convert.ToInt32(results[0]);
                 isTarget = Convert.ToBoolean(results[1]);
                 domainGuid = results[2].ToString();
@@ -95,7 +103,7 @@ namespace Migrator3.Controllers
                         scopes = scop.FirstOrDefault(a => a.Contains("All"));
                     }
 
-                    var parameters = "client_id=" + detail.ClientId + "&scope=" + HttpUtility.UrlEncode(scopes) + "&code=" + code + "&redirect_uri=" + HttpUtility.UrlEncode(callBackUrl) + "&grant_type=authorization_code&client_secret=" + detail.ClientSecret;
+                    var parameters = "client_id=" + HttpUtility.UrlEncode(detail.ClientId) + "&scope=" + HttpUtility.UrlEncode(scopes) + "&code=" + HttpUtility.UrlEncode(code) + "&redirect_uri=" + HttpUtility.UrlEncode(callBackUrl) + "&grant_type=authorization_code&client_secret=" + HttpUtility.UrlEncode(detail.ClientSecret);
 
                     var request1 = (HttpWebRequest)WebRequest.Create(tokenEndpoint);
 
@@ -106,10 +114,12 @@ namespace Migrator3.Controllers
                     var stream = request1.GetRequestStream();
                     stream.Write(postBytes, 0, postBytes.Length);
                     stream.Close();
-                    var response = request1.GetResponse();
-                    stream = response.GetResponseStream();
-                    var reader = new StreamReader(stream);
-                    var result = reader.ReadToEnd();
+                    string result;
+                    using (var response = request1.GetResponse())
+                    using (var reader = new StreamReader(response.GetResponseStream()))
+                    {
+                        result = reader.ReadToEnd();
+                    }
 
                     dynamic output = JsonConvert.DeserializeObject(result);
 
@@ -139,7 +149,7 @@ namespace Migrator3.Controllers
                             var jwtHandler = new JwtSecurityTokenHandler();
                             var jwtSecurityToken = jwtHandler.ReadJwtToken(idToken);
                             var claims = jwtSecurityToken.Claims.ToList();
-                            var nameClaim = claims.FirstOrDefault(j => j.Type == "name").Value;
+                            var nameClaim = claims.FirstOrDefault(j => j.Type == "name")?.Value;
                             MailboxAddress = claims.FirstOrDefault(j => j.Type == "preferred_username").Value;
                         }
 
@@ -153,8 +163,10 @@ namespace Migrator3.Controllers
                         if (detail.Server == "imap.gmail.com")
                         {
 
-                            var imap = new S22.Imap.ImapClient(detail.Server, (int)detail.ServerPort, MailboxAddress, AccessToken, AuthMethod.XOAuth2, true);
-                            imap.Logout();
+                            using (var imap = new S22.Imap.ImapClient(detail.Server, (int)detail.ServerPort, MailboxAddress, AccessToken, AuthMethod.XOAuth2, true))
+                            {
+                                imap.Logout();
+                            }
                         }
                         else
                         {
@@ -176,6 +188,7 @@ namespace Migrator3.Controllers
 
                             if (res != null && res.ErrorReason == "False")
                             {
+                                Session["SignedInMailbox"] = MailboxAddress;
                                 ViewBag.VerifyPageCall = "True";
                                 ViewBag.DomainGuid = domainGuid;
                                 ViewBag.Email = MailboxAddress;
@@ -265,7 +278,7 @@ namespace Migrator3.Controllers
             }
             catch
             {
-                return new List<DetailKeyValuePairModel>();
+                return null;
             }
         }
 
