@@ -59,7 +59,7 @@ namespace System.Management.Automation
     }
 
     /// <summary>Errors of an invocation are added to Streams.Error and stay there across invocations.</summary>
-    public sealed class PowerShell
+    public sealed class PowerShell : IDisposable
     {
         PowerShell() { Commands = new PSCommand(); Streams = new PSDataStreams(); }
         public static PowerShell Create() { return new PowerShell(); }
@@ -74,6 +74,8 @@ namespace System.Management.Automation
             Runspace.Run(Commands.Commands, output, Streams.Error);
             return output;
         }
+
+        public void Dispose() { }
     }
 }
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using Migrator3.BusinessLayer;
 using Migrator3.Models;
 using Xunit;
@@ -132,6 +131,13 @@ namespace Migrator.Tests
 
             Assert.Equal("{\"status\":true}", WebApp.Get(browser, "/Mailbox/SendUnverifiedEmail?mailboxAddress=eva@mb5.test&guid=g5&IsAuth=True"));
             Assert.Contains(WebApp.NoticeText(false, "eva@mb5.test", _app.Url + "/Home/Login/g5"), _app.MailTo("eva@mb5.test"));
+
+            // With SSL chosen and a server that offers none, nothing goes out in clear.
+            var sent = _app.MailTo("eva@mb5.test");
+            _app.SmtpSettings("True");
+            Assert.Equal("false", WebApp.Get(browser, "/Mailbox/SendEmail/" + mailbox.MailboxId));
+            _app.SmtpSettings();
+            Assert.Equal(sent, _app.MailTo("eva@mb5.test"));
         }
 
         [Fact]
@@ -139,7 +145,7 @@ namespace Migrator.Tests
         {
             var domain = _app.ImapDomain("mb6.test");
             var browser = _app.Admin();
-            var token = Regex.Match(WebApp.Get(browser, "/Mailbox/AddMailbox/" + domain.DomainId), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+            var token = WebApp.Token(browser, "/Mailbox/AddMailbox/" + domain.DomainId);
 
             foreach (var file in new[] { "c6.csv", "c6.txt", "" })
             {

@@ -110,12 +110,12 @@ namespace Migrator.Tests
         }
 
         /// <summary>The SMTP settings pointing at the sink, set as the configuration page sets them.</summary>
-        public void SmtpSettings()
+        public void SmtpSettings(string useSsl = "False")
         {
             new ConfigurationBusinessLayer().AddSmtpConfig(new SMTPSettings
             {
                 SMTPserver = "127.0.0.1", SMTPserverName = "SMTPserver", SMTPport = SmtpPort.ToString(), SMTPportName = "SMTPport",
-                UseSSL = "False", UseSSLName = "UseSSL", EmailAddress = "migrator@example.test", EmailAddressName = "EmailAddress",
+                UseSSL = useSsl, UseSSLName = "UseSSL", EmailAddress = "migrator@example.test", EmailAddressName = "EmailAddress",
                 EmailPassword = "secret", EmailPasswordName = "EmailPassword"
             });
         }

@@ -295,15 +295,15 @@ namespace Migrator3.Controllers
                     }
                 }
                 var domain = _domainBusinessLayer.Value.GetDomain(Convert.ToInt32(id));
+                if (domain == null)
+                {
+                    return RedirectToAction("InvalidRequest", "Home", new { type = "Domain", id });
+                }
                 viewMailbox.Help = GetSuccessMsg(domain.Is360
                     ? "OfficeBulkFile-Help"
                     : "ExchangeBulkFile-Help");
                 viewMailbox.Is360 = domain.Is360;
                 viewMailbox.DomainDetail = domain;
-                if (domain == null)
-                {
-                    return RedirectToAction("InvalidRequest", "Home", new { type = "Domain", id });
-                }
                 if (domain.StateId == 9)
                 {
                     return RedirectToAction("Index", "Home");
@@ -469,7 +469,7 @@ namespace Migrator3.Controllers
                     return RedirectToAction("ViewMailboxes", "Mailbox", new { id = mailbox.DomainId, bulkSuccess = true });
                 }
 
-                if (bool.Parse(mailbox.SendNotification))
+                if (!added || bool.Parse(mailbox.SendNotification))
                 {
                     return View(viewMailbox);
                 }

@@ -57,6 +57,8 @@ namespace Migrator3.DataAccessLayer
                     cn.Close();
                 }
                 catch (Exception e) { }
+                ExceptionBusinessLayer exception = new ExceptionBusinessLayer();
+                exception.AddExceptionLog("Configuration", "ListSection", "DataBase Error", ex.ToString());
                 return null;
             }
         }

@@ -169,7 +169,7 @@ namespace Migrator3.DataAccessLayer
 
         /// <summary>
         /// Finds the row for a mailbox and folder name pair and returns the first match, or null
-        /// when there is none. Exceptions are swallowed and also give null.
+        /// when there is none. Exceptions are logged and also give null.
         /// </summary>
         public EmailsRecords GetRecordByMailboxFolder(int mailboxId, string folderName)
         {
@@ -237,15 +237,16 @@ namespace Migrator3.DataAccessLayer
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _exceptionBusinessLayer.AddExceptionLog("DALEmails", "GetRecordByMailboxFolder", "Mailbox Id = " + mailboxId + ", Folder = " + folderName, ex.ToString());
             }
 
             return null;
         }
 
         /// <summary>
-        /// Returns the record with this id, or null if it does not exist or any read fails. Unlike
+        /// Returns the record with this id, or null if it does not exist or any read fails (logged). Unlike
         /// GetRecordByMailboxFolder, it also fills TotalFailedEmails.
         /// </summary>
         public EmailsRecords GetEmailRecord(int recordId)
@@ -293,8 +294,9 @@ namespace Migrator3.DataAccessLayer
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _exceptionBusinessLayer.AddExceptionLog("DALEmails", "GetEmailRecord", "Record Id = " + recordId, ex.ToString());
             }
 
             return null;

@@ -1062,7 +1062,10 @@ namespace Migrator3.DataAccessLayer
                 }
 
                 if (recordCount == 0)
+                {
+                    con.Close();
                     return true;
+                }
 
                 string query = "DELETE from tblEmailRecords where MailboxId = @MailboxId";
 
@@ -1100,6 +1103,7 @@ namespace Migrator3.DataAccessLayer
         {
             var domain = "";
             var mailboxAddress = "";
+            Runspace runspace = null;
             try
             {
                 var Ran = new Helpers.Exchange();
@@ -1125,7 +1129,7 @@ namespace Migrator3.DataAccessLayer
                 var AdminCredentials = new PSCredential(adminUser, adminSecursePasswd);
                 var ExchangeSessionConnectionInfo = new WSManConnectionInfo(new Uri(ExchangeURL), "http://schemas.microsoft.com/powershell/Microsoft.Exchange", AdminCredentials);
                 ExchangeSessionConnectionInfo.AuthenticationMechanism = AuthenticationMechanism.Basic;
-                Runspace runspace = RunspaceFactory.CreateRunspace(ExchangeSessionConnectionInfo);
+                runspace = RunspaceFactory.CreateRunspace(ExchangeSessionConnectionInfo);
                 SecureString password = new SecureString();
                 foreach (char x in Password)
                 {
@@ -1176,6 +1180,7 @@ namespace Migrator3.DataAccessLayer
             }
             catch (Exception ex)
             {
+                runspace?.Dispose();
                 _errorLogBusinessLayer.AddErrorLog("Target Error", "CreateTargetMailbox", domain, "MailboxAddress= " + mailboxAddress + " : " + ex.Message);
                 return false;
             }
@@ -1238,25 +1243,13 @@ namespace Migrator3.DataAccessLayer
                         smtp.Send(mail);
                         return true;
                     }
-                    catch (System.Exception ex)
+                    catch (Exception emailException)
                     {
-                        try
-                        {
-                            if (ex.HResult == -2146233088)
-                            {
-                                smtp.EnableSsl = false;
-                                smtp.Send(mail);
-                                return true;
-                            }
-                        }
-                        catch (Exception emailException)
-                        {
-                            // handle exception gracefully
-                            _exceptionBusinessLayer.AddExceptionLog("MailboxBusinessLayer", "SendEmailNotification", "NIL", emailException.ToString());
-                            return false;
-                        }
+                        // handle exception gracefully; the mail is not sent again without SSL, which would send the
+                        // account's password and the mail in clear
+                        _exceptionBusinessLayer.AddExceptionLog("MailboxBusinessLayer", "SendEmailNotification", "NIL", emailException.ToString());
+                        return false;
                     }
-                    return false;
                 }
                 else
                 {
@@ -1383,17 +1376,19 @@ namespace Migrator3.DataAccessLayer
             var credentials = new PSCredential(adminUser, adminSecursePasswd);
 
             //generating new Runspace
+            Runspace runspace = null;
+            PowerShell ps = null;
             try
             {
                 InitialSessionState state = InitialSessionState.CreateDefault();
 
                 state.AuthorizationManager = new AuthorizationManager("MyShellId");
 
-                Runspace runspace = RunspaceFactory.CreateRunspace(state);
+                runspace = RunspaceFactory.CreateRunspace(state);
 
                 runspace.Open();
 
-                PowerShell ps = PowerShell.Create();
+                ps = PowerShell.Create();
 
                 ps.Runspace = runspace;
 
@@ -1473,6 +1468,12 @@ namespace Migrator3.DataAccessLayer
                 //Execute command
                 pipeLine.Invoke();
 
+                //Errors such as a wrong old password don't stop the command: the password is unchanged
+                if (pipeLine.Error.Count > 0)
+                {
+                    return returnValue;
+                }
+
                 objMailbox.StateId = 2;
                 objMailbox.MailboxPassword = NewPassword;
                 AddUpdate(objMailbox);
@@ -1482,6 +1483,12 @@ namespace Migrator3.DataAccessLayer
             {
                 ErrorUrl = emailException.Message;
                 returnValue = false;
+            }
+            finally
+            {
+                //closing the local runspace also closes the remote session opened in it
+                ps?.Dispose();
+                runspace?.Dispose();
             }
 
             return returnValue;
@@ -1509,7 +1516,7 @@ namespace Migrator3.DataAccessLayer
                     ExchangeFile objfile = new ExchangeFile();
                     if (line != "")
                     {
-                        string[] words = line.Split(',');
+                        string[] words = (line + ",,,").Split(',');
 
                         if (words[0].Contains("MailboxAddress") || words[1].Contains("MailboxPassword"))
                         {
@@ -1580,7 +1587,7 @@ namespace Migrator3.DataAccessLayer
                             continue;
                         }
                         ExchangeFile objfile = new ExchangeFile();
-                        string[] words = line.Split(',');
+                        string[] words = (line + ",,,").Split(',');
 
                         if (words[0].Contains("MailboxAddress") || words[1].Contains("MailboxPassword"))
                         {
@@ -1655,7 +1662,7 @@ namespace Migrator3.DataAccessLayer
                         continue;
                     }
                     Office365File objfile = new Office365File();
-                    string[] words = line.Split(',');
+                    string[] words = (line + ",,,").Split(',');
 
                     if (words[0].Contains("SourceAddress") || words[1].Contains("SourcePassword") || words[2].Contains("TargetAddress") || words[3].Contains("TargetPassword"))
                     {
@@ -1780,7 +1787,7 @@ namespace Migrator3.DataAccessLayer
                             continue;
                         }
 
-                        string[] words = line.Split(',');
+                        string[] words = (line + ",,,").Split(',');
 
                         if (words[0].Contains("SourceAddress") || words[1].Contains("SourcePassword") || words[2].Contains("TargetAddress") || words[3].Contains("TargetPassword"))
                         {
