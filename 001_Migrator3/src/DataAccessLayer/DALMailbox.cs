@@ -1516,6 +1516,7 @@ namespace Migrator3.DataAccessLayer
                     ExchangeFile objfile = new ExchangeFile();
                     if (line != "")
                     {
+                        // a line with fewer fields reads the missing ones as empty
                         string[] words = (line + ",,,").Split(',');
 
                         if (words[0].Contains("MailboxAddress") || words[1].Contains("MailboxPassword"))
@@ -1587,6 +1588,7 @@ namespace Migrator3.DataAccessLayer
                             continue;
                         }
                         ExchangeFile objfile = new ExchangeFile();
+                        // a line with fewer fields reads the missing ones as empty
                         string[] words = (line + ",,,").Split(',');
 
                         if (words[0].Contains("MailboxAddress") || words[1].Contains("MailboxPassword"))
@@ -1662,6 +1664,7 @@ namespace Migrator3.DataAccessLayer
                         continue;
                     }
                     Office365File objfile = new Office365File();
+                    // a line with fewer fields reads the missing ones as empty
                     string[] words = (line + ",,,").Split(',');
 
                     if (words[0].Contains("SourceAddress") || words[1].Contains("SourcePassword") || words[2].Contains("TargetAddress") || words[3].Contains("TargetPassword"))
@@ -1787,6 +1790,7 @@ namespace Migrator3.DataAccessLayer
                             continue;
                         }
 
+                        // a line with fewer fields reads the missing ones as empty
                         string[] words = (line + ",,,").Split(',');
 
                         if (words[0].Contains("SourceAddress") || words[1].Contains("SourcePassword") || words[2].Contains("TargetAddress") || words[3].Contains("TargetPassword"))
