@@ -29,7 +29,7 @@ namespace Migrattion_Scheduler.Helper
 {
     /// <summary>
     /// Migrates one mailbox per instance. It is built to run on a thread-pool thread; the caller
-    /// waits on the ManualResetEvent passed in, which is signalled once Migrate returns.
+    /// waits on the ManualResetEvent passed in, which is signalled once Migrate returns or throws.
     /// </summary>
     class ConcurrentMailboxMigration
     {
@@ -43,16 +43,22 @@ namespace Migrattion_Scheduler.Helper
 
         /// <summary>
         /// The thread-pool entry point. threadContext must be a boxed int, or the cast throws
-        /// before Migrate runs and the event is never set. Any exception that escapes Migrate also
-        /// skips Set, so a caller waiting on the event would block.
+        /// before Migrate runs and the event is never set. An exception that escapes Migrate still
+        /// sets the event before it leaves the thread.
         /// </summary>
         public void ThreadPoolCallback(Object threadContext)
         {
             int threadIndex = (int)threadContext;
-            Migrate(_Mailbox);        
-            // Set only runs after Migrate returns normally. Moving it above Migrate would release
-            // the waiting caller while the mailbox is still being processed.
-            this._doneEvent.Set();
+            try
+            {
+                Migrate(_Mailbox);
+            }
+            finally
+            {
+                // Set runs once Migrate has returned or thrown. Moving it above Migrate would
+                // release the waiting caller while the mailbox is still being processed.
+                this._doneEvent.Set();
+            }
         }
 
         /// <summary>
