@@ -203,6 +203,29 @@ namespace Migrator.Tests
         }
 
         [Fact]
+        public void ClientsDroppedOnAFoldersLastMessageAreReopenedForTheNextFolder()
+        {
+            _app.Servers("adduser", "dan@drop.test", "pw11");
+            _app.Servers("adduser", "dan@drop-target.test", "pw12");
+            var source = _app.Imap("dan@drop.test", "pw11");
+            foreach (var folder in new[] { "INBOX", "Work" })
+            {
+                WebApp.Put(source, folder, folder + " first");
+                WebApp.Put(source, folder, "cut");
+            }
+            _app.Imap("dan@drop-target.test", "pw12").CreateMailbox("Work");
+            var port = _app.DroppingImap("cut");
+            var id = _app.PassDomain("drop.test", true, d => d.TargetServerPort = port);
+            _app.ImapMailbox(id, "dan@drop.test", "pw11", m => { m.Office365MailboxAddress = "dan@drop-target.test"; m.Office365MailboxPassword = "pw12"; });
+            WebApp.SchedulerPass(id);
+
+            var target = _app.Imap("dan@drop-target.test", "pw12");
+            Assert.Contains("INBOX first", WebApp.Subjects(target, "INBOX"));
+            Assert.Contains("Work first", WebApp.Subjects(target, "Work"));
+            Assert.Equal(3, WebApp.FindMailbox("dan@drop.test").StateId);
+        }
+
+        [Fact]
         public void ThePassStopsAtTheDomainsSizeTakingFoldersInTheirPriorityOrder()
         {
             _app.Servers("adduser", "big@size.test", "pw7");

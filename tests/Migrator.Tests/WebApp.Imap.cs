@@ -1,7 +1,12 @@
 using System;
+using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
+using System.Net.Sockets;
+using System.Threading;
 using Migrator3.BusinessLayer;
 using Migrator3.Models;
 using S22.Imap;
@@ -62,6 +67,42 @@ namespace Migrator.Tests
         public ImapClient Imap(string address, string password)
         {
             return new ImapClient("127.0.0.1", ImapPort, address, password, AuthMethod.Login, false);
+        }
+
+        /// <summary>A loopback port that passes IMAP on to the test dovecot and, once, drops the connection
+        /// that uploads the message with this subject; returns the port.</summary>
+        public int DroppingImap(string subject)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var dropped = 0;
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var client = listener.AcceptTcpClient();
+                    var server = new TcpClient("127.0.0.1", ImapPort);
+                    Action<Stream, Stream, bool> pump = (from, to, watch) => new Thread(() =>
+                    {
+                        var seen = "";
+                        var buffer = new byte[65536];
+                        try
+                        {
+                            for (int n; (n = from.Read(buffer, 0, buffer.Length)) > 0; to.Write(buffer, 0, n))
+                            {
+                                seen += Encoding.ASCII.GetString(buffer, 0, n);
+                                if (watch && seen.Contains("Subject: " + subject) && Interlocked.Exchange(ref dropped, 1) == 0) break;
+                            }
+                        }
+                        catch (Exception) { }
+                        client.Close();
+                        server.Close();
+                    }) { IsBackground = true }.Start();
+                    pump(client.GetStream(), server.GetStream(), true);
+                    pump(server.GetStream(), client.GetStream(), false);
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         /// <summary>Puts a message into the folder (made when missing) of the mailbox.</summary>

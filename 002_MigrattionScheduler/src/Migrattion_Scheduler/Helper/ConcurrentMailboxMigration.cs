@@ -620,6 +620,14 @@ namespace Migrattion_Scheduler.Helper
                                         // INBOX keeps its name in any letter case. Every other
                                         // folder gets TargetFolderPrefix added in front.
                                         var targetFolder = item.ToUpper() == "INBOX" ? item : domain.TargetFolderPrefix + item;
+                                        // Clients disposed after a connection error on the previous
+                                        // folder's last message are reopened before this folder uses them.
+                                        if (refreshClient)
+                                        {
+                                            sourceClient = new ImapClient(domain.SourceServer, domain.SourceServerPort, mailbox.MailboxAddress, isSourceAccessToken ? mailbox.access_token : mailbox.MailboxPassword, isSourceAccessToken ? AuthMethod.OAuth2 : AuthMethod.Login, isSourceSSL);
+                                            targetClient = new ImapClient(domain.TargetServer, domain.TargetServerPort, TargetEmailAddress, isTargetAccessToken ? mailbox.TargetAccessToken : TargetPassword, isTargetAccessToken ? AuthMethod.OAuth2 : AuthMethod.Login, isTargetSSL);
+                                            refreshClient = false;
+                                        }
 
                                         if (!targetMailboxes.Contains(targetFolder, StringComparer.InvariantCultureIgnoreCase))
                                         {
