@@ -1,3 +1,4 @@
+extern alias scheduler;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -35,6 +36,17 @@ namespace Migrator.Tests
             }
             Assert.Contains(errors.ListErrorLogs(null, 100, 1, null), e => e.ErrorName == "License Expired" && e.ErrorDescription.Contains("has expired"));
             Assert.Equal(5, domains.GetDomain(id).StateId);
+        }
+
+        [Fact]
+        public void ADomainListedByTheSchedulerKeepsItsExchangePasswordWhenItsStateIsSet()
+        {
+            var domain = _app.MailboxDomain("liststate.test", d => d.TargetExchangePassword = "admin-pw");
+            var dal = new scheduler::Migrator_Scheduler.DataAccessLayer.DALDomain();
+
+            dal.UpdateState(dal.ListDomain(0).Single(d => d.DomainId == domain.DomainId), 7);
+
+            Assert.Equal("admin-pw", new DomainBusinessLayer().GetDomain(domain.DomainId).TargetExchangePassword);
         }
 
         [Fact]

@@ -163,9 +163,10 @@ namespace Migrator_Scheduler.DataAccessLayer
                             anDomain.TargetServerPortType = reader["TargetServerPortType"].ToString();
                             anDomain.TargetExchangeOuPath = reader["TargetExchangeOUPath"].ToString();
                             anDomain.TargetExchangeUserName = reader["TargetExchangeUsername"].ToString();
-                            // The password is left as the stored ciphertext here, whereas
-                            // GetDomain decrypts it.
-                            anDomain.TargetExchangePassword = reader["TargetExchangePassword"].ToString();
+                            // The password is decrypted as GetDomain does, so UpdateState can
+                            // encrypt it again when it stores the domain.
+                            string TargetExchangePassword = reader["TargetExchangePassword"].ToString();
+                            anDomain.TargetExchangePassword = string.IsNullOrEmpty(TargetExchangePassword) ? null : _password.Decrypt(TargetExchangePassword);
                             anDomain.Is360 = reader["Is365"].ToString() == "True" ? true : false;
 
                             string ConcurrentMailoxes = reader["ConcurrentMailboxes"].ToString();
