@@ -17,6 +17,8 @@ namespace Microsoft.Exchange.WebServices.Data
     public enum FileAsMapping { }
     public enum PhysicalAddressIndex { }
     public enum EmailAddressKey { EmailAddress1, EmailAddress2, EmailAddress3 }
+    public enum PhysicalAddressKey { Business, Home, Other }
+    public enum ImAddressKey { ImAddress1, ImAddress2, ImAddress3 }
     public enum PhoneNumberKey
     {
         AssistantPhone, BusinessFax, BusinessPhone, BusinessPhone2, Callback, CarPhone, CompanyMainPhone, HomeFax, HomePhone,
@@ -57,26 +59,26 @@ namespace Microsoft.Exchange.WebServices.Data
         public override string ToString() { return string.IsNullOrEmpty(Name) ? Address : Name + " <" + Address + ">"; }
     }
 
-    public sealed class PhoneNumberDictionary
+    /// <summary>A contact's keyed entries (phone numbers, addresses); reading a key that is not set throws.</summary>
+    public abstract class DictionaryProperty<TKey, TEntry>
     {
-        [JsonProperty] Dictionary<PhoneNumberKey, string> entries = new Dictionary<PhoneNumberKey, string>();
-        internal PhoneNumberDictionary() { }
-        public string this[PhoneNumberKey key]
+        [JsonProperty] Dictionary<TKey, TEntry> entries = new Dictionary<TKey, TEntry>();
+        internal DictionaryProperty() { }
+        public TEntry this[TKey key]
         {
             get { return entries[key]; }
             set { if (value == null) entries.Remove(key); else entries[key] = value; }
         }
     }
 
-    public sealed class EmailAddressDictionary
+    public sealed class PhoneNumberDictionary : DictionaryProperty<PhoneNumberKey, string> { internal PhoneNumberDictionary() { } }
+    public sealed class EmailAddressDictionary : DictionaryProperty<EmailAddressKey, EmailAddress> { internal EmailAddressDictionary() { } }
+    public sealed class PhysicalAddressDictionary : DictionaryProperty<PhysicalAddressKey, PhysicalAddressEntry> { internal PhysicalAddressDictionary() { } }
+    public sealed class ImAddressDictionary : DictionaryProperty<ImAddressKey, string> { internal ImAddressDictionary() { } }
+
+    public sealed class PhysicalAddressEntry
     {
-        [JsonProperty] Dictionary<EmailAddressKey, EmailAddress> entries = new Dictionary<EmailAddressKey, EmailAddress>();
-        internal EmailAddressDictionary() { }
-        public EmailAddress this[EmailAddressKey key]
-        {
-            get { return entries[key]; }
-            set { if (value == null) entries.Remove(key); else entries[key] = value; }
-        }
+        public string Street { get; set; }
     }
 
     public abstract class ServiceObject
@@ -247,6 +249,8 @@ namespace Microsoft.Exchange.WebServices.Data
             ItemClass = "IPM.Contact";
             PhoneNumbers = new PhoneNumberDictionary();
             EmailAddresses = new EmailAddressDictionary();
+            PhysicalAddresses = new PhysicalAddressDictionary();
+            ImAddresses = new ImAddressDictionary();
         }
         public string AssistantName { get; set; }
         public DateTime? Birthday { get; set; }
@@ -274,6 +278,8 @@ namespace Microsoft.Exchange.WebServices.Data
         public DateTime? WeddingAnniversary { get; set; }
         [JsonProperty] public PhoneNumberDictionary PhoneNumbers { get; private set; }
         [JsonProperty] public EmailAddressDictionary EmailAddresses { get; private set; }
+        [JsonProperty] public PhysicalAddressDictionary PhysicalAddresses { get; private set; }
+        [JsonProperty] public ImAddressDictionary ImAddresses { get; private set; }
         internal override WellKnownFolderName HomeFolder { get { return WellKnownFolderName.Contacts; } }
     }
 

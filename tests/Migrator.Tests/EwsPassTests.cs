@@ -92,6 +92,8 @@ namespace Migrator.Tests
             new Task(source) { Subject = "Report", DueDate = new System.DateTime(2030, 1, 3) }.Save(WellKnownFolderName.Tasks);
             var contact = new Contact(source) { GivenName = "Carol", CompanyName = "Acme" };
             contact.PhoneNumbers[PhoneNumberKey.MobilePhone] = "555 0100";
+            contact.PhysicalAddresses[PhysicalAddressKey.Home] = new PhysicalAddressEntry { Street = "1 Elm Road" };
+            contact.ImAddresses[ImAddressKey.ImAddress1] = "carol@im.test";
             contact.Save(WellKnownFolderName.Contacts);
 
             WebApp.SchedulerPass(id);
@@ -101,7 +103,8 @@ namespace Migrator.Tests
             Assert.Equal(new object[] { "Review", "Room 1", new System.DateTime(2030, 1, 2, 9, 0, 0) }, new object[] { appointment.Subject, appointment.Location, appointment.Start.ToLocalTime() });
             Assert.Equal(new System.DateTime(2030, 1, 3), ((Task)target.FindItems(WellKnownFolderName.Tasks, new ItemView(10)).Single()).DueDate);
             var copy = (Contact)target.FindItems(WellKnownFolderName.Contacts, new ItemView(10)).Single();
-            Assert.Equal(new[] { "Carol", "Acme", "555 0100" }, new[] { copy.GivenName, copy.CompanyName, copy.PhoneNumbers[PhoneNumberKey.MobilePhone] });
+            Assert.Equal(new[] { "Carol", "Acme", "555 0100", "1 Elm Road", "carol@im.test" }, new[] { copy.GivenName, copy.CompanyName, copy.PhoneNumbers[PhoneNumberKey.MobilePhone],
+                copy.PhysicalAddresses[PhysicalAddressKey.Home].Street, copy.ImAddresses[ImAddressKey.ImAddress1] });
             Assert.True(new MailboxBusinessLayer().GetMailBox(0, "ann@ews-atc.test").IsATCMigrated);
         }
 

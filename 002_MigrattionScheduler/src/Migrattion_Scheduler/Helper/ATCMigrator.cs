@@ -538,8 +538,8 @@ namespace Migrattion_Scheduler.Helper
 
         /// <summary>
         /// Works like the other copies but reads and writes the Contacts folder, and keeps only
-        /// Contact items. Scalar fields, phone numbers and e-mail addresses are each copied
-        /// independently, and any of them that fails is dropped.
+        /// Contact items. Scalar fields, phone numbers and e-mail, postal and IM addresses are each
+        /// copied independently, and any of them that fails is dropped.
         /// </summary>
         public void ExchangeContacts(ExchangeService Sourceservice, ExchangeService Targetservice, string sourceAddress, string targetAddress)
         {
@@ -801,8 +801,7 @@ namespace Migrattion_Scheduler.Helper
 
                     try
                     {
-                        // PostalAddressIndex is copied, but the physical address entries are not,
-                        // so this index can point at an address the copy does not have.
+                        // The physical address entries this index points at are copied below.
                         copy.PostalAddressIndex = source.PostalAddressIndex;
                     }
                     catch
@@ -1051,6 +1050,16 @@ namespace Migrattion_Scheduler.Helper
                     {
                     }
 
+
+                    // Postal and IM addresses are copied key by key, as the phone numbers are.
+                    foreach (PhysicalAddressKey key in Enum.GetValues(typeof(PhysicalAddressKey)))
+                    {
+                        try { copy.PhysicalAddresses[key] = source.PhysicalAddresses[key]; } catch { }
+                    }
+                    foreach (ImAddressKey key in Enum.GetValues(typeof(ImAddressKey)))
+                    {
+                        try { copy.ImAddresses[key] = source.ImAddresses[key]; } catch { }
+                    }
 
                     // An uncaught Save failure stops the rest of the contact migration, though
                     // contacts already saved stay in the target.
