@@ -113,7 +113,8 @@ namespace Migrator.Tests
         {
             var target = _app.ExchangeMailbox("dst.test", "gail@google.test", "dst-pw");
             var account = Directory.CreateDirectory(Path.Combine(_app.RunDir, "google", "gail-token")).FullName;
-            File.WriteAllText(Path.Combine(account, "events.json"), "{\"items\":[{\"summary\":\"Launch\",\"location\":\"Hall\",\"start\":{\"date\":\"2031-05-01\"},\"end\":{\"date\":\"2031-05-02\"},\"reminders\":{\"overrides\":[{\"minutes\":30}]}}]}");
+            var past = string.Concat(Enumerable.Range(1, 10).Select(d => ",{\"summary\":\"Old\",\"start\":{\"date\":\"2020-01-" + (10 + d) + "\"},\"end\":{\"date\":\"2020-01-" + (11 + d) + "\"}}"));
+            File.WriteAllText(Path.Combine(account, "events.json"), "{\"items\":[{\"summary\":\"Launch\",\"location\":\"Hall\",\"start\":{\"date\":\"2031-05-01\"},\"end\":{\"date\":\"2031-05-02\"},\"reminders\":{\"overrides\":[{\"minutes\":30}]}}" + past + "]}");
             File.WriteAllText(Path.Combine(account, "tasklists.json"), "{\"items\":[{\"id\":\"L1\",\"title\":\"My tasks\"}]}");
             File.WriteAllText(Path.Combine(account, "tasks-L1.json"), "{\"items\":[{\"title\":\"Pack\",\"notes\":\"boxes\",\"due\":\"2031-04-30\"}]}");
             var google = new scheduler::Migrattion_Scheduler.Helper.GoogleCalendarTask();
@@ -122,7 +123,9 @@ namespace Migrator.Tests
             Assert.True(google.MigrateTasks(target, "gail-token"));
             Assert.False(google.MigrateCalendar(target, "revoked-token"));
 
-            var appointment = (Appointment)target.FindItems(WellKnownFolderName.Calendar, new ItemView(10)).Single();
+            var appointments = target.FindItems(WellKnownFolderName.Calendar, new ItemView(100)).ToList();
+            Assert.Equal(11, appointments.Count);
+            var appointment = (Appointment)appointments.Single(a => a.Subject == "Launch");
             Assert.Equal(new object[] { "Launch", "Hall", 30, new System.DateTime(2031, 5, 1) }, new object[] { appointment.Subject, appointment.Location, appointment.ReminderMinutesBeforeStart, appointment.Start });
             var task = (Task)target.FindItems(WellKnownFolderName.Tasks, new ItemView(10)).Single();
             Assert.Equal(new object[] { "Pack", "boxes", new System.DateTime(2031, 4, 30) }, new object[] { task.Subject, task.Body.Text, task.StartDate });

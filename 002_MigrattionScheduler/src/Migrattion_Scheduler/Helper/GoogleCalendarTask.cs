@@ -28,10 +28,9 @@ namespace Migrattion_Scheduler.Helper
                 var service = Targetservice;
                 var request = new CalendarService().Events.List("primary");
                 request.OauthToken = accessToken;
-                request.TimeMin = DateTime.Now;
                 request.ShowDeleted = false;
                 request.SingleEvents = true;
-                request.MaxResults = 10;
+                request.MaxResults = 2500;
                 request.OrderBy = EventsResource.ListRequest.OrderByEnum.StartTime;
                 Events events = request.Execute();
                 if (events.Items != null && events.Items.Count > 0)
