@@ -128,7 +128,7 @@ namespace Migrator.Tests
             var appointment = (Appointment)appointments.Single(a => a.Subject == "Launch");
             Assert.Equal(new object[] { "Launch", "Hall", 30, new System.DateTime(2031, 5, 1) }, new object[] { appointment.Subject, appointment.Location, appointment.ReminderMinutesBeforeStart, appointment.Start });
             var task = (Task)target.FindItems(WellKnownFolderName.Tasks, new ItemView(10)).Single();
-            Assert.Equal(new object[] { "Pack", "boxes", new System.DateTime(2031, 4, 30) }, new object[] { task.Subject, task.Body.Text, task.StartDate });
+            Assert.Equal(new object[] { "Pack", "boxes", new System.DateTime(2031, 4, 30) }, new object[] { task.Subject, task.Body.Text, task.DueDate });
         }
     }
 }

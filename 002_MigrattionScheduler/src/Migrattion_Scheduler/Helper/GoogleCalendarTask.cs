@@ -183,7 +183,7 @@ namespace Migrattion_Scheduler.Helper
                                 {
                                     try
                                     {
-                                        tsk.StartDate = Convert.ToDateTime(task.Due);
+                                        tsk.DueDate = Convert.ToDateTime(task.Due);
                                     }
                                     catch
                                     {
