@@ -30,7 +30,7 @@ namespace Migrattion_Scheduler.Helper
                 {
                     try
                     {
-                        DateTime bday = DateTime.Now;
+                        DateTime? bday = null;
                         string name = "";
                         string Ph = "";
                         string Ems = "";
@@ -163,7 +163,7 @@ namespace Migrattion_Scheduler.Helper
 
                         try
                         {
-                            newitem.Birthday = bday.AddHours(5);
+                            newitem.Birthday = bday?.AddHours(5);
                         }
                         catch { }
                         newitem.Save();
