@@ -32,9 +32,9 @@ namespace Migrator_Scheduler.BusinessLayer
                 cmd.Parameters.AddWithValue("@FolderName", foldername ?? string.Empty);
                 sc.Open();
                 SqlDataReader reader = cmd.ExecuteReader();
-                // The result of Read is not checked. If no row matches, reading the columns
-                // throws.
-                reader.Read();
+                // A folder with no row yet gives an empty record (RecordId and LastEmailUID 0).
+                if (!reader.Read())
+                    return new Record();
                 var returnrecord = new Record();
                 returnrecord.RecordId = Convert.ToInt32(reader["RecordId"]);
                 returnrecord.LastEmailUID = Convert.ToInt32(reader["LastEmailUID"]);
