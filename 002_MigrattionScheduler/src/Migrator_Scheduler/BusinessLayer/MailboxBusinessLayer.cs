@@ -353,6 +353,11 @@ namespace Migrator_Scheduler.BusinessLayer
                         AddError("Notification Email Error", "-", "-", "Error occurred while sending notification. ");
                         return false;
                     }
+                    finally
+                    {
+                        smtp.Dispose();
+                        msg.Dispose();
+                    }
                 }
                 else
                 {
@@ -375,6 +380,11 @@ namespace Migrator_Scheduler.BusinessLayer
                     {
                         AddError("Notification Email Error", "-", "-", "Error occurred while sending notification. ");
                         return false;
+                    }
+                    finally
+                    {
+                        smtp.Dispose();
+                        msg.Dispose();
                     }
                 }
             }
