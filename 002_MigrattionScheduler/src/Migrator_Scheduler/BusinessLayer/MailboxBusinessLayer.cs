@@ -73,8 +73,9 @@ namespace Migrator_Scheduler.BusinessLayer
                 i = System.Threading.WaitHandle.WaitAny(eventX);
                 if (i != -1)
                 {
-                    // The old event stays signalled. Reusing it would make WaitAny return this
-                    // slot again at once.
+                    // The old event stays signalled, so it is closed and replaced. Reusing it would
+                    // make WaitAny return this slot again at once.
+                    eventX[i].Close();
                     eventX[i] = new System.Threading.ManualResetEvent(false);
                     var ey = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration(mailBoxesToProcess[index], eventX[i]);
                     pbsx[i] = ey;
@@ -86,6 +87,8 @@ namespace Migrator_Scheduler.BusinessLayer
             }
             // Blocks until the last batch of workers has finished.
             System.Threading.WaitHandle.WaitAll(eventX);
+            foreach (var doneEvent in eventX)
+                doneEvent.Close();
         }
 
         public Domain GetDomain(Mailbox mailbox)
