@@ -138,23 +138,27 @@ namespace Migrator_Scheduler.BusinessLayer
 
                         if (!isOAuth)
                         {
-                            var clientX = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
+                            using (var clientX = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
                                 isSource ? domainDetails.SourceServerPort : domainDetails.TargetServerPort, mailaddress, password,
                                 AuthMethod.Login,
                                 isSource ? domainDetails.SourceServerPortType.ToUpper() == "TRUE" : domainDetails.TargetServerPortType.ToUpper() == "TRUE"
-                                );
-                            // A successful constructor means the login succeeded. The session is
-                            // closed right away because only the check is needed.
-                            clientX.Logout();
-                            return true;
+                                ))
+                            {
+                                // A successful constructor means the login succeeded. The session is
+                                // closed right away because only the check is needed.
+                                clientX.Logout();
+                                return true;
+                            }
                         }
                         // The OAuth path passes the password argument as the XOAUTH2 access token.
-                        var clientXx = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
+                        using (var clientXx = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
                                 isSource ? domainDetails.SourceServerPort : domainDetails.TargetServerPort, mailaddress, password, AuthMethod.XOAUTH2,
                                 isSource ? domainDetails.SourceServerPortType.ToUpper() == "TRUE" : domainDetails.TargetServerPortType.ToUpper() == "TRUE"
-                                );
-                        clientXx.Logout();
-                        return true;
+                                ))
+                        {
+                            clientXx.Logout();
+                            return true;
+                        }
 
                     case Migrattion_Scheduler.Models.MigrationType.EWS:
                         var ewsHelper = new Migrattion_Scheduler.Helper.EWSHelper();

@@ -1101,8 +1101,8 @@ namespace Migrattion_Scheduler.Helper
         {
             try
             {
-                var imapClient = new ImapClient(isSource ? domain.SourceServer : domain.TargetServer, isSource ? domain.SourceServerPort : domain.TargetServerPort, mailboxAddress, accessToken, AuthMethod.OAuth2, isSource ? domain.SourceServerPortType.ToUpper() == "TRUE" : domain.TargetServerPortType.ToUpper() == "TRUE");
-                imapClient.Logout();
+                using (var imapClient = new ImapClient(isSource ? domain.SourceServer : domain.TargetServer, isSource ? domain.SourceServerPort : domain.TargetServerPort, mailboxAddress, accessToken, AuthMethod.OAuth2, isSource ? domain.SourceServerPortType.ToUpper() == "TRUE" : domain.TargetServerPortType.ToUpper() == "TRUE"))
+                    imapClient.Logout();
                 return true;
             }
             catch (Exception)
