@@ -22,6 +22,7 @@ namespace Migrattion_Scheduler.Helper
     {
         public bool CreateTargetMailbox(int domainId, Mailbox mailbox)
         {
+            Runspace runspace = null;
             try
             {
                 //Exchange Pass Gen
@@ -64,7 +65,7 @@ namespace Migrattion_Scheduler.Helper
                 wsmConnection.AuthenticationMechanism = AuthenticationMechanism.Basic;
 
                 // Create Runspace
-                Runspace runspace = RunspaceFactory.CreateRunspace(wsmConnection);
+                runspace = RunspaceFactory.CreateRunspace(wsmConnection);
 
                 //Secure PASS
                 SecureString SP = new SecureString();
@@ -94,7 +95,6 @@ namespace Migrattion_Scheduler.Helper
                 pipeline.Commands.Add(command);
                 Collection<PSObject> results = pipeline.Invoke();
                 var errors = pipeline.Error;
-                runspace.Dispose();
 
                 if (results.Count > 0)
                 {
@@ -108,6 +108,11 @@ namespace Migrattion_Scheduler.Helper
             catch (Exception ex)
             {
                 return false;
+            }
+            finally
+            {
+                // The remote session is released also when opening it or the command fails.
+                runspace?.Dispose();
             }
         }
 
