@@ -509,13 +509,15 @@ namespace Migrator_Scheduler.DataAccessLayer
                 try
                 {
                     string query;
+                    // The day is taken once, so a call that runs across midnight writes the row it read.
+                    var statsDate = System.DateTime.Now.ToShortDateString();
                     using (var command = new SQLiteCommand("SELECT * FROM tblMailboxStats WHERE MailboxId=@MailboxId AND StatsDate=@StatsDate", connection))
                     {
                         command.Parameters.AddWithValue("@MailboxId", mailboxStats.MailboxId);
                         // The day key is the short date text in the current culture. The read and
                         // the write must use the same format, or a day's row will not be found and
                         // a second one gets inserted.
-                        command.Parameters.AddWithValue("@StatsDate", System.DateTime.Now.ToShortDateString());
+                        command.Parameters.AddWithValue("@StatsDate", statsDate);
                         connection.Open();
                         SQLiteDataReader sqlDataReader;
                         // i counts today's rows. Zero means the first stats for this mailbox today
@@ -551,7 +553,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                         // The zero check returns 0.0 either way. It only boxes the value so that
                         // both branches have type object.
                         sqlInsert.Parameters.AddWithValue("@TransferredSize", mailboxStats.TransferredSize == 0.0 ? 0.0 : (object)mailboxStats.TransferredSize);
-                        sqlInsert.Parameters.AddWithValue("@StatsDate", System.DateTime.Now.ToShortDateString());
+                        sqlInsert.Parameters.AddWithValue("@StatsDate", statsDate);
                         sqlInsert.Parameters.AddWithValue("@TransferredEmails", mailboxStats.TransferredEmails == 0 ? 0 : (object)mailboxStats.TransferredEmails);
                         using(sqlInsert)
                         {
