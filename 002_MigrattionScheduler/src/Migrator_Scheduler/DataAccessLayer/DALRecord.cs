@@ -29,7 +29,7 @@ namespace Migrator_Scheduler.DataAccessLayer
         private static readonly GetConnection NewConnection = new GetConnection();
         /// <summary>
         /// Upserts the row for this mailbox and folder. An existing row gets LastEmailUID
-        /// overwritten; a missing row is inserted with LastEmailUID 0, not the value passed in.
+        /// overwritten; a missing row is inserted with the LastEmailUID passed in.
         /// </summary>
         public void AddUpdateRecord(Record record)
         {
@@ -63,9 +63,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                 //insert new record
                 else
                 { 
-                    // The literal 0 means record.LastEmailUID is ignored on insert. The extra
-                    // @LastEmailUid parameter is unused by this SQL.
-                    cmd = new SQLiteCommand("INSERT INTO tblEmailRecords (MailboxId,FolderName,LastEmailUID) VALUES(@MailboxId, @FolderName, 0)", conn);
+                    cmd = new SQLiteCommand("INSERT INTO tblEmailRecords (MailboxId,FolderName,LastEmailUID) VALUES(@MailboxId, @FolderName, @LastEmailUid)", conn);
                     cmd.Parameters.AddWithValue("@MailboxId", record.MailboxId);
                     cmd.Parameters.AddWithValue("@FolderName", record.FolderName);
                     cmd.Parameters.AddWithValue("@LastEmailUid", record.LastEmailUID);
