@@ -213,6 +213,8 @@ namespace Migrattion_Scheduler.Helper
 
                 // Make a GET request to the People API
                 HttpResponseMessage response = httpClient.GetAsync(apiUrl).Result;
+                // An expired token or an API error throws here instead of its body being read as data.
+                response.EnsureSuccessStatusCode();
 
                 // Read the response content
                 string responseContent = response.Content.ReadAsStringAsync().Result;
