@@ -93,6 +93,8 @@ stop)
     ;;
 adduser)
     echo "$2:{PLAIN}$3" >> "$DIR/users"
+    # dovecot rereads the users file at most once a second: from the next second on the user can log in
+    sleep "$(date +%N | awk '{ printf "%.3f", 1.005 - $1 / 1000000000 }')"
     ;;
 *)
     echo "usage: $0 start | stop | adduser ADDRESS PASSWORD" >&2
