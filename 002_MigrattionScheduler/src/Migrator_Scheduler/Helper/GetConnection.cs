@@ -73,9 +73,7 @@ namespace Migrator_Scheduler.Helper
             const string BaseRegistryKey = @"SOFTWARE\MailboxMigration";
             // The default path applies only when the key exists but lacks InstallPath; a missing
             // key makes OpenSubKey return null and this throws.
-            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var key = baseKey.OpenSubKey(BaseRegistryKey))
-                return key.GetValue("InstallPath", @"C:\Program Files\Mailbox Migration\").ToString();
+            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(BaseRegistryKey).GetValue("InstallPath", @"C:\Program Files\Mailbox Migration\").ToString();
         }
 
         public string GetApiUrl()
