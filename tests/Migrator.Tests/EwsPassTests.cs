@@ -92,6 +92,8 @@ namespace Migrator.Tests
             new Task(source) { Subject = "Report", DueDate = new System.DateTime(2030, 1, 3) }.Save(WellKnownFolderName.Tasks);
             var contact = new Contact(source) { GivenName = "Carol", CompanyName = "Acme" };
             contact.PhoneNumbers[PhoneNumberKey.MobilePhone] = "555 0100";
+            contact.PhysicalAddresses[PhysicalAddressKey.Home] = new PhysicalAddressEntry { Street = "1 Elm Road" };
+            contact.ImAddresses[ImAddressKey.ImAddress1] = "carol@im.test";
             contact.Save(WellKnownFolderName.Contacts);
 
             WebApp.SchedulerPass(id);
@@ -101,7 +103,8 @@ namespace Migrator.Tests
             Assert.Equal(new object[] { "Review", "Room 1", new System.DateTime(2030, 1, 2, 9, 0, 0) }, new object[] { appointment.Subject, appointment.Location, appointment.Start.ToLocalTime() });
             Assert.Equal(new System.DateTime(2030, 1, 3), ((Task)target.FindItems(WellKnownFolderName.Tasks, new ItemView(10)).Single()).DueDate);
             var copy = (Contact)target.FindItems(WellKnownFolderName.Contacts, new ItemView(10)).Single();
-            Assert.Equal(new[] { "Carol", "Acme", "555 0100" }, new[] { copy.GivenName, copy.CompanyName, copy.PhoneNumbers[PhoneNumberKey.MobilePhone] });
+            Assert.Equal(new[] { "Carol", "Acme", "555 0100", "1 Elm Road", "carol@im.test" }, new[] { copy.GivenName, copy.CompanyName, copy.PhoneNumbers[PhoneNumberKey.MobilePhone],
+                copy.PhysicalAddresses[PhysicalAddressKey.Home].Street, copy.ImAddresses[ImAddressKey.ImAddress1] });
             Assert.True(new MailboxBusinessLayer().GetMailBox(0, "ann@ews-atc.test").IsATCMigrated);
         }
 
@@ -110,7 +113,8 @@ namespace Migrator.Tests
         {
             var target = _app.ExchangeMailbox("dst.test", "gail@google.test", "dst-pw");
             var account = Directory.CreateDirectory(Path.Combine(_app.RunDir, "google", "gail-token")).FullName;
-            File.WriteAllText(Path.Combine(account, "events.json"), "{\"items\":[{\"summary\":\"Launch\",\"location\":\"Hall\",\"start\":{\"date\":\"2031-05-01\"},\"end\":{\"date\":\"2031-05-02\"},\"reminders\":{\"overrides\":[{\"minutes\":30}]}}]}");
+            var past = string.Concat(Enumerable.Range(1, 10).Select(d => ",{\"summary\":\"Old\",\"start\":{\"date\":\"2020-01-" + (10 + d) + "\"},\"end\":{\"date\":\"2020-01-" + (11 + d) + "\"}}"));
+            File.WriteAllText(Path.Combine(account, "events.json"), "{\"items\":[{\"summary\":\"Launch\",\"location\":\"Hall\",\"start\":{\"date\":\"2031-05-01\"},\"end\":{\"date\":\"2031-05-02\"},\"reminders\":{\"overrides\":[{\"minutes\":30}]}}" + past + "]}");
             File.WriteAllText(Path.Combine(account, "tasklists.json"), "{\"items\":[{\"id\":\"L1\",\"title\":\"My tasks\"}]}");
             File.WriteAllText(Path.Combine(account, "tasks-L1.json"), "{\"items\":[{\"title\":\"Pack\",\"notes\":\"boxes\",\"due\":\"2031-04-30\"}]}");
             var google = new scheduler::Migrattion_Scheduler.Helper.GoogleCalendarTask();
@@ -119,10 +123,12 @@ namespace Migrator.Tests
             Assert.True(google.MigrateTasks(target, "gail-token"));
             Assert.False(google.MigrateCalendar(target, "revoked-token"));
 
-            var appointment = (Appointment)target.FindItems(WellKnownFolderName.Calendar, new ItemView(10)).Single();
+            var appointments = target.FindItems(WellKnownFolderName.Calendar, new ItemView(100)).ToList();
+            Assert.Equal(11, appointments.Count);
+            var appointment = (Appointment)appointments.Single(a => a.Subject == "Launch");
             Assert.Equal(new object[] { "Launch", "Hall", 30, new System.DateTime(2031, 5, 1) }, new object[] { appointment.Subject, appointment.Location, appointment.ReminderMinutesBeforeStart, appointment.Start });
             var task = (Task)target.FindItems(WellKnownFolderName.Tasks, new ItemView(10)).Single();
-            Assert.Equal(new object[] { "Pack", "boxes", new System.DateTime(2031, 4, 30) }, new object[] { task.Subject, task.Body.Text, task.StartDate });
+            Assert.Equal(new object[] { "Pack", "boxes", new System.DateTime(2031, 4, 30) }, new object[] { task.Subject, task.Body.Text, task.DueDate });
         }
     }
 }

@@ -73,8 +73,9 @@ namespace Migrator_Scheduler.BusinessLayer
                 i = System.Threading.WaitHandle.WaitAny(eventX);
                 if (i != -1)
                 {
-                    // The old event stays signalled. Reusing it would make WaitAny return this
-                    // slot again at once.
+                    // The old event stays signalled, so it is closed and replaced. Reusing it would
+                    // make WaitAny return this slot again at once.
+                    eventX[i].Close();
                     eventX[i] = new System.Threading.ManualResetEvent(false);
                     var ey = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration(mailBoxesToProcess[index], eventX[i]);
                     pbsx[i] = ey;
@@ -86,6 +87,8 @@ namespace Migrator_Scheduler.BusinessLayer
             }
             // Blocks until the last batch of workers has finished.
             System.Threading.WaitHandle.WaitAll(eventX);
+            foreach (var doneEvent in eventX)
+                doneEvent.Close();
         }
 
         public Domain GetDomain(Mailbox mailbox)
@@ -135,23 +138,27 @@ namespace Migrator_Scheduler.BusinessLayer
 
                         if (!isOAuth)
                         {
-                            var clientX = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
+                            using (var clientX = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
                                 isSource ? domainDetails.SourceServerPort : domainDetails.TargetServerPort, mailaddress, password,
                                 AuthMethod.Login,
                                 isSource ? domainDetails.SourceServerPortType.ToUpper() == "TRUE" : domainDetails.TargetServerPortType.ToUpper() == "TRUE"
-                                );
-                            // A successful constructor means the login succeeded. The session is
-                            // closed right away because only the check is needed.
-                            clientX.Logout();
-                            return true;
+                                ))
+                            {
+                                // A successful constructor means the login succeeded. The session is
+                                // closed right away because only the check is needed.
+                                clientX.Logout();
+                                return true;
+                            }
                         }
                         // The OAuth path passes the password argument as the XOAUTH2 access token.
-                        var clientXx = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
+                        using (var clientXx = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
                                 isSource ? domainDetails.SourceServerPort : domainDetails.TargetServerPort, mailaddress, password, AuthMethod.XOAUTH2,
                                 isSource ? domainDetails.SourceServerPortType.ToUpper() == "TRUE" : domainDetails.TargetServerPortType.ToUpper() == "TRUE"
-                                );
-                        clientXx.Logout();
-                        return true;
+                                ))
+                        {
+                            clientXx.Logout();
+                            return true;
+                        }
 
                     case Migrattion_Scheduler.Models.MigrationType.EWS:
                         var ewsHelper = new Migrattion_Scheduler.Helper.EWSHelper();
@@ -353,6 +360,11 @@ namespace Migrator_Scheduler.BusinessLayer
                         AddError("Notification Email Error", "-", "-", "Error occurred while sending notification. ");
                         return false;
                     }
+                    finally
+                    {
+                        smtp.Dispose();
+                        msg.Dispose();
+                    }
                 }
                 else
                 {
@@ -375,6 +387,11 @@ namespace Migrator_Scheduler.BusinessLayer
                     {
                         AddError("Notification Email Error", "-", "-", "Error occurred while sending notification. ");
                         return false;
+                    }
+                    finally
+                    {
+                        smtp.Dispose();
+                        msg.Dispose();
                     }
                 }
             }

@@ -30,7 +30,7 @@ namespace Migrattion_Scheduler.Helper
                 {
                     try
                     {
-                        DateTime bday = DateTime.Now;
+                        DateTime? bday = null;
                         string name = "";
                         string Ph = "";
                         string Ems = "";
@@ -163,7 +163,7 @@ namespace Migrattion_Scheduler.Helper
 
                         try
                         {
-                            newitem.Birthday = bday.AddHours(5);
+                            newitem.Birthday = bday?.AddHours(5);
                         }
                         catch { }
                         newitem.Save();
@@ -213,6 +213,8 @@ namespace Migrattion_Scheduler.Helper
 
                 // Make a GET request to the People API
                 HttpResponseMessage response = httpClient.GetAsync(apiUrl).Result;
+                // An expired token or an API error throws here instead of its body being read as data.
+                response.EnsureSuccessStatusCode();
 
                 // Read the response content
                 string responseContent = response.Content.ReadAsStringAsync().Result;
