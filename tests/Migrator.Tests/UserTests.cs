@@ -74,6 +74,11 @@ namespace Migrator.Tests
             users.AddUser("f3domain", "pw3", 2);
             var domainAdminId = users.GetUser(0, "f3domain").UserId;
             users.AddAdminToDomain(domainId, domainAdminId);
+            var domains = new DomainBusinessLayer();
+            var domain = domains.GetDomain(domainId);
+            domain.TargetExchangePassword = "Secret1";
+            domain.TargetFolderPrefix = "kept";
+            domains.AddUpdate(domain);
             var browser = _app.Admin();
             var token = WebApp.Token(browser, "/User/ViewUser");
             var superId = users.GetUser(0, "f3super").UserId.ToString();
@@ -87,7 +92,8 @@ namespace Migrator.Tests
             Assert.Equal("False", WebApp.Post(browser, "/User/DeleteUser", "id", domainAdminId.ToString(), "sroleid", "2", "__RequestVerificationToken", token));
 
             Assert.Null(users.GetUser(0, "f3super"));
-            Assert.Equal(0, new DomainBusinessLayer().GetDomain(domainId).AdminId);
+            domain = domains.GetDomain(domainId);
+            Assert.Equal("0|Secret1|kept", domain.AdminId + "|" + domain.TargetExchangePassword + "|" + domain.TargetFolderPrefix);
             Assert.Contains("Invalid user name or password.", WebApp.Post(_app.Browser(), "/Home/Login", "UserName", "f3domain", "UserPassword", "pw3"));
             var log = WebApp.Get(browser, "/Logs/LoadLogs?page=1");
             Assert.Contains("\"Action\":\"Delete Super Admin\",\"ActionType\":\"User\",\"ActionOn\":\"f3super\"", log);

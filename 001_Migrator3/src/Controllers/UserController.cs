@@ -148,7 +148,8 @@ namespace Migrator3.Controllers
                 }
                 else
                 {
-                    Domain dm = _domainBusinessLayer.Value.GetDomainbyAdmin(UserId);
+                    // The domain is loaded whole to be saved: its entry in the admin's list lacks its passwords and most settings.
+                    Domain dm = _domainBusinessLayer.Value.GetDomain(_domainBusinessLayer.Value.GetDomainbyAdmin(UserId).DomainId);
                     dm.AdminId = 0;
                     _domainBusinessLayer.Value.AddUpdate(dm);
                     _userBusinessLayer.Value.DeleteUser(UserId);

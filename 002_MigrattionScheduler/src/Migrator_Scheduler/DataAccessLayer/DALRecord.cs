@@ -214,8 +214,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                                     record.FolderName = reader["FolderName"].ToString();
                                     record.LastEmailUID = Convert.ToInt32(reader["LastEmailUID"]);
                                     record.FailedEmailUIDs = reader["FailedEmailUIDs"].ToString();
-                                    // Convert.ToInt32 on DBNull returns 0, so a NULL here does not
-                                    // throw.
+                                    // The column's default 0 keeps it from being NULL here.
                                     record.TotalFailedEmails = Convert.ToInt32(reader["TotalFailedEmails"]);
                                     record.Priority = Convert.ToInt32(reader["Priority"]);
                                     record.IgnoreSync = Convert.ToBoolean(reader["IgnoreSync"]);
