@@ -143,6 +143,8 @@ namespace Migrator.Tests
             WebApp.Post(_app.Browser(), "/Home/OfficeMailboxIndex", "MailboxAddress", "pat@oauth.owners.test", "Office365MailboxAddress", "eve@oauth.owners.test",
                 "TargetAccessToken", "at-eve@oauth.owners.test");
             Assert.Equal("at-tina@oauth.owners.test", Stored("pat@oauth.owners.test").TargetAccessToken);
+            Assert.DoesNotContain("Your target mailbox has been saved.", WebApp.Post(_app.Browser(), "/Home/OfficeMailboxIndex",
+                "Office365MailboxAddress", "eve@oauth.owners.test", "TargetAccessToken", "at-eve@oauth.owners.test"));
 
             // Once the target is stored, the project link's password form checks that target.
             page = WebApp.Post(browser, "/Home/OfficeMailboxIndex", "MailboxAddress", "pat@oauth.owners.test", "SourceServerOAuthType", "True",

@@ -916,7 +916,7 @@ namespace Migrator3.Controllers
             // or through the provider.
             var owner = (Session["MailboxAddress"] ?? Session["SignedInMailbox"])?.ToString();
             if ((!string.IsNullOrWhiteSpace(mailbox2.TargetAccessToken) || mailbox2.SourceServerOAuthType == "True")
-                && !string.Equals(mailbox2.MailboxAddress, owner, StringComparison.OrdinalIgnoreCase))
+                && (owner == null || !string.Equals(mailbox2.MailboxAddress, owner, StringComparison.OrdinalIgnoreCase)))
             {
                 return RedirectToAction("LogOut");
             }
