@@ -15,8 +15,7 @@ namespace Migrator3.Controllers
             ViewBag.MyList = data;
             ViewBag.Header = SectionName;
             Session["SectionNameSMTP"] = SectionName;
-            var help = GetSuccessMsg("SMTP-Help");
-            ViewBag.help = help;
+            ViewBag.help = GetSuccessMsg("SMTP-Help");
             return View(data);
         }
 
@@ -42,8 +41,7 @@ namespace Migrator3.Controllers
                 {
                     ViewBag.MyList = data;
                     ViewBag.Header = Session["SectionNameSMTP"];
-                    string help = GetSuccessMsg("SMTP-Help");
-                    ViewBag.help = help;
+                    ViewBag.help = GetSuccessMsg("SMTP-Help");
                     ViewData["Error"] = true;
                     return View(data);
 
@@ -81,8 +79,7 @@ namespace Migrator3.Controllers
                 else
                 {
                     ViewBag.MyList = data;
-                    string help = GetSuccessMsg("Google-Help");
-                    ViewBag.help = help;
+                    ViewBag.help = GetSuccessMsg("Google-Help");
                     ViewBag.Header = Session["SectionNameNE"];
                     ViewBag.Error = true;
                     return View(data);
@@ -109,8 +106,7 @@ namespace Migrator3.Controllers
                 else
                 {
                     ViewBag.MyList = data;
-                    string help = GetSuccessMsg("Google-Help");
-                    ViewBag.help = help;
+                    ViewBag.help = GetSuccessMsg("Google-Help");
                     ViewBag.Header = Session["SectionNameNE"];
                     ViewBag.Error = true;
                     return View(data);
@@ -158,8 +154,7 @@ namespace Migrator3.Controllers
             else
             {
                 ViewBag.MyList = data;
-                string help = GetSuccessMsg("Google-Help");
-                ViewBag.help = help;
+                ViewBag.help = GetSuccessMsg("Google-Help");
                 ViewBag.Error = true;
                 return Json(new { Success = false }, JsonRequestBehavior.AllowGet);
 
@@ -190,8 +185,7 @@ namespace Migrator3.Controllers
             else
             {
                 ViewBag.MyList = data;
-                string help = GetSuccessMsg("Google-Help");
-                ViewBag.help = help;
+                ViewBag.help = GetSuccessMsg("Google-Help");
                 ViewBag.Error = true;
                 return Json(new { Success = false }, JsonRequestBehavior.AllowGet);
             }
@@ -220,8 +214,7 @@ namespace Migrator3.Controllers
             else
             {
                 ViewBag.MyList = data;
-                string help = GetSuccessMsg("Google-Help");
-                ViewBag.help = help;
+                ViewBag.help = GetSuccessMsg("Google-Help");
                 ViewBag.Error = true;
                 return Json(new { Success = false }, JsonRequestBehavior.AllowGet);
 

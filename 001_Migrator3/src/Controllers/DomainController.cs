@@ -43,7 +43,7 @@ namespace Migrator3.Controllers
         public ActionResult AddDomain(AddDomainView domain)
         {
             this.ViewBag.error = "False";
-            var isNew = false;
+            var addsDomainAdmin = false;
             if (string.IsNullOrEmpty(domain.Username))
             {
                 this.ModelState.Remove("password");
@@ -59,21 +59,21 @@ namespace Migrator3.Controllers
                             this.ViewBag.error = this.GetErrorMsg("User-AlreadyExist");
                             return this.View();
                         }
-                        isNew = true;
+                        addsDomainAdmin = true;
                     }
                     var guid = Guid.NewGuid().ToString();
 
                     var newDomain = new Domain { DomainName = domain.DomainName, Is360 = domain.Is365, DomainGuid = guid };
 
-                    if (!isNew)
+                    if (!addsDomainAdmin)
                     {
                         _domainBusinessLayer.Value.AddUpdate(newDomain);
-                        var auditlog1 = this.CreateLogs("Add Domain", this.Session["UserName"].ToString(), domain.DomainName,
+                        var auditLog = this.CreateLogs("Add Domain", this.Session["UserName"].ToString(), domain.DomainName,
                             "The Domain: " + domain.DomainName + " is added for Migration by "
                             + this.Session["UserName"]);
-                        _auditLogsBusinessLayer.Value.AddAuditLogs(auditlog1);
-                        var dId = _domainBusinessLayer.Value.GetDomainIdByServerNames(domain.DomainName);
-                        var isScheduleCreated = _domainBusinessLayer.Value.AddScheduler(new Domain { DomainId = dId, DomainName = newDomain.DomainName });
+                        _auditLogsBusinessLayer.Value.AddAuditLogs(auditLog);
+                        var domainId = _domainBusinessLayer.Value.GetDomainIdByServerNames(domain.DomainName);
+                        var isScheduleCreated = _domainBusinessLayer.Value.AddScheduler(new Domain { DomainId = domainId, DomainName = newDomain.DomainName });
                         if (!isScheduleCreated)
                         {
                             this.ViewBag.error = this.GetErrorMsg("SchedulerCreation-Error");
@@ -82,29 +82,28 @@ namespace Migrator3.Controllers
                         return this.RedirectToAction(
                         "EditDomainConfig",
                         "Domain",
-                        new { id = dId.ToString(), success = true });
+                        new { id = domainId.ToString(), success = true });
                     }
                     else
                     {
-                        var user = new SystemUser();
-                        _userBusinessLayer.Value.AddUser(domain.Username, domain.password, 2);
-                        user = _userBusinessLayer.Value.GetUser(0, this.Request.Form["UserName"].ToLower());
+                        _userBusinessLayer.Value.AddUser(domain.Username, domain.password, (int)UserRoleType.DomainAdmin);
+                        var user = _userBusinessLayer.Value.GetUser(0, this.Request.Form["UserName"].ToLower());
                         newDomain.AdminId = user.UserId;
                         _domainBusinessLayer.Value.AddUpdate(newDomain);
-                        var auditlog2 = this.CreateLogs("Add Domain", this.Session["UserName"].ToString(), domain.DomainName, "The Domain: " + domain.DomainName + " is added for Migration by " + this.Session["UserName"] + " with Domain Admin");
-                        _auditLogsBusinessLayer.Value.AddAuditLogs(auditlog2);
+                        var auditLog = this.CreateLogs("Add Domain", this.Session["UserName"].ToString(), domain.DomainName, "The Domain: " + domain.DomainName + " is added for Migration by " + this.Session["UserName"] + " with Domain Admin");
+                        _auditLogsBusinessLayer.Value.AddAuditLogs(auditLog);
                         _domainPermissionBusinessLayer.Value.DomainPermission_Add(
                             _domainBusinessLayer.Value.GetDomainIdByServerNames(domain.DomainName),
                             user.UserId,
                             "True");
-                        var dId = _domainBusinessLayer.Value.GetDomainIdByServerNames(domain.DomainName);
-                        var isScheduleCreated = _domainBusinessLayer.Value.AddScheduler(new Domain { DomainId = dId, DomainName = newDomain.DomainName });
+                        var domainId = _domainBusinessLayer.Value.GetDomainIdByServerNames(domain.DomainName);
+                        var isScheduleCreated = _domainBusinessLayer.Value.AddScheduler(new Domain { DomainId = domainId, DomainName = newDomain.DomainName });
                         if (!isScheduleCreated)
                         {
                             this.ViewBag.error = this.GetErrorMsg("SchedulerCreation-Error");
                             return this.View();
                         }
-                        return this.RedirectToAction("EditDomainConfig", "Domain", new { id = dId });
+                        return this.RedirectToAction("EditDomainConfig", "Domain", new { id = domainId });
                     }
                 }
 
@@ -202,7 +201,7 @@ namespace Migrator3.Controllers
                     domain.SourceAdditionalScope,
                     @"\s+",
                     " ");
-                var values = valuesjson(
+                var values = SerializeDetails(
                     domain.SourceClientId,
                     domain.SourceClientSecret,
                     domain.SourceDiscoveryDocumentUrl,
@@ -303,15 +302,14 @@ namespace Migrator3.Controllers
                 return this.Json(new { data = message }, JsonRequestBehavior.AllowGet);
             }
 
-            var result1 = string.Empty;
-            result1 = domain.Is360
+            var credentialsMessage = domain.Is360
                           ? "Verified"
                           : _domainBusinessLayer.Value.VerifyExchangeCredentials(
                               domain.TargetServer,
                               domain.TargetExchangeUserName,
                               domain.TargetExchangePassword,
                               domain.DomainId);
-            if (result1 == "Verified")
+            if (credentialsMessage == "Verified")
             {
                 currentDomain.TargetEWSurl = domain.TargetEWSurl;
                 currentDomain.TargetFolderPrefix = domain.TargetFolderPrefix;
@@ -331,7 +329,7 @@ namespace Migrator3.Controllers
                         domain.TargetAdditionalScope,
                         @"\s+",
                         " ");
-                    var values = valuesjson(
+                    var values = SerializeDetails(
                         domain.TargetClientId,
                         domain.TargetClientSecret,
                         domain.TargetDiscoveryDocumentUrl,
@@ -343,7 +341,7 @@ namespace Migrator3.Controllers
                 return this.Json(new { data = true }, JsonRequestBehavior.AllowGet);
             }
 
-            return this.Json(new { data = result1 }, JsonRequestBehavior.AllowGet);
+            return this.Json(new { data = credentialsMessage }, JsonRequestBehavior.AllowGet);
         }
 
         /// <summary>
@@ -501,14 +499,14 @@ namespace Migrator3.Controllers
         /// <returns>
         /// The <see cref="string"/>.
         /// </returns>
-        private string valuesjson(string clientId, string clientSecret, string disDocUrl, string addSett)
+        private string SerializeDetails(string clientId, string clientSecret, string discoveryDocumentUrl, string additionalScopes)
         {
             var values = new List<KeyValuePair<string, string>>
             {
                 new KeyValuePair<string, string>("ClientID", clientId),
                 new KeyValuePair<string, string>("Client Secret", clientSecret),
-                new KeyValuePair<string, string>("Discovery Document URI", disDocUrl),
-                new KeyValuePair<string, string>("Additional Scopes", addSett)
+                new KeyValuePair<string, string>("Discovery Document URI", discoveryDocumentUrl),
+                new KeyValuePair<string, string>("Additional Scopes", additionalScopes)
             };
             return Newtonsoft.Json.JsonConvert.SerializeObject(values);
         }
@@ -574,35 +572,35 @@ namespace Migrator3.Controllers
                 return this.View(d);
             }
             this.ViewBag.error = "False";
-            var res = _domainBusinessLayer.Value.VerifyServer(
+            var sourceMessage = _domainBusinessLayer.Value.VerifyServer(
                 d.SourceServer,
                 Convert.ToInt32(d.SourceServerPort),
                 d.SourceServerPortType,
                 currentdomain.DomainId);
-            if (res == "Verified")
+            if (sourceMessage == "Verified")
             {
-                var result2 = _domainBusinessLayer.Value.VerifyServer(
+                var targetMessage = _domainBusinessLayer.Value.VerifyServer(
                     d.TargetServer,
                     Convert.ToInt32(d.TargetServerPort),
                     d.TargetServerPortType,
                     currentdomain.DomainId);
-                if (result2 == "Verified")
+                if (targetMessage == "Verified")
                 {
-                    string result1;
+                    string credentialsMessage;
                     if (d.Is360)
                     {
-                        result1 = "Verified";
+                        credentialsMessage = "Verified";
                     }
                     else
                     {
 
-                        result1 = _domainBusinessLayer.Value.VerifyExchangeCredentials(
+                        credentialsMessage = _domainBusinessLayer.Value.VerifyExchangeCredentials(
                         d.TargetServer,
                         d.TargetExchangeUserName,
                         d.TargetExchangePassword,
                         currentdomain.DomainId);
                     }
-                    if (result1 == "Verified")
+                    if (credentialsMessage == "Verified")
                     {
                         _domainBusinessLayer.Value.AddUpdate(d);
                         var auditlog = this.CreateLogs("Update Domain", this.Session["UserName"].ToString(), currentdomain.DomainName, "The Domain: " + currentdomain.DomainName + " is Updated by "
@@ -611,15 +609,15 @@ namespace Migrator3.Controllers
                         return this.RedirectToAction("Index", "Home", new { success = "True" });
                     }
 
-                    this.ViewBag.error = result1;
+                    this.ViewBag.error = credentialsMessage;
                     return this.View(d);
                 }
 
-                this.ViewBag.error = result2;
+                this.ViewBag.error = targetMessage;
                 return this.View(d);
             }
 
-            this.ViewBag.error = res;
+            this.ViewBag.error = sourceMessage;
             return this.View(d);
         }
 
@@ -754,8 +752,7 @@ namespace Migrator3.Controllers
                     return this.RedirectToAction("Index", "Home");
                 }
             }
-            var domaindata = new Domain();
-            domaindata = _domainBusinessLayer.Value.GetDomain(Convert.ToInt32(id));
+            var domaindata = _domainBusinessLayer.Value.GetDomain(Convert.ToInt32(id));
             _domainBusinessLayer.Value.DeleteScheduler(domaindata);
            _domainBusinessLayer.Value.CompleteDomain(Convert.ToInt32(id));
             var auditlog = this.CreateLogs("Complete Domain", this.Session["UserName"].ToString(), domaindata.DomainName, "The Domain: " + domaindata.DomainName + " is completed by "
@@ -773,10 +770,9 @@ namespace Migrator3.Controllers
         [HttpGet]
         public JsonResult ListDomains()
         {
-            var domainView = _domainBusinessLayer.Value.ListDomains(0, null, 0, 1, int.MaxValue - 1).Where(a => a.DomainState != "Completed").ToList();
-            var data = domainView.Select(domainView1 => "<li><a href=\"/Mailbox/AddMailbox/" + domainView1.DomainId + "\">" + System.Web.HttpUtility.HtmlEncode(domainView1.DomainName) + "</a></li>").ToList();
-            var res = this.Json(data, JsonRequestBehavior.AllowGet);
-            return res;
+            var domains = _domainBusinessLayer.Value.ListDomains(0, null, 0, 1, int.MaxValue - 1).Where(a => a.DomainState != "Completed").ToList();
+            var data = domains.Select(domain => "<li><a href=\"/Mailbox/AddMailbox/" + domain.DomainId + "\">" + System.Web.HttpUtility.HtmlEncode(domain.DomainName) + "</a></li>").ToList();
+            return this.Json(data, JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost]
@@ -787,10 +783,10 @@ namespace Migrator3.Controllers
                 return this.Json(new { data = false }, JsonRequestBehavior.AllowGet);
             }
             var domain = d;
-            var userData = _domainBusinessLayer.Value.GetDomain(domain.DomainId);
-            userData.ConcurrentMailboxes = domain.ConcurrentMailboxes;
-            userData.ConcurrentMailboxSize = domain.ConcurrentMailboxSize;
-            _domainBusinessLayer.Value.AddUpdate(userData);
+            var currentDomain = _domainBusinessLayer.Value.GetDomain(domain.DomainId);
+            currentDomain.ConcurrentMailboxes = domain.ConcurrentMailboxes;
+            currentDomain.ConcurrentMailboxSize = domain.ConcurrentMailboxSize;
+            _domainBusinessLayer.Value.AddUpdate(currentDomain);
 
             using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
             {
@@ -798,22 +794,22 @@ namespace Migrator3.Controllers
 
             var task = ts.GetTask("MailboxMigration\\" + domain.DomainName + "Scheduler");
             var td = task.Definition;
-            var daily = new Microsoft.Win32.TaskScheduler.TimeTrigger();
-            daily.StartBoundary = domain.SchedulerTriggerDate.Date + domain.SchedulerTriggerTime.TimeOfDay;
+            var trigger = new Microsoft.Win32.TaskScheduler.TimeTrigger();
+            trigger.StartBoundary = domain.SchedulerTriggerDate.Date + domain.SchedulerTriggerTime.TimeOfDay;
 
             if (domain.SchedulerInterval.Equals(5) || domain.SchedulerInterval.Equals(15) || domain.SchedulerInterval.Equals(30))
             {
-                daily.Repetition.Interval = domain.SchedulerRepeat
+                trigger.Repetition.Interval = domain.SchedulerRepeat
                    ? TimeSpan.FromMinutes(domain.SchedulerInterval)
                    : TimeSpan.FromMinutes(0);
             }
             else
             {
-                daily.Repetition.Interval = domain.SchedulerRepeat
+                trigger.Repetition.Interval = domain.SchedulerRepeat
                    ? TimeSpan.FromHours(domain.SchedulerInterval)
                    : TimeSpan.FromHours(0);
             }
-            td.Triggers[0] = daily;
+            td.Triggers[0] = trigger;
 
             try
             {

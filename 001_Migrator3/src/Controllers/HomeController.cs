@@ -43,7 +43,7 @@ namespace Migrator3.Controllers
                 {
                     selStateValue = Convert.ToInt32(selectedState);
                 }
-                if (Convert.ToInt32(Session["RoleId"]) == 1)
+                if (Convert.ToInt32(Session["RoleId"]) == (int)UserRoleType.SuperAdmin)
                 {
                     int recordCount = _domainBusinessLayer.Value.GetDomainsCount(0, search, selStateValue, 1, Convert.ToInt32(pageSize));
                     ViewBag.totalRecords = recordCount;
@@ -76,8 +76,7 @@ namespace Migrator3.Controllers
             {
                 selStateValue = Convert.ToInt32(selectedState);
             }
-            JsonResult jsonResult;
-            if (Convert.ToInt32(Session["RoleId"]) == 1)
+            if (Convert.ToInt32(Session["RoleId"]) == (int)UserRoleType.SuperAdmin)
             {
                 sourceDomains = _domainBusinessLayer.Value.ListDomains(0, search, selStateValue, page, pageSize).ToList();
 
@@ -101,8 +100,7 @@ namespace Migrator3.Controllers
                 else if (domainObject.DomainState == "Waiting") domainObject.DomainState = "New";
             }
 
-            jsonResult = Json(sourceDomains, JsonRequestBehavior.AllowGet);
-            return jsonResult;
+            return Json(sourceDomains, JsonRequestBehavior.AllowGet);
         }
 
         [HttpGet]
@@ -128,11 +126,11 @@ namespace Migrator3.Controllers
         {
             if (ModelState.IsValid)
             {
-                Tuple<bool, int, int> objsystemUser;
+                Tuple<bool, int, int> userVerification;
                 if (user.UserName.Contains("@"))
                 {
                     //Mailbox login
-                    Tuple<bool, int, int, int, bool> objmailboxUser2 = _mailboxBusinessLayer.Value.VerifyUserMailbox(user.UserName, user.UserPassword);
+                    Tuple<bool, int, int, int, bool> mailboxVerification = _mailboxBusinessLayer.Value.VerifyUserMailbox(user.UserName, user.UserPassword);
                     MailboxLoginCase mailboxLoginCaseObj = _mailboxBusinessLayer.Value.CheckMailboxLoginCase(user.UserName, user.UserPassword);
                     if (mailboxLoginCaseObj.verified)
                     {
@@ -201,7 +199,7 @@ namespace Migrator3.Controllers
                                     Session.Timeout = 180;
                                 }
                                 user.UserName = user.UserName.ToLower();
-                                if (user.UserName.Contains("gmail.com") && objmailboxUser2.Item1.ToString().ToLower().Equals("true"))
+                                if (user.UserName.Contains("gmail.com") && mailboxVerification.Item1)
                                 {
                                     if (mailboxObj.Office365MailboxAddress != "")
                                     {
@@ -266,8 +264,8 @@ namespace Migrator3.Controllers
                                 {
                                     Session["UpdateMailbox"] = "false";
                                 }
-                                Session["Mailboxid"] = objmailboxUser2.Item2;
-                                Session["Domainid"] = objmailboxUser2.Item3;
+                                Session["Mailboxid"] = mailboxVerification.Item2;
+                                Session["Domainid"] = mailboxVerification.Item3;
                                 Session["MailboxAddress"] = user.UserName;
                                 Session.Timeout = 180;
                                 return RedirectToAction("MailboxUpdate");
@@ -284,11 +282,11 @@ namespace Migrator3.Controllers
                 }
 
                 //Admin Login
-                objsystemUser = _userBusinessLayer.Value.VerifySystemUser(user.UserName, user.UserPassword);
-                if (objsystemUser.Item1)
+                userVerification = _userBusinessLayer.Value.VerifySystemUser(user.UserName, user.UserPassword);
+                if (userVerification.Item1)
                 {
-                    Session["UserId"] = objsystemUser.Item2;
-                    Session["RoleId"] = objsystemUser.Item3;
+                    Session["UserId"] = userVerification.Item2;
+                    Session["RoleId"] = userVerification.Item3;
 
                     Session["UserName"] = user.UserName.ToLower();
                     Session.Timeout = 180;
@@ -322,8 +320,8 @@ namespace Migrator3.Controllers
         [HttpGet]
         public ActionResult OAuthContacts()
         {
-            int Google_Contact = 3;
-            List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(Google_Contact);
+            int googleConfigSectionId = 3;
+            List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(googleConfigSectionId);
 
             GoogleCredentials gcObj = new GoogleCredentials();
             gcObj.GoogleClientId = lstConfig[0].Value;
@@ -343,8 +341,8 @@ namespace Migrator3.Controllers
         [HttpGet]
         public ActionResult OAuthCalendar()
         {
-            int Google_Cal = 3;
-            List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(Google_Cal);
+            int googleConfigSectionId = 3;
+            List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(googleConfigSectionId);
 
             GoogleCredentials gcObj = new GoogleCredentials();
             gcObj.GoogleClientId = lstConfig[5].Value;
@@ -361,8 +359,8 @@ namespace Migrator3.Controllers
         [HttpGet]
         public ActionResult OAuthTasks()
         {
-            int Google_Cal = 3;
-            List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(Google_Cal);
+            int googleConfigSectionId = 3;
+            List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(googleConfigSectionId);
 
             GoogleCredentials gcObj = new GoogleCredentials();
             gcObj.GoogleClientId = lstConfig[8].Value;
@@ -390,8 +388,8 @@ namespace Migrator3.Controllers
             {
                 GoogleServices gs = new GoogleServices();
 
-                int Google_Cal = 3;
-                List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(Google_Cal);
+                int googleConfigSectionId = 3;
+                List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(googleConfigSectionId);
 
                 GoogleCredentials gcObj = new GoogleCredentials();
                 gcObj.GoogleClientId = lstConfig[5].Value;
@@ -428,15 +426,15 @@ namespace Migrator3.Controllers
                         sResponseString = objReader.ReadToEnd();
                     }
 
-                    GooglePlusAccessToken objJas = JsonConvert.DeserializeObject<GooglePlusAccessToken>(sResponseString);
-                    objJas.Created_Time = DateTime.Now;
+                    GooglePlusAccessToken accessToken = JsonConvert.DeserializeObject<GooglePlusAccessToken>(sResponseString);
+                    accessToken.Created_Time = DateTime.Now;
 
-                    var tokenString = _appSetting.GetInstalfolderpath() + "Tokens\\Calendar\\" + Convert.ToInt32(Session["MailboxId"]).ToString();
+                    var tokenFolder = _appSetting.GetInstalfolderpath() + "Tokens\\Calendar\\" + Convert.ToInt32(Session["MailboxId"]).ToString();
                     try
                     {
-                        System.IO.Directory.CreateDirectory(tokenString);
-                        var creFile = _appSetting.GetInstalfolderpath() + "Tokens\\Calendar\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
-                        using (FileStream fs = System.IO.File.Create(creFile))
+                        System.IO.Directory.CreateDirectory(tokenFolder);
+                        var tokenFile = _appSetting.GetInstalfolderpath() + "Tokens\\Calendar\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
+                        using (FileStream fs = System.IO.File.Create(tokenFile))
                         {
                             using (StreamWriter sw = new StreamWriter(fs))
                             {
@@ -455,19 +453,19 @@ namespace Migrator3.Controllers
 
                     mailboxObj = _mailboxBusinessLayer.Value.GetMailbox(mailboxObj);
                     mailboxObj.MailboxId = Convert.ToInt32(Session["Mailboxid"]);
-                    if (mailboxObj.IsGCOAuth.ToString() == "True")
+                    if (mailboxObj.IsGCOAuth)
                     {
                         gs.ServiceId = 1;
                         gs.ServiceOAuth = "True";
                         _mailboxBusinessLayer.Value.UpdateGoogleService(gs);
                     }
-                    if (mailboxObj.IsGCalOAuth.ToString() == "True")
+                    if (mailboxObj.IsGCalOAuth)
                     {
                         gs.ServiceId = 2;
                         gs.ServiceOAuth = "True";
                         _mailboxBusinessLayer.Value.UpdateGoogleService(gs);
                     }
-                    if (mailboxObj.IsGTOAuth.ToString() == "True")
+                    if (mailboxObj.IsGTOAuth)
                     {
                         gs.ServiceId = 3;
                         gs.ServiceOAuth = "True";
@@ -529,8 +527,8 @@ namespace Migrator3.Controllers
             {
                 GoogleServices gs = new GoogleServices();
 
-                int Google_Cal = 3;
-                List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(Google_Cal);
+                int googleConfigSectionId = 3;
+                List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(googleConfigSectionId);
 
                 GoogleCredentials gcObj = new GoogleCredentials();
                 gcObj.GoogleClientId = lstConfig[8].Value;
@@ -567,12 +565,12 @@ namespace Migrator3.Controllers
                         sResponseString = objReader.ReadToEnd();
                     }
 
-                    var tokenString = _appSetting.GetInstalfolderpath() + "Tokens\\Tasks\\" + Convert.ToInt32(Session["MailboxId"]).ToString();
+                    var tokenFolder = _appSetting.GetInstalfolderpath() + "Tokens\\Tasks\\" + Convert.ToInt32(Session["MailboxId"]).ToString();
                     try
                     {
-                        System.IO.Directory.CreateDirectory(tokenString);
-                        var creFile = _appSetting.GetInstalfolderpath() + "Tokens\\Tasks\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
-                        using (FileStream fs = System.IO.File.Create(creFile))
+                        System.IO.Directory.CreateDirectory(tokenFolder);
+                        var tokenFile = _appSetting.GetInstalfolderpath() + "Tokens\\Tasks\\" + Convert.ToInt32(Session["MailboxId"]).ToString() + "\\Google.Apis.Auth.OAuth2.Responses.TokenResponse-user";
+                        using (FileStream fs = System.IO.File.Create(tokenFile))
                         {
                             using (StreamWriter sw = new StreamWriter(fs))
                             {
@@ -591,19 +589,19 @@ namespace Migrator3.Controllers
 
                     mailboxObj = _mailboxBusinessLayer.Value.GetMailbox(mailboxObj);
                     mailboxObj.MailboxId = Convert.ToInt32(Session["Mailboxid"]);
-                    if (mailboxObj.IsGCOAuth.ToString() == "True")
+                    if (mailboxObj.IsGCOAuth)
                     {
                         gs.ServiceId = 1;
                         gs.ServiceOAuth = "True";
                         _mailboxBusinessLayer.Value.UpdateGoogleService(gs);
                     }
-                    if (mailboxObj.IsGCalOAuth.ToString() == "True")
+                    if (mailboxObj.IsGCalOAuth)
                     {
                         gs.ServiceId = 2;
                         gs.ServiceOAuth = "True";
                         _mailboxBusinessLayer.Value.UpdateGoogleService(gs);
                     }
-                    if (mailboxObj.IsGTOAuth.ToString() == "True")
+                    if (mailboxObj.IsGTOAuth)
                     {
                         gs.ServiceId = 3;
                         gs.ServiceOAuth = "True";
@@ -665,8 +663,8 @@ namespace Migrator3.Controllers
             {
                 GoogleServices gs = new GoogleServices();
 
-                int Google_Contact = 3;
-                List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(Google_Contact);
+                int googleConfigSectionId = 3;
+                List<Config> lstConfig = _mailboxBusinessLayer.Value.GoogleCredentials(googleConfigSectionId);
 
                 GoogleCredentials gcObj = new GoogleCredentials();
                 gcObj.GoogleClientId = lstConfig[0].Value;
@@ -703,23 +701,23 @@ namespace Migrator3.Controllers
                         sResponseString = objReader.ReadToEnd();
                     }
 
-                    GooglePlusAccessToken objJas = JsonConvert.DeserializeObject<GooglePlusAccessToken>(sResponseString);
-                    objJas.Created_Time = DateTime.Now;
+                    GooglePlusAccessToken accessToken = JsonConvert.DeserializeObject<GooglePlusAccessToken>(sResponseString);
+                    accessToken.Created_Time = DateTime.Now;
                     mailboxObj = _mailboxBusinessLayer.Value.GetMailbox(mailboxObj);
                     mailboxObj.MailboxId = Convert.ToInt32(Session["Mailboxid"]);
-                    if (mailboxObj.IsGCOAuth.ToString() == "True")
+                    if (mailboxObj.IsGCOAuth)
                     {
                         gs.ServiceId = 1;
                         gs.ServiceOAuth = "True";
                         _mailboxBusinessLayer.Value.UpdateGoogleService(gs);
                     }
-                    if (mailboxObj.IsGCalOAuth.ToString() == "True")
+                    if (mailboxObj.IsGCalOAuth)
                     {
                         gs.ServiceId = 2;
                         gs.ServiceOAuth = "True";
                         _mailboxBusinessLayer.Value.UpdateGoogleService(gs);
                     }
-                    if (mailboxObj.IsGTOAuth.ToString() == "True")
+                    if (mailboxObj.IsGTOAuth)
                     {
                         gs.ServiceId = 3;
                         gs.ServiceOAuth = "True";
@@ -733,7 +731,7 @@ namespace Migrator3.Controllers
                     var count = _mailboxBusinessLayer.Value.GetServiceCount();
                     if (count > 0)
                     {
-                        if (_mailboxBusinessLayer.Value.AddMailbox(mailboxObj) && _mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, objJas))
+                        if (_mailboxBusinessLayer.Value.AddMailbox(mailboxObj) && _mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, accessToken))
                         {
                             TempData["ContactsSuccess"] = true;
                             return RedirectToAction("CCTGoogle");
@@ -741,7 +739,7 @@ namespace Migrator3.Controllers
                     }
                     else
                     {
-                        if (_mailboxBusinessLayer.Value.AddMailbox(mailboxObj) && _mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, objJas))
+                        if (_mailboxBusinessLayer.Value.AddMailbox(mailboxObj) && _mailboxBusinessLayer.Value.AddAccessToken(mailboxObj, accessToken))
                         {
                             gs.ServiceOAuth = "False";
                             _mailboxBusinessLayer.Value.UpdateGoogleServiceOAuth(gs);
@@ -805,10 +803,10 @@ namespace Migrator3.Controllers
                 int domainId = Convert.ToInt32(Session["Domainid"]);
                 int mailboxId = Convert.ToInt32(Session["Mailboxid"]);
                 MailAddress email = new MailAddress(Session["MailboxAddress"].ToString());
-                string display_name = Request.Form["FirstName"];
-                string last_name = Request.Form["LastName"];
+                string firstName = Request.Form["FirstName"];
+                string lastName = Request.Form["LastName"];
 
-                if (_mailboxBusinessLayer.Value.CreateTargetMailbox(domainId, mailboxId, display_name, last_name))
+                if (_mailboxBusinessLayer.Value.CreateTargetMailbox(domainId, mailboxId, firstName, lastName))
                 {
                     _auditLogsBusinessLayer.Value.AddAuditLogs(new AuditLogs
                     {

@@ -22,7 +22,7 @@ namespace Migrator3.Controllers
             #region Init dropdown lists
             // Admin List
             var adminlist = new List<SelectListItem>();
-            if (Convert.ToInt32(Session["RoleId"]) == 2)//2 is for Normal Admin
+            if (Convert.ToInt32(Session["RoleId"]) == (int)UserRoleType.DomainAdmin)
             {
                 adminlist.Add(new SelectListItem
                 {
@@ -41,21 +41,19 @@ namespace Migrator3.Controllers
             ViewBag.Action = action.GroupBy(x => x.Text).Select(x => x.First()).ToList();
 
             #region PageSize
-            var size = 0;
-            size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
+            var size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
             #endregion
 
             #region Pagenum
-            var currentPage =0;
-            currentPage =(page != null) ? Convert.ToInt32(page) : 1;
+            var currentPage = (page != null) ? Convert.ToInt32(page) : 1;
             #endregion
 
             //Count logs in database
-            var iRecords = _auditLogsBusinessLayer.Value.CountAuditLogs(null,999, currentPage,"undefined");
+            var recordCount = _auditLogsBusinessLayer.Value.CountAuditLogs(null,999, currentPage,"undefined");
             // Record count
-            ViewBag.totalRecords = iRecords;
+            ViewBag.totalRecords = recordCount;
             // paging variables
-            ViewBag.totalPages = (int)Math.Ceiling((decimal.Divide(iRecords, size)));
+            ViewBag.totalPages = (int)Math.Ceiling((decimal.Divide(recordCount, size)));
             // Domain List
             ViewBag.DomainList = _userBusinessLayer.Value.DomainsSelectListItem();
             // Current Page
@@ -70,25 +68,21 @@ namespace Migrator3.Controllers
             IEnumerable<AuditLogs> logs = null;
 
             // variables for pagination
-            var size = 0;
-            size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
-            var currentPage = 0;
-            currentPage = Convert.ToInt32(page);
+            var size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
+            var currentPage = page;
 
-            if (Convert.ToInt32(Session["RoleId"]) == 1)//1 is for Super Admin
+            if (Convert.ToInt32(Session["RoleId"]) == (int)UserRoleType.SuperAdmin)
             {
                 logs = _auditLogsBusinessLayer.Value.ListAuditLogs(null,null,null, size, currentPage).ToList().OrderByDescending(a => a.ActionDateTime);
             }
-            else //2 is for Normal Admin
+            else
             {
-                var user = new SystemUser();
-                user = _userBusinessLayer.Value.GetUser(Convert.ToInt32(Session["UserId"]), null);
+                var user = _userBusinessLayer.Value.GetUser(Convert.ToInt32(Session["UserId"]), null);
                 logs = _auditLogsBusinessLayer.Value.ListAuditLogs(user.UserName.ToLower(),null,null, size, currentPage).ToList();
             }
             // Current Page
             ViewBag.curPage = currentPage;
-            var rlt = Json(logs, JsonRequestBehavior.AllowGet);
-            return rlt;
+            return Json(logs, JsonRequestBehavior.AllowGet);
         }
         #endregion
 
@@ -97,21 +91,19 @@ namespace Migrator3.Controllers
         public ActionResult ViewErrorlogs(int? page, int? pageSize = null)
         {
             #region PageSize
-            var size = 0;
-            size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
+            var size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
             #endregion
 
             #region Pagenum
-            var currentPage = 0;
-            currentPage = (page != null) ? Convert.ToInt32(page) : 1;
+            var currentPage = (page != null) ? Convert.ToInt32(page) : 1;
             #endregion
 
             //Count logs in database
-            var iRecords = _errorLogBusinessLayer.Value.CountErrorLogs(null, 999, currentPage,"undefined");
+            var recordCount = _errorLogBusinessLayer.Value.CountErrorLogs(null, 999, currentPage,"undefined");
             // Record count
-            ViewBag.totalRecords = iRecords;
+            ViewBag.totalRecords = recordCount;
             // paging variables
-            ViewBag.totalPages = (int)Math.Ceiling((decimal.Divide(iRecords, size)));
+            ViewBag.totalPages = (int)Math.Ceiling((decimal.Divide(recordCount, size)));
             // Domain List
             ViewBag.DomainList = _userBusinessLayer.Value.DomainsSelectListItem();
             // Current Page
@@ -124,17 +116,14 @@ namespace Migrator3.Controllers
         public ActionResult LoadErrorLogs(int? page, string domainName="", int? pageSize = null)
         {
             // number of objects to be returned for pagination
-            var size = 0;
-            size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
+            var size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
 
             // Current page
-            var currentPage = 0;
-            currentPage = page != null ? Convert.ToInt32(page) : 1;
+            var currentPage = page != null ? Convert.ToInt32(page) : 1;
 
             IEnumerable<ErrorLogs> data = _errorLogBusinessLayer.Value.ListErrorLogs(null, size, currentPage,domainName).ToList();
             ViewBag.curPage = currentPage;// set Current Page
-            var rlt = Json(data, JsonRequestBehavior.AllowGet);
-            return rlt;
+            return Json(data, JsonRequestBehavior.AllowGet);
         }
         #endregion
 
@@ -148,8 +137,7 @@ namespace Migrator3.Controllers
         {
             
             IEnumerable<Exceptionlog> data = _exceptionBusinessLayer.Value.ListException(page,10).ToList();
-            var rlt = Json(data, JsonRequestBehavior.AllowGet);
-            return rlt;
+            return Json(data, JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost]

@@ -27,7 +27,7 @@ namespace Migrator3.Controllers
                     return RedirectToAction("Index", "Home");
                 }
 
-                if (Convert.ToInt32(Session["RoleId"]) != 1)
+                if (Convert.ToInt32(Session["RoleId"]) != (int)UserRoleType.SuperAdmin)
                 {
                     if (!_domainPermissionBusinessLayer.Value.CheckPermission(Convert.ToInt32(id), Convert.ToInt32(Session["UserId"])))
                     {
@@ -66,10 +66,10 @@ namespace Migrator3.Controllers
                 pageSize = pageSize ?? 10;
                 ViewBag.pageSize = pageSize;
                 var state = !string.IsNullOrEmpty(selectedState) ? Convert.ToInt32(selectedState) : 0;
-                var records = _mailboxBusinessLayer.Value.GetMailboxCount(search, Convert.ToInt32(id),
+                var recordCount = _mailboxBusinessLayer.Value.GetMailboxCount(search, Convert.ToInt32(id),
                     state, Convert.ToInt32(page), Convert.ToInt32(pageSize));
-                ViewBag.totalRecords = records;
-                ViewBag.totalPages = (int)Math.Ceiling(decimal.Divide(records, Convert.ToInt32(pageSize)));
+                ViewBag.totalRecords = recordCount;
+                ViewBag.totalPages = (int)Math.Ceiling(decimal.Divide(recordCount, Convert.ToInt32(pageSize)));
                 ViewBag.curPage = 1;
                 var billingStatsReport = GetDomainStats(id);
                 ViewBag.StatsReports = billingStatsReport.BillingStatsReport;
@@ -117,11 +117,11 @@ namespace Migrator3.Controllers
             {
                 ResourceName = "Total Emails"
             };
-            var totalDataTransfer1 = new StatsReports
+            var thirtyDayDataTransfer = new StatsReports
             {
                 ResourceName = "Total Data 30"
             };
-            var totalEmailsTransfer1 = new StatsReports
+            var thirtyDayEmailsTransfer = new StatsReports
             {
                 ResourceName = "Total Emails 30"
             };
@@ -130,29 +130,29 @@ namespace Migrator3.Controllers
             for (var i = 0; i < 30; i++)
             {
                 dt = dt.AddDays(1);
-                var domain = _domainBusinessLayer.Value.GetDomainStats(domainId, dt);
+                var dayStats = _domainBusinessLayer.Value.GetDomainStats(domainId, dt);
                 if (i > 23)
                 {
                     totalDataTransfer.StatsModel.Add(new Stats
                     {
-                        Amount = domain.TransferredSize,
-                        DateText = domain.StatsDate.ToShortDateString()
+                        Amount = dayStats.TransferredSize,
+                        DateText = dayStats.StatsDate.ToShortDateString()
                     });
                     totalEmailsTransfer.StatsModel.Add(new Stats
                     {
-                        Amount = domain.TransferredEmails,
-                        DateText = domain.StatsDate.ToShortDateString()
+                        Amount = dayStats.TransferredEmails,
+                        DateText = dayStats.StatsDate.ToShortDateString()
                     });
                 }
-                totalDataTransfer1.StatsModel.Add(new Stats
+                thirtyDayDataTransfer.StatsModel.Add(new Stats
                 {
-                    Amount = domain.TransferredSize,
-                    DateText = domain.StatsDate.ToShortDateString()
+                    Amount = dayStats.TransferredSize,
+                    DateText = dayStats.StatsDate.ToShortDateString()
                 });
-                totalEmailsTransfer1.StatsModel.Add(new Stats
+                thirtyDayEmailsTransfer.StatsModel.Add(new Stats
                 {
-                    Amount = domain.TransferredEmails,
-                    DateText = domain.StatsDate.ToShortDateString()
+                    Amount = dayStats.TransferredEmails,
+                    DateText = dayStats.StatsDate.ToShortDateString()
                 });
             }
             var totalTransfer = _domainBusinessLayer.Value.GetDomainStats(domainId, null);
@@ -160,8 +160,8 @@ namespace Migrator3.Controllers
             totalDataTransfer.TotalEmailsTransferred = totalTransfer.TransferredEmails;
             billingStatsReports.BillingStatsReport.Add(totalDataTransfer);
             billingStatsReports.BillingStatsReport.Add(totalEmailsTransfer);
-            billingStatsReports.BillingStatsReport.Add(totalDataTransfer1);
-            billingStatsReports.BillingStatsReport.Add(totalEmailsTransfer1);
+            billingStatsReports.BillingStatsReport.Add(thirtyDayDataTransfer);
+            billingStatsReports.BillingStatsReport.Add(thirtyDayEmailsTransfer);
             return billingStatsReports;
         }
 
@@ -194,7 +194,7 @@ namespace Migrator3.Controllers
             else
             {
                 if (_mailboxBusinessLayer.Value.VerifyMailbox(viewMailbox.OnlineMailboxViewModel.vMailboxAddress,
-                    viewMailbox.OnlineMailboxViewModel.vMailboxPassword, (int)mailbox.DomainId, true))
+                    viewMailbox.OnlineMailboxViewModel.vMailboxPassword, mailbox.DomainId, true))
                 {
                     mailbox.MailboxPassword = viewMailbox.OnlineMailboxViewModel.vMailboxPassword;
                     if (!string.IsNullOrWhiteSpace(mailbox.Office365MailboxAddress))
@@ -255,7 +255,7 @@ namespace Migrator3.Controllers
             else
             {
                 if (_mailboxBusinessLayer.Value.VerifyMailbox(viewMailbox.OnlineMailboxViewModel.vTargetMailboxAddress,
-                    viewMailbox.OnlineMailboxViewModel.vTargetMailboxPassword, (int)mailbox.DomainId, false))
+                    viewMailbox.OnlineMailboxViewModel.vTargetMailboxPassword, mailbox.DomainId, false))
                 {
                     mailbox.Office365MailboxAddress = viewMailbox.OnlineMailboxViewModel.vTargetMailboxAddress;
                     mailbox.Office365MailboxPassword = viewMailbox.OnlineMailboxViewModel.vTargetMailboxPassword;
@@ -287,7 +287,7 @@ namespace Migrator3.Controllers
                     return RedirectToAction("Index", "Home");
                 }
 
-                if (Convert.ToInt32(Session["RoleId"]) != 1)
+                if (Convert.ToInt32(Session["RoleId"]) != (int)UserRoleType.SuperAdmin)
                 {
                     if (!_domainPermissionBusinessLayer.Value.CheckPermission(Convert.ToInt32(id), Convert.ToInt32(Session["UserId"])))
                     {
@@ -358,7 +358,7 @@ namespace Migrator3.Controllers
                     return RedirectToAction("Index", "Home");
                 }
 
-                if (Convert.ToInt32(Session["RoleId"]) != 1)
+                if (Convert.ToInt32(Session["RoleId"]) != (int)UserRoleType.SuperAdmin)
                 {
                     if (!_domainPermissionBusinessLayer.Value.CheckPermission(Convert.ToInt32(id), Convert.ToInt32(Session["UserId"])))
                     {
@@ -408,8 +408,8 @@ namespace Migrator3.Controllers
                     if (result)
                     {
                         mailbox.SendNotification = "False";
-                        var suc = _mailboxBusinessLayer.Value.AddMailbox(mailbox);
-                        if (suc)
+                        var mailboxAdded = _mailboxBusinessLayer.Value.AddMailbox(mailbox);
+                        if (mailboxAdded)
                         {
                             _auditLogsBusinessLayer.Value.AddAuditLogs(new AuditLogs
                             {
@@ -851,8 +851,7 @@ namespace Migrator3.Controllers
             var path = appSetting.GetInstalfolderpath();
             var filePath = path + "TempBulkFiles\\" + System.IO.Path.GetFileName(fileName);
             var model = new MailboxBusinessLayer().ParseExchangeFile(filePath, domainId);
-            var jsonResult = Json(model, JsonRequestBehavior.AllowGet);
-            return jsonResult;
+            return Json(model, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult SaveExchangeFile(string fileName, int domainId)
@@ -860,8 +859,8 @@ namespace Migrator3.Controllers
             var appSetting = new AppSetting();
             var path = appSetting.GetInstalfolderpath();
             var filePath = path + "TempBulkFiles\\" + System.IO.Path.GetFileName(fileName);
-            var model = new MailboxBusinessLayer().SaveExchangeFile(filePath, domainId);
-            if (model)
+            var saved = new MailboxBusinessLayer().SaveExchangeFile(filePath, domainId);
+            if (saved)
             {
                 return Json(new { status = true }, JsonRequestBehavior.AllowGet);
             }
@@ -883,8 +882,7 @@ namespace Migrator3.Controllers
             var path = appSetting.GetInstalfolderpath();
             var filePath = path + "TempBulkFiles\\" + System.IO.Path.GetFileName(fileName);
             var model = new MailboxBusinessLayer().ParseOfficeFile(filePath, domainId);
-            var jsonResult = Json(model, JsonRequestBehavior.AllowGet);
-            return jsonResult;
+            return Json(model, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult SaveOfficeFile(string fileName, int domainId)
@@ -892,8 +890,8 @@ namespace Migrator3.Controllers
             var appSetting = new AppSetting();
             var path = appSetting.GetInstalfolderpath();
             var filePath = path + "TempBulkFiles\\" + System.IO.Path.GetFileName(fileName);
-            var model = new MailboxBusinessLayer().SaveOfficeFile(filePath, domainId);
-            if (model)
+            var saved = new MailboxBusinessLayer().SaveOfficeFile(filePath, domainId);
+            if (saved)
             {
                 return Json(new { status = true }, JsonRequestBehavior.AllowGet);
             }
@@ -981,8 +979,7 @@ namespace Migrator3.Controllers
                     throw new ArgumentOutOfRangeException();
             }
 
-            var result = PartialView("FailedEmailsStats", model);
-            return result;
+            return PartialView("FailedEmailsStats", model);
         }
 
         [HttpPost]

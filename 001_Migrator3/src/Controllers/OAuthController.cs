@@ -73,14 +73,14 @@ namespace Migrator3.Controllers
                 // Get the code & state sent by the provider
                 string code = request.Form["code"];
                 string state = request.Form["state"].ToString();
-                List<string> results = state.Split(new char[] { ',' }).ToList();
-                if (results.Count != 4 || request.Cookies["OAuthState"] == null || results[3] != request.Cookies["OAuthState"].Value)
+                List<string> stateParts = state.Split(new char[] { ',' }).ToList();
+                if (stateParts.Count != 4 || request.Cookies["OAuthState"] == null || stateParts[3] != request.Cookies["OAuthState"].Value)
                 {
                     throw new Exception("The answer does not belong to a sign-in started here.");
                 }
-                DomainId = Convert.ToInt32(results[0]);
-                isTarget = Convert.ToBoolean(results[1]);
-                domainGuid = results[2].ToString();
+                DomainId = Convert.ToInt32(stateParts[0]);
+                isTarget = Convert.ToBoolean(stateParts[1]);
+                domainGuid = stateParts[2];
 
                 ViewBag.IsTarget = isTarget;
 
@@ -105,17 +105,17 @@ namespace Migrator3.Controllers
 
                     var parameters = "client_id=" + HttpUtility.UrlEncode(detail.ClientId) + "&scope=" + HttpUtility.UrlEncode(scopes) + "&code=" + HttpUtility.UrlEncode(code) + "&redirect_uri=" + HttpUtility.UrlEncode(callBackUrl) + "&grant_type=authorization_code&client_secret=" + HttpUtility.UrlEncode(detail.ClientSecret);
 
-                    var request1 = (HttpWebRequest)WebRequest.Create(tokenEndpoint);
+                    var tokenRequest = (HttpWebRequest)WebRequest.Create(tokenEndpoint);
 
-                    request1.Method = "POST";
+                    tokenRequest.Method = "POST";
                     var postBytes = Encoding.UTF8.GetBytes(parameters);
-                    request1.ContentType = "application/x-www-form-urlencoded";
-                    request1.ContentLength = postBytes.Length;
-                    var stream = request1.GetRequestStream();
+                    tokenRequest.ContentType = "application/x-www-form-urlencoded";
+                    tokenRequest.ContentLength = postBytes.Length;
+                    var stream = tokenRequest.GetRequestStream();
                     stream.Write(postBytes, 0, postBytes.Length);
                     stream.Close();
                     string result;
-                    using (var response = request1.GetResponse())
+                    using (var response = tokenRequest.GetResponse())
                     using (var reader = new StreamReader(response.GetResponseStream()))
                     {
                         result = reader.ReadToEnd();
@@ -127,20 +127,18 @@ namespace Migrator3.Controllers
                     string idToken = output.id_token;
                     RefreshToken = output.refresh_token;
 
-                    int key = output.expires_in;
-
-                    ExpierIn = key;
+                    ExpierIn = output.expires_in;
 
                     if (!string.IsNullOrEmpty(AccessToken))
                     {
                         if (detail.Server == "imap.gmail.com")
                         {
                             Google.Apis.Gmail.v1.GmailService service = new Google.Apis.Gmail.v1.GmailService();
-                            var request2 = service.Users.GetProfile("me");
-                            request2.OauthToken = AccessToken;
+                            var profileRequest = service.Users.GetProfile("me");
+                            profileRequest.OauthToken = AccessToken;
 
                             //Gets the accessed user's profile
-                            Profile profile = request2.Execute();
+                            Profile profile = profileRequest.Execute();
 
                             MailboxAddress = profile.EmailAddress.ToString();
                         }
@@ -223,11 +221,11 @@ namespace Migrator3.Controllers
 
         private OAuth GetConfigrations(int id = 0, bool isTarget = false, string domainGuid = "")
         {
-            Domain domain = new Domain();
+            Domain domain;
 
             if (string.IsNullOrEmpty(domainGuid))
             {
-                domain = _domainBusinessLayer.Value.GetDomain(Convert.ToInt32(id));
+                domain = _domainBusinessLayer.Value.GetDomain(id);
             }
             else
             {

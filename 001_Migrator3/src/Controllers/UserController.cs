@@ -38,7 +38,7 @@ namespace Migrator3.Controllers
                         ViewBag.Error = GetErrorMsg("User-AlreadyExist");
                         return View();
                     }
-                    if(user.RoleId == 2)
+                    if(user.RoleId == (int)UserRoleType.DomainAdmin)
                     {
                         if (string.IsNullOrEmpty(Request.Form["DomainId"]))
                         {
@@ -64,7 +64,7 @@ namespace Migrator3.Controllers
                     }
                     else
                     {
-                        if (_userBusinessLayer.Value.AddUser(user.UserName, user.UserPassword, 1))
+                        if (_userBusinessLayer.Value.AddUser(user.UserName, user.UserPassword, (int)UserRoleType.SuperAdmin))
                         {
                             AuditLogs logs = CreateLogs("Add Super Admin", Session["UserName"].ToString(), user.UserName, "The user :" + user.UserName + " is added.");
                            _auditLogsBusinessLayer.Value.AddAuditLogs(logs);
@@ -123,8 +123,7 @@ namespace Migrator3.Controllers
         {
             var records =_userBusinessLayer.Value.ListSystemUsers(search, roleId,  page, pagesize).Where(u => u.UserId != Convert.ToInt32(Session["Userid"]));
 
-            JsonResult result=Json(records, JsonRequestBehavior.AllowGet);
-            return result;
+            return Json(records, JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost]
@@ -140,7 +139,7 @@ namespace Migrator3.Controllers
             try
             {
                 SystemUser user = _userBusinessLayer.Value.GetUser(Convert.ToInt32(id),null);
-                if (roleId == 1)
+                if (roleId == (int)UserRoleType.SuperAdmin)
                 {
                    _auditLogsBusinessLayer.Value.AddAuditLogs(CreateLogs("Delete Super Admin", Session["UserName"].ToString(), user.UserName, "The user :" + user.UserName + " is deleted."));
                    _userBusinessLayer.Value.DeleteUser(Convert.ToInt32(id));
