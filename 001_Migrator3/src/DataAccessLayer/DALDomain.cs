@@ -41,7 +41,7 @@ namespace Migrator3.DataAccessLayer
                     // DomainId 0 means "new row" and selects INSERT; any other value selects
                     // UPDATE by that id. The UPDATE does not touch IsDeleted, DomainGuid or the
                     // date columns named in the summary.
-                    int id = domain.DomainId == 0 ? 0 : domain.DomainId;
+                    int id = domain.DomainId;
 
                     string sql;
                     // IsDeleted is written as the text 'False'.
@@ -242,7 +242,7 @@ namespace Migrator3.DataAccessLayer
         }
 
 
-        public IEnumerable<Domain> ListDomain(int AdminId)
+        public IEnumerable<Domain> ListDomain(int adminId)
         {
             var con = new SQLiteConnection(_connectionString);
             try
@@ -255,7 +255,6 @@ namespace Migrator3.DataAccessLayer
                     // used by this SQL.
                     var sql = "Select * From tblDomains where(1 = 1) And(IsDeleted = @IsDeleted)";
 
-                    int adminId = AdminId == 0 ? 0 : AdminId;
                     if (adminId != 0)
                         sql += " And (AdminId = @AdminId)";
 
@@ -319,7 +318,7 @@ namespace Migrator3.DataAccessLayer
                 {
                     // ignored
                 }
-                _exceptionBusinessLayer.AddExceptionLog("DALDomain", "ListDomain", "Admin ID= " + AdminId, ex.ToString());
+                _exceptionBusinessLayer.AddExceptionLog("DALDomain", "ListDomain", "Admin ID= " + adminId, ex.ToString());
                 var li = new List<Domain>();
                 return li;
 
@@ -556,7 +555,7 @@ namespace Migrator3.DataAccessLayer
         /// <returns></returns>
         public int CountDomains(int adminId, string domainName, int stateId, int page, int pageSize)
         {
-            var x = 0;
+            var domainCount = 0;
             var con = new SQLiteConnection(_connectionString);
             try
             {
@@ -592,9 +591,9 @@ namespace Migrator3.DataAccessLayer
 
                     using (cmd)
                     {
-                        x = Convert.ToInt32(cmd.ExecuteScalar());
+                        domainCount = Convert.ToInt32(cmd.ExecuteScalar());
                     }
-                    return x;
+                    return domainCount;
                 }
             }
             catch (Exception)
@@ -613,13 +612,13 @@ namespace Migrator3.DataAccessLayer
         /// <returns></returns>
         public MailboxStats GetDomainStats(int domainId, DateTime ? dateTime)
         {
-            var r = new MailboxStats();
+            var stats = new MailboxStats();
             var con =
                 new SQLiteConnection(_connectionString);
 
-            double normMailboxSum = 0;
+            double transferredSizeSum = 0;
 
-            int normMessageSum = 0;
+            int transferredEmailsSum = 0;
             var sql = "";
             // With a date, only stats rows whose StatsDate matches the short-date string are
             // summed. Without one, all rows for the domain are summed.
@@ -659,17 +658,17 @@ namespace Migrator3.DataAccessLayer
                         while (dr.Read())
                         {
 
-                            normMailboxSum = normMailboxSum + Convert.ToDouble(dr["TransferredSize"]);
-                            normMessageSum = normMessageSum + Convert.ToInt32(dr["TransferredEmails"]);
+                            transferredSizeSum = transferredSizeSum + Convert.ToDouble(dr["TransferredSize"]);
+                            transferredEmailsSum = transferredEmailsSum + Convert.ToInt32(dr["TransferredEmails"]);
                         }
 
 
-                        r.DomainId = domainId;
+                        stats.DomainId = domainId;
                         // When no date is given, Convert.ToDateTime of null gives
                         // DateTime.MinValue.
-                        r.StatsDate = Convert.ToDateTime(dateTime);
-                        r.TransferredSize = normMailboxSum;
-                        r.TransferredEmails = normMessageSum;
+                        stats.StatsDate = Convert.ToDateTime(dateTime);
+                        stats.TransferredSize = transferredSizeSum;
+                        stats.TransferredEmails = transferredEmailsSum;
 
                     }
                 }
@@ -681,7 +680,7 @@ namespace Migrator3.DataAccessLayer
                 }
             }
 
-            return r;
+            return stats;
         }
 
         /// <summary>
@@ -716,7 +715,7 @@ namespace Migrator3.DataAccessLayer
                     // the catch and an empty result for the whole list.
                     var state = stateBusinessLayer.GetState(domain.StateId);
 
-                    var doma = new DomainView
+                    var domainView = new DomainView
                     {
                         DomainId = domain.DomainId,
                         DomainName = domain.DomainName,
@@ -733,9 +732,9 @@ namespace Migrator3.DataAccessLayer
                         sizeTransferred = sizeTransferred + x.TransferredSize;
                     }
 
-                    doma.MigratedSize = sizeTransferred;
+                    domainView.MigratedSize = sizeTransferred;
 
-                    li.Add(doma);
+                    li.Add(domainView);
                 }
                 return li;
             }
@@ -860,20 +859,16 @@ namespace Migrator3.DataAccessLayer
             Runspace myRunSpace = null;
             try
             {
-                var exchServer = exchangeServer;
-                var exchUserName = userName;
-                var exchPassword = password;
-
                 var securePassword = new SecureString();
                 // A null password throws here and is reported through the catch as a failed
                 // verification.
-                foreach (var c in exchPassword)
+                foreach (var c in password)
                 {
                     securePassword.AppendChar(c);
                 }
 
-                var microsoftExchangeUri = "https://" + exchServer + "/PowerShell";
-                var credentials = new PSCredential(exchUserName, securePassword);
+                var microsoftExchangeUri = "https://" + exchangeServer + "/PowerShell";
+                var credentials = new PSCredential(userName, securePassword);
 
                 //Create the connection info object
                 var connectionInfo = new WSManConnectionInfo(new Uri(microsoftExchangeUri),
@@ -941,8 +936,8 @@ namespace Migrator3.DataAccessLayer
                 // soft-deleted with some related data still present, and the method returns false.
                 if (DeleteDomainFromDb(domainId))
                 {
-                    var MailboxBusinessLayer = new MailboxBusinessLayer();
-                    MailboxBusinessLayer.DeleteMailbox(domainId, 0);
+                    var mailboxBusinessLayer = new MailboxBusinessLayer();
+                    mailboxBusinessLayer.DeleteMailbox(domainId, 0);
 
                     // The domain's admin user is deleted together with the domain. Any other
                     // domain sharing that AdminId loses its admin too.
@@ -952,8 +947,8 @@ namespace Migrator3.DataAccessLayer
                         userBusinessLayer.DeleteUser(domain.AdminId);
                     }
 
-                    var domainPermissionsBusinessLayer = new DALDomainPermissions();
-                    domainPermissionsBusinessLayer.DomainPermission_Delete(domainId, 0);
+                    var dalDomainPermissions = new DALDomainPermissions();
+                    dalDomainPermissions.DomainPermission_Delete(domainId, 0);
 
                     return true;
                 }
@@ -985,8 +980,8 @@ namespace Migrator3.DataAccessLayer
 
                     using (cmd)
                     {
-                        var i = cmd.ExecuteNonQuery();
-                        if (i > 0)
+                        var rowsAffected = cmd.ExecuteNonQuery();
+                        if (rowsAffected > 0)
                         {
                             con.Close();
                             return true;

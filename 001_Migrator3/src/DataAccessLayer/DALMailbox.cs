@@ -223,7 +223,7 @@ namespace Migrator3.DataAccessLayer
             {
                 using (con)
                 {
-                    string query = string.Format("SELECT COUNT(*) FROM tblServices WHERE ServiceOAuth = @ServiceOAuth");
+                    string query = "SELECT COUNT(*) FROM tblServices WHERE ServiceOAuth = @ServiceOAuth";
                     SQLiteCommand cmd = new SQLiteCommand(query, con);
 
                     cmd.Parameters.AddWithValue("@ServiceOAuth", "False");
@@ -800,7 +800,7 @@ namespace Migrator3.DataAccessLayer
                     cmd.Parameters.AddWithValue("@NotStateId", 6);
                     cmd.Parameters.AddWithValue("@IsDeleted", "False");
 
-                    int index = 0;
+                    int rowCount = 0;
 
                     con.Open();
 
@@ -810,9 +810,9 @@ namespace Migrator3.DataAccessLayer
                         {
                             while (reader.Read())
                             {
-                                index = index + 1;
+                                rowCount = rowCount + 1;
                             }
-                            return index;
+                            return rowCount;
                         }
                     }
                 }
@@ -1043,18 +1043,18 @@ namespace Migrator3.DataAccessLayer
             {
                 var con = new SQLiteConnection(_connectionString);
 
-                SQLiteCommand cmdFail = new SQLiteCommand("SELECT * FROM tblEmailRecords where MailboxId = @MailboxId", con);
+                SQLiteCommand countCommand = new SQLiteCommand("SELECT * FROM tblEmailRecords where MailboxId = @MailboxId", con);
 
-                cmdFail.Parameters.AddWithValue("@MailboxId", mailboxId);
+                countCommand.Parameters.AddWithValue("@MailboxId", mailboxId);
 
                 con.Open();
 
                 int recordCount = 0;
-                using (cmdFail)
+                using (countCommand)
                 {
-                    using (SQLiteDataReader readerFail = cmdFail.ExecuteReader())
+                    using (SQLiteDataReader countReader = countCommand.ExecuteReader())
                     {
-                        while (readerFail.Read())
+                        while (countReader.Read())
                         {
                             recordCount++;
                         }
@@ -1106,8 +1106,8 @@ namespace Migrator3.DataAccessLayer
             Runspace runspace = null;
             try
             {
-                var Ran = new Helpers.Exchange();
-                var ranum = Ran.GenRanNum();
+                var exchange = new Helpers.Exchange();
+                var randomNumber = exchange.GenRanNum();
                 var objbl = new DomainBusinessLayer();
                 var objdom = objbl.GetDomain(domainId);
                 domain = objdom.DomainName;
@@ -1121,8 +1121,6 @@ namespace Migrator3.DataAccessLayer
                 string UserName = email.User;
                 string HostName = email.Host;
                 string Password = objmail.MailboxPassword;
-                string FirstName = firstName;
-                string Lastname = lastName;
                 string OUPath = objdom.TargetExchangeOuPath;
                 var adminSecursePasswd = _securePassword.GetSecurePasswordString(adminPass);
                 string ExchangeURL = "https://" + objdom.TargetServer + "/PowerShell";
@@ -1135,21 +1133,21 @@ namespace Migrator3.DataAccessLayer
                 {
                     password.AppendChar(x);
                 }
-                Command getConfigOutput = new Command("New-Mailbox");
-                getConfigOutput.Parameters.Add("PrimarySmtpAddress", UserName + "@" + HostName);
+                Command newMailboxCommand = new Command("New-Mailbox");
+                newMailboxCommand.Parameters.Add("PrimarySmtpAddress", UserName + "@" + HostName);
 
-                getConfigOutput.Parameters.Add("Alias", UserName + "_" + HostName);
-                getConfigOutput.Parameters.Add("Name", UserName + "@" + HostName);
-                getConfigOutput.Parameters.Add("UserPrincipalName", UserName + "@" + HostName);
-                getConfigOutput.Parameters.Add("OrganizationalUnit", OUPath);
-                getConfigOutput.Parameters.Add("SamAccountName", UserName + ranum);
-                getConfigOutput.Parameters.Add("FirstName", FirstName);
-                getConfigOutput.Parameters.Add("LastName", Lastname);
-                getConfigOutput.Parameters.Add("Password", password);
-                getConfigOutput.Parameters.Add("ResetPasswordOnNextLogon", false);
+                newMailboxCommand.Parameters.Add("Alias", UserName + "_" + HostName);
+                newMailboxCommand.Parameters.Add("Name", UserName + "@" + HostName);
+                newMailboxCommand.Parameters.Add("UserPrincipalName", UserName + "@" + HostName);
+                newMailboxCommand.Parameters.Add("OrganizationalUnit", OUPath);
+                newMailboxCommand.Parameters.Add("SamAccountName", UserName + randomNumber);
+                newMailboxCommand.Parameters.Add("FirstName", firstName);
+                newMailboxCommand.Parameters.Add("LastName", lastName);
+                newMailboxCommand.Parameters.Add("Password", password);
+                newMailboxCommand.Parameters.Add("ResetPasswordOnNextLogon", false);
                 runspace.Open();
                 Pipeline pipeLine = runspace.CreatePipeline();
-                pipeLine.Commands.Add(getConfigOutput);
+                pipeLine.Commands.Add(newMailboxCommand);
                 System.Collections.ObjectModel.Collection<PSObject> psObjectCol = pipeLine.Invoke();
                 bool status = false;
                 if (psObjectCol.Count > 0)
@@ -1201,9 +1199,7 @@ namespace Migrator3.DataAccessLayer
                 objSetting.EmailPassword = string.IsNullOrEmpty(objSetting.EmailPassword) ? null : _securePassword.Decrypt(objSetting.EmailPassword);
                 #endregion
                 _setting.UpdateAppUrl();
-                string emailText = "";
-                Config config = EmailText(2);
-                emailText = config.Value;
+                string emailText = EmailText(2).Value;
                 emailText = emailText.Replace("@mailbox", address);
                 var request = HttpContext.Current.Request;
                 var baseUrl = request.Url.GetLeftPart(UriPartial.Authority);
@@ -1318,17 +1314,17 @@ namespace Migrator3.DataAccessLayer
                 {
                     //Create the command that we need to PowerShell
 
-                    Command getConfigOutput = new Command("Set-Mailbox");
-                    getConfigOutput.Parameters.Add("Identity", UserName + "@" + HostName);
-                    getConfigOutput.Parameters.Add("OldPassword", oldSecursePasswd);
-                    getConfigOutput.Parameters.Add("NewPassword", newSecursePasswd);
-                    getConfigOutput.Parameters.Add("ResetPasswordOnNextLogon", false);
+                    Command setMailboxCommand = new Command("Set-Mailbox");
+                    setMailboxCommand.Parameters.Add("Identity", UserName + "@" + HostName);
+                    setMailboxCommand.Parameters.Add("OldPassword", oldSecursePasswd);
+                    setMailboxCommand.Parameters.Add("NewPassword", newSecursePasswd);
+                    setMailboxCommand.Parameters.Add("ResetPasswordOnNextLogon", false);
                     //Prepare PowerShell
                     runspace.Open();
 
                     Pipeline pipeLine = runspace.CreatePipeline();
 
-                    pipeLine.Commands.Add(getConfigOutput);
+                    pipeLine.Commands.Add(setMailboxCommand);
                     //Execute command & Get results
                     System.Collections.ObjectModel.Collection<PSObject> psObjectCol = pipeLine.Invoke();
 
@@ -1368,7 +1364,7 @@ namespace Migrator3.DataAccessLayer
             string adminUser = objdom.TargetExchangeUserName;
             string adminPass = objdom.TargetExchangePassword;
 
-            string ErrorUrl = null;
+            string errorMessage = null;
             //URL of the Remote Exchange Management Shell
             Uri serverURL = new Uri(string.Format("https://{0}/PowerShell", targetServer));
 
@@ -1414,7 +1410,7 @@ namespace Migrator3.DataAccessLayer
                 if (ps.Streams.Error != null && ps.Streams.Error.Count > 0)
                 {
                     foreach (var error in ps.Streams.Error)
-                        ErrorUrl += string.Format("The following Error happen when opening the remote Runspace: {0} | InnerException: {1}", error.Exception, error.Exception.InnerException);
+                        errorMessage += string.Format("The following Error happen when opening the remote Runspace: {0} | InnerException: {1}", error.Exception, error.Exception.InnerException);
                     //stop exectution, if any error there's no point on going any further
                     return returnValue;
                 }
@@ -1434,7 +1430,7 @@ namespace Migrator3.DataAccessLayer
                 if (ps.Streams.Error != null && ps.Streams.Error.Count > 0)
                 {
                     foreach (var error in ps.Streams.Error)
-                        ErrorUrl += string.Format("The following Error happen when opening the remote Runspace: {0} | InnerException: {1}", error.Exception, error.Exception.InnerException);
+                        errorMessage += string.Format("The following Error happen when opening the remote Runspace: {0} | InnerException: {1}", error.Exception, error.Exception.InnerException);
                     //stop exectution, if any error there's no point on going any further
                     return returnValue;
                 }
@@ -1451,20 +1447,20 @@ namespace Migrator3.DataAccessLayer
                 if (ps.Streams.Error != null && ps.Streams.Error.Count > 0)
                 {
                     foreach (var error in ps.Streams.Error)
-                        ErrorUrl += string.Format("The following Error happen when opening the remote Runspace: {0} | InnerException: {1}", error.Exception, error.Exception.InnerException);
+                        errorMessage += string.Format("The following Error happen when opening the remote Runspace: {0} | InnerException: {1}", error.Exception, error.Exception.InnerException);
                     //stop exectution, if any error there's no point on going any further
                     return returnValue;
                 }
 
                 ps.Commands.Clear();
 
-                Command getConfigOutput = new Command("Set-Mailbox");
-                getConfigOutput.Parameters.Add("Identity", UserName + "@" + HostName);
-                getConfigOutput.Parameters.Add("OldPassword", oldSecursePasswd);
-                getConfigOutput.Parameters.Add("NewPassword", newSecursePasswd);
-                getConfigOutput.Parameters.Add("ResetPasswordOnNextLogon", false);
+                Command setMailboxCommand = new Command("Set-Mailbox");
+                setMailboxCommand.Parameters.Add("Identity", UserName + "@" + HostName);
+                setMailboxCommand.Parameters.Add("OldPassword", oldSecursePasswd);
+                setMailboxCommand.Parameters.Add("NewPassword", newSecursePasswd);
+                setMailboxCommand.Parameters.Add("ResetPasswordOnNextLogon", false);
                 Pipeline pipeLine = runspace.CreatePipeline();
-                pipeLine.Commands.Add(getConfigOutput);
+                pipeLine.Commands.Add(setMailboxCommand);
                 //Execute command
                 pipeLine.Invoke();
 
@@ -1479,9 +1475,9 @@ namespace Migrator3.DataAccessLayer
                 AddUpdate(objMailbox);
                 returnValue = true;
             }
-            catch (Exception emailException)
+            catch (Exception ex)
             {
-                ErrorUrl = emailException.Message;
+                errorMessage = ex.Message;
                 returnValue = false;
             }
             finally
@@ -1802,8 +1798,8 @@ namespace Migrator3.DataAccessLayer
                         if (!string.IsNullOrEmpty(words[0]) & regex.IsMatch(words[0]) && !string.IsNullOrEmpty(words[1]) && !string.IsNullOrEmpty(words[2]) && !string.IsNullOrEmpty(words[3]))
                         {
                             bool isOfficeEmail = Regex.IsMatch(words[2], @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", RegexOptions.IgnoreCase);
-                            var existaddress = GetMailbox(new Mailbox() { MailboxAddress = words[0] });
-                            if ((existaddress == null || existaddress == new Mailbox()) & isOfficeEmail)
+                            var existingMailbox = GetMailbox(new Mailbox() { MailboxAddress = words[0] });
+                            if ((existingMailbox == null || existingMailbox == new Mailbox()) & isOfficeEmail)
                             {
                                 var objmail = new Mailbox()
                                 {
@@ -1845,8 +1841,8 @@ namespace Migrator3.DataAccessLayer
                         }
                         else if (!string.IsNullOrEmpty(words[0]) & regex.IsMatch(words[0]))
                         {
-                            var existaddress = GetMailbox(new Mailbox() { MailboxAddress = words[0] });
-                            if (existaddress == null || existaddress == new Mailbox())
+                            var existingMailbox = GetMailbox(new Mailbox() { MailboxAddress = words[0] });
+                            if (existingMailbox == null || existingMailbox == new Mailbox())
                             {
                                 var objmail = new Mailbox()
                                 {
@@ -2049,13 +2045,13 @@ namespace Migrator3.DataAccessLayer
                         mailboxMessage.Subject = message.Subject;
                         mailboxMessage.From = message.From.Address;
                         mailboxMessage.UId = uid;
-                        string str1 = Convert.ToDateTime(S22.Imap.MailMessageExtension.Date(message)).ToString("dd-MMM-yyyy HH:mm:ss K");
+                        string dateText = Convert.ToDateTime(S22.Imap.MailMessageExtension.Date(message)).ToString("dd-MMM-yyyy HH:mm:ss K");
                         try
                         {
-                            string[] arr1 = str1.Split(' ');
-                            if (arr1[0] != string.Empty)
+                            string[] dateParts = dateText.Split(' ');
+                            if (dateParts[0] != string.Empty)
                             {
-                                mailboxMessage.Date = arr1[0];
+                                mailboxMessage.Date = dateParts[0];
                             }
                         }
                         catch (Exception)
@@ -2084,7 +2080,7 @@ namespace Migrator3.DataAccessLayer
                 var targetMailbox = objdom.Is360 ? objMailbox.Office365MailboxAddress : objMailbox.MailboxAddress;
                 var targetPassword = objdom.Is360 ? objMailbox.Office365MailboxPassword : objMailbox.MailboxPassword;
                 S22.Imap.ImapClient sourceClient = new S22.Imap.ImapClient(objdom.SourceServer, Convert.ToInt32(objdom.SourceServerPort), objMailbox.MailboxAddress, objMailbox.MailboxPassword, S22.Imap.AuthMethod.Login, objdom.SourceServerPortType.ToUpper() == "TRUE" ? true : false);
-                S22.Imap.ImapClient client = new S22.Imap.ImapClient(objdom.TargetServer, Convert.ToInt32(objdom.TargetServerPort), targetMailbox, targetPassword, S22.Imap.AuthMethod.Login, objdom.TargetServerPortType.ToUpper() == "TRUE" ? true : false);
+                S22.Imap.ImapClient targetClient = new S22.Imap.ImapClient(objdom.TargetServer, Convert.ToInt32(objdom.TargetServerPort), targetMailbox, targetPassword, S22.Imap.AuthMethod.Login, objdom.TargetServerPortType.ToUpper() == "TRUE" ? true : false);
 
                 uint mailUid = Convert.ToUInt32(mailboxesUid);
                 var imapHeaders = string.Empty;
@@ -2092,9 +2088,9 @@ namespace Migrator3.DataAccessLayer
                 var searchCondition = S22.Imap.SearchCondition.Seen();
                 IEnumerable<uint> seenMails = sourceClient.Search(searchCondition, sourceFolder);
                 bool isEmailRead = seenMails.Contains(mailUid);
-                string targetPrefix = sourceFolder.ToUpper() == "INBOX" ? sourceFolder : objdom.TargetFolderPrefix + sourceFolder;
+                string targetFolder = sourceFolder.ToUpper() == "INBOX" ? sourceFolder : objdom.TargetFolderPrefix + sourceFolder;
                 var MessageLen = 0;
-                client.StoreMessage(message, out MessageLen, imapHeaders, isEmailRead, targetPrefix);
+                targetClient.StoreMessage(message, out MessageLen, imapHeaders, isEmailRead, targetFolder);
 
                 // update record, failed email uids
                 var uids = emailRecord.FailedEmailUIDs.Split(',').ToList();
@@ -2104,7 +2100,7 @@ namespace Migrator3.DataAccessLayer
                     AddFailedUid(objMailbox.MailboxId, sourceFolder, uids, previousEmails + 1, Math.Round(previousSize + Math.Round(Convert.ToDouble(MessageLen) / 1024.0 / 1024.0, 4), 4));
                 }
 
-                client.Logout();
+                targetClient.Logout();
                 sourceClient.Logout();
 
                 return true;
@@ -2123,10 +2119,10 @@ namespace Migrator3.DataAccessLayer
         {
             try
             {
-                List<Mailbox> _mailbox = PagedListMailbox(address, domainid, stateId, page, pageSize);
+                List<Mailbox> mailboxes = PagedListMailbox(address, domainid, stateId, page, pageSize);
                 List<MailboxView> mailboxview = new List<MailboxView>();
 
-                foreach (var item in _mailbox)
+                foreach (var item in mailboxes)
                 {
                     var objBL = new StateBusinessLayer();
                     MailboxView mailboxViewItem = new Models.MailboxView();
