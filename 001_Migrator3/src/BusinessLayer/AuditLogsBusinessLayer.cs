@@ -107,9 +107,9 @@ namespace Migrator3.BusinessLayer
         {
             return _dal.CountAuditLogs(actiontype, pageSize, currentPage, domainName);
         }
-        public bool AddAuditLogs(AuditLogs anAuditLogs)
+        public bool AddAuditLogs(AuditLogs auditLog)
         {
-            return _dal.AddAuditlogs(anAuditLogs);
+            return _dal.AddAuditlogs(auditLog);
         }
 
     }

@@ -47,7 +47,7 @@ namespace Migrator3.BusinessLayer
         /// </summary>
         public SMTPSettings GetSMTPConfig(int SectionId)
         {
-            var pd = new SecurePassword();
+            var securePassword = new SecurePassword();
             try
             {
                 var SMTPConfig = new SMTPSettings();
@@ -74,7 +74,7 @@ namespace Migrator3.BusinessLayer
                 // unchanged so decryption never sees an empty string.
                 if (configSettings[4].Value != "")
                 {
-                    SMTPConfig.EmailPassword = pd.Decrypt(configSettings[4].Value);
+                    SMTPConfig.EmailPassword = securePassword.Decrypt(configSettings[4].Value);
                 }
                 else
                 {
@@ -105,23 +105,23 @@ namespace Migrator3.BusinessLayer
         {
             try
             {
-                var configSettings = new NotificationEmail();
-                var notificationSettings = _dal.GetConfig(SectionId);
+                var notificationEmail = new NotificationEmail();
+                var configSettings = _dal.GetConfig(SectionId);
 
-                configSettings.Name = notificationSettings[0].Name;
-                configSettings.Value = notificationSettings[0].Value;
-                configSettings.EmailText = notificationSettings[0].DisplayName;
+                notificationEmail.Name = configSettings[0].Name;
+                notificationEmail.Value = configSettings[0].Value;
+                notificationEmail.EmailText = configSettings[0].DisplayName;
 
-                if (notificationSettings.Count > 1)
+                if (configSettings.Count > 1)
                 {
-                    configSettings.ExpireEmailName = notificationSettings[1].Name;
-                    configSettings.ExpireEmailValue = notificationSettings[1].Value;
-                    configSettings.ExpireEmailText = notificationSettings[1].DisplayName;
+                    notificationEmail.ExpireEmailName = configSettings[1].Name;
+                    notificationEmail.ExpireEmailValue = configSettings[1].Value;
+                    notificationEmail.ExpireEmailText = configSettings[1].DisplayName;
 
                 }
 
 
-                return configSettings;
+                return notificationEmail;
             }
             catch (Exception)
             {

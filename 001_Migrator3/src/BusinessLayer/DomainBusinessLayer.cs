@@ -29,8 +29,6 @@ namespace Migrator3.BusinessLayer
         {
             try
             {
-                var imap = d;
-
                 _dal.AddUpdate(d);
             }
             catch (Exception)

@@ -33,9 +33,7 @@ namespace Migrator3.BusinessLayer
             DomainPermission domainpermission = new DomainPermission();
             domainpermission.DomainId = domainId;
             domainpermission.UserId = userId;
-            bool result = _dal.DomainPermission_Get(domainpermission).Permission == "True";
-            if (result) { return true; }
-            else return false;
+            return _dal.DomainPermission_Get(domainpermission).Permission == "True";
 
         }
 

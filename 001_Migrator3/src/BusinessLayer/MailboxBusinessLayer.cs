@@ -117,7 +117,7 @@ namespace Migrator3.BusinessLayer
             {
                 MailboxAddress = mailboxAddress.ToLower()
             });
-            return ((object)mailbox != new Mailbox() && mailbox != null);
+            return (mailbox != new Mailbox() && mailbox != null);
         }
 
         /// <summary>

@@ -15,13 +15,11 @@ namespace Migrator3.BusinessLayer
         /// <returns></returns>
         public string GetErrorMessage(string key)
         {
-            var message = "";
             var path = HttpContext.Current.Server.MapPath("~/Content/Msgs/Msgs.xml");
             var doc = new XmlDocument();
             doc.Load(path);
-            var nodes = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
-            message = nodes != null ? nodes.InnerText : "";
-            return message;
+            var node = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
+            return node != null ? node.InnerText : "";
         }
 
         #endregion
@@ -35,13 +33,11 @@ namespace Migrator3.BusinessLayer
         /// <returns></returns>
         public string GetSuccessMessage(string key)
         {
-            var message = "";
             var path = HttpContext.Current.Server.MapPath("~/Content/Msgs/Msgs.xml");
             var doc = new XmlDocument();
             doc.Load(path);
-            var nodes = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
-            message = nodes != null ? nodes.InnerText : "";
-            return message;
+            var node = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
+            return node != null ? node.InnerText : "";
         }
 
         #endregion
@@ -55,13 +51,11 @@ namespace Migrator3.BusinessLayer
         /// <returns></returns>
         public string GetWarningMessage(string key)
         {
-            var message = "";
             var path = HttpContext.Current.Server.MapPath("~/Content/Msgs/Msgs.xml");
             var doc = new XmlDocument();
             doc.Load(path);
-            var nodes = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
-            message = nodes != null ? nodes.InnerText : "";
-            return message;
+            var node = doc.SelectNodes("//msg").Cast<XmlNode>().FirstOrDefault(n => n.Attributes != null && n.Attributes["key"] != null && n.Attributes["key"].Value == key);
+            return node != null ? node.InnerText : "";
         }
 
         #endregion

@@ -172,15 +172,14 @@ namespace Migrator3.BusinessLayer
         /// <returns></returns>
         public IEnumerable<SystemUser> ListSystemUsers(string userName, int roleId, int page, int pageSize)
         {
-            var users = new List<SystemUser>();
-            users = _dal.SystemUsers_List(userName, roleId, page, pageSize);
+            var users = _dal.SystemUsers_List(userName, roleId, page, pageSize);
             foreach (var systemUser in users)
             {
-                if (systemUser.RoleId == 2)
+                if (systemUser.RoleId == (int)UserRoleType.DomainAdmin)
                 {
-                    var domain = new DALDomain();
-                    var systemObject = domain.ListDomain(systemUser.UserId).FirstOrDefault();
-                    if (systemObject != null) systemUser.DomainName = systemObject.DomainName;
+                    var dalDomain = new DALDomain();
+                    var adminDomain = dalDomain.ListDomain(systemUser.UserId).FirstOrDefault();
+                    if (adminDomain != null) systemUser.DomainName = adminDomain.DomainName;
                 }
             }
             return users;

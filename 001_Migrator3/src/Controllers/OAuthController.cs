@@ -67,7 +67,6 @@ namespace Migrator3.Controllers
                 var baseUrl = System.Web.HttpContext.Current.Request.Url.Scheme + "://" + System.Web.HttpContext.Current.Request.Url.Host + (System.Web.HttpContext.Current.Request.Url.IsDefaultPort ? string.Empty : ":" + System.Web.HttpContext.Current.Request.Url.Port) + System.Web.HttpContext.Current.Request.ApplicationPath;
                 var callBackUrl = baseUrl + "OAuth/Token";
                 var request = this.Request;
-                var url = "";
                 bool isTarget = false;
 
                 // Get the code & state sent by the provider

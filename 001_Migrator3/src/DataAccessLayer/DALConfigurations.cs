@@ -24,7 +24,7 @@ namespace Migrator3.DataAccessLayer
             {
                 using (cn)
                 {
-                    string cmdText = string.Format("Select * FROM tblConfigSections ORDEr BY OrderBy ASC");
+                    string cmdText = "Select * FROM tblConfigSections ORDEr BY OrderBy ASC";
 
                     SQLiteCommand cmd = new SQLiteCommand(cmdText, cn);
                     cn.Open();
@@ -83,7 +83,7 @@ namespace Migrator3.DataAccessLayer
                     // the method logs the error and returns null.
                     if (SectionId != 0)
                     {
-                        cmdText = string.Format("Select * FROM tblConfig WHERE ConfigSectionId = @SectionId ORDER BY OrderBy ASC");
+                        cmdText = "Select * FROM tblConfig WHERE ConfigSectionId = @SectionId ORDER BY OrderBy ASC";
                     }
 
 
@@ -381,7 +381,7 @@ namespace Migrator3.DataAccessLayer
         /// Writes one tblConfig row found by Name. Returns true only when at least one row changed,
         /// so an unknown name gives false without an exception.
         /// </summary>
-        public bool UpdateConfig(string value,string name,string cmdparam1,string cmdparam2)
+        public bool UpdateConfig(string value,string name,string valueParameter,string nameParameter)
         {
           
 
@@ -392,13 +392,13 @@ namespace Migrator3.DataAccessLayer
                 // Only the parameter names are joined into the SQL; value and name are bound as
                 // parameters, so callers must pass names that begin with @ and differ from each
                 // other.
-                string cmdText = "UPDATE tblConfig SET Value = "+cmdparam1+" WHERE Name = "+cmdparam2;
+                string cmdText = "UPDATE tblConfig SET Value = "+valueParameter+" WHERE Name = "+nameParameter;
                 using (cn)
                 {
 
                     SQLiteCommand cmd = new SQLiteCommand(cmdText, cn);
-                    cmd.Parameters.AddWithValue(cmdparam1, value);
-                    cmd.Parameters.AddWithValue(cmdparam2, name);
+                    cmd.Parameters.AddWithValue(valueParameter, value);
+                    cmd.Parameters.AddWithValue(nameParameter, name);
 
                     cn.Open();
                     using (cmd)

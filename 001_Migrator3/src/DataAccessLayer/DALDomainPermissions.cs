@@ -24,7 +24,7 @@ namespace Migrator3.DataAccessLayer
                 try
                 {
                     string queryString;
-                    int id = domainPermission.PermissionId == 0 ? 0 : domainPermission.PermissionId;
+                    int id = domainPermission.PermissionId;
                     if (id == 0)
                     {
                         queryString = @"INSERT INTO tblDomainPermissions (DomainId,UserId,Permission,IsDeleted) Values(@DomainId, @UserId, @Permission, @IsDeleted)";

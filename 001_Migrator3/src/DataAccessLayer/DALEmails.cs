@@ -28,7 +28,7 @@ namespace Migrator3.DataAccessLayer
                 try
                 {
                     string queryString = " Select * From tblEmailRecords where MailboxId = @MailboxId ORDER BY Priority ASC";
-                    List<EmailsRecords> _List = new List<EmailsRecords>();
+                    List<EmailsRecords> emailRecords = new List<EmailsRecords>();
 
                     using (SQLiteCommand cmd = new SQLiteCommand(queryString, conn))
                     {
@@ -96,9 +96,9 @@ namespace Migrator3.DataAccessLayer
                                         emailRecord.IgnoreSync = Convert.ToBoolean(dr["IgnoreSync"]);
                                     }
 
-                                    _List.Add(emailRecord);
+                                    emailRecords.Add(emailRecord);
                                 }
-                                return _List;
+                                return emailRecords;
                             }
                         }
                     }
@@ -117,8 +117,8 @@ namespace Migrator3.DataAccessLayer
                     // The log entry carries this class and method name only as written here, so
                     // searching the log for DALEmails will not find failures from this method.
                     _exceptionBusinessLayer.AddExceptionLog("DALSystemUser", "SystemUsers_List", "NIL", ex.ToString());
-                    List<EmailsRecords> _List = new List<EmailsRecords>();
-                    return _List;
+                    List<EmailsRecords> emailRecords = new List<EmailsRecords>();
+                    return emailRecords;
                 }
             }
         }
@@ -131,7 +131,7 @@ namespace Migrator3.DataAccessLayer
         /// </summary>
         public List<string> GetFailedUid(int recordId,ref string folderName)
         {
-            List<string> _lst = new List<string>();
+            List<string> failedUids = new List<string>();
             string uids = "";
             using (SQLiteConnection conn = new SQLiteConnection(_connectionString))
             {
@@ -153,12 +153,12 @@ namespace Migrator3.DataAccessLayer
                         {
                             // The split is plain, so "5,,7" yields an empty entry and a trailing
                             // comma yields a trailing empty string.
-                            _lst = uids.Split(',').ToList();
-                            return _lst;
+                            failedUids = uids.Split(',').ToList();
+                            return failedUids;
                         }
                         else
                         {
-                            return _lst;
+                            return failedUids;
                         }
                         
                     }
@@ -344,7 +344,7 @@ namespace Migrator3.DataAccessLayer
         /// </summary>
         public StatusModel UpdateEmailRecordsPriorities(EmailsRecords records)
         {
-            var _rVal = new StatusModel();
+            var status = new StatusModel();
             try
             {
                 using (SQLiteConnection conn = new SQLiteConnection(_connectionString))
@@ -369,13 +369,13 @@ namespace Migrator3.DataAccessLayer
                         counter++;
                     }
                 }
-                _rVal.IsSuccess = true;
+                status.IsSuccess = true;
             }
             catch (Exception ex)
             {
                 _exceptionBusinessLayer.AddExceptionLog("DALEmails", "UpdateEmailRecordsPriorities", "Record Ids = " + records.PriorityString, ex.ToString());
             }
-            return _rVal;
+            return status;
         }
     }
 }

@@ -78,11 +78,11 @@ namespace Migrator3.DataAccessLayer
             SQLiteConnection conn = new SQLiteConnection(_connectionString);
             try
             {
-                // Rows are kept when startPage < rowNum < endPage, both bounds exclusive. With
+                // Rows are kept when startRow < rowNum < endRow, both bounds exclusive. With
                 // pageSize 20 and currentPage 3, that is 40 < rowNum < 61, which gives rows 41
                 // through 60.
-                int startPage = (currentPage - 1) * pageSize;
-                int endPage = currentPage * pageSize + 1;
+                int startRow = (currentPage - 1) * pageSize;
+                int endRow = currentPage * pageSize + 1;
 
                 string queryString = " Select tblErrorLogs.*   ";
                 string tableSelectFrom = " From tblErrorLogs ";
@@ -103,8 +103,8 @@ namespace Migrator3.DataAccessLayer
 
                 // The bounds are built from ints, so putting them into the SQL text cannot inject
                 // other text.
-                queryString = " SELECT * FROM  ( " + queryString + " ) as q WHERE q.rowNum > " + startPage.ToString() + " AND q.rowNum < " + endPage.ToString();
-                List<ErrorLogs> _List = new List<ErrorLogs>();
+                queryString = " SELECT * FROM  ( " + queryString + " ) as q WHERE q.rowNum > " + startRow.ToString() + " AND q.rowNum < " + endRow.ToString();
+                List<ErrorLogs> errorLogList = new List<ErrorLogs>();
                 using (conn)
                 {
                     using (SQLiteCommand cmd = new SQLiteCommand(queryString, conn))
@@ -143,9 +143,9 @@ namespace Migrator3.DataAccessLayer
                                     // returns an empty list.
                                     DateTime dt = DateTime.Parse(dr["DateTime1"].ToString());
                                     errorLogs.DateTime = dt;
-                                    _List.Add(errorLogs);
+                                    errorLogList.Add(errorLogs);
                                 }
-                                return _List;
+                                return errorLogList;
                             }
                         }
                     }
@@ -163,8 +163,8 @@ namespace Migrator3.DataAccessLayer
                 }
                 ExceptionBusinessLayer exceptionBusinessLayer = new ExceptionBusinessLayer();
                 exceptionBusinessLayer.AddExceptionLog("DALErrorLogs", "ListErrorLogs", "NIL", ex.ToString());
-                List<ErrorLogs> _List = new List<ErrorLogs>();
-                return _List;
+                List<ErrorLogs> errorLogList = new List<ErrorLogs>();
+                return errorLogList;
             }
         }
 
@@ -179,8 +179,8 @@ namespace Migrator3.DataAccessLayer
             SQLiteConnection conn = new SQLiteConnection(_connectionString);
             try
             {
-                int startPage = (currentPage - 1) * pageSize;
-                int endPage = currentPage * pageSize + 1;
+                int startRow = (currentPage - 1) * pageSize;
+                int endRow = currentPage * pageSize + 1;
 
                 string queryString = " Select tblErrorLogs.*   ";
                 string tableSelectFrom = " From tblErrorLogs ";
@@ -196,7 +196,7 @@ namespace Migrator3.DataAccessLayer
                 if (!string.IsNullOrWhiteSpace(domainName) && !domainName.Equals("undefined", StringComparison.InvariantCultureIgnoreCase) && !domainName.Equals("All Projects", StringComparison.InvariantCultureIgnoreCase))
                     filter += " And (DomainName =  @DomainName) ";
                 queryString += filter;
-                queryString = " SELECT Count(*) FROM  ( " + queryString + " ) as q WHERE q.rowNum > " + startPage.ToString() + " AND q.rowNum < " + endPage.ToString();
+                queryString = " SELECT Count(*) FROM  ( " + queryString + " ) as q WHERE q.rowNum > " + startRow.ToString() + " AND q.rowNum < " + endRow.ToString();
 
                 using (conn)
                 {

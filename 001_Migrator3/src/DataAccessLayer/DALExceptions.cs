@@ -60,9 +60,9 @@ namespace Migrator3.DataAccessLayer
 
                 // Newest first: numbering runs over DateTime1 descending, so row 1 is the most
                 // recent failure. Window functions need SQLite 3.25 or later.
-                string selectSql1 = " ROW_NUMBER() OVER (ORDER BY tblExceptions.DateTime1 DESC ) AS rowNum ";
+                string rowNumber = " ROW_NUMBER() OVER (ORDER BY tblExceptions.DateTime1 DESC ) AS rowNum ";
 
-                sql = sql + " , " + selectSql1;
+                sql = sql + " , " + rowNumber;
                 sql += fromSql;
 
                 // ROW_NUMBER starts at 1 and the bounds are exclusive, so page 2 with size 10

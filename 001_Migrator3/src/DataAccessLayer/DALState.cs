@@ -51,14 +51,13 @@ namespace Migrator3.DataAccessLayer
             string sqlCommand = "";
 
 
-            int statusid = (s.StateId==0) ? 0 : s.StateId;
-            string statusname = s.StateName ?? "";
+            string stateName = s.StateName ?? "";
 
             // With a zero id and an empty or null name the command text stays empty, so the
             // command has no query to run.
-            if (statusid != 0)
+            if (s.StateId != 0)
             { sqlCommand = "SELECT * FROM tblStates WHERE StateId = @StateId"; }
-            else if (statusname != "")
+            else if (stateName != "")
             { sqlCommand = "SELECT * FROM tblStates WHERE StateName = @StateName"; }
 
             using (conn)

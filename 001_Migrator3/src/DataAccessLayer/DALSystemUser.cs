@@ -25,7 +25,7 @@ namespace Migrator3.DataAccessLayer
                     // (1==1) is always true and lets every later filter start with " And".
                     string sqlCommand = "Select * From tblSystemUsers WHERE (1==1) AND (IsDeleted=@IsDeleted)";
 
-                    int userid = (user.UserId == 0) ? 0 : user.UserId;
+                    int userid = user.UserId;
                     string username = (user.UserName ?? "").ToLower();
                     // Stored passwords are compared in encrypted form, so the plain password is
                     // encrypted first; this only works if Encrypt returns the same output for the
@@ -85,7 +85,7 @@ namespace Migrator3.DataAccessLayer
             {
                 string sqlCommand;
 
-                int userid = (user.UserId == 0) ? 0 : user.UserId;
+                int userid = user.UserId;
                 if (userid == 0)
                 { sqlCommand = "INSERT INTO tblSystemUsers (RoleId,UserName,UserPassword,IsDeleted) VALUES(@RoleId, @UserName, @Password, @IsDeleted)"; }
                 else
@@ -322,8 +322,7 @@ namespace Migrator3.DataAccessLayer
             {
                 using (conn)
                 {
-                    // string.Format has no placeholders here and returns the text unchanged.
-                    string sqlCommand = string.Format(@"Select * FROM tblServices WHERE ConfigState = @ConfigState");
+                    string sqlCommand = @"Select * FROM tblServices WHERE ConfigState = @ConfigState";
                     SQLiteCommand comm = new SQLiteCommand(sqlCommand, conn);
                     comm.Parameters.AddWithValue("@ConfigState", "True");
                     conn.Open();
