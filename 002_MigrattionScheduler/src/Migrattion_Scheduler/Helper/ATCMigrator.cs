@@ -18,10 +18,8 @@ namespace Migrattion_Scheduler.Helper
         /// throws while being read or assigned is dropped without notice, so a saved appointment
         /// can be missing any of the properties listed below.
         /// </summary>
-        public void ExchangeCalendar(ExchangeService Sourceservice, ExchangeService Targetservice, string sourceAddress, string targetAddress) 
+        public void ExchangeCalendar(ExchangeService sourceService, ExchangeService targetService, string sourceAddress, string targetAddress) 
         {
-            ExchangeService sourceService = Sourceservice;
-            ExchangeService targetService = Targetservice;
             // Pages hold up to 1000 items. The offset moves forward by the number of items
             // actually returned, so if the first page returns 1000 items, the second request
             // starts at offset 1000.
@@ -301,10 +299,8 @@ namespace Migrattion_Scheduler.Helper
         /// Works like the calendar copy but reads and writes the Tasks folder, and keeps only Task
         /// items. Fields that fail to copy are dropped without notice.
         /// </summary>
-        public void ExchangeTasks(ExchangeService Sourceservice, ExchangeService Targetservice, string sourceAddress, string targetAddress)
+        public void ExchangeTasks(ExchangeService sourceService, ExchangeService targetService, string sourceAddress, string targetAddress)
         {
-            ExchangeService sourceService = Sourceservice;
-            ExchangeService targetService = Targetservice;
             ItemView view = new ItemView(1000);
             FolderId sourceFolder = new FolderId(WellKnownFolderName.Tasks, sourceAddress);
             FindItemsResults<Item> results;
@@ -541,10 +537,8 @@ namespace Migrattion_Scheduler.Helper
         /// Contact items. Scalar fields, phone numbers and e-mail, postal and IM addresses are each
         /// copied independently, and any of them that fails is dropped.
         /// </summary>
-        public void ExchangeContacts(ExchangeService Sourceservice, ExchangeService Targetservice, string sourceAddress, string targetAddress)
+        public void ExchangeContacts(ExchangeService sourceService, ExchangeService targetService, string sourceAddress, string targetAddress)
         {
-            ExchangeService sourceService = Sourceservice;
-            ExchangeService targetService = Targetservice;
             ItemView view = new ItemView(1000);
             FolderId sourceFolder = new FolderId(WellKnownFolderName.Contacts, sourceAddress);
             FindItemsResults<Item> results;

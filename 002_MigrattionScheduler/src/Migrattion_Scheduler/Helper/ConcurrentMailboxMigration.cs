@@ -35,9 +35,9 @@ namespace Migrattion_Scheduler.Helper
     {
         private Migrator_Scheduler.Models.Mailbox _Mailbox = null;
         private ManualResetEvent _doneEvent;
-        public ConcurrentMailboxMigration(Migrator_Scheduler.Models.Mailbox n, ManualResetEvent doneEvent)
+        public ConcurrentMailboxMigration(Migrator_Scheduler.Models.Mailbox mailbox, ManualResetEvent doneEvent)
         {
-            _Mailbox = n;
+            _Mailbox = mailbox;
             _doneEvent = doneEvent;
         }
 
@@ -65,15 +65,14 @@ namespace Migrattion_Scheduler.Helper
         /// Runs one scheduling pass for a mailbox. The steps are: create the target mailbox if
         /// needed, send the first notification, refresh source and target OAuth tokens, verify both
         /// logins, copy calendar, tasks and contacts once, copy Google contacts, calendar and tasks
-        /// once, then copy mail over IMAP or EWS. Progress is saved through _objDAL.Update and
+        /// once, then copy mail over IMAP or EWS. Progress is saved through dalMailbox.Update and
         /// mailboxBL, so a later pass resumes where this one stopped.
         /// </summary>
         public void Migrate(Migrator_Scheduler.Models.Mailbox mailbox)
         {
-            GooglContactsMigrator GCMigrate = new GooglContactsMigrator();
+            GooglContactsMigrator googleContactsMigrator = new GooglContactsMigrator();
             MailboxBusinessLayer mailboxBL = new MailboxBusinessLayer();
-            DALMailbox _objDAL = new DALMailbox();
-            _objDAL = new DALMailbox();
+            DALMailbox dalMailbox = new DALMailbox();
             EWSHelper helper = new EWSHelper();
             var domain = mailboxBL.GetDomain(mailbox);
             var DomainIs360 = domain.Is360;
@@ -82,16 +81,15 @@ namespace Migrattion_Scheduler.Helper
             mailbox.Creation = mailbox.TargetMailbox == "False" && !domain.Is360;
             if (mailbox.Creation)
             {
-                // The call's result is used as "not verified". The mailbox is only created when
-                // this check reports that the target login is not yet valid.
-                var NotVerified = mailboxBL.VerifyMailbox(domain.DomainId, mailbox.MailboxAddress, mailbox.MailboxPassword, true, false);
-                if (NotVerified)
+                // The target mailbox is created only once the source login succeeds.
+                var sourceVerified = mailboxBL.VerifyMailbox(domain.DomainId, mailbox.MailboxAddress, mailbox.MailboxPassword, true, false);
+                if (sourceVerified)
                 {
                     var result = new MailboxHelper().CreateTargetMailbox(mailbox.DomainId, mailbox);
                     if (result)
                     {
                         mailbox.TargetMailbox = "True";
-                        _objDAL.Update(mailbox);
+                        dalMailbox.Update(mailbox);
                     }
                     else
                     {
@@ -110,7 +108,7 @@ namespace Migrattion_Scheduler.Helper
                 if (isSuccess)
                 {
                     mailbox.SendNotification = "True";
-                    _objDAL.Update(mailbox);
+                    dalMailbox.Update(mailbox);
                     return;
                 }
             }
@@ -118,12 +116,10 @@ namespace Migrattion_Scheduler.Helper
             {
                 try
                 {
-                    bool isTargetSSL = false;
-                    bool isSourceSSL = false;
                     // The port-type fields hold the text "True" or "False". The comparison ignores
                     // case, but a null value throws and is caught by the outer handler.
-                    isTargetSSL = domain.TargetServerPortType.ToUpper() == "TRUE";
-                    isSourceSSL = domain.SourceServerPortType.ToUpper() == "TRUE";
+                    bool isTargetSSL = domain.TargetServerPortType.ToUpper() == "TRUE";
+                    bool isSourceSSL = domain.SourceServerPortType.ToUpper() == "TRUE";
 
                     // Is360 domains log in to the target with the separate Office365 address and
                     // password. Other domains reuse the source credentials on the target.
@@ -161,7 +157,7 @@ namespace Migrattion_Scheduler.Helper
                                         mailbox.access_token = renewToken.access_token;
                                         mailbox.expires_in = renewToken.expires_in;
                                         mailbox.Created_Time = DateTime.Now;
-                                        _objDAL.Update(mailbox);
+                                        dalMailbox.Update(mailbox);
                                     }
                                 }
                                 else
@@ -175,7 +171,7 @@ namespace Migrattion_Scheduler.Helper
                                     mailbox.expires_in = 0;
                                     mailbox.Created_Time = new DateTime();
                                     mailbox.StateId = 1;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
                             }
                         }
@@ -190,7 +186,7 @@ namespace Migrattion_Scheduler.Helper
                                     mailbox.access_token = renewToken.access_token;
                                     mailbox.expires_in = renewToken.expires_in;
                                     mailbox.Created_Time = DateTime.Now;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
                             }
                             else
@@ -200,7 +196,7 @@ namespace Migrattion_Scheduler.Helper
                                 mailbox.expires_in = 0;
                                 mailbox.Created_Time = new DateTime();
                                 mailbox.StateId = 1;
-                                _objDAL.Update(mailbox);
+                                dalMailbox.Update(mailbox);
                             }
                         }
                     }
@@ -223,7 +219,7 @@ namespace Migrattion_Scheduler.Helper
                                         mailbox.TargetAccessToken = renewToken.access_token;
                                         mailbox.TargetTokenExpireIn = renewToken.expires_in;
                                         mailbox.TargetTokenCreatedTime = DateTime.Now;
-                                        _objDAL.Update(mailbox);
+                                        dalMailbox.Update(mailbox);
                                     }
                                 }
                                 else
@@ -233,7 +229,7 @@ namespace Migrattion_Scheduler.Helper
                                     mailbox.TargetTokenExpireIn = 0;
                                     mailbox.TargetTokenCreatedTime = new DateTime();
                                     mailbox.StateId = 1;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
                             }
                         }
@@ -248,7 +244,7 @@ namespace Migrattion_Scheduler.Helper
                                     mailbox.TargetAccessToken = renewToken.access_token;
                                     mailbox.TargetTokenExpireIn = renewToken.expires_in;
                                     mailbox.TargetTokenCreatedTime = DateTime.Now;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
                             }
                             else
@@ -258,7 +254,7 @@ namespace Migrattion_Scheduler.Helper
                                 mailbox.TargetTokenExpireIn = 0;
                                 mailbox.TargetTokenCreatedTime = new DateTime();
                                 mailbox.StateId = 1;
-                                _objDAL.Update(mailbox);
+                                dalMailbox.Update(mailbox);
                             }
                         }
                     }
@@ -295,21 +291,21 @@ namespace Migrattion_Scheduler.Helper
                                         throw new Exception("0");
                                     }
 
-                                    ATCMigrator ATCMigrator = new ATCMigrator();
+                                    ATCMigrator atcMigrator = new ATCMigrator();
                                     // The three results are not checked. Any outcome that does not
                                     // throw marks the step as done.
-                                    ATCMigrator.ExchangeCalendar(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
-                                    ATCMigrator.ExchangeTasks(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
-                                    ATCMigrator.ExchangeContacts(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
+                                    atcMigrator.ExchangeCalendar(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
+                                    atcMigrator.ExchangeTasks(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
+                                    atcMigrator.ExchangeContacts(sourceExchangeService, targetExchangeService, mailbox.MailboxAddress, TargetEmailAddress);
                                     mailbox.IsATCMigrated = true;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
                                 catch (Exception ex)
                                 {
                                     if (ex.Message != "0")
                                         mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Calendar, Tasks and Contacts. Error Details: " + ex.Message);
                                     mailbox.IsATCMigrated = true;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
                             }
                             // The Google contacts step only runs for a source server whose name
@@ -325,35 +321,34 @@ namespace Migrattion_Scheduler.Helper
                                 {
                                     // The filtered list from the next line is discarded, and
                                     // listMailbox is not used in the rest of this block.
-                                    var listMailbox = _objDAL.ListMailbox(new Migrator_Scheduler.Domain { DomainId = mailbox.DomainId });
+                                    var listMailbox = dalMailbox.ListMailbox(new Migrator_Scheduler.Domain { DomainId = mailbox.DomainId });
                                     listMailbox.Where(a => a.StateId != 4).ToList();
                                     try
                                     {
                                         {
-                                            string TargetEmai = domain.Is360 ? mailbox.Office365MailboxAddress : mailbox.MailboxAddress;
-                                            string TargetPassword1 = domain.Is360 ? mailbox.Office365MailboxPassword : mailbox.MailboxPassword;
+                                            string contactsTargetAddress = domain.Is360 ? mailbox.Office365MailboxAddress : mailbox.MailboxAddress;
+                                            string contactsTargetPassword = domain.Is360 ? mailbox.Office365MailboxPassword : mailbox.MailboxPassword;
                                             // Builds a plain ExchangeService with basic
                                             // credentials instead of going through
                                             // helper.GetExchangeService. A null or invalid
                                             // TargetEWSurl throws here and is caught below.
                                             ExchangeService TargetExchangeService = new ExchangeService();
-                                            TargetExchangeService.Credentials = new WebCredentials(TargetEmai, TargetPassword1);
+                                            TargetExchangeService.Credentials = new WebCredentials(contactsTargetAddress, contactsTargetPassword);
                                             TargetExchangeService.Url = new Uri(domain.TargetEWSurl);
 
-                                            var ExchangeService = TargetExchangeService;
                                             // Both tokens are passed, so the contacts migrator can
                                             // refresh the access token itself.
-                                            var result = GCMigrate.MigrateContacts(mailbox.access_token, mailbox.refresh_token, ExchangeService);
+                                            var result = googleContactsMigrator.MigrateContacts(mailbox.access_token, mailbox.refresh_token, TargetExchangeService);
                                             if (result)
                                             {
                                                 mailbox.IsGCMigrated = true;
-                                                _objDAL.Update(mailbox);
+                                                dalMailbox.Update(mailbox);
                                             }
                                             else
                                             {
                                                 mailboxBL.AddError("API Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Contacts. Check google contacts configurations.");
                                                 mailbox.IsGCMigrated = false;
-                                                _objDAL.Update(mailbox);
+                                                dalMailbox.Update(mailbox);
                                             }
                                         }
                                     }
@@ -362,7 +357,7 @@ namespace Migrattion_Scheduler.Helper
                                         if (ex.Message != "0")
                                             mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Contacts, Tasks & Calendar. Error Details: " + ex.Message);
                                         mailbox.IsGCMigrated = true;
-                                        _objDAL.Update(mailbox);
+                                        dalMailbox.Update(mailbox);
                                     }
                                 } // END SYNC GMAIL //
                                 catch (Exception ex)
@@ -370,7 +365,7 @@ namespace Migrattion_Scheduler.Helper
                                     if (ex.Message != "0")
                                         mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Contacts, Tasks & Calendar. Error Details: " + ex.Message);
                                     mailbox.IsGCMigrated = true;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
 
                             }
@@ -381,12 +376,9 @@ namespace Migrattion_Scheduler.Helper
                             if (!mailbox.IsGCalMigrated && domain.SourceServer.Contains("imap.gmail.com") && isSourceAccessToken)
                             {
                                 ////Sync Google Calendar 
-                                AppSetting app = new AppSetting();
-                                var GCalendar = new GoogleCalendarTask();
+                                var googleCalendar = new GoogleCalendarTask();
 
-                                var scope = new GoogleCredentials();
-
-                                var listMailbox = _objDAL.ListMailbox(new Migrator_Scheduler.Domain { DomainId = mailbox.DomainId });
+                                var listMailbox = dalMailbox.ListMailbox(new Migrator_Scheduler.Domain { DomainId = mailbox.DomainId });
                                 listMailbox.Where(a => a.StateId != 4).ToList();
                                 try
                                 {
@@ -398,20 +390,19 @@ namespace Migrattion_Scheduler.Helper
                                             ExchangeService TargetExchangeService = new ExchangeService();
                                             TargetExchangeService.Credentials = new WebCredentials(calendarTargetAddress, calendarTargetPassword);
                                             TargetExchangeService.Url = new Uri(domain.TargetEWSurl);
-                                            ExchangeService ExchangeServicegcal = TargetExchangeService;
                                             try
                                             {
-                                                var result = GCalendar.MigrateCalendar(ExchangeServicegcal, mailbox.access_token);
+                                                var result = googleCalendar.MigrateCalendar(TargetExchangeService, mailbox.access_token);
                                                 if (result)
                                                 {
                                                     mailbox.IsGCalMigrated = true;
-                                                    _objDAL.Update(mailbox);
+                                                    dalMailbox.Update(mailbox);
                                                 }
                                                 else
                                                 {
                                                     mailboxBL.AddError("API Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Calendar. Check google calendar configurations.");
                                                     mailbox.IsGCalMigrated = false;
-                                                    _objDAL.Update(mailbox);
+                                                    dalMailbox.Update(mailbox);
                                                 }
                                             }
                                             catch (Exception ex)
@@ -419,7 +410,7 @@ namespace Migrattion_Scheduler.Helper
                                                 if (ex.Message != "0")
                                                     mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Calendar. Error Details: " + ex.Message);
                                                 mailbox.IsGCalMigrated = true;
-                                                _objDAL.Update(mailbox);
+                                                dalMailbox.Update(mailbox);
                                             }
                                         }
                                         catch (Exception ex)
@@ -427,7 +418,7 @@ namespace Migrattion_Scheduler.Helper
                                             if (ex.Message != "0")
                                                 mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Calendar. Error Details: " + ex.Message);
                                             mailbox.IsGCalMigrated = true;
-                                            _objDAL.Update(mailbox);
+                                            dalMailbox.Update(mailbox);
                                         }
                                     }
                                 }
@@ -436,7 +427,7 @@ namespace Migrattion_Scheduler.Helper
                                     if (ex.Message != "0")
                                         mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Calendar. Error Details: " + ex.Message);
                                     mailbox.IsGCalMigrated = true;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
 
                             }
@@ -446,7 +437,7 @@ namespace Migrattion_Scheduler.Helper
                                 //Sync Google Tasks
 
                                 AppSetting app = new AppSetting();
-                                var GTask = new GoogleCalendarTask();
+                                var googleTasks = new GoogleCalendarTask();
                                 try
                                 {
                                     {
@@ -457,24 +448,23 @@ namespace Migrattion_Scheduler.Helper
                                             ExchangeService TargetExchangeService = new ExchangeService();
                                             TargetExchangeService.Credentials = new WebCredentials(tasksTargetAddress, tasksTargetPassword);
                                             TargetExchangeService.Url = new Uri(domain.TargetEWSurl);
-                                            var ExchangeServicegtask = TargetExchangeService;
 
                                             try
                                             {
                                                 // folderpath is built but not used by the
                                                 // MigrateTasks call.
                                                 var folderpath = app.GetInstalfolderpath() + "Tokens\\Tasks\\" + mailbox.MailboxId.ToString();
-                                                var result = GTask.MigrateTasks(ExchangeServicegtask, mailbox.access_token);
+                                                var result = googleTasks.MigrateTasks(TargetExchangeService, mailbox.access_token);
                                                 if (result)
                                                 {
                                                     mailbox.IsGTMigrated = true;
-                                                    _objDAL.Update(mailbox);
+                                                    dalMailbox.Update(mailbox);
                                                 }
                                                 else
                                                 {
                                                     mailboxBL.AddError("API Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Tasks. Check google tasks configurations.");
                                                     mailbox.IsGTMigrated = false;
-                                                    _objDAL.Update(mailbox);
+                                                    dalMailbox.Update(mailbox);
                                                 }
                                             }
                                             catch (Exception ex)
@@ -482,7 +472,7 @@ namespace Migrattion_Scheduler.Helper
                                                 if (ex.Message != "0")
                                                     mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Task. Error Details: " + ex.Message);
                                                 mailbox.IsGTMigrated = true;
-                                                _objDAL.Update(mailbox);
+                                                dalMailbox.Update(mailbox);
                                             }
                                         }
                                         catch (Exception ex)
@@ -490,7 +480,7 @@ namespace Migrattion_Scheduler.Helper
                                             if (ex.Message != "0")
                                                 mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Tasks. Error Details: " + ex.Message);
                                             mailbox.IsGTMigrated = true;
-                                            _objDAL.Update(mailbox);
+                                            dalMailbox.Update(mailbox);
                                         }
                                     }
                                 }
@@ -499,7 +489,7 @@ namespace Migrattion_Scheduler.Helper
                                     if (ex.Message != "0")
                                         mailboxBL.AddError("Mailbox Error", mailbox.MailboxAddress, domain.DomainName, "Error occurred while syncing Google Tasks. Error Details: " + ex.Message);
                                     mailbox.IsGTMigrated = true;
-                                    _objDAL.Update(mailbox);
+                                    dalMailbox.Update(mailbox);
                                 }
                             }
                             // IMAP copy. Each pass copies at most 300 messages per folder, and
@@ -659,17 +649,14 @@ namespace Migrattion_Scheduler.Helper
                                             // The uid > lastMessageUID check below also skips the
                                             // boundary message, which the search range can
                                             // include.
-                                            var source = sourceClient.Search(SearchCondition.GreaterThan(lastMessageUID), sourceFolder);
-                                            // The flag is checked with SearchCondition.Seen(), not
-                                            // an unseen search, so isUnseen is true for messages
-                                            // that have been read. It is passed through exactly as
-                                            // found.
-                                            var sourceUnseen = sourceClient.Search(SearchCondition.Seen(), sourceFolder);
+                                            var sourceUids = sourceClient.Search(SearchCondition.GreaterThan(lastMessageUID), sourceFolder);
+                                            // Each copy keeps the read flag the message has on the source.
+                                            var sourceSeen = sourceClient.Search(SearchCondition.Seen(), sourceFolder);
                                             var transferedEmails = record.TransferredEmails;
                                             var transferedSize = record.TransferredSize;
                                             var successfullUids = new List<string>();
                                             var failedUidsList = new List<string>();
-                                            foreach (var uid in source)
+                                            foreach (var uid in sourceUids)
                                             {
                                                 // The caps are checked before each message. Once a
                                                 // cap is hit, the remaining UIDs wait for the next
@@ -720,13 +707,13 @@ namespace Migrattion_Scheduler.Helper
                                                     count = count + 1;
                                                     try
                                                     {
-                                                        var isUnseenString = string.Empty;
+                                                        var flags = string.Empty;
                                                         // Fetches the message with its flags, without
                                                         // marking it seen on the source.
-                                                        var message = sourceClient.GetMessageEx(uid, out isUnseenString, false, sourceFolder);
-                                                        var isUnseen = sourceUnseen.Contains(uid);
+                                                        var message = sourceClient.GetMessageEx(uid, out flags, false, sourceFolder);
+                                                        var isSeen = sourceSeen.Contains(uid);
                                                         int messageSize = 0;
-                                                        targetClient.StoreMessage(message, out messageSize, isUnseenString, isUnseen, targetFolder);
+                                                        targetClient.StoreMessage(message, out messageSize, flags, isSeen, targetFolder);
                                                         transferedEmails++;
                                                         // Size is counted in MB, rounded to 4 places. For
                                                         // example, 2,621,440 bytes is 2.5 MB.
@@ -814,9 +801,9 @@ namespace Migrattion_Scheduler.Helper
                                                     {
                                                         var flags = string.Empty;
                                                         var message = sourceClient.GetMessageEx(Convert.ToUInt32(failedUid), out flags, false, sourceFolder);
-                                                        var isUnseen = sourceUnseen.Contains(Convert.ToUInt32(failedUid));
+                                                        var isSeen = sourceSeen.Contains(Convert.ToUInt32(failedUid));
                                                         int messageSize = 0;
-                                                        targetClient.StoreMessage(message, out messageSize, flags, isUnseen, targetFolder);
+                                                        targetClient.StoreMessage(message, out messageSize, flags, isSeen, targetFolder);
                                                         successfullUids.Add(failedUid);
                                                         count = count + 1;
                                                         transferedEmails++;
@@ -856,14 +843,14 @@ namespace Migrattion_Scheduler.Helper
                                             // removed and this pass's new failures are added. UIDs
                                             // that failed again stay in the list, so they are
                                             // retried on later passes.
-                                            foreach (var item1 in successfullUids)
+                                            foreach (var retriedUid in successfullUids)
                                             {
-                                                failedUids.Remove(item1);
+                                                failedUids.Remove(retriedUid);
                                             }
 
-                                            foreach (var item1 in failedUidsList)
+                                            foreach (var newFailedUid in failedUidsList)
                                             {
-                                                failedUids.Add(item1);
+                                                failedUids.Add(newFailedUid);
                                             }
 
                                             // Saving happens once per folder. An exception before
@@ -906,15 +893,15 @@ namespace Migrattion_Scheduler.Helper
                                     }
 
                                     //filter list for mailboxes that doesnot exist in target
-                                    var getFolderList = getSourceFolders.FoldersPathInfo.Where(c => getTargetFolders.FoldersPathInfo.All(z => z.ActualPath != c.ActualPath)).ToList();
-                                    getFolderList.RemoveAll(c => c.ActualPath.ToUpper().Contains("TASKS") || c.ActualPath.ToUpper().Contains("CONTACTS") || c.ActualPath.ToUpper().Contains("CALENDAR"));
+                                    var missingFolders = getSourceFolders.FoldersPathInfo.Where(c => getTargetFolders.FoldersPathInfo.All(z => z.ActualPath != c.ActualPath)).ToList();
+                                    missingFolders.RemoveAll(c => c.ActualPath.ToUpper().Contains("TASKS") || c.ActualPath.ToUpper().Contains("CONTACTS") || c.ActualPath.ToUpper().Contains("CALENDAR"));
                                     var delimiter = helper.GetFolderSeparatorDelimiter();
                                     //create folders
 
-                                    if (getFolderList.Any())
+                                    if (missingFolders.Any())
                                     {
                                         var folderParamsModel = new FolderParams { ExchangeService = targetExchangeService, IsSubFolder = false, FolderId = null, MailboxAddress = TargetEmailAddress };
-                                        foreach (var folder in getFolderList)
+                                        foreach (var folder in missingFolders)
                                         {
                                             // A nested path is split into its first part as
                                             // DisplayName and the rest as SubFolderList. For
@@ -941,13 +928,13 @@ namespace Migrattion_Scheduler.Helper
                                         getTargetFolders = helper.GetMailboxFolders(targetExchangeService, TargetEmailAddress, true);
                                     }
 
-                                    var getSelectedMailboxes = getSourceFolders.FoldersPathInfo.Where(c => getTargetFolders.FoldersPathInfo.Any(z => z.ActualPath == c.ActualPath)).ToList();
+                                    var commonFolders = getSourceFolders.FoldersPathInfo.Where(c => getTargetFolders.FoldersPathInfo.Any(z => z.ActualPath == c.ActualPath)).ToList();
                                     var folderRecords = new List<Record>();
-                                    foreach (var item in getSelectedMailboxes)
+                                    foreach (var item in commonFolders)
                                     {
                                         // Records key folders with "/" whatever the server's
-                                        // delimiter is. The lookup on line 782 has to use the same
-                                        // conversion.
+                                        // delimiter is. The getFolderPath lookup below has to use
+                                        // the same conversion.
                                         var folder = item.ActualPath.Replace(delimiter, "/");
                                         var record = mailboxBL.GetRecord(mailbox.MailboxId, folder);
                                         if (record != null)
@@ -969,7 +956,7 @@ namespace Migrattion_Scheduler.Helper
                                         {
                                             // SingleOrDefault throws if two paths map to the same
                                             // "/" form, and the outer catch ends the EWS copy.
-                                            var getFolderPath = getSelectedMailboxes.SingleOrDefault(c => c.ActualPath.Replace(delimiter, "/") == folderRecord.FolderName);
+                                            var getFolderPath = commonFolders.SingleOrDefault(c => c.ActualPath.Replace(delimiter, "/") == folderRecord.FolderName);
                                             // JsonPath holds the chain of folders from root to
                                             // leaf. The last entry is the folder itself.
                                             var sourceFolderId = JsonConvert.DeserializeObject<List<FolderInfo>>(getFolderPath.JsonPath).LastOrDefault().FolderId;
@@ -1027,9 +1014,9 @@ namespace Migrattion_Scheduler.Helper
 
                                                         mailboxBL.UpdateMailboxStats(mailbox, uploadEmailsOperation.TransferredSize, uploadEmailsOperation.TransferredEmails);
 
-                                                        foreach (var exportError in uploadEmailsOperation.EWSEmailExceptions)
+                                                        foreach (var uploadError in uploadEmailsOperation.EWSEmailExceptions)
                                                         {
-                                                            mailboxBL.AddError("Email Upload Error", mailbox.MailboxAddress, domain.DomainName, exportError.ResponseCode + "\n" + exportError.ErrorDesc);
+                                                            mailboxBL.AddError("Email Upload Error", mailbox.MailboxAddress, domain.DomainName, uploadError.ResponseCode + "\n" + uploadError.ErrorDesc);
                                                         }
                                                         if (!uploadEmailsOperation.IsSuccess)
                                                         {
@@ -1189,8 +1176,8 @@ namespace Migrattion_Scheduler.Helper
                 HttpResponseMessage responseMessage = httpClient.GetAsync(discoveryDocumentUrl).Result;
                 responseMessage.EnsureSuccessStatusCode();
 
-                var responseJson = JsonConvert.DeserializeObject<Migrator_Scheduler.Models.TokenConfiguration>(responseMessage.Content.ReadAsStringAsync().Result);
-                return responseJson.TokenEndpoint;
+                var configuration = JsonConvert.DeserializeObject<Migrator_Scheduler.Models.TokenConfiguration>(responseMessage.Content.ReadAsStringAsync().Result);
+                return configuration.TokenEndpoint;
             }
         }
 

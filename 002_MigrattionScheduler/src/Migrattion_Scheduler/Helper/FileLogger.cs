@@ -12,12 +12,12 @@ namespace Migrattion_Scheduler.Helper
         static FileLogger()
         {
             AppSetting= new AppSetting();
-            string exePath = AppSetting.GetInstalfolderpath()+ "\\Scheduler\\Logs";
-            if (!Directory.Exists(exePath))
+            string logFolder = AppSetting.GetInstalfolderpath()+ "\\Scheduler\\Logs";
+            if (!Directory.Exists(logFolder))
             {
-                Directory.CreateDirectory(exePath);
+                Directory.CreateDirectory(logFolder);
             }
-            FileName = $"{exePath}\\{DateTime.Now:dd-MM-yyyy}.txt";
+            FileName = $"{logFolder}\\{DateTime.Now:dd-MM-yyyy}.txt";
 
             if (!File.Exists(FileName))
             {

@@ -13,11 +13,10 @@ namespace Migrattion_Scheduler.Helper
     internal class GooglContactsMigrator
     {
         //Migrate Contacts
-        public bool MigrateContacts(string accessToken, string refreshToken, ExchangeService Targetservice)
+        public bool MigrateContacts(string accessToken, string refreshToken, ExchangeService targetService)
         {
             try
             {
-                var service = Targetservice;
                 string apiUrl = "https://people.googleapis.com/v1/people/me/connections?personFields=names,emailAddresses,organizations,occupations,nicknames,birthdays&pageSize=2000";
 
                 string json = FetchDataFromApi(apiUrl, accessToken);
@@ -41,7 +40,7 @@ namespace Migrattion_Scheduler.Helper
                         string Dob = "";
 
                         //Creatin Contact
-                        Contact newitem = new Contact(service);
+                        Contact newitem = new Contact(targetService);
 
                         //Getting Name
                         var names = item["names"]?.FirstOrDefault();
@@ -98,7 +97,7 @@ namespace Migrattion_Scheduler.Helper
                         var ResourceName = item["resourceName"]?.Value<string>();
                         if (!string.IsNullOrEmpty(ResourceName))
                         {
-                            Ph = FetchAndPrintContactDetails(ResourceName, accessToken);
+                            Ph = FetchPhoneNumber(ResourceName, accessToken);
                         }
 
                         //Giving Values
@@ -179,7 +178,7 @@ namespace Migrattion_Scheduler.Helper
         }
 
         //Fetching Phone Numbers
-        public string FetchAndPrintContactDetails(string resourceName, string accessToken)
+        public string FetchPhoneNumber(string resourceName, string accessToken)
         {
             string Numb = "";
 

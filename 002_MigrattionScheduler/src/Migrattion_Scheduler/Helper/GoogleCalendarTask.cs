@@ -21,11 +21,10 @@ namespace Migrattion_Scheduler.Helper
         public static string ApplicationName = "Mail Data Migrator";
 
         //Calendar Migration
-        public bool MigrateCalendar(ExchangeService Targetservice, string accessToken)
+        public bool MigrateCalendar(ExchangeService targetService, string accessToken)
         {
             try
             {
-                var service = Targetservice;
                 var request = new CalendarService().Events.List("primary");
                 request.OauthToken = accessToken;
                 request.ShowDeleted = false;
@@ -39,7 +38,7 @@ namespace Migrattion_Scheduler.Helper
                     {
                         try
                         {
-                            Appointment appointment = new Appointment(service);
+                            Appointment appointment = new Appointment(targetService);
 
                             try
                             {
@@ -135,11 +134,10 @@ namespace Migrattion_Scheduler.Helper
             }
         }
 
-        public bool MigrateTasks(ExchangeService Targetservice, string accessToken)
+        public bool MigrateTasks(ExchangeService targetService, string accessToken)
         {
             try
             {
-                var service = Targetservice;
                 TasksService ts = new TasksService();
                 var listRequest = ts.Tasklists.List();
                 listRequest.OauthToken = accessToken;
@@ -155,7 +153,7 @@ namespace Migrattion_Scheduler.Helper
                         {
                             try
                             {
-                                Microsoft.Exchange.WebServices.Data.Task tsk = new Microsoft.Exchange.WebServices.Data.Task(service);
+                                Microsoft.Exchange.WebServices.Data.Task tsk = new Microsoft.Exchange.WebServices.Data.Task(targetService);
 
                                 if (!string.IsNullOrEmpty(task.Title))
                                 {
@@ -221,10 +219,8 @@ namespace Migrattion_Scheduler.Helper
                 ApplicationName = ApplicationName
             });
 
-        private UserCredential GetCalCredential(string MailboxId, string ClientId, string ClientSecret)
+        private UserCredential GetCalCredential(string dataStorePath, string ClientId, string ClientSecret)
         {
-            string dataStorePath = MailboxId;
-
             var credential = GoogleWebAuthorizationBroker.AuthorizeAsync(
                 new ClientSecrets
                 {
@@ -237,10 +233,8 @@ namespace Migrattion_Scheduler.Helper
             return credential;
         }
 
-        private UserCredential GetTaskCredential(string MailboxId, string ClientId, string ClientSecret)
+        private UserCredential GetTaskCredential(string dataStorePath, string ClientId, string ClientSecret)
         {
-            string dataStorePath = MailboxId;
-
             var credential = GoogleWebAuthorizationBroker.AuthorizeAsync(
                 new ClientSecrets
                 {

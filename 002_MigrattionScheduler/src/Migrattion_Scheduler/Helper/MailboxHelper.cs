@@ -25,16 +25,15 @@ namespace Migrattion_Scheduler.Helper
             Runspace runspace = null;
             try
             {
-                //Exchange Pass Gen
+                // Random suffix for the SamAccountName
                 Exchange exchange = new Exchange();
-                string password = exchange.GenRanNum();
+                string randomNumber = exchange.GenRanNum();
 
                 //Powershell Start
-                DALDomain dALDomain = new DALDomain();
-                Domain domain = new Domain();
-                domain = dALDomain.GetDomain(domainId);
+                DALDomain dalDomain = new DALDomain();
+                Domain domain = dalDomain.GetDomain(domainId);
 
-                string TargetServer = domain.TargetExchangeUserName;
+                string TargetUserName = domain.TargetExchangeUserName;
                 string TargetPassword = domain.TargetExchangePassword;
 
                 //Getting Necessary Serire Variables
@@ -42,8 +41,8 @@ namespace Migrattion_Scheduler.Helper
                 string mailAddress = mailbox.MailboxAddress;
 
                 // Create variables for the arguments to the command
-                string PrimarySmtpAddressValue = Address.User;
-                string AliasValue = Address.Host;
+                string UserName = Address.User;
+                string HostName = Address.Host;
                 
                 string MailboxPasswordValue = mailbox.MailboxPassword;
                 
@@ -55,7 +54,7 @@ namespace Migrattion_Scheduler.Helper
                 SecureString securepassword = SecurePassword(TargetPassword);
                 string uri = "https://" + domain.TargetServer + "/PowerShell";
 
-                PSCredential psCreds = new PSCredential(TargetServer, securepassword);
+                PSCredential psCreds = new PSCredential(TargetUserName, securepassword);
 
                 // Create WS-Man Connection Object
                 WSManConnectionInfo wsmConnection = new WSManConnectionInfo
@@ -76,12 +75,12 @@ namespace Migrattion_Scheduler.Helper
 
                 // Create Command Object with AddParameter methods
                 Command command = new Command("New-Mailbox");
-                command.Parameters.Add("PrimarySmtpAddress", PrimarySmtpAddressValue + "@" + AliasValue);
-                command.Parameters.Add("Alias", PrimarySmtpAddressValue + "_" + AliasValue);
-                command.Parameters.Add("Name", PrimarySmtpAddressValue + "@" + AliasValue);
-                command.Parameters.Add("UserPrincipalName", PrimarySmtpAddressValue + "@" + AliasValue);
+                command.Parameters.Add("PrimarySmtpAddress", UserName + "@" + HostName);
+                command.Parameters.Add("Alias", UserName + "_" + HostName);
+                command.Parameters.Add("Name", UserName + "@" + HostName);
+                command.Parameters.Add("UserPrincipalName", UserName + "@" + HostName);
                 command.Parameters.Add("OrganizationalUnit", OrganizationalUnit);
-                command.Parameters.Add("SamAccountName", PrimarySmtpAddressValue + password);
+                command.Parameters.Add("SamAccountName", UserName + randomNumber);
                 command.Parameters.Add("FirstName", FirsNameValue);
                 command.Parameters.Add("LastName", LastNameValue);
                 command.Parameters.Add("Password", SP);
