@@ -41,8 +41,8 @@ namespace Migrator_Scheduler
 
                 int domainId = Convert.ToInt32(args[0]);
 
-                DALDomain dALDomain = new DALDomain();
-                Domain domainn = dALDomain.GetDomain(domainId);
+                DALDomain dalDomain = new DALDomain();
+                Domain domainn = dalDomain.GetDomain(domainId);
                 if (domainn == null)
                 {
                     throw new Exception("Incorrect Domain is assigned to scheduler (MailboxMigration)");

@@ -31,9 +31,9 @@ namespace Migrator_Scheduler.BusinessLayer
                 return;
             }
 
-            var runningCount = 0;
-            var successCount = 0;
-            var pauseCount = 0;
+            var newCount = 0;
+            var verifiedCount = 0;
+            var migratedCount = 0;
 
             // Other states are not counted, so they can only lead to the mixed state 7.
             foreach (var mailbox in mailboxesToProcess)
@@ -41,23 +41,23 @@ namespace Migrator_Scheduler.BusinessLayer
                 switch (mailbox.StateId)
                 {
                     case 1:
-                        runningCount++;
+                        newCount++;
                         break;
                     case 2:
-                        successCount++;
+                        verifiedCount++;
                         break;
                     case 3:
-                        pauseCount++;
+                        migratedCount++;
                         break;
 
                 }
             }
 
-            if (runningCount == mailboxesToProcess.Count)
+            if (newCount == mailboxesToProcess.Count)
             {
                 UpdateState(domain, 6);
             }
-            else if (pauseCount == mailboxesToProcess.Count)
+            else if (migratedCount == mailboxesToProcess.Count)
             {
                 UpdateState(domain, 8);
             }

@@ -52,42 +52,41 @@ namespace Migrator_Scheduler.BusinessLayer
             // Never start more workers than there are mailboxes, or the first loop would index
             // past the list. For example, a limit of 10 with 3 mailboxes gives 3 workers.
             concurrent = concurrent > mailBoxesToProcess.Count ? mailBoxesToProcess.Count : concurrent;
-            var eventX = new System.Threading.ManualResetEvent[concurrent];
-            var pbsx = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration[concurrent];
+            var doneEvents = new System.Threading.ManualResetEvent[concurrent];
+            var migrations = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration[concurrent];
             for (var i = 0; i < concurrent; i++)
             {
-                eventX[i] = new System.Threading.ManualResetEvent(false);
-                var ey = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration(mailBoxesToProcess[i], eventX[i]);
-                pbsx[i] = ey;
-                System.Threading.ThreadPool.QueueUserWorkItem(ey.ThreadPoolCallback, i);
+                doneEvents[i] = new System.Threading.ManualResetEvent(false);
+                var migration = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration(mailBoxesToProcess[i], doneEvents[i]);
+                migrations[i] = migration;
+                System.Threading.ThreadPool.QueueUserWorkItem(migration.ThreadPoolCallback, i);
             }
 
             // Mailboxes before this index have already been handed to a worker.
             var index = concurrent;
             while (index < mailBoxesToProcess.Count)
             {
-                var i = -1;
                 // WaitAny returns the slot of the worker that finished. That slot gets a fresh
                 // unsignalled event and the next mailbox, so the number of running workers stays
                 // at the limit.
-                i = System.Threading.WaitHandle.WaitAny(eventX);
+                var i = System.Threading.WaitHandle.WaitAny(doneEvents);
                 if (i != -1)
                 {
                     // The old event stays signalled, so it is closed and replaced. Reusing it would
                     // make WaitAny return this slot again at once.
-                    eventX[i].Close();
-                    eventX[i] = new System.Threading.ManualResetEvent(false);
-                    var ey = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration(mailBoxesToProcess[index], eventX[i]);
-                    pbsx[i] = ey;
-                    System.Threading.ThreadPool.QueueUserWorkItem(ey.ThreadPoolCallback, i);
+                    doneEvents[i].Close();
+                    doneEvents[i] = new System.Threading.ManualResetEvent(false);
+                    var migration = new Migrattion_Scheduler.Helper.ConcurrentMailboxMigration(mailBoxesToProcess[index], doneEvents[i]);
+                    migrations[i] = migration;
+                    System.Threading.ThreadPool.QueueUserWorkItem(migration.ThreadPoolCallback, i);
                     ++index;
                 }
                 else
                     throw new System.Exception("Index not set by wait handle.");
             }
             // Blocks until the last batch of workers has finished.
-            System.Threading.WaitHandle.WaitAll(eventX);
-            foreach (var doneEvent in eventX)
+            System.Threading.WaitHandle.WaitAll(doneEvents);
+            foreach (var doneEvent in doneEvents)
                 doneEvent.Close();
         }
 
@@ -138,7 +137,7 @@ namespace Migrator_Scheduler.BusinessLayer
 
                         if (!isOAuth)
                         {
-                            using (var clientX = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
+                            using (var client = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
                                 isSource ? domainDetails.SourceServerPort : domainDetails.TargetServerPort, mailaddress, password,
                                 AuthMethod.Login,
                                 isSource ? domainDetails.SourceServerPortType.ToUpper() == "TRUE" : domainDetails.TargetServerPortType.ToUpper() == "TRUE"
@@ -146,17 +145,17 @@ namespace Migrator_Scheduler.BusinessLayer
                             {
                                 // A successful constructor means the login succeeded. The session is
                                 // closed right away because only the check is needed.
-                                clientX.Logout();
+                                client.Logout();
                                 return true;
                             }
                         }
                         // The OAuth path passes the password argument as the XOAUTH2 access token.
-                        using (var clientXx = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
+                        using (var oAuthClient = new ImapClient(isSource ? domainDetails.SourceServer : domainDetails.TargetServer,
                                 isSource ? domainDetails.SourceServerPort : domainDetails.TargetServerPort, mailaddress, password, AuthMethod.XOAUTH2,
                                 isSource ? domainDetails.SourceServerPortType.ToUpper() == "TRUE" : domainDetails.TargetServerPortType.ToUpper() == "TRUE"
                                 ))
                         {
-                            clientXx.Logout();
+                            oAuthClient.Logout();
                             return true;
                         }
 
@@ -206,21 +205,21 @@ namespace Migrator_Scheduler.BusinessLayer
         /// </summary>
         public void UpdateEmailsStats(int mailboxid, string foldername, int emailStats, double emailSize = 0, bool updateTotal = true, int failedEmailsCount = 0)
         {
-            var rec2 = new Record();
-            rec2.MailboxId = mailboxid;
-            rec2.FolderName = foldername;
+            var record = new Record();
+            record.MailboxId = mailboxid;
+            record.FolderName = foldername;
             if (updateTotal)
             {
-                rec2.TotalEmails = emailStats;
+                record.TotalEmails = emailStats;
             }
             else
             {
-                rec2.TransferredEmails = emailStats;
-                rec2.TransferredSize = emailSize;
-                rec2.TotalFailedEmails = failedEmailsCount;
+                record.TransferredEmails = emailStats;
+                record.TransferredSize = emailSize;
+                record.TotalFailedEmails = failedEmailsCount;
             }
             var dal = new DALRecord();
-            dal.UpdateEmailsStats(rec2, updateTotal);
+            dal.UpdateEmailsStats(record, updateTotal);
         }
 
         public void AddFailedUid(int mailboxid, string foldername, List<string> failedUids)
@@ -280,7 +279,7 @@ namespace Migrator_Scheduler.BusinessLayer
             try
             {
                 var connection = new GetConnection();
-                var decrypt = new SecurePassword();
+                var securePassword = new SecurePassword();
                 // Settings are read by position: server, port, SSL flag, sender address, encrypted
                 // password. Changing the stored order breaks this mapping.
                 var emailSetting = _dal.EmailNotification(1);
@@ -293,12 +292,9 @@ namespace Migrator_Scheduler.BusinessLayer
                 SMTPmodel.EmailPassword = emailSetting[4].Value;
                 // An empty stored password becomes null instead of being passed to Decrypt.
                 SMTPmodel.EmailPassword =
-                    string.IsNullOrEmpty(SMTPmodel.EmailPassword) ? null : decrypt.Decrypt(SMTPmodel.EmailPassword);
+                    string.IsNullOrEmpty(SMTPmodel.EmailPassword) ? null : securePassword.Decrypt(SMTPmodel.EmailPassword);
 
-                var app = new Migrattion_Scheduler.Helper.AppSetting();
-                string body = "";
-
-                Config emailText = null;
+                Config emailText;
                 if (!string.IsNullOrEmpty(projectGuid))
                 {
                     // Uses the project-specific text when a project id is given, otherwise the
@@ -311,7 +307,7 @@ namespace Migrator_Scheduler.BusinessLayer
                     emailText = _dal.EmailText(2, null);
                 }
 
-                body = emailText.Value;
+                string body = emailText.Value;
                 // "@mailbox" and "@url" are placeholders in the stored template.
                 body = body.Replace("@mailbox", address);
                 string portalUrl = connection.GetApiUrl();
@@ -328,9 +324,9 @@ namespace Migrator_Scheduler.BusinessLayer
 
 
                 MailMessage msg = new MailMessage();
-                var address1 = SMTPmodel.EmailAddress;
+                var senderAddress = SMTPmodel.EmailAddress;
                 var pass = SMTPmodel.EmailPassword;
-                var url = SMTPmodel.SMTPserver;
+                var smtpServer = SMTPmodel.SMTPserver;
                 var port = SMTPmodel.SMTPport;
 
                 /*IsSSL Check*/
@@ -339,9 +335,9 @@ namespace Migrator_Scheduler.BusinessLayer
                     ServicePointManager.ServerCertificateValidationCallback = RemoteServerCertificateValidationCallback;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                    SmtpClient smtp = new SmtpClient(url);
-                    NetworkCredential NetworkCred = new NetworkCredential(address1, pass);
-                    msg.From = new MailAddress(address1);
+                    SmtpClient smtp = new SmtpClient(smtpServer);
+                    NetworkCredential NetworkCred = new NetworkCredential(senderAddress, pass);
+                    msg.From = new MailAddress(senderAddress);
                     msg.To.Add(address);
                     msg.Subject = "Mailbox Migration";
                     msg.Body = body;
@@ -368,9 +364,9 @@ namespace Migrator_Scheduler.BusinessLayer
                 }
                 else
                 {
-                    SmtpClient smtp = new SmtpClient(url);
-                    NetworkCredential NetworkCred = new NetworkCredential(address1, pass);
-                    msg.From = new MailAddress(address1);
+                    SmtpClient smtp = new SmtpClient(smtpServer);
+                    NetworkCredential NetworkCred = new NetworkCredential(senderAddress, pass);
+                    msg.From = new MailAddress(senderAddress);
                     msg.To.Add(address);
                     msg.Subject = "Mailbox Migration";
                     msg.Body = body;
@@ -424,30 +420,30 @@ namespace Migrator_Scheduler.BusinessLayer
             var mailboxesToProcess = _dal.ListMailbox(new Domain { DomainId = domainId }).ToList();
 
             if (mailboxesToProcess.Count == 0) return;
-            foreach (var p in mailboxesToProcess)
+            foreach (var mailbox in mailboxesToProcess)
             {
-                var domain = GetDomain(p);
-                if (!string.IsNullOrEmpty(p.MailboxPassword) || domain.EnableSourceGlobalAdmin)
+                var domain = GetDomain(mailbox);
+                if (!string.IsNullOrEmpty(mailbox.MailboxPassword) || domain.EnableSourceGlobalAdmin)
                 {
                     if (domain.Is360)
                     {
                         // For the target, a target password or target global admin is required
                         // before the target login is checked against the target server.
-                        if ((!string.IsNullOrEmpty(p.Office365MailboxPassword) ||
+                        if ((!string.IsNullOrEmpty(mailbox.Office365MailboxPassword) ||
                              domain.EnableTargetGlobalAdmin) &&
-                            VerifyMailbox(domain.DomainId, p.MailboxAddress, p.MailboxPassword) &&
-                            VerifyMailbox(domain.DomainId, p.Office365MailboxAddress, p.Office365MailboxPassword, false))
+                            VerifyMailbox(domain.DomainId, mailbox.MailboxAddress, mailbox.MailboxPassword) &&
+                            VerifyMailbox(domain.DomainId, mailbox.Office365MailboxAddress, mailbox.Office365MailboxPassword, false))
                         {
-                            p.StateId = 2;
+                            mailbox.StateId = 2;
                             var dalMailbox = new DALMailbox();
-                            dalMailbox.Update(p);
+                            dalMailbox.Update(mailbox);
                         }
                     }
-                    else if (VerifyMailbox(domain.DomainId, p.MailboxAddress, p.MailboxPassword))
+                    else if (VerifyMailbox(domain.DomainId, mailbox.MailboxAddress, mailbox.MailboxPassword))
                     {
-                        p.StateId = 2;
+                        mailbox.StateId = 2;
                         var dalMailbox = new DALMailbox();
-                        dalMailbox.Update(p);
+                        dalMailbox.Update(mailbox);
                     }
                 }
             }

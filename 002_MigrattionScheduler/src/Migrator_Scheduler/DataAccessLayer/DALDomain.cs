@@ -14,7 +14,7 @@ namespace Migrator_Scheduler.DataAccessLayer
         private static readonly Migrator_Scheduler.Helper.GetConnection NewConnection = new Migrator_Scheduler.Helper.GetConnection();
         private readonly string _connectionString = NewConnection.GetConnectionString();
 
-        private Migrator_Scheduler.Security.SecurePassword _password = new Migrator_Scheduler.Security.SecurePassword();
+        private Migrator_Scheduler.Security.SecurePassword _securePassword = new Migrator_Scheduler.Security.SecurePassword();
 
         /// <summary>
         /// Returns null when no live domain matches, since reading from an empty result throws and
@@ -63,15 +63,15 @@ namespace Migrator_Scheduler.DataAccessLayer
                                 TargetServerPort = string.IsNullOrEmpty(TargetServerPort) ? 0 : Convert.ToInt32(TargetServerPort),
                                 TargetServerPortType = reader["TargetServerPortType"].ToString(),
                                 TargetExchangeUserName = reader["TargetExchangeUsername"].ToString(),
-                                TargetExchangePassword = string.IsNullOrEmpty(TargetExchangePassword) ? null : _password.Decrypt(reader["TargetExchangePassword"].ToString()),
+                                TargetExchangePassword = string.IsNullOrEmpty(TargetExchangePassword) ? null : _securePassword.Decrypt(reader["TargetExchangePassword"].ToString()),
                                 TargetExchangeOuPath = reader["TargetExchangeOUPath"].ToString(),
                                 Is360 = reader["Is365"].ToString() == "True" ? true : false,
                                 ConcurrentMailboxes = string.IsNullOrEmpty(ConcurrentMailoxes) ? 0 : Convert.ToInt32(ConcurrentMailoxes),
                                 ConcurrentMailboxSize = string.IsNullOrEmpty(ConcurrentMailoxesSize) ? 30 : Convert.ToInt32(ConcurrentMailoxesSize),
                                 MigrationType = (Migrattion_Scheduler.Models.MigrationType)Convert.ToInt32(reader["MigrationType"]),
-                                EWSSourceServerPassword = string.IsNullOrWhiteSpace(reader["SourceServerAdminPassword"].ToString()) ? null : _password.Decrypt(reader["SourceServerAdminPassword"].ToString()),
+                                EWSSourceServerPassword = string.IsNullOrWhiteSpace(reader["SourceServerAdminPassword"].ToString()) ? null : _securePassword.Decrypt(reader["SourceServerAdminPassword"].ToString()),
                                 EWSSourceServerEmail = string.IsNullOrWhiteSpace(reader["SourceServerAdminUsername"].ToString()) ? null : reader["SourceServerAdminUsername"].ToString(),
-                                EWSTargetServerPassword = string.IsNullOrWhiteSpace(reader["TargetServerAdminPassword"].ToString()) ? null : _password.Decrypt(reader["TargetServerAdminPassword"].ToString()),
+                                EWSTargetServerPassword = string.IsNullOrWhiteSpace(reader["TargetServerAdminPassword"].ToString()) ? null : _securePassword.Decrypt(reader["TargetServerAdminPassword"].ToString()),
                                 EWSTargetServerEmail = string.IsNullOrWhiteSpace(reader["TargetServerAdminUsername"].ToString()) ? null : reader["TargetServerAdminUsername"].ToString(),
                                 SourceServerOAuthSettings = string.IsNullOrWhiteSpace(reader["SourceServerOAuthSettings"].ToString()) ? null : reader["SourceServerOAuthSettings"].ToString(),
                                 TargetServerOAuthSettings = string.IsNullOrWhiteSpace(reader["TargetServerOAuthSettings"].ToString()) ? null : reader["TargetServerOAuthSettings"].ToString(),
@@ -131,7 +131,7 @@ namespace Migrator_Scheduler.DataAccessLayer
         /// </summary>
         public IEnumerable<Domain> ListDomain(int notstateId)
         {
-            List<Domain> user = new List<Domain>();
+            List<Domain> domains = new List<Domain>();
             using (var connection = new SQLiteConnection(_connectionString))
             {
                 var command = new SQLiteCommand("SELECT * FROM tblDomains WHERE StateId != @NotStateId AND IsDeleted = @IsDeleted", connection);
@@ -166,7 +166,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                             // The password is decrypted as GetDomain does, so UpdateState can
                             // encrypt it again when it stores the domain.
                             string TargetExchangePassword = reader["TargetExchangePassword"].ToString();
-                            anDomain.TargetExchangePassword = string.IsNullOrEmpty(TargetExchangePassword) ? null : _password.Decrypt(TargetExchangePassword);
+                            anDomain.TargetExchangePassword = string.IsNullOrEmpty(TargetExchangePassword) ? null : _securePassword.Decrypt(TargetExchangePassword);
                             anDomain.Is360 = reader["Is365"].ToString() == "True" ? true : false;
 
                             string ConcurrentMailoxes = reader["ConcurrentMailboxes"].ToString();
@@ -176,12 +176,12 @@ namespace Migrator_Scheduler.DataAccessLayer
                             anDomain.ConcurrentMailboxSize = string.IsNullOrEmpty(ConcurrentMailoxesSize) ? 30 : Convert.ToInt32(ConcurrentMailoxesSize);
                             
                             
-                            user.Add(anDomain);
+                            domains.Add(anDomain);
 
 
                         }
 
-                        return user;
+                        return domains;
                     }
                 }
             }
@@ -211,7 +211,7 @@ namespace Migrator_Scheduler.DataAccessLayer
                 command.Parameters.AddWithValue("@TargetExchangeUsername", domain.TargetExchangeUserName);
                 // The password is encrypted before storage, so pass plaintext, as GetDomain
                 // returns; a null password clears the column.
-                command.Parameters.AddWithValue("@TargetExchangePassword", domain.TargetExchangePassword != null ? (object)_password.Encrypt(domain.TargetExchangePassword) : DBNull.Value);
+                command.Parameters.AddWithValue("@TargetExchangePassword", domain.TargetExchangePassword != null ? (object)_securePassword.Encrypt(domain.TargetExchangePassword) : DBNull.Value);
                 command.Parameters.AddWithValue("@TargetExchangeOUPath", domain.TargetExchangeOuPath);
                 command.Parameters.AddWithValue("@Is365", domain.Is360 == true ? "True" : "False");
                 command.Parameters.AddWithValue("@ConcurrentMailboxes", domain.ConcurrentMailboxes == 0 ? DBNull.Value : (object)domain.ConcurrentMailboxes);

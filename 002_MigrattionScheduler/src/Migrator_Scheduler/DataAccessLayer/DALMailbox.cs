@@ -24,7 +24,7 @@ namespace Migrator_Scheduler.DataAccessLayer
         /// </summary>
         private readonly string _connectionString = NewConnection.GetConnectionString();
         private static readonly GetConnection NewConnection = new GetConnection();
-        private Security.SecurePassword _password = new Security.SecurePassword();
+        private Security.SecurePassword _securePassword = new Security.SecurePassword();
         #endregion
         #region List Mailbox
         /// <summary>
@@ -58,11 +58,11 @@ namespace Migrator_Scheduler.DataAccessLayer
                             // An empty or NULL column gives a null password, and Decrypt is called
                             // only for non-empty text. This mirrors the writers, which store NULL
                             // for an empty password.
-                            md.MailboxPassword = string.IsNullOrEmpty(passwd) ? null : _password.Decrypt(passwd);
+                            md.MailboxPassword = string.IsNullOrEmpty(passwd) ? null : _securePassword.Decrypt(passwd);
                             md.TargetMailbox = rdr["TargetMailbox"].ToString();
                             md.IsStop = rdr["IsStop"].ToString();
                             string OfficeMailboxPassword = rdr["Office365MailboxPassword"].ToString();
-                            md.Office365MailboxPassword = string.IsNullOrEmpty(OfficeMailboxPassword) ? null : _password.Decrypt(OfficeMailboxPassword);
+                            md.Office365MailboxPassword = string.IsNullOrEmpty(OfficeMailboxPassword) ? null : _securePassword.Decrypt(OfficeMailboxPassword);
                             md.Office365MailboxAddress = rdr["Office365MailboxAddress"].ToString();
                             // Only the exact text "False" reads as false. NULL, an empty string or
                             // any other text reads as true, so a row that was never written reads
@@ -161,10 +161,10 @@ namespace Migrator_Scheduler.DataAccessLayer
                                 DomainId = Convert.ToInt32(rdr["DomainId"]),
                                 StateId = Convert.ToInt32(rdr["StateId"]),
                                 MailboxAddress = rdr["MailboxAddress"].ToString(),
-                                MailboxPassword = string.IsNullOrEmpty(rdr["MailboxPassword"].ToString()) ? null : _password.Decrypt(rdr["MailboxPassword"].ToString()),
+                                MailboxPassword = string.IsNullOrEmpty(rdr["MailboxPassword"].ToString()) ? null : _securePassword.Decrypt(rdr["MailboxPassword"].ToString()),
                                 TargetMailbox = rdr["TargetMailbox"].ToString(),
                                 IsStop = rdr["IsStop"].ToString(),
-                                Office365MailboxPassword = string.IsNullOrEmpty(rdr["Office365MailboxPassword"].ToString()) ? null : _password.Decrypt(rdr["Office365MailboxPassword"].ToString()),
+                                Office365MailboxPassword = string.IsNullOrEmpty(rdr["Office365MailboxPassword"].ToString()) ? null : _securePassword.Decrypt(rdr["Office365MailboxPassword"].ToString()),
                                 Office365MailboxAddress = rdr["Office365MailboxAddress"].ToString(),
                                 IsATCMigrated = rdr["IsATCMigrated"].ToString() == "False" ? false : true,
                             };
@@ -221,11 +221,11 @@ namespace Migrator_Scheduler.DataAccessLayer
                     sqlInsert.Parameters.AddWithValue("@MailboxAddress", mailbox.MailboxAddress.ToLower());
                     // Passwords are encrypted before storage. An empty or null password is stored
                     // as NULL, which ListMailbox reads back as null.
-                    sqlInsert.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? (object)_password.Encrypt(mailbox.MailboxPassword) : DBNull.Value);
+                    sqlInsert.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? (object)_securePassword.Encrypt(mailbox.MailboxPassword) : DBNull.Value);
                     sqlInsert.Parameters.AddWithValue("@TargetMailbox", mailbox.TargetMailbox == "True" ? "True" : "False");
                     sqlInsert.Parameters.AddWithValue("@IsStop", isStop);
                     sqlInsert.Parameters.AddWithValue("@SendNotification", mailbox.SendNotification == "True" ? "True" : "False");
-                    sqlInsert.Parameters.AddWithValue("@Office365MailboxPassword", !string.IsNullOrEmpty(mailbox.Office365MailboxPassword) ? (object)_password.Encrypt(mailbox.Office365MailboxPassword) : DBNull.Value);
+                    sqlInsert.Parameters.AddWithValue("@Office365MailboxPassword", !string.IsNullOrEmpty(mailbox.Office365MailboxPassword) ? (object)_securePassword.Encrypt(mailbox.Office365MailboxPassword) : DBNull.Value);
                     sqlInsert.Parameters.AddWithValue("@Office365MailboxAddress", !string.IsNullOrEmpty(mailbox.Office365MailboxAddress) ? (object)mailbox.Office365MailboxAddress.ToLower() : DBNull.Value);
                     sqlInsert.Parameters.AddWithValue("@Creation", mailbox.Creation ? "True" : "False");
                     sqlInsert.Parameters.AddWithValue("@IsATCMigrated", isATCMigrated);
@@ -284,16 +284,16 @@ namespace Migrator_Scheduler.DataAccessLayer
                     {
                         SQLiteCommand sqlInsert = new SQLiteCommand(query, connection);
                         sqlInsert.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? DBNull.Value : (object)mailbox.MailboxId);
-                        sqlInsert.Parameters.AddWithValue("@DomainId", (object)mailbox.DomainId);
+                        sqlInsert.Parameters.AddWithValue("@DomainId", mailbox.DomainId);
                         // StateId 0 means unset and is stored as state 1, so a row never holds
                         // state 0 through this path.
                         sqlInsert.Parameters.AddWithValue("@StateId", mailbox.StateId == 0 ? 1 : mailbox.StateId);
-                        sqlInsert.Parameters.AddWithValue("@MailboxAddress", (object)mailbox.MailboxAddress.ToLower());
-                        sqlInsert.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? (object)_password.Encrypt(mailbox.MailboxPassword) : DBNull.Value);
+                        sqlInsert.Parameters.AddWithValue("@MailboxAddress", mailbox.MailboxAddress.ToLower());
+                        sqlInsert.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? (object)_securePassword.Encrypt(mailbox.MailboxPassword) : DBNull.Value);
                         sqlInsert.Parameters.AddWithValue("@TargetMailbox", mailbox.TargetMailbox == "True" ? "True" : "False");
                         sqlInsert.Parameters.AddWithValue("@IsStop", isStop);
                         sqlInsert.Parameters.AddWithValue("@SendNotification", mailbox.SendNotification == "True" ? "True" : "False");
-                        sqlInsert.Parameters.AddWithValue("@Office365MailboxPassword", !string.IsNullOrEmpty(mailbox.Office365MailboxPassword) ? (object)_password.Encrypt(mailbox.Office365MailboxPassword) : DBNull.Value);
+                        sqlInsert.Parameters.AddWithValue("@Office365MailboxPassword", !string.IsNullOrEmpty(mailbox.Office365MailboxPassword) ? (object)_securePassword.Encrypt(mailbox.Office365MailboxPassword) : DBNull.Value);
                         sqlInsert.Parameters.AddWithValue("@Office365MailboxAddress", !string.IsNullOrEmpty(mailbox.Office365MailboxAddress) ? (object)mailbox.Office365MailboxAddress.ToLower() : DBNull.Value);
                         sqlInsert.Parameters.AddWithValue("@Creation", mailbox.Creation ? "True" : "False");
                         sqlInsert.Parameters.AddWithValue("@IsATCMigrated", isATCMigrated);
@@ -373,14 +373,14 @@ namespace Migrator_Scheduler.DataAccessLayer
                     {
                         SQLiteCommand sqlInsert = new SQLiteCommand(query, connection);
                         sqlInsert.Parameters.AddWithValue("@MailboxId", mailbox.MailboxId == 0 ? DBNull.Value : (object)mailbox.MailboxId);
-                        sqlInsert.Parameters.AddWithValue("@DomainId", (object)mailbox.DomainId);
+                        sqlInsert.Parameters.AddWithValue("@DomainId", mailbox.DomainId);
                         sqlInsert.Parameters.AddWithValue("@StateId", mailbox.StateId == 0 ? 1 : mailbox.StateId);
-                        sqlInsert.Parameters.AddWithValue("@MailboxAddress", (object)mailbox.MailboxAddress.ToLower());
-                        sqlInsert.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? (object)_password.Encrypt(mailbox.MailboxPassword) : DBNull.Value);
+                        sqlInsert.Parameters.AddWithValue("@MailboxAddress", mailbox.MailboxAddress.ToLower());
+                        sqlInsert.Parameters.AddWithValue("@MailboxPassword", !string.IsNullOrEmpty(mailbox.MailboxPassword) ? (object)_securePassword.Encrypt(mailbox.MailboxPassword) : DBNull.Value);
                         sqlInsert.Parameters.AddWithValue("@TargetMailbox", mailbox.TargetMailbox == "True" ? "True" : "False");
                         sqlInsert.Parameters.AddWithValue("@IsStop", isStop);
                         sqlInsert.Parameters.AddWithValue("@SendNotification", mailbox.SendNotification == "True" ? "True" : "False");
-                        sqlInsert.Parameters.AddWithValue("@Office365MailboxPassword", !string.IsNullOrEmpty(mailbox.Office365MailboxPassword) ? (object)_password.Encrypt(mailbox.Office365MailboxPassword) : DBNull.Value);
+                        sqlInsert.Parameters.AddWithValue("@Office365MailboxPassword", !string.IsNullOrEmpty(mailbox.Office365MailboxPassword) ? (object)_securePassword.Encrypt(mailbox.Office365MailboxPassword) : DBNull.Value);
                         sqlInsert.Parameters.AddWithValue("@Office365MailboxAddress", !string.IsNullOrEmpty(mailbox.Office365MailboxAddress) ? (object)mailbox.Office365MailboxAddress.ToLower() : DBNull.Value);
                         sqlInsert.Parameters.AddWithValue("@Creation", mailbox.Creation ? "True" : "False");
                         sqlInsert.Parameters.AddWithValue("@IsATCMigrated", isATCMigrated);
@@ -480,16 +480,16 @@ namespace Migrator_Scheduler.DataAccessLayer
                 {
                     using (SQLiteDataReader rdr = sqlQuery.ExecuteReader())
                     {
-                        Config results = new Config();
+                        Config config = new Config();
                         // If several rows match, the last one in OrderBy order wins. With no
                         // match, a Config whose Name and Value are both unset is returned instead
                         // of null.
                         while (rdr.Read())
                         {
-                            results.Name = Convert.ToString(rdr["Name"]);
-                            results.Value = Convert.ToString(rdr["Value"]);
+                            config.Name = Convert.ToString(rdr["Name"]);
+                            config.Value = Convert.ToString(rdr["Value"]);
                         }
-                        return results;
+                        return config;
                     }
                 }
             }

@@ -82,7 +82,7 @@ namespace Migrator_Scheduler.DataAccessLayer
         public List<string> GetFailedUid(int mailboxid, string FolderName)
         {
             List<string> FailedUidList = new List<string>();
-            string x = "";
+            string failedUidText = "";
             using (SQLiteConnection conn = new SQLiteConnection(_connectionString))
             {
                 SQLiteCommand cmd = new SQLiteCommand("SELECT FailedEmailUIDs From tblEmailRecords WHERE MailboxId = @MailboxId AND FolderName=@FolderName", conn);
@@ -97,14 +97,14 @@ namespace Migrator_Scheduler.DataAccessLayer
                         while (reader.Read())
                         {
                             // Only the first matching row is read.
-                            x = reader["FailedEmailUIDs"].ToString();
+                            failedUidText = reader["FailedEmailUIDs"].ToString();
                             break;
                         }
-                        if (x != "")
+                        if (failedUidText != "")
                         {
                             // The stored text ends with a trailing comma, so Split yields a final
                             // empty string; for "12,15," the list is ["12","15",""].
-                            string[] FailedUids = x.Split(',');
+                            string[] FailedUids = failedUidText.Split(',');
                             FailedUidList = FailedUids.ToList();
                             return FailedUidList;
                         }
@@ -127,13 +127,13 @@ namespace Migrator_Scheduler.DataAccessLayer
         {
             try
             {
-                string x = "";
+                string failedUidText = "";
                 if (failedUids.Count != 0)
                 { 
                     foreach (string failedUid in failedUids)
                     {
                         // Each UID is followed by a comma, so ["12","15"] becomes "12,15,".
-                        x = x + failedUid + ",";
+                        failedUidText = failedUidText + failedUid + ",";
                     }
                 }
                 using (SQLiteConnection conn = new SQLiteConnection(_connectionString))
@@ -141,10 +141,10 @@ namespace Migrator_Scheduler.DataAccessLayer
                     SQLiteCommand cmd = new SQLiteCommand("UPDATE tblEmailRecords SET FailedEmailUIDs = @FailedEmailUIDs WHERE MailboxId = @MailboxId AND FolderName=@FolderName", conn);
                     cmd.Parameters.AddWithValue("@MailboxId", mailboxid);
                     cmd.Parameters.AddWithValue("@FolderName", foldername);
-                    if (x != null)
-                        cmd.Parameters.AddWithValue("@FailedEmailUIDs", x);
+                    if (failedUidText != null)
+                        cmd.Parameters.AddWithValue("@FailedEmailUIDs", failedUidText);
                     else
-                        cmd.Parameters.AddWithValue("@FailedEmailUIDs", x);
+                        cmd.Parameters.AddWithValue("@FailedEmailUIDs", failedUidText);
                     conn.Open();
                     using (cmd)
                     {
@@ -157,11 +157,11 @@ namespace Migrator_Scheduler.DataAccessLayer
                 {
                     // Any failure is swallowed after writing its message to failedex.txt in the
                     // install folder. File.Create truncates, so only the latest message survives.
-                    string folderPath = new GetConnection().GetInstalfolderpath() + "failedex.txt";
-                    using (FileStream fs = File.Create(folderPath))
+                    string filePath = new GetConnection().GetInstalfolderpath() + "failedex.txt";
+                    using (FileStream fs = File.Create(filePath))
                     {
-                        Byte[] title = new UTF8Encoding(true).GetBytes(ex.Message);
-                        fs.Write(title, 0, title.Length);
+                        Byte[] messageBytes = new UTF8Encoding(true).GetBytes(ex.Message);
+                        fs.Write(messageBytes, 0, messageBytes.Length);
                         
                     }
                 }
@@ -426,17 +426,17 @@ namespace Migrator_Scheduler.DataAccessLayer
                     using (var reader = cmd.ExecuteReader())
                     {
 
-                        List<Migrator3.Models.Config> Config = new List<Migrator3.Models.Config>();
+                        List<Migrator3.Models.Config> configs = new List<Migrator3.Models.Config>();
                         while (reader.Read())
                         {
-                            var configs = new Migrator3.Models.Config();
+                            var config = new Migrator3.Models.Config();
 
-                            configs.Name = Convert.ToString(reader["Name"]);
-                            configs.Value = Convert.ToString(reader["Value"]);
-                            Config.Add(configs);
+                            config.Name = Convert.ToString(reader["Name"]);
+                            config.Value = Convert.ToString(reader["Value"]);
+                            configs.Add(config);
 
                         }
-                        return Config;
+                        return configs;
                     }
 
                 }

@@ -19,9 +19,9 @@ namespace Migrator_Scheduler.Helper
         {
             // The install path is concatenated directly, so the registry value must end with a
             // backslash, as the default does.
-            string instalfolderpath = GetInstalfolderpath() + "Web.config";
+            string configFilePath = GetInstalfolderpath() + "Web.config";
             XmlDocument xmldoc = new XmlDocument();
-            xmldoc.Load(instalfolderpath);
+            xmldoc.Load(configFilePath);
 
             string xmlPath = "/configuration/connectionStrings/add[@name='MigratorDB']";
             // Throws if no MigratorDB entry exists, since SelectSingleNode returns null.
@@ -29,9 +29,9 @@ namespace Migrator_Scheduler.Helper
         }
         public string GetAddress()
         {
-            string instalfolderpath = GetInstalfolderpath() + "EmailNotification.config";
+            string configFilePath = GetInstalfolderpath() + "EmailNotification.config";
             XmlDocument xmldoc = new XmlDocument();
-            xmldoc.Load(instalfolderpath);
+            xmldoc.Load(configFilePath);
 
             string xmlPath = "/configuration/appSettings/add[@key='EmailAddress']";
             return xmldoc.SelectSingleNode(xmlPath).Attributes["value"].Value;
@@ -39,9 +39,9 @@ namespace Migrator_Scheduler.Helper
 
         public string Getpassword()
         {
-            string instalfolderpath = GetInstalfolderpath() + "EmailNotification.config";
+            string configFilePath = GetInstalfolderpath() + "EmailNotification.config";
             XmlDocument xmldoc = new XmlDocument();
-            xmldoc.Load(instalfolderpath);
+            xmldoc.Load(configFilePath);
 
             string xmlPath = "/configuration/appSettings/add[@key='EmailPassword']";
             return xmldoc.SelectSingleNode(xmlPath).Attributes["value"].Value;
@@ -49,9 +49,9 @@ namespace Migrator_Scheduler.Helper
 
         public string Getserver()
         {
-            string instalfolderpath = GetInstalfolderpath() + "EmailNotification.config";
+            string configFilePath = GetInstalfolderpath() + "EmailNotification.config";
             XmlDocument xmldoc = new XmlDocument();
-            xmldoc.Load(instalfolderpath);
+            xmldoc.Load(configFilePath);
 
             string xmlPath = "/configuration/appSettings/add[@key='SMTPserver']";
             return xmldoc.SelectSingleNode(xmlPath).Attributes["value"].Value;
@@ -59,9 +59,9 @@ namespace Migrator_Scheduler.Helper
 
         public string Getport()
         {
-            string instalfolderpath = GetInstalfolderpath() + "EmailNotification.config";
+            string configFilePath = GetInstalfolderpath() + "EmailNotification.config";
             XmlDocument xmldoc = new XmlDocument();
-            xmldoc.Load(instalfolderpath);
+            xmldoc.Load(configFilePath);
 
             string xmlPath = "/configuration/appSettings/add[@key='SMTPport']";
             return xmldoc.SelectSingleNode(xmlPath).Attributes["value"].Value;
