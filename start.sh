@@ -9,7 +9,7 @@ RUN_DIR=$(mkdir -p "${RUN_DIR:-$ROOT/run}" && cd "${RUN_DIR:-$ROOT/run}" && pwd)
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-$((PORT + 1000))}
 INSTALL=$RUN_DIR/install
-WEB=$ROOT/001_Migrator3/src
+WEB=$ROOT/Migrator3/src
 
 [ "${SKIP_BUILD:-}" = 1 ] || dotnet build "$ROOT/Migrator.sln" -nologo -v q
 
