@@ -33,7 +33,7 @@ fi
 mkdir -p "$INSTALL/Scheduler" "$INSTALL/TempBulkFiles" "$INSTALL/Tokens" "$MIGRATOR_TASKS_DIR" "$EXCHANGE_STORE_ROOT" "$GOOGLE_STUB_ROOT"
 cp -r "$WEB/bin" "$WEB/Views" "$WEB/Content" "$WEB/Global.asax" "$INSTALL/"
 sed "s|Data Source=migrator.db|Data Source=$DB|" "$WEB/Web.config" > "$INSTALL/Web.config"
-SCHED=$ROOT/002_MigrattionScheduler/src/bin
+SCHED=$ROOT/MailboxMigrationScheduler/src/bin
 [ ! -d "$SCHED" ] || cp -r "$SCHED/." "$INSTALL/Scheduler/"
 
 # Registry values the code reads (HKLM\SOFTWARE\MailboxMigration).
