@@ -69,19 +69,18 @@ namespace Migrator3.Controllers
 
             // variables for pagination
             var size = (pageSize != null) ? Convert.ToInt32(pageSize) : 10;
-            var currentPage = page;
 
             if (Convert.ToInt32(Session["RoleId"]) == (int)UserRoleType.SuperAdmin)
             {
-                logs = _auditLogsBusinessLayer.Value.ListAuditLogs(null,null,null, size, currentPage).ToList().OrderByDescending(a => a.ActionDateTime);
+                logs = _auditLogsBusinessLayer.Value.ListAuditLogs(null,null,null, size, page).ToList().OrderByDescending(a => a.ActionDateTime);
             }
             else
             {
                 var user = _userBusinessLayer.Value.GetUser(Convert.ToInt32(Session["UserId"]), null);
-                logs = _auditLogsBusinessLayer.Value.ListAuditLogs(user.UserName.ToLower(),null,null, size, currentPage).ToList();
+                logs = _auditLogsBusinessLayer.Value.ListAuditLogs(user.UserName.ToLower(),null,null, size, page).ToList();
             }
             // Current Page
-            ViewBag.curPage = currentPage;
+            ViewBag.curPage = page;
             return Json(logs, JsonRequestBehavior.AllowGet);
         }
         #endregion
